@@ -89,8 +89,8 @@ public static class ClientStateSync
             var result = Cursor.Accept(batch); stale = Cursor.Stale;
             // The cursor already asked for this resync, so Invalidate is skipped and the request
             // is always sent.
-            if (result == StateSyncResult.Resync) RequestResync(requestedByCursor: true);
-            if (result != StateSyncResult.Accepted) return;
+            if (result == StateSyncResult.ResyncRequired) RequestResync(requestedByCursor: true);
+            if (result != StateSyncResult.Applied) return;
             if (batch.Snapshot)
             {
                 settlementGeneration = 0;

@@ -876,7 +876,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
                 {
                     batch = StateSyncBatch.Decode(packet.PacketData);
                     // Batches the cursor does not accept for application are dropped whole.
-                    if (automationCursor.Accept(batch) != StateSyncDelivery.Apply)
+                    if (automationCursor.Accept(batch) != StateSyncResult.Applied)
                     {
                         return;
                     }

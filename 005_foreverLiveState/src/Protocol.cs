@@ -19,6 +19,7 @@ public enum Durability : byte
     LocalJournal = 1,
     Mirror = 2,
     Checkpoint = 3,
+    Committed = 4,
 }
 
 public enum AdmissionKind : byte
@@ -41,6 +42,7 @@ public enum CommandOutcome : byte
     DependencyFailed = 7,
     Pending = 8,
     Unknown = 9,
+    DuplicateConflict = 10,
 }
 
 public sealed class PayloadWriter
