@@ -19,7 +19,6 @@ public enum Durability : byte
     LocalJournal = 1,
     Mirror = 2,
     Checkpoint = 3,
-    Committed = 4,
 }
 
 public enum AdmissionKind : byte
