@@ -218,7 +218,7 @@ public sealed class CharacterAnimationDriver : MonoBehaviour
             ? input.AuthoritativeWorkAction
             : remoteWork;
         if (activeWork != CharacterWorkAction.None && shownMotion.Grounded && !shownMotion.Rolling
-            && shownMotion.Posture == CharacterPosture.Stand && speed <= 0.3f)
+            && shownMotion.Posture == CharacterPosture.Standing && speed <= 0.3f)
         {
             if (hasInteract && Time.unscaledTime >= nextWorkGesture)
             {

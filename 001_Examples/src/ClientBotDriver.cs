@@ -450,7 +450,7 @@ public sealed partial class ClientBotDriver : MonoBehaviour
             var resource = HarvestableResources[0];
             // Earning mode gathers Wood up to 8, then sells 8. Example: holding 3 gives a Gather
             // step for 5. A negative Amount means sell (see StartAction).
-            step = Have(resource) < 8 ? new PlayerChainStep { Action = PlayerChainAction.Gather, Item = resource, Amount = 8 - Have(resource) } : new PlayerChainStep { Action = PlayerChainAction.SellGoods, Item = resource, Amount = -8 };
+            step = Have(resource) < 8 ? new PlayerChainStep { Action = PlayerChainAction.Gather, Item = resource, Amount = 8 - Have(resource) } : new PlayerChainStep { Action = PlayerChainAction.Buy, Item = resource, Amount = -8 };
         }
         else if (hasSite)
         {
@@ -467,9 +467,9 @@ public sealed partial class ClientBotDriver : MonoBehaviour
                 Tools = pending?.Tools ?? "",
             };
             step = PlayerChainPlanner.Next(site.WorksiteId, options.Append(site).ToList(), inventory, HarvestableResources, own, marketKnown);
-            // DeliverSite walks straight to the site. Every other step type falls through to the
+            // BuildGoal walks straight to the site. Every other step type falls through to the
             // switch below.
-            if (step?.Action == PlayerChainAction.DeliverSite)
+            if (step?.Action == PlayerChainAction.BuildGoal)
             {
                 SetPhase(Phase.ToSite, now, 0f);
                 Log("deliver to site");
@@ -500,20 +500,20 @@ public sealed partial class ClientBotDriver : MonoBehaviour
                 gatherItem = step.Item;
                 FindResource(position, now);
                 break;
-            // DeliverSite can only arrive here when no site is tracked, so it is handled like a
+            // BuildGoal can only arrive here when no site is tracked, so it is handled like a
             // placement.
-            case PlayerChainAction.DeliverSite:
-            case PlayerChainAction.PlaceBlueprint:
+            case PlayerChainAction.BuildGoal:
+            case PlayerChainAction.BuildWorksite:
                 placeWorksite = step.WorksiteId;
                 placeAttempts = 0;
                 SetPhase(Phase.Place, now, 0f);
                 break;
-            case PlayerChainAction.UseWorkshop:
+            case PlayerChainAction.Craft:
                 // Only completed workshops that we own qualify.
                 if (!GoapClientView.TryFindBuilding(position, t => t.Completed && IsMine(t) && t.WorksiteId == step.WorksiteId, out actionBuilding)) { StartWander(up, now, 3f); break; }
                 SetPhase(Phase.ToWorkshop, now, 0f);
                 break;
-            case PlayerChainAction.SellGoods:
+            case PlayerChainAction.Buy:
                 // No usable market reachable: wait elsewhere instead of hammering empty retries.
                 if (now < nextMarketTryAt || !FindMarket(position, out actionBuilding)) { StartWander(up, now, 10f); break; }
                 SetPhase(Phase.ToMarket, now, 0f);
@@ -559,7 +559,7 @@ public sealed partial class ClientBotDriver : MonoBehaviour
             // This simulation always allows buying, only to learn which workshops a House chain
             // places.
             var houseWorkshops = new HashSet<string>(
-                PlayerChainPlanner.Simulate("House", options, new Dictionary<string, int>(), HarvestableResources, own, true, 64)?.Where(s => s.Action == PlayerChainAction.PlaceBlueprint).Select(s => s.WorksiteId) ?? Enumerable.Empty<string>(),
+                PlayerChainPlanner.Simulate("House", options, new Dictionary<string, int>(), HarvestableResources, own, true, 64)?.Where(s => s.Action == PlayerChainAction.BuildWorksite).Select(s => s.WorksiteId) ?? Enumerable.Empty<string>(),
                 StringComparer.OrdinalIgnoreCase);
             choice = options
                 .Where(o => o.WorksiteId != "Marketplace" && o.WorksiteId != "House" && !inReach(o.WorksiteId) && PlayerChainPlanner.Reachable(o.WorksiteId, options, HarvestableResources, own))

@@ -762,12 +762,12 @@ namespace forever.Goap.Agents
                 {
                     var facts = new[]
                     {
-                        new FactDefinition("carry_food", FactKind.Boolean, 0, 1),
-                        new FactDefinition("carry_other", FactKind.Boolean, 0, 1),
+                        new FactDefinition("carry_food", FactKind.Flag, 0, 1),
+                        new FactDefinition("carry_other", FactKind.Flag, 0, 1),
                         new FactDefinition("stock_food", FactKind.Count, 0, 1),
-                        new FactDefinition("wild_food", FactKind.Boolean, 0, 1),
-                        new FactDefinition("has_storage", FactKind.Boolean, 0, 1),
-                        new FactDefinition("fed", FactKind.Boolean, 0, 1),
+                        new FactDefinition("wild_food", FactKind.Flag, 0, 1),
+                        new FactDefinition("has_storage", FactKind.Flag, 0, 1),
+                        new FactDefinition("fed", FactKind.Flag, 0, 1),
                     };
                     // The fifth argument is the action cost (see how PlanWork builds actions).
                     // Hands must be empty before withdrawing or foraging, so carrying non-food
@@ -777,16 +777,16 @@ namespace forever.Goap.Agents
                     {
                         new ActionDefinition("eat_carried", "eat", "", 1, 1,
                             new[] { new FactCondition("carry_food", Comparison.Equal, 1) },
-                            new[] { new FactEffect("fed", EffectKind.Assign, 1), new FactEffect("carry_food", EffectKind.Assign, 0) }),
+                            new[] { new FactEffect("fed", EffectKind.Set, 1), new FactEffect("carry_food", EffectKind.Set, 0) }),
                         new ActionDefinition("store_carry", "deposit", "", 0, 2,
                             new[] { new FactCondition("carry_other", Comparison.Equal, 1), new FactCondition("has_storage", Comparison.Equal, 1) },
-                            new[] { new FactEffect("carry_other", EffectKind.Assign, 0) }),
+                            new[] { new FactEffect("carry_other", EffectKind.Set, 0) }),
                         new ActionDefinition("withdraw_food", "withdraw", "food", 1, 2,
                             new[] { new FactCondition("stock_food", Comparison.AtLeast, 1), new FactCondition("carry_food", Comparison.Equal, 0), new FactCondition("carry_other", Comparison.Equal, 0) },
-                            new[] { new FactEffect("carry_food", EffectKind.Assign, 1), new FactEffect("stock_food", EffectKind.Add, -1) }),
+                            new[] { new FactEffect("carry_food", EffectKind.Set, 1), new FactEffect("stock_food", EffectKind.Add, -1) }),
                         new ActionDefinition("forage_food", "gather", "food", 1, 6,
                             new[] { new FactCondition("wild_food", Comparison.Equal, 1), new FactCondition("carry_food", Comparison.Equal, 0), new FactCondition("carry_other", Comparison.Equal, 0) },
-                            new[] { new FactEffect("carry_food", EffectKind.Assign, 1) }),
+                            new[] { new FactEffect("carry_food", EffectKind.Set, 1) }),
                     };
                     return new GoapDomain("resident-eat-1", facts, actions,
                         new GoalDefinition("fed", new[] { new FactCondition("fed", Comparison.Equal, 1) }));
@@ -956,21 +956,21 @@ namespace forever.Goap.Agents
             {
                 var factDefinitions = new List<FactDefinition>
                 {
-                    new FactDefinition("carry", FactKind.Boolean, 0, 1),
-                    new FactDefinition("contributed", FactKind.Boolean, 0, 1),
+                    new FactDefinition("carry", FactKind.Flag, 0, 1),
+                    new FactDefinition("contributed", FactKind.Flag, 0, 1),
                 };
                 var actions = new List<ActionDefinition>
                 {
                     new ActionDefinition("deposit", "deposit", "", 0, 1,
                         new[] { new FactCondition("carry", Comparison.Equal, 1) },
-                        new[] { new FactEffect("carry", EffectKind.Assign, 0), new FactEffect("contributed", EffectKind.Assign, 1) }),
+                        new[] { new FactEffect("carry", EffectKind.Set, 0), new FactEffect("contributed", EffectKind.Set, 1) }),
                 };
                 // Gather sets carry, so its plan is gather>deposit. Produce and construct set
                 // contributed directly, and every option requires empty hands.
                 foreach (var option in options)
                     actions.Add(new ActionDefinition(option.Id, option.Kind, option.Target, option.Amount, option.Cost,
                         new[] { new FactCondition("carry", Comparison.Equal, 0) },
-                        option.Produces ? new[] { new FactEffect("contributed", EffectKind.Assign, 1) } : new[] { new FactEffect("carry", EffectKind.Assign, 1) }));
+                        option.Produces ? new[] { new FactEffect("contributed", EffectKind.Set, 1) } : new[] { new FactEffect("carry", EffectKind.Set, 1) }));
                 return new GoapDomain("resident-work-" + Math.Abs(key.GetHashCode()).ToString(CultureInfo.InvariantCulture),
                     factDefinitions, actions, new GoalDefinition("contributed", new[] { new FactCondition("contributed", Comparison.Equal, 1) }));
             });

@@ -174,7 +174,7 @@ namespace forever.Goap.Agents
             // The receipt is rebuilt into its row form and compared as canonical text with what
             // Business Central confirmed, so any changed field gives false. A receipt that fails
             // field validation is reported as not confirmed.
-            if (receipt == null || receipt.Status == CommandStatus.Pending) return false;
+            if (receipt == null || receipt.Status == CommandStatus.Accepted) return false;
             string canonical;
             try { canonical = Canonical(WriteCommandReceipt(receipt)); }
             catch (InvalidDataException) { return false; }
@@ -205,7 +205,7 @@ namespace forever.Goap.Agents
                 WorldCommandReceipt receipt = await FetchReceiptAsync(commandId, ct).ConfigureAwait(false);
                 // An archived receipt must be terminal. A pending one coming from Business Central
                 // is treated as corrupt.
-                if (receipt.Status == CommandStatus.Pending) throw new InvalidDataException("Business Central returned a non-terminal archived command receipt.");
+                if (receipt.Status == CommandStatus.Accepted) throw new InvalidDataException("Business Central returned a non-terminal archived command receipt.");
                 lock (receiptLock)
                 {
                     // When two fetches of the same id run at once, only the first copy is kept.
@@ -660,7 +660,7 @@ namespace forever.Goap.Agents
         {
             // Receipt text uses ExactText rather than Clip. Null or over-length text throws, so a
             // stored receipt always holds the command's text unchanged.
-            if (receipt.CommandId == Guid.Empty || receipt.Status < CommandStatus.Pending || receipt.Status > CommandStatus.Rejected)
+            if (receipt.CommandId == Guid.Empty || receipt.Status < CommandStatus.Accepted || receipt.Status > CommandStatus.Rejected)
                 throw new InvalidDataException("Agent command receipt has an invalid identity or status.");
             return new JObject
             {

@@ -433,7 +433,7 @@ public sealed class AccountLoginService
         var r = new Random(BitConverter.ToInt32(seed.ToByteArray(), 0));
         for (int attempt = 0; ; attempt++)
         {
-            string name = NameGenerator.Person(r, attempt % 2 == 0 ? Gender.Girl : Gender.Boy);
+            string name = NameGenerator.Person(r, attempt % 2 == 0 ? Gender.Female : Gender.Male);
             if (ValidDisplayName(name) && !IsAccountName(name, account))
                 return name;
         }

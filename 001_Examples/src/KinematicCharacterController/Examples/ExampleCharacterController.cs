@@ -212,10 +212,10 @@ namespace KinematicCharacterController.Examples
         {
             CaptureStandDimensions();
             // Prone is a slim crawler (tighter than the stand capsule); other stances keep the stand width.
-            float radius = shape == forever.RuntimeSupport.CharacterPosture.Crawling ? Mathf.Min(_standRadius, 0.35f) : _standRadius;
+            float radius = shape == forever.RuntimeSupport.CharacterPosture.Prone ? Mathf.Min(_standRadius, 0.35f) : _standRadius;
             float height = shape switch
             {
-                forever.RuntimeSupport.CharacterPosture.Crawling => Mathf.Min(ProneCapsuleHeight, _standHeight),
+                forever.RuntimeSupport.CharacterPosture.Prone => Mathf.Min(ProneCapsuleHeight, _standHeight),
                 forever.RuntimeSupport.CharacterPosture.Crouching => Mathf.Min(CrouchedCapsuleHeight, _standHeight),
                 _ => _standHeight,
             };
@@ -385,7 +385,7 @@ namespace KinematicCharacterController.Examples
                             bool grounded = Motor.GroundingStatus.IsStableOnGround;
                             // This is computed from the posture before this frame's update on the
                             // next line.
-                            bool jumpAllowed = forever.RuntimeSupport.CharacterMotionRules.JumpAllowed(_desired) && _shape != forever.RuntimeSupport.CharacterPosture.Crawling && !Rolling;
+                            bool jumpAllowed = forever.RuntimeSupport.CharacterMotionRules.JumpAllowed(_desired) && _shape != forever.RuntimeSupport.CharacterPosture.Prone && !Rolling;
                             // Crouch down wins if both edges arrive in the same frame.
                             if (inputs.CrouchDown) _crouchHeld = true; else if (inputs.CrouchUp) _crouchHeld = false;
                             // The desired posture is frozen during a roll.
@@ -590,7 +590,7 @@ namespace KinematicCharacterController.Examples
                                 // Crawling takes priority over crouching. _isCrouching is true for
                                 // every shape except standing. For example, at 10 m/s a crouch
                                 // moves at 3.5 m/s and a crawl at 1.5 m/s.
-                                float postureSpeedFactor = _shape == forever.RuntimeSupport.CharacterPosture.Crawling ? ProneSpeedFactor : _isCrouching ? CrouchedSpeedFactor : 1f;
+                                float postureSpeedFactor = _shape == forever.RuntimeSupport.CharacterPosture.Prone ? ProneSpeedFactor : _isCrouching ? CrouchedSpeedFactor : 1f;
                                 Vector3 targetMovementVelocity = reorientedInput * MaxStableMoveSpeed * MoveSpeedFactor * waterSpeedFactor * postureSpeedFactor;
                                 currentVelocity = Vector3.Lerp(currentVelocity, targetMovementVelocity, 1f - Mathf.Exp(-StableMovementSharpness * deltaTime));
                             }
@@ -732,7 +732,7 @@ namespace KinematicCharacterController.Examples
                         var want = TargetShape;
                         // This only grows the shape, and only through the overlap test. When
                         // standing is blocked while crawling, a crouch is tried instead.
-                        if (forever.RuntimeSupport.CharacterMotionRules.ShapeRank(want) > forever.RuntimeSupport.CharacterMotionRules.ShapeRank(_shape) && !TryShape(want) && want == forever.RuntimeSupport.CharacterPosture.Standing && _shape == forever.RuntimeSupport.CharacterPosture.Crawling)
+                        if (forever.RuntimeSupport.CharacterMotionRules.ShapeRank(want) > forever.RuntimeSupport.CharacterMotionRules.ShapeRank(_shape) && !TryShape(want) && want == forever.RuntimeSupport.CharacterPosture.Standing && _shape == forever.RuntimeSupport.CharacterPosture.Prone)
                             TryShape(forever.RuntimeSupport.CharacterPosture.Crouching); // no room to stand: crouching still counts as getting up
 
                         break;
