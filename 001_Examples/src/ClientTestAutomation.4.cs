@@ -471,7 +471,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
                 // frames at zero for a posture never seen.
                 if (state == "roll") frames = motionRollFrames;
                 else if (state == "jump") frames = motionAirFrames;
-                else if (state == "crawl") motionFrames.TryGetValue(CharacterPosture.Crawling, out frames);
+                else if (state == "crawl") motionFrames.TryGetValue(CharacterPosture.Prone, out frames);
                 else if (!Enum.TryParse(state, true, out CharacterPosture expected)) { Finish(false, "Unknown motion probe state: " + state, input); return; }
                 else motionFrames.TryGetValue(expected, out frames);
                 var result = string.Format(
