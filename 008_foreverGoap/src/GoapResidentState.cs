@@ -22,7 +22,8 @@ public sealed class BuildingRecord { public Guid Id, SettlementId; public string
 /// Energy starts at 1 while Hunger and Social start at 0. SimulationState is created with the
 /// record, and Travel stays null until assigned.
 /// </summary>
-public sealed class ResidentRecord { public Guid Id, SettlementId; public string Name = "", JobId = ""; public Gender Gender; public Vec3 Position; public float Hunger, Social, Energy = 1; public string CarryKey = ""; public int CarryAmount; public Guid HomeId, PartnerId; public double BornHours; public int Coins; public int CarryQuality; public TravelState Travel; public ResidentSimulationState SimulationState = new(); }
+public sealed class ResidentRecord { public Guid Id, SettlementId; public string Name = "", JobId = ""; public Gender Gender; public Vec3 Position; public float Hunger, Social, Energy = 1; public string CarryKey = ""; public int CarryAmount; public Guid HomeId, PartnerId; public double BornHours; public int Coins; public int CarryQuality; public TravelState Travel; public ResidentSimulationState SimulationState = new(); /// <summary>The site of an active construct command, otherwise empty.</summary>
+[JsonIgnore] public Guid AssignedBuildId => SimulationState?.TaskKind == "construct" ? SimulationState.WorksiteId : Guid.Empty; }
 /// <summary>
 /// WorkCreditSeconds must be present in deserialized data. OnDeserializing clears the read flag and
 /// the property setter raises it. If the flag is still clear in OnDeserialized, that is an error,

@@ -102,6 +102,236 @@ public sealed class AgentCatalog
         return Parse(files);
     }
 
+    /// <summary>
+    /// Builds the catalog from the file texts keyed by file name. A missing required file throws
+    /// KeyNotFoundException; broken references throw InvalidDataException. Items of the extension
+    /// file follow those of the base files, and a later id replaces an earlier one.
+    /// </summary>
+    public static AgentCatalog Parse(IReadOnlyDictionary<string, string> files)
+    {
+        var c = new AgentCatalog();
+        var roots = Files.ToDictionary(f => f, f => JObject.Parse(files[f]));
+        foreach (var name in OptionalFiles) if (files.TryGetValue(name, out var text)) roots[name] = JObject.Parse(text);
+        roots.TryGetValue(ExtensionsFile, out var extension);
+        IEnumerable<JObject> Section(string file, string name) => Items(roots[file], name).Concat(extension == null ? Enumerable.Empty<JObject>() : Items(extension, name));
+
+        foreach (var o in Section("resource_definitions.json", "resources"))
+        {
+            var r = new ResourceDef { Key = Str(o, "resourceKey"), StackSize = Math.Max(1, Int(o, "stackSize", 10)), IsFood = Bool(o, "isFood") };
+            if (r.Key.Length == 0) continue;
+            r.Tags.UnionWith(Strings(o, "tags"));
+            c.Resources[r.Key] = r;
+        }
+        var workshopRecipes = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+        foreach (var o in Section("worksite_definitions.json", "worksites"))
+        {
+            var w = new WorksiteDef
+            {
+                Id = Str(o, "id"), PlacementMode = Str(o, "placementMode"), ColorRgba = Color(o["color"] as JObject, 0xB0B0B0FF),
+                IsStorage = Bool(o, "isStorageContainer"), HarvestedResourceKey = Str(o, "harvestedResourceKey"),
+                HousingCapacity = Math.Max(0, Int(o, "housingCapacity", 0)), VariantOf = Str(o, "variantOf"),
+                Tier = Math.Max(1, Int(o, "tier", 1)), UpgradeTo = Str(o, "upgradeTo")
+            };
+            if (w.Id.Length == 0) continue;
+            if (o["scale"] is JObject scale) { w.ScaleX = Dbl(scale, "x", 1); w.ScaleY = Dbl(scale, "y", 1); w.ScaleZ = Dbl(scale, "z", 1); }
+            w.Tags.UnionWith(Strings(o, "tags"));
+            w.AcceptedStorage.AddRange(Items(o, "acceptedStorageFilters").Select(Selector));
+            w.ChildWorksites.AddRange(Items(o, "childWorksites").Select(x => Str(x, "worksiteId")).Where(x => x.Length > 0));
+            workshopRecipes[w.Id] = Strings(o, "recipeIds").ToList();
+            c.Worksites[w.Id] = w;
+        }
+        // A blueprint without a worksiteKind is ignored.
+        foreach (var o in Section("blueprint_recipes.json", "blueprints"))
+        {
+            var b = new BlueprintDef { WorksiteId = Str(o, "worksiteKind"), SecondsPerResourceUnit = Dbl(o, "secondsPerResourceUnit", 2) };
+            if (b.WorksiteId.Length == 0) continue;
+            b.Costs.AddRange(Items(o, "costs").Select(Selector));
+            b.Tools.AddRange(Items(o, "requiredToolSelectors").Select(Selector));
+            c.Blueprints[b.WorksiteId] = b;
+        }
+        foreach (var o in Section("production_recipes.json", "recipes"))
+        {
+            var r = new RecipeDef
+            {
+                Id = Str(o, "id"), WorkerJobId = Str(o, "workerJobId"), Mode = Str(o, "productionMode"), SecondsPerCycle = Dbl(o, "secondsPerCycle", 1),
+                OutputAmount = Int(o, "outputAmount", 1), RequiredParticipants = Int(o, "requiredParticipants", 0), SuccessChance = Dbl(o, "successChance", 1),
+                SuccessCooldownSeconds = Dbl(o, "successCooldownSeconds", 0), FailureCooldownSeconds = Dbl(o, "failureCooldownSeconds", 0), BaseQuality = Int(o, "baseQuality", 0)
+            };
+            if (r.Id.Length == 0) continue;
+            r.WorksiteKinds.AddRange(Strings(o, "worksiteKinds"));
+            r.Inputs.AddRange(Items(o, "inputCosts").Select(Selector));
+            r.Tools.AddRange(Items(o, "requiredToolSelectors").Select(Selector));
+            r.PlayerTools.AddRange(Items(o, "playerRequiredToolSelectors").Select(Selector));
+            r.Outputs.AddRange(Strings(o, "outputResourceKeys"));
+            r.PlayerContexts.AddRange(Strings(o, "playerContexts"));
+            c.Recipes.RemoveAll(x => string.Equals(x.Id, r.Id, StringComparison.OrdinalIgnoreCase));
+            c.Recipes.Add(r);
+        }
+        // A workshop runs the recipes its worksite lists and every consume recipe naming it.
+        foreach (var b in c.Blueprints.Values)
+        {
+            var ids = (workshopRecipes.TryGetValue(b.WorksiteId, out var listed) ? listed : new List<string>())
+                .Concat(c.Recipes.Where(r => r.IsConsume && r.WorksiteKinds.Contains(b.WorksiteId, StringComparer.OrdinalIgnoreCase)).Select(r => r.Id))
+                .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            if (ids.Count > 0) b.Workshop = new WorkshopDef { Recipes = ids.Select(id => new WorkshopRecipeDef { RecipeId = id }).ToList() };
+        }
+        foreach (var o in Section("job_definitions.json", "jobs"))
+        {
+            var j = new JobDef { Id = Str(o, "id"), DisplayName = Str(o, "displayName"), CanConstruct = Bool(o, "canConstruct"), ColorRgba = Color(o["color"] as JObject, 0xFFFFFFFF) };
+            if (j.Id.Length == 0) continue;
+            if (o["scale"] is JObject scale) { j.ScaleX = Dbl(scale, "x", j.ScaleX); j.ScaleY = Dbl(scale, "y", j.ScaleY); j.ScaleZ = Dbl(scale, "z", j.ScaleZ); }
+            j.CoversJobs.AddRange(Strings(o, "coversJobs"));
+            c.Jobs[j.Id] = j;
+        }
+
+        // Founding actions default to the TownGhost controller, all others to TownCenter.
+        var actions = new Dictionary<string, StrategyActionDef>(StringComparer.OrdinalIgnoreCase);
+        foreach (var (o, controller) in Items(roots["settlement_strategy_action_definitions.json"], "actions").Select(o => (o, StrategyActionKinds.TownCenter))
+            .Concat(Items(roots[FoundingActionsFile], "actions").Select(o => (o, StrategyActionKinds.TownGhost)))
+            .Concat((extension == null ? Enumerable.Empty<JObject>() : Items(extension, "actions")).Select(o => (o, StrategyActionKinds.TownCenter))))
+        {
+            var a = new StrategyActionDef
+            {
+                Id = Str(o, "id"), Kind = Str(o, "kind"), Controller = Str(o, "controller").Length > 0 ? Str(o, "controller") : controller, Reason = Str(o, "reason"),
+                Priority = Int(o, "priority", 0), Availability = Group(o["availability"] as JObject), TargetWorksiteIds = Strings(o, "targetWorksiteIds").ToList(),
+                ConditionalTargets = Items(o, "conditionalTargets").Select(x => (Str(x, "needId"), Str(x, "worksiteId"))).ToList(),
+                WorkerJobId = Str(o, "workerJobId"), DesiredRolePolicyId = Str(o, "desiredRolePolicyId"), ResourceTargetId = Str(o, "resourceTargetId")
+            };
+            if (a.Id.Length == 0) continue;
+            if (!StrategyActionKinds.IsKnown(a.Controller, a.Kind)) throw new InvalidDataException($"Action '{a.Id}' has unknown kind '{a.Kind}' for controller '{a.Controller}'.");
+            actions[a.Id] = a;
+        }
+        var goals = new Dictionary<string, StrategyGoalDef>(StringComparer.OrdinalIgnoreCase);
+        foreach (var o in Section("settlement_strategy_goal_definitions.json", "strategyGoals"))
+        {
+            var g = new StrategyGoalDef
+            {
+                Id = Str(o, "id"), Kind = Str(o, "kind"), Controller = Str(o, "controller").Length > 0 ? Str(o, "controller") : StrategyActionKinds.TownCenter,
+                Priority = Int(o, "priority", 0), SequenceOrder = Int(o, "sequenceOrder", 0), Relevance = Group(o["relevance"] as JObject)
+            };
+            if (g.Id.Length == 0) continue;
+            foreach (var id in Strings(o, "actionIds")) g.Actions.Add(actions.TryGetValue(id, out var a) ? a : throw new InvalidDataException($"Goal '{g.Id}' references unknown action '{id}'."));
+            goals[g.Id] = g;
+        }
+        foreach (var s in ResolveStrategies(Section("town_strategy_definitions.json", "strategies").ToList()))
+        {
+            var d = new StrategyDef
+            {
+                Id = Str(s, "id"), CityInfluenceRadiusMultiplier = Dbl(s, "cityInfluenceRadiusMultiplier", 5),
+                TownCenterWorksiteId = Str(s, "townCenterWorksiteId").Length > 0 ? Str(s, "townCenterWorksiteId") : "TownCenter",
+                InitialResidents = Math.Max(0, Int(s, "initialResidents", 4)), InitialResources = Counts(s, "initialResources"),
+                GrowthBlockingNeeds = Strings(s, "growthBlockingNeeds").ToList(), NightGrowthChance = Dbl(s, "nightGrowthChance", .25),
+                HouseholdFoodReadyFillRatio = Dbl(s, "householdFoodReadyFillRatio", .15),
+                AcceptsForeignBuilds = s["acceptsForeignBuilds"]?.Type != JTokenType.Boolean || Bool(s, "acceptsForeignBuilds"), IsDefault = Bool(s, "defaultStrategy"),
+                BaseStrategyId = Str(s, "extends"), Culture = Str(s, "culture"), SettlementScale = Str(s, "settlementScale"),
+                MaxBuildingTier = Int(s, "maxBuildingTier", int.MaxValue), UpgradeVariantsAtResidents = Int(s, "upgradeVariantsAtResidents", 0),
+                ResidentJobId = Str(s, "residentJobId"), TradeGoods = Counts(s, "tradeGoods")
+            };
+            foreach (var k in Items(s, "cityKinds"))
+                d.CityKinds.Add(new CityKindDef { WorksiteId = Str(k, "worksiteId"), StrategyId = d.Id, Name = Str(k, "name"), ColorRgba = Hex(Str(k, "color")) });
+            foreach (var n in Items(s, "needs"))
+                d.Needs.Add(new NeedDef
+                {
+                    Id = Str(n, "id"), Target = Expression(n, "target") ?? Formula.Zero, PlannedSupply = Expression(n, "plannedSupply") ?? Formula.Zero,
+                    Shortage = Expression(n, "shortage") ?? Formula.Zero, PreferredWorksiteId = Str(n, "preferredWorksiteId"), RelatedWorksiteIds = Strings(n, "relatedWorksiteIds").ToList()
+                });
+            foreach (var t in Items(s, "resourceTargets"))
+                d.ResourceTargets.Add(new ResourceTargetDef { Id = Str(t, "id"), ResourceKey = Str(t, "resourceKey"), DesiredAmount = Expression(t, "desiredAmount") ?? Formula.Zero });
+            foreach (var p in Items(s, "rolePolicies"))
+            {
+                var policy = new RolePolicyDef { Id = Str(p, "id"), Role = Str(p, "role"), DesiredCount = Expression(p, "desiredCount") };
+                // A number caps the count directly; a string is a formula cap.
+                if (IsNumber(p["maxDesiredCount"])) policy.MaxDesiredCount = Int(p, "maxDesiredCount", int.MaxValue);
+                else policy.MaxDesiredCountFormula = Expression(p, "maxDesiredCount");
+                policy.Contributors.AddRange(Items(p, "contributors").Select(Condition));
+                policy.MaxRules.AddRange(Items(p, "maxRules").Select(Rule));
+                policy.MinimumRules.AddRange(Items(p, "minimumRules").Select(Rule));
+                d.RolePolicies.Add(policy);
+            }
+            foreach (var id in Strings(s, "goalIds")) d.Goals.Add(goals.TryGetValue(id, out var g) ? g : throw new InvalidDataException($"Strategy '{d.Id}' references unknown goal '{id}'."));
+            c.Strategies[d.Id] = d;
+            c.CityKinds.AddRange(d.CityKinds);
+        }
+
+        if (roots.TryGetValue("production_modifiers.json", out var modifiers))
+        {
+            c.MaxQuality = Math.Max(0, Int(modifiers, "maxQuality", c.MaxQuality));
+            foreach (var o in Items(modifiers, "modifiers"))
+            {
+                // Percentages are written as whole numbers: 20 means +20%.
+                var m = new ModifierDef
+                {
+                    Id = Str(o, "id"), StackGroup = Str(o, "stackGroup"), DurationPercent = Dbl(o, "durationPercent", 0) / 100, OutputPercent = Dbl(o, "outputPercent", 0) / 100,
+                    QualityDelta = Int(o, "qualityDelta", 0), DurationHours = Dbl(o, "durationHours", 0), AutoReserveFactor = Dbl(o, "autoReserveFactor", 2), AutoMinResidents = Int(o, "autoMinResidents", 0)
+                };
+                if (m.Id.Length == 0) continue;
+                if (Str(o, "source").Length > 0) m.Source = Str(o, "source");
+                m.WorksiteIds.UnionWith(Strings(o, "worksiteIds"));
+                m.Tags.UnionWith(Strings(o, "tags"));
+                m.Cost.AddRange(Items(o, "cost").Select(Selector));
+                c.Modifiers[m.Id] = m;
+            }
+        }
+        if (roots.TryGetValue("settler_archetypes.json", out var settlers))
+        {
+            foreach (var o in Items(settlers, "archetypes"))
+            {
+                var a = new ArchetypeDef
+                {
+                    Id = Str(o, "id"), StrategyId = Str(o, "strategyId"), SettlementScale = Str(o, "settlementScale"), Weight = Math.Max(0, Dbl(o, "weight", 1)),
+                    StartKit = o["startKit"] is JArray ? Counts(o, "startKit") : null, MinAdults = Math.Max(0, Int(o, "minAdults", 1)), MinDonorResidents = Math.Max(0, Int(o, "minDonorResidents", 0)),
+                    MaxDonorDistance = Dbl(o, "maxDonorDistance", 3), PreferredSiteTags = Strings(o, "preferredSiteTags").ToList(), Culture = Str(o, "culture"), MaxLegs = Math.Max(0, Int(o, "maxLegs", 0))
+                };
+                if (a.Id.Length == 0) continue;
+                if (Str(o, "affiliation").Length > 0) a.Affiliation = Str(o, "affiliation");
+                if (o["travel"] is JObject travel) ParseTravel(travel, a.Travel);
+                c.Archetypes.Add(a);
+            }
+            if (settlers["emigration"] is JObject em)
+            {
+                var e = c.Emigration;
+                e.Threshold = Dbl(em, "threshold", e.Threshold); e.CrowdingFrom = Dbl(em, "crowdingFrom", e.CrowdingFrom);
+                e.WeightCrowding = Dbl(em, "weightCrowding", e.WeightCrowding); e.WeightHomeless = Dbl(em, "weightHomeless", e.WeightHomeless); e.WeightJobless = Dbl(em, "weightJobless", e.WeightJobless);
+                e.MinTownAgeDays = Dbl(em, "minTownAgeDays", e.MinTownAgeDays); e.IntervalHours = Dbl(em, "intervalHours", e.IntervalHours);
+                e.MaxTravellingGroups = Int(em, "maxTravellingGroups", e.MaxTravellingGroups); e.MinLegsBeforeFounding = Int(em, "minLegsBeforeFounding", e.MinLegsBeforeFounding);
+                e.FoundChance = Dbl(em, "foundChance", e.FoundChance); e.FoundChancePerLeg = Dbl(em, "foundChancePerLeg", e.FoundChancePerLeg);
+                e.Drift = Dbl(em, "drift", e.Drift); e.Provisions = Int(em, "provisions", e.Provisions);
+                if (em["travel"] is JObject travel) ParseTravel(travel, e.Travel);
+            }
+            c.Society = ParseSociety(settlers, c);
+        }
+        if (roots.TryGetValue("economy_definitions.json", out var economy)) c.Economy = ParseEconomy(economy, c);
+
+        // The version is a content hash, so two hosts agree exactly when their files do.
+        using (var sha = System.Security.Cryptography.SHA256.Create())
+            c.Version = Convert.ToHexString(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(string.Join("\n", files.OrderBy(f => f.Key, StringComparer.Ordinal).Select(f => f.Key + "\n" + f.Value))))).Substring(0, 16).ToLowerInvariant();
+        return c;
+    }
+
+    /// <summary>
+    /// A keyed selector takes its key or an alternative; a tag selector takes a catalog resource
+    /// carrying every one of its tags. Keys compare ignoring case.
+    /// </summary>
+    public bool Matches(ResourceSelector selector, string key)
+    {
+        if (selector == null || string.IsNullOrEmpty(key)) return false;
+        if (selector.Key.Length > 0) return string.Equals(selector.Key, key, StringComparison.OrdinalIgnoreCase) || selector.AlternativeKeys.Contains(key, StringComparer.OrdinalIgnoreCase);
+        return selector.Tags.Length > 0 && Resources.TryGetValue(key, out var r) && selector.Tags.All(r.Tags.Contains);
+    }
+
+    private static Formula Expression(JObject o, string name) => o[name]?.Type == JTokenType.String ? Formula.Parse((string)o[name])
+        : IsNumber(o[name]) ? Formula.Parse(((double)o[name]).ToString(System.Globalization.CultureInfo.InvariantCulture)) : null;
+    private static RoleRule Rule(JObject o) => new() { Count = Int(o, "count", 0), When = Group(o["when"] as JObject) };
+    /// <summary>
+    /// Resource lines summed by key: [{"resourceKey":"Wood","amount":4}] gives Wood=4.
+    /// </summary>
+    private static Dictionary<string, int> Counts(JObject o, string name)
+    {
+        var result = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        foreach (var line in Items(o, name).Select(Selector).Where(s => s.Key.Length > 0)) result[line.Key] = (result.TryGetValue(line.Key, out var n) ? n : 0) + line.Amount;
+        return result;
+    }
+
     private static void ParseTravel(JObject travel, TravelDef def)
     {
         def.MaxLegs = Math.Max(0, Int(travel, "maxLegs", def.MaxLegs));

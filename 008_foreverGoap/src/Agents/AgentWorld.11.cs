@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using forever.Goap.Protocol;
-using forever.Goap.Scheduling;
 
 namespace forever.Goap.Agents
 {
@@ -116,10 +115,10 @@ namespace forever.Goap.Agents
         /// </summary>
         private bool Stale(double h) => h < Hours - 24;
         /// <summary>
-        /// This removes the component along a.up. The result is a true tangent only when a.up is
+        /// This removes the component along up. The result is a true tangent only when up is
         /// unit length.
         /// </summary>
-        private static Vec3 TangentVelocity(Vec3 v, ref io a) => v - a.up * Vec3.Dot(v, a.up);
+        private static Vec3 TangentVelocity(Vec3 v, Vec3 up) => v - up * Vec3.Dot(v, up);
         /// <summary>
         /// Only arrivals from the last 24 hours are kept.
         /// </summary>
@@ -168,6 +167,7 @@ namespace forever.Goap.Agents
             public Guid LastCommand;
             public CommandStatus LastStatus;
             public Conversation Conversation;
+            public Conversation CarriedConversation;
             public string Activity = "idle", Goal = "", LastReason = "";
             public Vec3 TierCheckPosition;
             public readonly HashSet<Resident> SocialApproaches = new HashSet<Resident>();

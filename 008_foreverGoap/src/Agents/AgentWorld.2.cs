@@ -185,7 +185,7 @@ namespace forever.Goap.Agents
             {
                 while (r.Record.CarryAmount > 0)
                 {
-                    int price = Quote(market, TradeSide.MarketBuys, sell, r.Record.CarryQuality, r.Record.Id, 0, 0);
+                    int price = Quote(market, TradeSide.Sell, sell, r.Record.CarryQuality, r.Record.Id, 0, 0);
                     if (market.Till < price) break;
                     market.Till -= price;
                     r.Record.Coins += price;
@@ -212,7 +212,7 @@ namespace forever.Goap.Agents
                 while (key != null && bought < limit && StockLedger.Amount(market.Stock, key) > Reserve(market))
                 {
                     int quality = StockLedger.AverageQuality(market.Stock, market.Quality, key);
-                    int price = Quote(market, TradeSide.MarketSells, key, quality, r.Record.Id, 0, 0);
+                    int price = Quote(market, TradeSide.Buy, key, quality, r.Record.Id, 0, 0);
                     if (r.Record.Coins < price) break;
                     r.Record.Coins -= price;
                     market.Till += price;
@@ -350,8 +350,8 @@ namespace forever.Goap.Agents
         int ArrivalsToday(Settlement s)
         {
             if (!arrivals.TryGetValue(s.Record.Id, out var list)) return 0;
-            // The list is pruned with rm on every read, before counting.
-            list.RemoveAll(rm);
+            // The list is pruned with Stale on every read, before counting.
+            list.RemoveAll(Stale);
             return list.Count;
         }
 

@@ -23,7 +23,7 @@ namespace forever.Goap.Agents
             var flight = new Vec3(0, 0, 0);
             // Flight away from the origin applies only after the first leg.
             if (travel.Legs > 1 && settlementById.TryGetValue(travel.FromId, out var from))
-                flight = Tangent(r.Record.Position - from.Record.Center, up);
+                flight = TangentVelocity(r.Record.Position - from.Record.Center, up);
             // Moving away from the origin settlement dominates, and random wander is mixed in by
             // the Drift weight. With no usable flight direction the step is pure wander.
             var step = flight.Length > 1e-3 ? (flight.Normalized() + wander * catalog.Emigration.Drift).Normalized() : wander;
@@ -251,7 +251,7 @@ namespace forever.Goap.Agents
                     while (r.Amount < amount && StockLedger.Amount(venue.Stock, key) > Reserve(venue))
                     {
                         var quality = StockLedger.AverageQuality(venue.Stock, venue.Quality, key);
-                        var q = Quote(venue, TradeSide.MarketSells, key, quality, eid);
+                        var q = Quote(venue, TradeSide.Buy, key, quality, eid);
                         // The limit stops at the first unit that is too dear. An error is set only
                         // if nothing was bought.
                         if (priceLimit > 0 && q > priceLimit) { if (r.Amount == 0) error = "price_limit"; break; }
@@ -270,7 +270,7 @@ namespace forever.Goap.Agents
                     if (!venue.Stock.ContainsKey(key) && venue.Settlement == null && venue.Stock.Count >= MaxLedgerKeys) { error = "ledger_full"; return false; }
                     while (r.Amount < amount)
                     {
-                        var p = Quote(venue, TradeSide.MarketBuys, key, 0, eid, r.Amount, -r.Amount);
+                        var p = Quote(venue, TradeSide.Sell, key, 0, eid, r.Amount, -r.Amount);
                         if (priceLimit > 0 && p < priceLimit) { if (r.Amount == 0) error = "price_limit"; break; }
                         if (venue.Till < p) { if (r.Amount == 0) error = "no_funds"; break; }
                         // The till is debited at reservation. Release refunds it, and commit only
@@ -357,12 +357,12 @@ namespace forever.Goap.Agents
                     "Cannot reconfigure scheduler ownership across an unresolved action checkpoint.");
             // Validation runs on a clone, so the caller's object is never stored or changed.
             var next = options.Clone(); next.Validate();
-            if (next.Mode == ResidentSchedulingMode.Queue && residentById.Count > next.Capacity)
+            if (next.Mode == ResidentSchedulingMode.Events && residentById.Count > next.Capacity)
                 throw new InvalidOperationException(
                     $"Resident scheduler capacity {next.Capacity} is below the {residentById.Count} loaded residents.");
             residentSchedulerOptions = next;
             residentSchedulerFaulted = false;
-            if (next.Mode == ResidentSchedulingMode.Queue)
+            if (next.Mode == ResidentSchedulingMode.Events)
                 SchedulerRebuild(residentQueue?.LastRevision ?? 0L, residentQueue?.SimulationTimeHours ?? Math.Max(0.0, Hours));
             else residentQueue = null;
         }
@@ -373,7 +373,7 @@ namespace forever.Goap.Agents
             SchedulerResetCaches();
             residentQueue = null;
             // Queue mode is marked faulted until a rebuild supplies a queue.
-            residentSchedulerFaulted = residentSchedulerOptions.Mode == ResidentSchedulingMode.Queue;
+            residentSchedulerFaulted = residentSchedulerOptions.Mode == ResidentSchedulingMode.Events;
         }
 
         void SchedulerResetCaches()

@@ -161,10 +161,10 @@ namespace forever.Goap.Agents
             residentQueue = null;
             // In queue mode the scheduler stays faulted, with no queue, until this import
             // finishes. Any throw below leaves it that way.
-            residentSchedulerFaulted = residentSchedulerOptions.Mode == ResidentSchedulingMode.Queue;
+            residentSchedulerFaulted = residentSchedulerOptions.Mode == ResidentSchedulingMode.Events;
             if (snapshot == null)
             {
-                if (residentSchedulerOptions.Mode == ResidentSchedulingMode.Queue)
+                if (residentSchedulerOptions.Mode == ResidentSchedulingMode.Events)
                     SchedulerRebuild(0, Math.Max(0, Hours));
                 residentSchedulerFaulted = false;
                 return;
@@ -195,7 +195,7 @@ namespace forever.Goap.Agents
                 long expectedEpoch = residentSchedulerOptions.AuthorityEpoch;
                 // The epoch is checked only in queue mode. Both the owned epoch and the takeover
                 // source epoch are accepted.
-                if (residentSchedulerOptions.Mode == ResidentSchedulingMode.Queue
+                if (residentSchedulerOptions.Mode == ResidentSchedulingMode.Events
                     && entry.AuthorityEpoch != expectedEpoch
                     && entry.AuthorityEpoch != residentSchedulerOptions.TakeoverFromAuthorityEpoch)
                     throw new InvalidOperationException($"Resident scheduler event '{entry.Id}' belongs to authority epoch {entry.AuthorityEpoch}, scheduler owns {expectedEpoch}.");
@@ -207,7 +207,7 @@ namespace forever.Goap.Agents
                 seen.Add(residentId, entry.Revision);
             }
             // Outside queue mode the snapshot is only validated and no queue is kept.
-            if (residentSchedulerOptions.Mode != ResidentSchedulingMode.Queue) return;
+            if (residentSchedulerOptions.Mode != ResidentSchedulingMode.Events) return;
 
             // The revisions are kept, but due time, priority, context and epoch are recomputed
             // from current state, so takeover entries adopt the owned epoch. The queue clock is
@@ -407,7 +407,7 @@ namespace forever.Goap.Agents
             residentSchedulerSweepVisitsThisTick += residentById.Count;
         }
 
-        private void SchedulerMarkChanged(Resident r, bool global)
+        private void SchedulerMarkChanged(Resident r, bool global = true)
         {
             if (residentQueue == null) return;
             long version = ++residentSchedulerChangeVersion;

@@ -505,7 +505,7 @@ public sealed partial class AgentWorld
         SchedulerDecisionChanged(resident);
     }
     void SetTerminalState(Resident resident, Guid commandId, string unitKey, string kind, string target,
-        CommandStatus status, string reason)
+        CommandStatus status, string reason = "")
     {
         var state = resident.Record.SimulationState;
         // Read before TaskAmount is cleared below, so the receipt and LastCommandAmount keep the

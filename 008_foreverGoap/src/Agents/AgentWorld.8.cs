@@ -6,8 +6,6 @@ using System.Numerics;
 using System.Security.Cryptography;
 using System.Text;
 using forever.Goap;
-using forever.Goap.Actions;
-using forever.Goap.Htn;
 using forever.Goap.Protocol;
 
 namespace forever.Goap.Agents;

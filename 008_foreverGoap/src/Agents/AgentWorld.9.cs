@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using forever.Goap.Agents.Internal;
 using forever.Goap.Protocol;
 using Newtonsoft.Json;
 

@@ -599,8 +599,8 @@ namespace forever.Goap.Agents
                 // Quality 0 and an empty trader id give the public baseline quote. A sell price is
                 // listed only above the reserve: with KeepStock 5, a stock of 5 gives none and 6
                 // does.
-                buyPrices[key] = Quote(v, TradeSide.MarketBuys, key, 0, default);
-                if (StockLedger.Amount(v.Stock, key) > Reserve(v)) sellPrices[key] = Quote(v, TradeSide.MarketSells, key, 0, default);
+                buyPrices[key] = Quote(v, TradeSide.Sell, key, 0, default);
+                if (StockLedger.Amount(v.Stock, key) > Reserve(v)) sellPrices[key] = Quote(v, TradeSide.Buy, key, 0, default);
             }
         }
         (Vec3 Point, double StandoffMetres) StoragePoint(Settlement s, Vec3 from)

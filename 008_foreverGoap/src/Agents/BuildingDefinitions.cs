@@ -63,6 +63,10 @@ public sealed class ModifierDef
     public double DurationHours;
     public double AutoReserveFactor = 2;
     public int AutoMinResidents;
+    /// <summary>
+    /// Applies to a site named in WorksiteIds or carrying any of Tags.
+    /// </summary>
+    public bool AppliesTo(WorksiteDef site) => site != null && (WorksiteIds.Contains(site.Id) || Tags.Overlaps(site.Tags));
 }
 
 /// <summary>
@@ -78,10 +82,17 @@ public sealed class BlueprintDef
     public List<ResourceSelector> Tools = new();
     public double SecondsPerResourceUnit = 2;
     /// <summary>
+    /// Null unless the finished building runs recipes.
+    /// </summary>
+    public WorkshopDef Workshop;
+    /// <summary>
     /// At least 1 even with no costs, so dividing by it is safe. Costs of 3 and 2 give 5.
     /// </summary>
     public int TotalUnits => Math.Max(1, Costs.Sum(c => c.Amount));
 }
+
+public sealed class WorkshopDef { public List<WorkshopRecipeDef> Recipes = new(); }
+public sealed class WorkshopRecipeDef { public string RecipeId = ""; }
 
 public sealed class RecipeDef
 {

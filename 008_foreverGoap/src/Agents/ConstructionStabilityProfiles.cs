@@ -350,7 +350,7 @@ namespace forever.Goap.Agents
             return (int)Math.Round((double)total / n, MidpointRounding.AwayFromZero);
         }
         public static void Add(IDictionary<string, int> stock, IDictionary<string, int> quality,
-                               string key, int amount, int level)
+                               string key, int amount, int level = 0)
         {
             // Non-positive amounts and empty keys are ignored. Negative levels count as 0.
             if (amount <= 0 || string.IsNullOrEmpty(key)) return;

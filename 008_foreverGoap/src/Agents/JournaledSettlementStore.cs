@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using forever.Goap.Combat;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 
@@ -379,7 +378,7 @@ public sealed class JournaledSettlementStore :
             // or -1 for a uint.
             return objectType == typeof(long) ? value :
                 objectType == typeof(int) ? checked((int)value) :
-                objectType == typeof(uint) ? checked((uint)value) : checked((byte)value);
+                objectType == typeof(uint) ? (object)checked((uint)value) : checked((byte)value);
         }
     }
     /// <summary>Rejects unknown members and non-boolean flags in component deltas.</summary>

@@ -108,6 +108,27 @@ public sealed class InventoryCraftingCatalog
         Tools = new(r.Recipe.Tools),
         ToolOptions = r.Recipe.ToolOptions.Select(o => o.ToArray()).ToList()
     }).ToList();
+
+    /// <summary>
+    /// Plans an inventory craft by recipe id, else by output. The player gives the inputs and takes
+    /// the outputs, both times cycles. A catalog recipe or output that needs a site fails with
+    /// no_site; anything else unknown with unknown_recipe.
+    /// </summary>
+    public bool TryPlan(string player, string recipeOrOutput, int cycles, out PlayerCraftPlan plan, out string error)
+    {
+        plan = new PlayerCraftPlan { Inventory = true }; error = "";
+        if (cycles < 1 || cycles > AgentWorld.MaxPlayerCraftCycles) { error = "invalid_amount"; return false; }
+        var found = recipes.FirstOrDefault(r => string.Equals(r.Recipe.Id, recipeOrOutput, StringComparison.OrdinalIgnoreCase));
+        if (found.Recipe == null) found = recipes.FirstOrDefault(r => r.Recipe.Outputs.ContainsKey(recipeOrOutput ?? ""));
+        if (found.Recipe == null) { error = known.Contains(recipeOrOutput ?? "") ? "no_site" : "unknown_recipe"; return false; }
+        var recipe = found.Recipe;
+        plan.RecipeId = recipe.Id; plan.Cycles = cycles; plan.Seconds = found.Seconds * cycles;
+        foreach (var input in recipe.Inputs) plan.Give[input.Key] = input.Value * cycles;
+        foreach (var output in recipe.Outputs) plan.Take[output.Key] = output.Value * cycles;
+        plan.Tools = new List<string>(recipe.Tools);
+        plan.ToolOptions = recipe.ToolOptions.Select(o => o.ToArray()).ToList();
+        return true;
+    }
 }
 
 public sealed class MarketSummary

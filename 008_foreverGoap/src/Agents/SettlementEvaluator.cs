@@ -251,7 +251,7 @@ public sealed class SettlementEvaluator : IFormulaContext
         var result=new List<string>();
         foreach(var conditional in action.ConditionalTargets)
         {
-            string needId=conditional.NeedId; string worksiteId=conditional.WorksiteId;
+            string needId=conditional.SourceFact; string worksiteId=conditional.TargetFact;
             if(worksiteId.Length>0&&NeedShortage(needId)>0)result.Add(worksiteId);
         }
         if(result.Count==0&&string.Equals(action.Kind,"build_storage",StringComparison.OrdinalIgnoreCase))

@@ -108,14 +108,14 @@ public sealed class BusinessCentralAccountStore : IPlayerAccountStore, IBotChara
         var path = $"{http.WorldPath}playerDevices(playerName='{Literal(name)}',keyId='{Literal(keyId)}')";
         using var patched = await http.SendAsync(new HttpMethod("PATCH"), path,
             new JObject { ["publicKey"] = publicKey, ["lastUsedAt"] = DateTime.UtcNow }, ct,
-            ifMatchExisting: true).ConfigureAwait(false);
+            ifMatchAny: true).ConfigureAwait(false);
         await BusinessCentralHttp.ReadResponseAsync(patched).ConfigureAwait(false);
     }
 
     private async Task PatchAsync(string name, JObject body, CancellationToken ct)
     {
         using var response = await http.SendAsync(new HttpMethod("PATCH"), AccountPath(name), body, ct,
-            ifMatchExisting: true).ConfigureAwait(false);
+            ifMatchAny: true).ConfigureAwait(false);
         await BusinessCentralHttp.ReadResponseAsync(response).ConfigureAwait(false);
     }
 
@@ -251,7 +251,7 @@ public sealed class BusinessCentralAccountStore : IPlayerAccountStore, IBotChara
         using var response = await http.SendAsync(new HttpMethod("PATCH"),
             $"{http.WorldPath}playerCharacters({characterId.ToString("D")})",
             new JObject { ["displayName"] = displayName }, ct,
-            ifMatchExisting: true, suppressNotFound: true).ConfigureAwait(false);
+            ifMatchAny: true).ConfigureAwait(false);
         // A 404 is also a refusal, since the row can disappear between the read and the PATCH.
         if ((int)response.StatusCode == 400 || (int)response.StatusCode == 409 ||
             (int)response.StatusCode == 404) return null;

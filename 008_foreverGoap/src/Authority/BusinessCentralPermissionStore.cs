@@ -50,7 +50,7 @@ public sealed class BusinessCentralPermissionStore : IDisposable
       return;
     }
     using HttpResponseMessage patched = await http.SendAsync(new HttpMethod("PATCH"),
-      AssignmentPath(player), new JObject { ["groupCode"] = group }, ct, redactErrorBody: true).ConfigureAwait(false);
+      AssignmentPath(player), new JObject { ["groupCode"] = group }, ct).ConfigureAwait(false);
     await BusinessCentralHttp.ReadResponseAsync(patched).ConfigureAwait(false);
   }
 
@@ -58,7 +58,7 @@ public sealed class BusinessCentralPermissionStore : IDisposable
   {
     RequireValidName(player);
     using HttpResponseMessage response = await http.SendAsync(HttpMethod.Delete,
-      AssignmentPath(player), null, ct, redactErrorBody: true).ConfigureAwait(false);
+      AssignmentPath(player), null, ct).ConfigureAwait(false);
     // A missing assignment yields false instead of an error.
     if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
     {

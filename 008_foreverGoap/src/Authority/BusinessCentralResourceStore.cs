@@ -155,6 +155,23 @@ namespace forever.Goap.Authority
             }
         }
 
+        public async Task<ResourceHarvestResult> HarvestAsync(ResourceHarvestRequest request, CancellationToken ct)
+        {
+            if (request == null) throw new ArgumentNullException(nameof(request));
+            ResourceHarvestRequest command = request.Copy();
+            command.ValidateContract();
+            try
+            {
+                using (HttpResponseMessage response = await SendAsync(
+                    HttpMethod.Post, worldPath + "resourceHarvests", WriteHarvest(command), ct, true).ConfigureAwait(false))
+                    if (response.IsSuccessStatusCode) return ReadHarvest(await ReadResponseAsync(response).ConfigureAwait(false), command);
+            }
+            catch (Exception ex) when (IsTransport(ex, ct)) { }
+            // A refused or interrupted POST may still have been committed, so the stored receipt decides.
+            try { return await LookupHarvestAsync(command, ct).ConfigureAwait(false) ?? Unknown(command); }
+            catch (Exception ex) when (IsUnavailable(ex, ct)) { return Unknown(command); }
+        }
+
         private static bool IsTransport(Exception exception, CancellationToken ct) =>
             exception is HttpRequestException || exception is OperationCanceledException && !ct.IsCancellationRequested;
 

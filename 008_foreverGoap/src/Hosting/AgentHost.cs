@@ -392,7 +392,7 @@ namespace forever.Goap.Hosting
 							log($"[GOAP] resuming durable checkpoint token={checkpointId} status={(PersistenceCheckpointStatus)Volatile.Read(ref completedCheckpointStatus)}");
 						}
 						Stage(ref stageInbox, ref stageClock);
-						world.Tick(scheduleDispatch: false);
+						world.Tick(processInbox: false);
 						Stage(ref stageWorld, ref stageClock);
 						checkpointResumeTicks++;
 						ticks++;
