@@ -57,7 +57,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour {
                 }
                 if (packet.PacketType != (uint)PacketType.ItemMetadata) return;
                 ItemAssetMetadataResult metadata = automationBuildables.Accept(packet.PacketData, DateTime.UtcNow);
-                if (metadata.Status == ItemAssetMetadataStatus.Rejected)
+                if (metadata.Status == ItemAssetMetadataStatus.Failed)
                     Finish(false, "Buildable metadata: " + metadata.Reason, current);
                 else if (metadata.Status == ItemAssetMetadataStatus.Complete) {
                     NetAssetDataSet f = metadata.Assets;

@@ -542,7 +542,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
                 }
 
                 var buildableResult = automationBuildables.Accept(packet.PacketData, DateTime.UtcNow);
-                if (buildableResult.Status == ItemAssetMetadataStatus.Rejected)
+                if (buildableResult.Status == ItemAssetMetadataStatus.Failed)
                 {
                     Finish(false, "Buildable metadata: " + buildableResult.Reason);
                     return false;
@@ -550,7 +550,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
 
                 // Any status other than Accepted or Rejected keeps the step waiting for further
                 // metadata packets.
-                if (buildableResult.Status != ItemAssetMetadataStatus.Accepted)
+                if (buildableResult.Status != ItemAssetMetadataStatus.Complete)
                 {
                     return false;
                 }

@@ -32,8 +32,8 @@ public static class ItemAssetMetadataClient
     {
         lock(gate){ if(!requested || !GameClient.IsConnected)return;
             var r=assembler.Accept(payload,DateTime.UtcNow);
-            // Retry and a stale transfer keep the request open to wait for more chunks.
-            if(r.Status==ItemAssetMetadataStatus.Retry||r.Reason=="stale_transfer")return;
+            // An incomplete transfer and a stale one keep the request open to wait for more chunks.
+            if(r.Status==ItemAssetMetadataStatus.Incomplete||r.Reason=="stale_transfer")return;
             // Any other result ends the request. A failure empties the catalog so no partial data
             // shows, and complete stays false so a new request can follow.
             requested=false;

@@ -109,7 +109,7 @@ namespace forever.Terrain.Unity
         private void OnDeltasChanged(ChunkKey cell, VegetationLayer layer)
         {
             // Only the layers that carry colliders.
-            if (layer == VegetationLayer.Tree || layer == VegetationLayer.StaticCollider)
+            if (layer == VegetationLayer.Trees || layer == VegetationLayer.Rocks)
                 changedCells.Enqueue(cell);
         }
 
@@ -137,8 +137,8 @@ namespace forever.Terrain.Unity
             // not the chunk key.
             ChunkKey cell = Vegetation.CellOf(key);
             // Same as: no extra was supplied, or either collider layer has deltas for this cell.
-            if (!(instances != null && !Vegetation.Deltas.TryGetCell(cell, VegetationLayer.Tree, out _, out _)) ||
-                Vegetation.Deltas.TryGetCell(cell, VegetationLayer.StaticCollider, out _, out _))
+            if (!(instances != null && !Vegetation.Deltas.TryGetCell(cell, VegetationLayer.Trees, out _, out _)) ||
+                Vegetation.Deltas.TryGetCell(cell, VegetationLayer.Rocks, out _, out _))
             {
                 // Never computed, or the cell's deltas diverged since: recompute
                 // fresh rather than trust an extra from BuildExtra's own,
@@ -156,7 +156,7 @@ namespace forever.Terrain.Unity
             {
                 if (!VegetationColliderCapsule.TryDimensions(
                         Vegetation.Catalog[(int)instances[i].Species],
-                        instances[i].Scale, ref dimensions[i]))
+                        instances[i].Scale, out dimensions[i]))
                 {
                     Debug.LogError(
                         $"[Terrain] vegetation_collider_invalid: chunk {key}, species {instances[i].Species}, " +
@@ -373,8 +373,8 @@ namespace forever.Terrain.Unity
                 Vegetation.Deltas.GrowingCells(growing, Vegetation.Deltas.Now);
                 foreach (var pair in growing)
                 {
-                    if (pair.Layer == VegetationLayer.Tree ||
-                        pair.Layer == VegetationLayer.StaticCollider)
+                    if (pair.Layer == VegetationLayer.Trees ||
+                        pair.Layer == VegetationLayer.Rocks)
                         refreshCells.Add(pair.Cell);
                 }
             }

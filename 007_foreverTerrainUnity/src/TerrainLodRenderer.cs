@@ -141,7 +141,7 @@ namespace forever.Terrain.Unity
             Vec3d a = default(Vec3d), b = default(Vec3d), c = default(Vec3d);
             for (int face = 0; face < 20; face++)
             {
-                IcoSphere.FaceCorners(face, ref a, ref b, ref c);
+                IcoSphere.FaceCorners(face, out a, out b, out c);
                 SelectNode(new ChunkKey(face, 0, 0), a, b, c, camera, direction, horizon);
             }
             foreach (ChunkKey key in selectedList) selected.Add(key);
@@ -171,7 +171,7 @@ namespace forever.Terrain.Unity
                 Vec3d ca = default(Vec3d), cb = default(Vec3d), cc = default(Vec3d);
                 for (int i = 0; i < 4; i++)
                 {
-                    IcoSphere.ChildCorners(i, a, b, c, ref ca, ref cb, ref cc);
+                    IcoSphere.ChildCorners(i, a, b, c, out ca, out cb, out cc);
                     SelectNode(key.Child(i), ca, cb, cc, camera, direction, horizon);
                 }
                 return;

@@ -942,12 +942,12 @@ namespace forever.Terrain.Unity {
                 }
                 var texture = meshRenderer.sharedMaterial != null ? meshRenderer.sharedMaterial.mainTexture : null;
                 if (texture == null) texture = Resources.Load<Texture2D>(resource + "_Albedo");
-                // The grass layer uses the cutout material and casts no shadows. The flower layer
+                // The grass layer uses the cutout material and casts no shadows. The detail layer
                 // also casts none.
                 var cutout = spieces.Layer == VegetationLayer.Grass;
                 prototype = new Prototype { Mesh = filter.sharedMesh,
                     Material = cutout ? CutoutGrassMaterialFor(texture) : MaterialFor(texture),
-                    Shadows = (cutout || spieces.Layer == VegetationLayer.Flower) ? ShadowCastingMode.Off : ShadowCastingMode.On };
+                    Shadows = (cutout || spieces.Layer == VegetationLayer.Details) ? ShadowCastingMode.Off : ShadowCastingMode.On };
             }
             var result = new[] { prototype }; prototypes[key] = result; return result;
         }

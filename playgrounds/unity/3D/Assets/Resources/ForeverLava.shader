@@ -1,0 +1,1 @@
+Shader "ForeverLava" { SubShader { Pass { } } }

@@ -1,0 +1,1 @@
+Shader "ForeverPlanetSky" { SubShader { Pass { } } }

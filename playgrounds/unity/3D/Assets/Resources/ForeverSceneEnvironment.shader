@@ -1,0 +1,1 @@
+Shader "ForeverSceneEnvironment" { SubShader { Pass { } } }

@@ -1,0 +1,1 @@
+Shader "ForeverTerrainSplat" { SubShader { Pass { } } }

@@ -1,0 +1,1 @@
+Shader "ForeverTerrainVertexColor" { SubShader { Pass { } } }

@@ -1,0 +1,1 @@
+Shader "ForeverVegetationInstanced" { SubShader { Pass { } } }

@@ -1,0 +1,1 @@
+Shader "ForeverWater" { SubShader { Pass { } } }
