@@ -744,10 +744,10 @@ namespace forever.Goap.Hosting
 				: hello.Roles.Any(r => !UnitRoles.All.Contains(r))
 				? "unknown_role"
 				: null;
-			string id = string.IsNullOrWhiteSpace(hello.ServiceId) ? "service" : hello.ServiceId.Trim();
+			string baseId = string.IsNullOrWhiteSpace(hello.ServiceId) ? "service" : hello.ServiceId.Trim(), id = baseId;
 			// Duplicate ids get a numeric suffix. For example, a second "planner" becomes
 			// "planner#2", then "planner#3".
-			for (int suffix = 2; sessions.ContainsKey(id); suffix++) id = hello.ServiceId + "#" + suffix;
+			for (int suffix = 2; sessions.ContainsKey(id); suffix++) id = baseId + "#" + suffix;
 			// The welcome is sent even on rejection and carries the reason.
 			session.Channel.Send(new WelcomeMessage
 			{
