@@ -53,6 +53,7 @@ namespace UnityEngine
         public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
+        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return new(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t); }
         public static Vector3 ClampMagnitude(Vector3 v, float maxLength)
         {
             float sqr = v.sqrMagnitude;
@@ -96,6 +97,16 @@ namespace UnityEngine
         public static Quaternion identity => new(0, 0, 0, 1);
         public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
         public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
+        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
+        {
+            t = Mathf.Clamp01(t);
+            float d = Dot(a, b), wa = 1 - t, wb = t;
+            if (d < 0) { b = new(-b.x, -b.y, -b.z, -b.w); d = -d; }
+            if (d < 0.9995f) { float angle = (float)Math.Acos(d), sin = (float)Math.Sin(angle); wa = (float)Math.Sin(wa * angle) / sin; wb = (float)Math.Sin(wb * angle) / sin; }
+            Quaternion q = new(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
+            float m = (float)Math.Sqrt(Dot(q, q));
+            return new(q.x / m, q.y / m, q.z / m, q.w / m);
+        }
         public static Quaternion operator *(Quaternion l, Quaternion r) => new(
             l.w * r.x + l.x * r.w + l.y * r.z - l.z * r.y, l.w * r.y + l.y * r.w + l.z * r.x - l.x * r.z,
             l.w * r.z + l.z * r.w + l.x * r.y - l.y * r.x, l.w * r.w - l.x * r.x - l.y * r.y - l.z * r.z);

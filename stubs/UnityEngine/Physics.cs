@@ -5,7 +5,17 @@ namespace UnityEngine
 {
     [Flags] public enum MeshColliderCookingOptions { None = 0, CookForFasterSimulation = 2, EnableMeshCleaning = 4, WeldColocatedVertices = 8 }
 
+    public enum QueryTriggerInteraction { Ignore = 1 }
+
+    public struct LayerMask
+    {
+        public int value;
+        public static implicit operator LayerMask(int mask) => new() { value = mask };
+    }
+
     public class Collider : Component { }
+
+    public sealed class Rigidbody : Component { }
 
     public sealed class MeshCollider : Collider
     {
