@@ -6,34 +6,40 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using BusinessCentral;
 using forever.Goap.Agents;
+using forever.Goap.Authority;
 using forever.Goap.Hosting;
 using forever.Goap.Protocol;
+using Program.Tests.BusinessCentral;
 using Program.Tests.Goap.Agents;
 using Xunit;
 
 namespace Program.Tests.Goap.Hosting
 {
-    /// <summary>A settlement of four residents saved in a memory store, behind a host started on port 0.</summary>
+    /// <summary>A settlement of four residents saved in a memory store (or the given one), behind a host started on port 0.</summary>
     sealed class HostRig : IDisposable
     {
         public readonly MemoryStore Store = new();
+        public readonly ISettlementStore Saved;
         public readonly AgentWorld World = new(AgentSim.Catalog, new TestPlanet(), AgentSim.Options());
         public readonly ConcurrentQueue<string> Log = new();
         public readonly Guid Settlement;
         public readonly AgentHost Host;
 
-        public HostRig(AgentHostOptions options = null)
+        public HostRig(AgentHostOptions options = null, ISettlementStore store = null)
         {
+            Saved = store ?? Store;
             Settlement = World.CreateSettlement(AgentSim.Catalog.CapitalKindAt(0), new Vec3(0, TestPlanet.Radius, 0));
             for (int i = 0; i < 4; i++)
                 World.Execute(new IntentMessage { CommandId = Guid.NewGuid(), ActorId = Settlement, Kind = IntentKinds.SpawnResident, UnitKey = "towns" });
             Store.Stored = World.Snapshot();
+            if (store != null) { store.Load(); store.Save(Store.Stored); }
             options ??= new AgentHostOptions();
             options.Port = 0;
             options.TickHz = 50;
             options.FactsIntervalSeconds = 0.1;
-            Host = new AgentHost(World, Store, options, Log.Enqueue);
+            Host = new AgentHost(World, Saved, options, Log.Enqueue);
             Host.Start();
             Assert.True(Host.WaitLoaded(TimeSpan.FromSeconds(10)));
         }
@@ -90,8 +96,10 @@ namespace Program.Tests.Goap.Hosting
         [Fact]
         public void PlannerServiceLeasesUnitsGetsFactsAndItsIntentsRunAndPersist()
         {
-            using var rig = new HostRig(new AgentHostOptions { SaveIntervalSeconds = 0.2 });
-            var initial = rig.Store.Stored;
+            var bc = new BusinessCentralService();
+            using var store = new BusinessCentralSettlementStore(AuthorityStoreTests.Options, 7, bc);
+            using var rig = new HostRig(new AgentHostOptions { SaveIntervalSeconds = 0.2 }, store);
+            long initial = rig.Store.Stored.SnapshotRevision;
             using var planner = Planner(rig, "planner");
             planner.Start();
 
@@ -102,7 +110,8 @@ namespace Program.Tests.Goap.Hosting
             Assert.Equal("city", planner.Mode);
             Assert.True(rig.Metric("facts_sent") >= 3 && planner.Snapshot()["facts"] >= 3);
             Assert.True(planner.Metrics.Intents > 0);
-            Assert.True(rig.Store.Stored.SnapshotRevision > initial.SnapshotRevision);
+            using var reopened = new BusinessCentralSettlementStore(AuthorityStoreTests.Options, 7, bc);
+            Assert.True(reopened.Load().SnapshotRevision > initial);
             Assert.Equal(1, rig.Metric("store_loaded"));
             Assert.Equal(0, rig.Metric("persistence_faulted"));
         }
