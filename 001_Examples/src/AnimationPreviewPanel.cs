@@ -227,7 +227,7 @@ public sealed class AnimationPreviewPanel : MonoBehaviour
         if (!playing.HasValue || paused) return;
         // The loop toggle is read on every step, so changing it affects the clip that is already
         // playing.
-        AnimationPreviewCatalog.Advance(ref playTime, delta, playing.Value.Length, loop, out bool holding);
+        bool holding = false; playTime = AnimationPreviewCatalog.Advance(playTime, delta, playing.Value.Length, loop, ref holding);
         Evaluate();
         if (holding) paused = true;
     }

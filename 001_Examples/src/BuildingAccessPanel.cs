@@ -162,7 +162,7 @@ public static class BuildingAccessPanel
                 if (displayed.Entries.Count == 0) GUILayout.Label(Localization.Ui("building_access_empty"), wrap);
                 foreach (BuildingAccessEntry entry in displayed.Entries)
                     if (GUILayout.Button(Localization.Ui("building_access_revoke") + ": " + Label(entry.Principal, entry.Name, list)))
-                    { action = list == BuildingAccessList.Builders ? BuildingClientAction.RevokeBuilder : BuildingClientAction.RevokeWorker; actionPrincipal = entry.Principal; grant = entry.Grant; }
+                    { action = list == BuildingAccessList.Builders ? BuildingClientAction.RevokeBuildingAccess : BuildingClientAction.RevokeExtensionAccess; actionPrincipal = entry.Principal; grant = entry.Grant; }
                 GUILayout.Label(Localization.Ui("building_access_nearby"), wrap);
                 List<Candidate> nearby = Nearby(list);
                 // Candidates already on this page, or seen on any page since the panel opened, are
@@ -173,7 +173,7 @@ public static class BuildingAccessPanel
                 {
                     string key = list == BuildingAccessList.Builders ? "building_access_invite" : "building_access_order";
                     if (GUILayout.Button(Localization.Ui(key) + ": " + Label(candidate.Id, candidate.Name, list)))
-                    { action = list == BuildingAccessList.Builders ? BuildingClientAction.InviteBuilder : BuildingClientAction.AssignWorker; actionPrincipal = candidate.Id; }
+                    { action = list == BuildingAccessList.Builders ? BuildingClientAction.GrantBuildingAccess : BuildingClientAction.GrantExtensionAccess; actionPrincipal = candidate.Id; }
                 }
                 GUILayout.EndScrollView();
                 GUILayout.BeginHorizontal();
@@ -193,7 +193,7 @@ public static class BuildingAccessPanel
         // action.
         if (open && action.HasValue && page != null && page.Status == BuildingAccessStatus.Ok &&
             GameClient.RequestBuildingAccessChange(action.Value, building,
-                action.Value == BuildingClientAction.AssignWorker || action.Value == BuildingClientAction.RevokeWorker ? site : Guid.Empty,
+                action.Value == BuildingClientAction.GrantExtensionAccess || action.Value == BuildingClientAction.RevokeExtensionAccess ? site : Guid.Empty,
                 actionPrincipal, grant))
             ClosePanel();
         return true;

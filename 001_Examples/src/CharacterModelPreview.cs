@@ -420,7 +420,7 @@ public sealed class CharacterModelPreview : IDisposable {
     } else if (dragControl != 0 && e.rawType == EventType.MouseUp && e.button == 0) {
       ReleaseDrag();
       focus = null;
-      zoom = 1f;
+      SetZoom(1f);
       if (e.type != EventType.Used) e.Use();
     }
   }

@@ -41,7 +41,7 @@ public class ClickToBuild : MonoBehaviour {
     private InputClient _input;
 
     public const double PickupRadius = 3d;
-    private static readonly VegetationLayer[] PickupLayers = { VegetationLayer.SmallItem };
+    private static readonly VegetationLayer[] PickupLayers = { VegetationLayer.Details };
     private static readonly RaycastHit[] sightHits = new RaycastHit[16];
     private const float BuildRequestEyeHeight = 1.6f;
     private static int selectedBlueprint = -1;
@@ -1241,7 +1241,7 @@ public class ClickToBuild : MonoBehaviour {
                     host.Size, part, world, out position, out movementYaw))
                 return false;
             rotation = ComponentRotation(hostUp, (float)movementYaw, 0f, 0f);
-            ComponentSocketKind = HostedSocketKind.FoundationExterior;
+            ComponentSocketKind = HostedSocketKind.EntryEdge;
         }
         else
         {
@@ -1250,7 +1250,7 @@ public class ClickToBuild : MonoBehaviour {
             if (Mathf.Abs(Vector3.Dot(hit.normal.normalized, hostUp)) < 0.5f
                 && HostedSocketPlacement.TryPlateSide(host.Origin, host.Up, host.Yaw, host.Size,
                     part, world, out position, out movementYaw))
-                ComponentSocketKind = HostedSocketKind.TerrainEdgeSpan;
+                ComponentSocketKind = HostedSocketKind.PlateSide;
             else if (!HostedSocketPlacement.TryFindSocket(host.Origin, host.Up, host.Yaw, host.Size, part,
                 world, out position, out movementYaw, out var socketKind))
                 return false;
@@ -1301,11 +1301,11 @@ public class ClickToBuild : MonoBehaviour {
                 ? "building_aim_obstructed" : "building_aim_no_ground";
         else switch (HostedSocketPlacement.ClassifySideSlabTerrain(heights, part.Y))
         {
-            case SideSlabTerrain.Clear: break;
-            case SideSlabTerrain.ExposedAboveBottom:
+            case SideSlabTerrain.Supported: break;
+            case SideSlabTerrain.SupportGap:
                 ComponentAimProblem = "building_aim_side_too_high"; break;
-            case SideSlabTerrain.Buried:
-            case SideSlabTerrain.Unsupported:
+            case SideSlabTerrain.TerrainAboveTop:
+            case SideSlabTerrain.NoContact:
                 ComponentAimProblem = "building_aim_side_unsupported"; break;
             default:
                 ComponentAimProblem = "building_aim_no_ground"; break;

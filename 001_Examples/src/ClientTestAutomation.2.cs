@@ -40,7 +40,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
         liveRequest = request.Id = Guid.NewGuid();
         liveReceive = (packet, input) =>
         {
-            if (packet.PacketType != forever.Networking.NetworkPacket.PacketType.EquipmentResponse)
+            if (packet.PacketType != (int)forever.Networking.NetworkPacket.PacketType.EquipmentResponse)
                 return;
             var response = forever.Networking.Equipment.EquipmentResponse.Decode(packet.PacketData);
             // Only the final reply to this request counts. Replies for other ids and interim

@@ -22,27 +22,10 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 public sealed partial class ClientTestAutomation : MonoBehaviour {
-    private Action<NetworkPacket,InputClient> liveReceive;
-    private readonly AutomationBuildableMirror automationBuildables = new AutomationBuildableMirror();
-    private string liveClearSlot;
-    private int liveHandClears, liveAxeBefore;
-    private Guid liveCharacter = Guid.Empty, liveGround = Guid.Empty, liveChest = Guid.Empty, liveJobBefore, liveSite = Guid.Empty;
-    private PlayerCraftRecipeView liveRecipe;
-    private BlueprintOption liveBlueprint;
-    private Vector3 liveChestPoint; private HashSet<Guid> liveExisting;
-    private ulong liveGeneration;
-    private EquipmentResponse liveInventory;
-    private Func<InputClient,bool> livePoll;
-    private readonly Dictionary<string,int> liveBuildingCosts = new Dictionary<string,int>();
-    private readonly Dictionary<string,int> liveCraftBefore = new Dictionary<string,int>();
-    private readonly Dictionary<string,int> liveBuildBefore = new Dictionary<string,int>();
-    private readonly Queue<PlayerCraftItem> liveIngredients = new Queue<PlayerCraftItem>();
-    private bool liveSeeking, liveHarvestDone, liveReconnectRequested;
-    private int liveHarvestBefore, liveSeekTries, liveSiteAttempts;
+    private bool liveHarvestDone;
+    private int liveSeekTries;
     private uint liveSiteAutomationRevision;
-    private float liveSeekForward, liveHarvestDeadline;
-    private Quaternion liveSeekRotation;
-    private ServerEndpoint liveEndpoint;
+    private float liveHarvestDeadline;
 
     void StartLiveStage(InputClient input) {
         Debug.Log(Tag + "live_state_start stage=" + LiveStageName);

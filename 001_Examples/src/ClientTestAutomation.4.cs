@@ -123,7 +123,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
                 // Campfires are counted by component rather than id. Exactly one must exist, and
                 // its id becomes the fixture.
                 var crafted = FindObjectsOfType<WorldEntityComponent>()
-                    .Where(entity => entity.TryGetComponent(out CampfireComponent _))
+                    .Where(entity => entity.AssetKey == "designer_campfire")
                     .ToArray();
                 if (crafted.Length != 1)
                 {
@@ -404,7 +404,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
                 if (craftArgs.Length == 2 && craftArgs[0] == "fixture_worksite")
                 {
                     if ((craftFixturePlaced || craftFixtureSite != Guid.Empty) ||
-                        !GoapClientView.Blueprints.Any(blueprint => blueprint.Id == craftArgs[1]))
+                        !GoapClientView.Blueprints.Any(blueprint => blueprint.WorksiteId == craftArgs[1]))
                     {
                         Finish(false, "Cannot select crafting fixture worksite: " + craftArgs[1], input);
                         return;
@@ -723,7 +723,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
                 else if (action == "inventory")
                 {
                     var inventory = Array.Find(FindObjectsOfType<InventoryComponent>(),
-                        candidate => candidate.GetComponent<PlayerComponent>() != null);
+                        candidate => candidate.IsPlayer);
                     if (inventory == null) { Finish(false, "UI probe: player inventory missing.", input); return; }
                     inventory.ToggleInventory();
                 }

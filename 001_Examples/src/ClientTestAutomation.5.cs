@@ -9,7 +9,6 @@ using forever.Networking.PropertySets;
 using forever.Goap.Authority;
 using forever.Networking.Types;
 using Newtonsoft.Json;
-using forever.Networking.DataReceivedEventArgs;
 using forever.Networking.NetworkPacket;
 using forever.Terrain;
 using forever.Terrain.Unity;
@@ -17,9 +16,6 @@ using forever.Goap;
 using forever.Goap.Protocol;
 using forever.RuntimeSupport.Unity;
 using forever.RuntimeSupport;
-using NetEntityInitHandler = forever.RuntimeSupport.Unity.NetEntityInitHandler;
-using NetEntityUpdateHandler = forever.RuntimeSupport.Unity.NetEntityUpdateHandler;
-using NetEntityDeinitHandler = forever.RuntimeSupport.Unity.NetEntityDeinitHandler;
 using GoapSettlementView = forever.Goap.Protocol.SettlementView;
 using UnityEngine;
 using System.Collections.Concurrent;
@@ -108,7 +104,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
             Finish(false, $"Session leave probe timed out: state={UnitySceneManager.GameState};teardowns={ClientWorldSession.TeardownCount};left={ClientWorldSession.Leftovers()};assetsUnloaded={ClientWorldSession.AssetsUnloaded}.");
             return;
         }
-        if (UnitySceneManager.GameState != GameState.Menu) return;
+        if (UnitySceneManager.GameState != ForeverGameState.AskForServerIP) return;
         // Right after a teardown, wait three frames before counting; Unity runs Object.Destroy at
         // the end of a frame, so earlier checks could still find the old world objects.
         if (ClientWorldSession.TeardownCount > sessionLeaveTeardowns && Time.frameCount < ClientWorldSession.LastTeardownFrame + 3) return;

@@ -42,7 +42,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
                 // Query the player's own inventory.
                 var own = System.Array.Find(
                     UnityEngine.Object.FindObjectsOfType<InventoryComponent>(),
-                    i => i.Id == i.OwnerId);
+                    i => i.IsPlayer);
                 // With no inventory whose Id equals its OwnerId, the step returns false without a
                 // result entry or Finish.
                 if (own == null) return false;
@@ -208,9 +208,9 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
             case Step.GoapView:
                 if (!expectGoap)
                 {
-                    // Relies on GoapView through PlayerSiteRemove being consecutive in the enum,
+                    // Relies on GoapView through GoapTalk being consecutive in the enum,
                     // so the whole GOAP and player-site block is skipped.
-                    while (step <= Step.PlayerSiteRemove)
+                    while (step <= Step.GoapTalk)
                     {
                         interactionResults.Add(FormattableString.Invariant($"{step}:skipped:goap_disabled"));
                         step++;
@@ -636,7 +636,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
                 return ClickToBuild.IsInSight(position,
                     target - up * 0.2f, species.ColliderRadius * candidate.Scale + 1f);
             },
-            ref harvestCell, ref harvestLayer, ref instance))
+            out harvestCell, out harvestLayer, out instance))
             return false;
         harvestIndex = instance.Index;
         harvestSpecies = view.Vegetation.Catalog[(int)instance.Species].Id;
@@ -654,7 +654,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
             return false;
         fruitTarget = instance;
         // Writes the parsed ID into the harvest fields, which FruitPickup reads.
-        if (!VegetationId.TryParse(id, ref harvestCell, ref harvestLayer, ref harvestIndex))
+        if (!VegetationId.TryParse(id, out harvestCell, out harvestLayer, out harvestIndex))
             return false;
         harvestSpecies = species;
         Debug.Log("[ClientAutomation] fruit_target id=" + id + ";species=" + species);
@@ -684,7 +684,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
         bool full = default;
         // Sequence and the full flag are decoded but ignored; only the entries decide the result.
         VegetationDeltaCodec.Decode(packet.PacketData,
-            ref sequence, ref full, entries);
-        return entries.Exists(entry => entry.Harvested);
+            out sequence, out full, entries);
+        return entries.Exists(entry => entry.Delta.State == VegetationDeltaState.Removed);
     }
 }

@@ -94,7 +94,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
 
     #endregion
 
-    void kz(forever.Networking.NetworkPacket.NetworkPacket packet, InputClient current)
+    void ReceiveLiveHarvest(forever.Networking.NetworkPacket.NetworkPacket packet, InputClient current)
     {
         // Only type-1 packets carry a harvest reply. Every other type is ignored here.
         if (packet.PacketType != 1)

@@ -920,7 +920,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
     void UpdateLiveReconnect()
     {
         // Acts only once the client is back at the login menu.
-        if (!liveReconnectRequested || UnitySceneManager.GameState != UnitySceneManager.State.MainMenuAtLogin)
+        if (!liveReconnectRequested || UnitySceneManager.GameState != ForeverGameState.AskForServerIP)
             return;
         // The request is cleared before connecting, so a failed transport ends the run instead of
         // retrying every frame.

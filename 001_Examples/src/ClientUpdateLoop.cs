@@ -72,22 +72,22 @@ public class ClientUpdateLoop : MonoBehaviour
                     // t.
                     var t = FrameTrace.Begin();
                     NetEntityUpdateHandler.ProcessQueues();
-                    FrameTrace.End(FrameTrace.Stage.ReplicationApply, t);
+                    FrameTrace.End(FrameTrace.NetEntities, t);
                 }
                 {
                     var t = FrameTrace.Begin();
                     GoapClientView.ProcessQueues();
-                    FrameTrace.End(FrameTrace.Stage.ViewApply, t);
+                    FrameTrace.End(FrameTrace.GoapView, t);
                 }
                 {
                     var t = FrameTrace.Begin();
                     UnityQueuedObjectSpawner.ProcessQueues();
-                    FrameTrace.End(FrameTrace.Stage.Spawn, t);
+                    FrameTrace.End(FrameTrace.Spawn, t);
                 }
                 {
                     var t = FrameTrace.Begin();
                     UnityUI.Update(isResolutionChanged);
-                    FrameTrace.End(FrameTrace.Stage.Ui, t);
+                    FrameTrace.End(FrameTrace.Ui, t);
                 }
                 break;
             case ForeverGameState.Pause:

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using forever.Networking.NetworkPacket;
-using forever.Networking.PacketType;
 using forever.RuntimeSupport;
 using UnityEngine;
 

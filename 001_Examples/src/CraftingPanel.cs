@@ -381,8 +381,8 @@ public sealed class CraftingPanel : MonoBehaviour
 
     private void Apply(PlayerCraftCatalog answer)
     {
-        // A reply for a different action leaves the outstanding request pending.
-        if (answer.Action == pending) pending = PlayerCraftAction.None;
+        // A reply for a different action leaves the outstanding request pending; a v2 result answers a start.
+        if (answer.Action == pending || answer.Action == PlayerCraftAction.Result && pending == PlayerCraftAction.Start) pending = PlayerCraftAction.None;
         lastAction = answer.Action; lastReason = answer.Reason; answers++;
         if (answer.Action == PlayerCraftAction.List || answer.Action == PlayerCraftAction.Start || answer.Action == PlayerCraftAction.Cancel) answerByAction[answer.Action] = answer.Reason ?? "";
         // Cancel requests carry no SiteId, so a cancel answer is accepted whatever site the panel
@@ -419,7 +419,7 @@ public sealed class CraftingPanel : MonoBehaviour
         else
         {
             SetMessage("", false);
-            actionMessage = answer.Succeeded ? Localization.Ui(answer.Action == PlayerCraftAction.Start ? "craft_started" : "craft_cancelled") : Reason(answer.Reason);
+            actionMessage = answer.Succeeded ? Localization.Ui(answer.Action == PlayerCraftAction.Cancel ? "craft_cancelled" : "craft_started") : Reason(answer.Reason);
             actionMessageIsError = !answer.Succeeded;
         }
     }

@@ -460,8 +460,7 @@ public sealed class EquipmentFittingPanel : MonoBehaviour
             if (save) submitted = draft!.Copy();
             GameClient.NetworkClient.Send(new NetworkPacket
             {
-                PacketType = save ? NetworkPackType.NetworkPackTypeEquipmentSaveSettingsRequest :
-                    NetworkPackType.NetworkPackTypeEquipmentSettingsRequest,
+                PacketType = save ? 43 : 41,
                 PacketData = SettingsSync.Encode(new[] { new SettingsDocumentData
                 {
                     // Sending the current hash allows a reply with no content when nothing

@@ -1,12 +1,9 @@
-using forever.Input;
 using forever.Networking.NetworkPacket;
 using forever.Networking.Serializers;
 using forever.Networking.Types;
 using forever.Networking.UdpServer;
 using forever.RuntimeSupport;
-using forever.RuntimeSupport.Identity;
 using forever.Terrain;
-using forever.Terrain.MapManagement;
 using forever.Terrain.Unity;
 using forever.UnityLogger;
 using Newtonsoft.Json.Linq;

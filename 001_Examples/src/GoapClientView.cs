@@ -520,7 +520,7 @@ public static class GoapClientView
                 {
                     if (!MovementSolid.TryUpright(position, up, v.Yaw,
                         new Vec3d(part.Center.X, part.Center.Y, part.Center.Z),
-                        new Vec3d(part.Size.X, part.Size.Y, part.Size.Z), ref prism))
+                        new Vec3d(part.Size.X, part.Size.Y, part.Size.Z), out prism))
                     {
                         next.RemoveRange(start, next.Count - start);
                         break;
@@ -534,7 +534,7 @@ public static class GoapClientView
                 var obb = default(MovementSolid);
                 // The box center is raised by half its height so it rests on the origin.
                 if (MovementSolid.TryUpright(position, up, v.Yaw, new Vec3d(0, size.Y * .5, 0),
-                    size, ref obb)) next.Add(obb);
+                    size, out obb)) next.Add(obb);
             }
         }
         // The version is bumped only when the solids change, so consumers can poll it.

@@ -5,7 +5,7 @@ using forever.RuntimeSupport;
 using forever.Networking.Serializers;
 using forever.Terrain.Unity;
 using forever.UnityLogger;
-using GameClient;
+using static GameClient;
 using System.Collections.Concurrent;
 using System.Globalization;
 using UnityEngine;
@@ -345,7 +345,7 @@ public class InputClient : MonoBehaviour
             // out. A tick is sent only while prediction still holds its input.
             int first = Mathf.Max(_tick - 3, (int)_prediction.AcknowledgedTick + 1);
             for (int resend = first; resend <= _tick; resend++)
-                if (_prediction.TryGetInput(resend, ref pendingInput)) SendToServer(_wireInputs[resend % BUFFER_SIZE]);
+                if (_prediction.TryGetInput(resend, out pendingInput)) SendToServer(_wireInputs[resend % BUFFER_SIZE]);
         }
 
         KinematicCharacterSystem.PostSimulationInterpolationUpdate(tickDelta);
@@ -460,7 +460,7 @@ public class InputClient : MonoBehaviour
                 System.Array.Clear(_wireInputs, 0, _wireInputs.Length);
                 while (_receivedStates.TryDequeue(out _)) { }
             }
-            else if (!_prediction.Reconcile(resetState, snap: true)) _prediction.Reset(resetState);
+            else if (!_prediction.Reconcile(resetState, acceptCurrentAcknowledgement: true)) _prediction.Reset(resetState);
             _tick = (int)_prediction.State.LastTick;
             _lastReconciledTick = (int)_prediction.AcknowledgedTick;
             _facing = teleport.rotation * Vector3.forward;
@@ -487,7 +487,7 @@ public class InputClient : MonoBehaviour
             Tick = inputPayload.tick
         };
 
-        NetworkClient.Send(pck);
+        GameClient.NetworkClient.Send(pck);
     }
 
     void HandleServerReconciliation()
@@ -527,7 +527,7 @@ public class InputClient : MonoBehaviour
         // Snaps when no complete snapshot has been applied yet, for example after a position-only
         // teleport. If Reconcile returns false, tick, acknowledged tick and the last reconciled
         // tick stay unchanged.
-        if (!_prediction.Reconcile(authoritativeState, snap: !_hasCompleteMovementSnapshot)) return;
+        if (!_prediction.Reconcile(authoritativeState, acceptCurrentAcknowledgement: !_hasCompleteMovementSnapshot)) return;
         _hasCompleteMovementSnapshot = true;
         _tick = (int)_prediction.State.LastTick;
         _lastReconciledTick = (int)_prediction.AcknowledgedTick;

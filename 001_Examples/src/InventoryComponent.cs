@@ -1,6 +1,5 @@
 using forever.Inventory;
 using forever.Networking.NetworkPacket;
-using forever.Networking.PacketType;
 using forever.Networking.Serializers;
 using forever.RuntimeSupport;
 using System;

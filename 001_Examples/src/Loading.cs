@@ -113,7 +113,7 @@ public class Loading: MonoBehaviour
         );
 
         // Other spawned objects are ignored; only the player's position unblocks terrain creation.
-        if (spawnObjectData.NetEntityData.Type == EntityType.EntityTypePlayer)
+        if (spawnObjectData.NetEntityData.Type == (int)EntityType.Player)
         {
             GameClient.LocalPlayer.Position = new Vector3(
                 spawnObjectData.NetEntityData.positionX,
@@ -122,7 +122,7 @@ public class Loading: MonoBehaviour
             );
 
             HasSpawnPosition = true;
-            NetworkClientPacketHandler.OnSpawnObjectPositionReceived -=
+            NetworkClientPacketHandler.OnSpawnPlayerPositionReceived -=
                 NetworkClientPacketHandler_OnSpawnPlayerPositionReceived;
         }
     }

@@ -73,7 +73,7 @@ public static class MapManager
         lock ( resourceLock )
         {
             resourceTarget = null;
-            resourceClockDomain = VegetationDeltaCodec.ClockDomain.Simulation;
+            resourceClockDomain = VegetationDeltaCodec.ClockDomain.WallClock;
             pendingResourceDeltas.Clear();
             ResourceDeltaBatches = 0;
 
@@ -141,7 +141,7 @@ public static class MapManager
         // The domain of the most recent batch decides how UpdateSimulationClock advances the
         // scatter afterwards.
         resourceClockDomain = clockDomain;
-        if ( clockDomain == VegetationDeltaCodec.ClockDomain.World )
+        if ( clockDomain == VegetationDeltaCodec.ClockDomain.WorldClock )
         {
             var live = Volatile.Read( ref latestClock );
             // The rate is taken from Clock only once a server clock has been published. Until then
@@ -176,7 +176,7 @@ public static class MapManager
             if ( clk == null || scatter == null ) return;
             // In the world domain the scatter clock follows elapsed world time and rate directly,
             // so the wall skew and offset are not used.
-            if ( resourceClockDomain == VegetationDeltaCodec.ClockDomain.World )
+            if ( resourceClockDomain == VegetationDeltaCodec.ClockDomain.WorldClock )
             {
                 var live = Volatile.Read( ref latestClock );
                 if ( live == null ) return;

@@ -463,7 +463,7 @@ public static class NetEntityUpdateHandler
             if (info.sampleTime > 0) playbackClock.Observe(info.sampleTime, receivedAt);
 
             // Only the local player is skipped entirely.
-            if (info.Type == (int)EntityType.PLAYER)
+            if (info.Type == (int)EntityType.Player)
             {
                 if (!players.TryGetValue(info.worldEntityId, out var player))
                 {

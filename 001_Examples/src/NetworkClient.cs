@@ -195,7 +195,7 @@ public class NetworkClient
                     SessionId = SessionID, SequenceNumber = sequenceNo++, Flags = 1, PacketData = PathMtu.Report(mtu) });
             }
         }
-        else NetworkPacketReceived.Invoke(this, new NetworkPacketReceivedEventArgs(packet));
+        else NetworkPacketReceived?.Invoke(this, new NetworkPacketReceivedEventArgs(packet));
     }
 
     private bool TryParseSessionUri(string input, out bool tcp, out IPEndPoint endPoint, out int sessionId)

@@ -4,7 +4,7 @@ using forever.Networking.NetworkPacket;
 using forever.RuntimeSupport;
 using forever.Terrain.Unity;
 using UnityEngine;
-using DataReceivedEventArgs = forever.Networking.DataReceivedEventArgs.DataReceivedEventArgs;
+using DataReceivedEventArgs = forever.Networking.DataReceivedEventArgs;
 
 /// <summary>
 /// Single-instance IMGUI context menu for the focused object. The static members act on the last
@@ -174,7 +174,7 @@ public sealed class ObjectInteractionMenu : MonoBehaviour
         {
             // Availability and reach are checked again every frame, so buttons grey out if the
             // target changes or the player walks away. The list itself stays as captured by Open.
-            var enabled = GUI.enabled, allowed = enabled && Available(target).Contains(action) && InReach(target);
+            bool enabled = GUI.enabled, allowed = enabled && Available(target).Contains(action) && InReach(target);
             GUI.enabled = allowed;
             // Close runs before Execute, so the menu is already shut and the cursor restored when
             // the action runs.

@@ -3,7 +3,7 @@ using forever.Networking.NetworkPacket;
 using forever.RuntimeSupport;
 using System;
 using System.Threading;
-using DataReceivedEventArgs = forever.Networking.DataReceivedEventArgs.DataReceivedEventArgs;
+using DataReceivedEventArgs = forever.Networking.DataReceivedEventArgs;
 using UnityEngine;
 
 /// <summary>Small client cache and presentation for the player-owned crafting action.</summary>

@@ -140,7 +140,7 @@ public static class ServerProfiles
 
     // Connect to each resolved address of `profile` in turn and record which
     // endpoint answered or why each one failed.
-    public static bool TryConnect(ServerProfile profile, bool showServerSelectionOnFailure)
+    public static bool TryConnect(ServerProfile profile, bool showServerSelectionOnFailure = false)
     {
         List<IPEndPoint> endpoints;
         try

@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using forever.Networking.NetworkPacket;
 using forever.Networking.Serializers;
-using forever.Timing;
 
 /// <summary>
 /// World chat. OnGUI replaces the development UI references, which remain inactive,

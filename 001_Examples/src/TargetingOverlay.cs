@@ -132,7 +132,7 @@ public class TargetingOverlay : MonoBehaviour {
     try {
       UpdateTarget();
     } finally {
-      FrameTrace.End(FrameTrace.Sys.TargetHud, sys);
+      FrameTrace.End(FrameTrace.Targeting, sys);
     }
   }
 
@@ -313,12 +313,12 @@ public class TargetingOverlay : MonoBehaviour {
         }
         if (asset != ghostAsset) CreateBlueprintGhost(asset, blueprint);
         // Fallback cube: centered half its height above the base.
-        if (!ghostIsModel) ghost.transform.localScale = new Vector3(blueprint.Size.X, blueprint.Size.Y, blueprint.Size.Z);
+        if (!ghostIsModel) ghost.transform.localScale = new Vector3((float)blueprint.Size.X, (float)blueprint.Size.Y, (float)blueprint.Size.Z);
         var lp = FloatingOrigin.ToLocal(plannedBase);
         // The cube's pivot is its center, so it is lifted half its height along the planned up.
         // For example, Size.Y 3 puts the center 1.5 above the base.
         ghost.transform.SetPositionAndRotation(ghostIsModel ? lp
-          : lp + plannedRotation * Vector3.up * (blueprint.Size.Y * 0.5f), plannedRotation);
+          : lp + plannedRotation * Vector3.up * ((float)blueprint.Size.Y * 0.5f), plannedRotation);
         bool preview = ClickToBuild.ComponentSocketKind != 0;
         string problem = ClickToBuild.ComponentAimProblem;
         // Priority: an aim problem shows red, then a socket snap (ComponentSocketKind not 0) shows
@@ -348,7 +348,7 @@ public class TargetingOverlay : MonoBehaviour {
       var poseRot = ClickToBuild.BlueprintRotation(hit.point, yaw);
       // Module mesh: origin at the hit point. Fallback cube: centered half its height above it.
       ghost.transform.SetPositionAndRotation(ghostIsModel ? hit.point
-        : hit.point + FloatingOrigin.Up(hit.point) * (blueprint.Size.Y * 0.5f), poseRot);
+        : hit.point + FloatingOrigin.Up(hit.point) * ((float)blueprint.Size.Y * 0.5f), poseRot);
       // Aiming at an existing building always marks the blueprint preview unusable, even when in
       // reach.
       bool usable = focus.Kind != FocusKind.Building && Builder.InReach(hit.point);
@@ -412,7 +412,7 @@ public class TargetingOverlay : MonoBehaviour {
     // never carries a collider, even for the rest of the frame it was created in.
     UnityEngine.Object.DestroyImmediate(ghost.GetComponent<Collider>());
     // Unit cube scaled to the blueprint size.
-    ghost.transform.localScale = new Vector3(blueprint.Size.X, blueprint.Size.Y, blueprint.Size.Z);
+    ghost.transform.localScale = new Vector3((float)blueprint.Size.X, (float)blueprint.Size.Y, (float)blueprint.Size.Z);
     var renderer2 = ghost.GetComponent<Renderer>();
     renderer2.sharedMaterial = GhostMaterial;
     renderer2.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -650,7 +650,7 @@ Vector3 surfaceUp = t.up;
     try {
       DrawTarget();
     } finally {
-      FrameTrace.End(FrameTrace.Sys.TargetHudGui, sys);
+      FrameTrace.End(FrameTrace.TargetGui, sys);
     }
   }
 

@@ -46,6 +46,6 @@ public class TerrainChunkStreamer : MonoBehaviour
             if (terrainMesh.vertexCount > 0)
                 terrainCollider.sharedMesh = terrainMesh;
         }
-        FrameTrace.End((int)FrameTrace.Cause.TerrainRebuild, rebuildStart);
+        FrameTrace.End(FrameTrace.ChunkMesh, rebuildStart);
     }
 }

@@ -8,7 +8,7 @@ public static class VegetationPicking
     public static int LastCandidateChecks { get; private set; }
     public static int LastExactChecks { get; private set; }
     private static readonly List<ChunkKey> cells = new List<ChunkKey>();
-    private static readonly VegetationLayer[] layers = { VegetationLayer.Surface, VegetationLayer.Landmark, VegetationLayer.Shadow, VegetationLayer.Collision };
+    private static readonly VegetationLayer[] layers = { VegetationLayer.Trees, VegetationLayer.Bushes, VegetationLayer.Rocks, VegetationLayer.Details };
     private static readonly Unity.Profiling.ProfilerMarker CellQueryMarker = new Unity.Profiling.ProfilerMarker("VegetationPicking.CellQuery");
     private static readonly Unity.Profiling.ProfilerMarker GetCellMarker = new Unity.Profiling.ProfilerMarker("VegetationPicking.GetCell");
     private static readonly Unity.Profiling.ProfilerMarker CandidateScanMarker = new Unity.Profiling.ProfilerMarker("VegetationPicking.CandidateScan");
@@ -77,8 +77,8 @@ public static class VegetationPicking
             {
                 var source = candidate;
                 var template = view.Vegetation.Catalog[(int)source.Species];
-                // Collision-layer species need Pickable. Every other layer is always considered.
-                if (template.Layer == VegetationLayer.Collision && !template.Pickable) continue;
+                // Detail-layer species need Pickable. Every other layer is always considered.
+                if (template.Layer == VegetationLayer.Details && !template.Pickable) continue;
                 candidateChecks++;
                 VegetationInstance uploaded = default;
                 Bounds baseBounds = default;

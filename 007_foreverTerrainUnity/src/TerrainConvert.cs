@@ -14,5 +14,8 @@ namespace forever.Terrain.Unity
         public static Vec3d ToVec3d(this Vector3 v) => new Vec3d(v.x, v.y, v.z);
 
         public static Material VertexColorMaterial => TerrainMaterials.Surface;
+
+        /// <summary>The floating-origin local position of an instance's trunk base.</summary>
+        public static Vector3 BaseUnityPosition(this VegetationScatter scatter, in VegetationInstance instance) => FloatingOrigin.ToLocal(instance.Position);
     }
 }

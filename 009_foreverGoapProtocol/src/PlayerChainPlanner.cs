@@ -241,7 +241,7 @@ namespace forever.Goap.Protocol
         public const string CommandUnknown="command_unknown", NpcNotFound="npc_not_found", NpcTeleported="npc_teleported",
             NpcTeleportFailed="npc_teleport_failed", GoapInactive="goap_inactive", GoapStatus="goap_status",
             GoapSettlements="goap_settlements", GoapAgents="goap_agents", PlayerJoined="player_joined", PlayerLeft="player_left",
-            PlayerLeftConnectionLost="player_left_connection_lost", PlayerLeftServerClosed="player_left_server_closed";
+            PlayerLeftConnectionLost="player_left_connection_lost", PlayerLeftServerClosed="player_left_server_closed", Occupied="occupied", OutOfRange="out_of_range";
 
         /// <summary>
         /// Fields with null or empty values are left out, and the rest are sorted by name, so the

@@ -58,4 +58,18 @@ public static class CharacterMotionRules
     /// </summary>
     public static bool ShouldSwim(bool swimming, float submersion, float standHeight, float footImmersion) =>
         footImmersion > 0 && submersion > (swimming ? SwimLeaveDepth : SwimEnterDepth) * standHeight;
+
+    /// <summary>Prone is the smallest shape, then crouching; every other posture uses the full height.</summary>
+    public static int ShapeRank(CharacterPosture posture) =>
+        posture == CharacterPosture.Prone ? 0 : posture == CharacterPosture.Crouching ? 1 : 2;
+
+    /// <summary>
+    /// How far to raise an overlap probe so a capsule grown from oldRadius to newRadius does not
+    /// touch the slope it stands on (upDot = ground normal · character up).
+    /// </summary>
+    public static float GrowthClearance(float oldRadius, float newRadius, float upDot)
+    {
+        float cos = Math.Clamp(upDot, 0.05f, 1f);
+        return Math.Max(0f, newRadius - oldRadius) * (1f - cos) / cos + 0.01f;
+    }
 }

@@ -8,7 +8,20 @@ namespace UnityEngine
     public static class Mathf
     {
         public const float PI = (float)Math.PI;
+        public const float Infinity = float.PositiveInfinity;
+        public const float Deg2Rad = PI * 2f / 360f;
+        public const float Rad2Deg = 1f / Deg2Rad;
         public static readonly float Epsilon = float.Epsilon;
+        public static float Sqrt(float f) => (float)Math.Sqrt(f);
+        public static float Pow(float f, float p) => (float)Math.Pow(f, p);
+        public static float Acos(float f) => (float)Math.Acos(f);
+        public static float Atan(float f) => (float)Math.Atan(f);
+        public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
+        public static float Sign(float f) => f >= 0f ? 1f : -1f;
+        public static int RoundToInt(float f) => (int)Math.Round(f);
+        public static int FloorToInt(float f) => (int)Math.Floor(f);
+        public static int CeilToInt(float f) => (int)Math.Ceiling(f);
+        public static float Repeat(float t, float length) => Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
         public static float Abs(float f) => Math.Abs(f);
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
@@ -16,7 +29,10 @@ namespace UnityEngine
         public static float Round(float f) => (float)Math.Round(f);
         public static float Min(float a, float b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
+        public static int Min(int a, int b) => a < b ? a : b;
+        public static int Max(int a, int b) => a > b ? a : b;
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
+        public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
@@ -33,6 +49,22 @@ namespace UnityEngine
         public static Vector2 one => new(1, 1);
         public static Vector2 up => new(0, 1);
         public static Vector2 right => new(1, 0);
+        public float sqrMagnitude => x * x + y * y;
+        public float magnitude => (float)Math.Sqrt(sqrMagnitude);
+        public static Vector2 ClampMagnitude(Vector2 v, float maxLength) => v.sqrMagnitude > maxLength * maxLength ? v / v.magnitude * maxLength : v;
+        public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
+        public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
+        public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
+        public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
+        public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
+        public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
+        public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
+    }
+
+    public struct Vector3Int
+    {
+        public int x, y, z;
+        public Vector3Int(int x, int y, int z) { this.x = x; this.y = y; this.z = z; }
     }
 
     public struct Vector3
@@ -46,12 +78,40 @@ namespace UnityEngine
         public static Vector3 right => new(1, 0, 0);
         public static Vector3 forward => new(0, 0, 1);
         public static Vector3 back => new(0, 0, -1);
+        public static Vector3 down => new(0, -1, 0);
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => (float)Math.Sqrt(sqrMagnitude);
         public Vector3 normalized { get { float m = magnitude; return m > kEpsilon ? this / m : zero; } }
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
+        public void Normalize() => this = normalized;
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
+        public static Vector3 Max(Vector3 a, Vector3 b) => new(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
+        public static Vector3 Project(Vector3 vector, Vector3 onNormal)
+        {
+            float sqr = Dot(onNormal, onNormal);
+            return sqr < Mathf.Epsilon ? zero : onNormal * (Dot(vector, onNormal) / sqr);
+        }
+        public static float Angle(Vector3 from, Vector3 to)
+        {
+            float denominator = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
+            return denominator < 1e-15f ? 0f : (float)Math.Acos(Mathf.Clamp(Dot(from, to) / denominator, -1f, 1f)) * Mathf.Rad2Deg;
+        }
+        public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis) => Angle(from, to) * Mathf.Sign(Dot(axis, Cross(from, to)));
+        // Directions turn about their common normal, lengths change linearly.
+        public static Vector3 Slerp(Vector3 a, Vector3 b, float t)
+        {
+            t = Mathf.Clamp01(t);
+            float la = a.magnitude, lb = b.magnitude;
+            if (la < kEpsilon || lb < kEpsilon) return Lerp(a, b, t);
+            Vector3 axis = Cross(a, b);
+            if (axis.sqrMagnitude < 1e-12f)
+            {
+                if (Dot(a, b) > 0) return Lerp(a, b, t);
+                axis = Cross(a, Math.Abs(a.x) < Math.Abs(a.z) ? right : up);
+            }
+            return Quaternion.AngleAxis(Angle(a, b) * t, axis) * (a / la) * (la + (lb - la) * t);
+        }
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return new(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t); }
         public static Vector3 ClampMagnitude(Vector3 v, float maxLength)
@@ -77,6 +137,9 @@ namespace UnityEngine
         public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < kEpsilon * kEpsilon;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
         public override bool Equals(object o) => o is Vector3 v && x == v.x && y == v.y && z == v.z;
+        public override string ToString() => ToString("F2");
+        public string ToString(string format) => string.Format(System.Globalization.CultureInfo.InvariantCulture, "({0}, {1}, {2})",
+            x.ToString(format, System.Globalization.CultureInfo.InvariantCulture), y.ToString(format, System.Globalization.CultureInfo.InvariantCulture), z.ToString(format, System.Globalization.CultureInfo.InvariantCulture));
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
     }
 
@@ -95,6 +158,34 @@ namespace UnityEngine
         public float x, y, z, w;
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public static Quaternion identity => new(0, 0, 0, 1);
+        public Quaternion normalized { get { float m = (float)Math.Sqrt(Dot(this, this)); return m < Mathf.Epsilon ? identity : new(x / m, y / m, z / m, w / m); } }
+        public static Quaternion AngleAxis(float angle, Vector3 axis)
+        {
+            axis = axis.normalized;
+            if (axis == Vector3.zero) return identity;
+            float h = angle * Mathf.Deg2Rad * 0.5f, s = (float)Math.Sin(h);
+            return new(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(h));
+        }
+        // The engine's Euler order: z about Z, then x about X, then y about Y (all in degrees, extrinsic).
+        public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
+        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
+        public Vector3 eulerAngles
+        {
+            get
+            {
+                Vector3 c0 = this * Vector3.right, c1 = this * Vector3.up, c2 = this * Vector3.forward;
+                float sx = Mathf.Clamp(-c2.y, -1f, 1f), x = (float)Math.Asin(sx), y, z;
+                if (Math.Abs(sx) < 0.9999f) { y = (float)Math.Atan2(c2.x, c2.z); z = (float)Math.Atan2(c0.y, c1.y); }
+                else { y = (float)Math.Atan2(-c0.z, c0.x); z = 0f; }
+                static float Deg(float r) { float d = r * Mathf.Rad2Deg % 360f; return d < 0 ? d + 360f : d; }
+                return new Vector3(Deg(x), Deg(y), Deg(z));
+            }
+        }
+        public static float Angle(Quaternion a, Quaternion b)
+        {
+            float d = Math.Min(Math.Abs(Dot(a, b)), 1f);
+            return d > 1f - 0.000001f ? 0f : (float)Math.Acos(d) * 2f * Mathf.Rad2Deg;
+        }
         public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
         public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
@@ -183,6 +274,9 @@ namespace UnityEngine
         }
         public Vector3 MultiplyPoint3x4(Vector3 p) => new(m00 * p.x + m01 * p.y + m02 * p.z + m03,
             m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
+        public Vector3 MultiplyVector(Vector3 v) => new(m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
+        internal Vector4 MultiplyPoint4(Vector3 p) => new(m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13,
+            m20 * p.x + m21 * p.y + m22 * p.z + m23, m30 * p.x + m31 * p.y + m32 * p.z + m33);
         public static Matrix4x4 operator *(Matrix4x4 l, Matrix4x4 r)
         {
             Matrix4x4 m = default;
@@ -224,6 +318,8 @@ namespace UnityEngine
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
         public static Color white => new(1, 1, 1, 1);
         public static Color blue => new(0, 0, 1, 1);
+        public static Color black => new(0, 0, 0, 1);
+        public static Color yellow => new(1f, 0.92156863f, 0.015686275f, 1f);
         public static Color Lerp(Color a, Color b, float t)
         {
             t = Mathf.Clamp01(t);
@@ -246,6 +342,18 @@ namespace UnityEngine
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+        public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new(xmin, ymin, xmax - xmin, ymax - ymin);
+        // Setting an edge moves that edge only, as in the engine.
+        public float xMin { get => x; set { width += x - value; x = value; } }
+        public float yMin { get => y; set { height += y - value; y = value; } }
+        public float xMax { get => x + width; set => width = value - x; }
+        public float yMax { get => y + height; set => height = value - y; }
+        public Vector2 min => new(xMin, yMin);
+        public Vector2 max => new(xMax, yMax);
+        public Vector2 center => new(x + width / 2f, y + height / 2f);
+        public Vector2 size => new(width, height);
+        public Vector2 position { get => new(x, y); set { x = value.x; y = value.y; } }
+        public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
     }
 
     public struct Bounds
@@ -261,7 +369,33 @@ namespace UnityEngine
             Vector3 lo = min, hi = max;
             SetMinMax(new(Math.Min(lo.x, p.x), Math.Min(lo.y, p.y), Math.Min(lo.z, p.z)), new(Math.Max(hi.x, p.x), Math.Max(hi.y, p.y), Math.Max(hi.z, p.z)));
         }
+        internal Vector3 Corner(int i) => center + Vector3.Scale(extents, new Vector3((i & 1) * 2 - 1, (i & 2) - 1, (i & 4) / 2 - 1));
+        // The box around this box's corners carried through m.
+        internal Bounds TransformedBy(Matrix4x4 m)
+        {
+            var b = new Bounds(m.MultiplyPoint3x4(center), Vector3.zero);
+            for (int i = 0; i < 8; i++) b.Encapsulate(m.MultiplyPoint3x4(Corner(i)));
+            return b;
+        }
         public void Encapsulate(Bounds b) { Encapsulate(b.center - b.extents); Encapsulate(b.center + b.extents); }
+        public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, new Vector3(Math.Min(p.x, max.x), Math.Min(p.y, max.y), Math.Min(p.z, max.z)));
+        // Slab test along the ray; a ray starting inside hits at distance 0.
+        public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
+        public bool IntersectRay(Ray ray, out float distance)
+        {
+            float near = float.NegativeInfinity, far = float.PositiveInfinity;
+            Vector3 lo = min, hi = max, o = ray.origin, d = ray.direction;
+            for (int i = 0; i < 3; i++)
+            {
+                float oi = i == 0 ? o.x : i == 1 ? o.y : o.z, di = i == 0 ? d.x : i == 1 ? d.y : d.z;
+                float l = i == 0 ? lo.x : i == 1 ? lo.y : lo.z, h = i == 0 ? hi.x : i == 1 ? hi.y : hi.z;
+                if (Math.Abs(di) < 1e-12f) { if (oi < l || oi > h) { distance = 0; return false; } continue; }
+                float t1 = (l - oi) / di, t2 = (h - oi) / di;
+                near = Math.Max(near, Math.Min(t1, t2)); far = Math.Min(far, Math.Max(t1, t2));
+            }
+            distance = Math.Max(near, 0f);
+            return near <= far && far >= 0;
+        }
         public void Expand(float amount) => extents += new Vector3(amount, amount, amount) * 0.5f;
         public float SqrDistance(Vector3 p)
         {
@@ -270,6 +404,15 @@ namespace UnityEngine
             float dx = Axis(p.x, lo.x, hi.x), dy = Axis(p.y, lo.y, hi.y), dz = Axis(p.z, lo.z, hi.z);
             return dx * dx + dy * dy + dz * dz;
         }
+    }
+
+    public struct Ray
+    {
+        Vector3 dir;
+        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; dir = direction.normalized; }
+        public Vector3 origin { get; set; }
+        public Vector3 direction { get => dir; set => dir = value.normalized; }
+        public Vector3 GetPoint(float distance) => origin + dir * distance;
     }
 
     public struct Plane

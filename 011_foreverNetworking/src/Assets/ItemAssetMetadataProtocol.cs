@@ -46,7 +46,7 @@ namespace forever.Networking.Assets
         {
             var names = new HashSet<string>(System.StringComparer.Ordinal)
             {
-                "designer_sample_bag_01"
+                ItemModelCatalog.GroundBagAssetKey
             };
             foreach (EquippableItem item in EquipmentCatalog.All)
             {

@@ -1,0 +1,8 @@
+/// <summary>How a status or chat line is tinted.</summary>
+public enum UiSeverity
+{
+    Info,
+    Warning,
+    Error,
+    Success,
+}
