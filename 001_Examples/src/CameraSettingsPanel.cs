@@ -155,7 +155,7 @@ public sealed class CameraSettingsPanel : MonoBehaviour
         if (!string.IsNullOrEmpty(error)) GUILayout.Label(error);
         if (GUILayout.Button(Localization.Ui("apply")))
         {
-            if (UserSettings.SetMany(
+            if (UserSettings.SetMany(new[] {
                     ("graphics","fieldOfView",Number(fov)), ("graphics","viewDistance",Number(distance)),
                     ("graphics","grassDistance",Number(Mathf.Round(grass))), ("graphics","objectDistance",Number(Mathf.Round(objects))),
                     ("graphics","fogStart",Number(fog)), ("graphics","windowMode",new[]{"fullscreen","borderless","windowed"}[windowMode]),
@@ -167,7 +167,7 @@ public sealed class CameraSettingsPanel : MonoBehaviour
                     ("ui","showTargetBounds",showTargetBounds?"true":"false"),
                     ("ui","showBreadcrumbs",showBreadcrumbs?"true":"false"),
                     ("ui","buildCtrlSuspendsSnap",buildCtrlSuspendsSnap?"true":"false"),
-                    ("ui","buildAltSuspendsGrid",buildAltSuspendsGrid?"true":"false"), out error)) Close();
+                    ("ui","buildAltSuspendsGrid",buildAltSuspendsGrid?"true":"false") }, out error)) Close();
         }
         bool canPublishDefaults = ClientPermissions.Has("cmd.movement");
         if (canPublishDefaults)

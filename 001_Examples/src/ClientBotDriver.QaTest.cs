@@ -262,17 +262,17 @@ public sealed partial class ClientBotDriver
         // Matches species ids, or any plant when none are given. Only targets harvestable now are
         // accepted.
         var wanted = new HashSet<string>(species ?? Array.Empty<string>(), StringComparer.Ordinal);
-        var layers = new[] { VegetationLayer.Root, VegetationLayer.Stone, VegetationLayer.Branch, VegetationLayer.Plant };
+        var layers = new[] { VegetationLayer.Bushes, VegetationLayer.Rocks, VegetationLayer.Details, VegetationLayer.Trees };
         if (!view.Vegetation.FindNearest(position.ToWorld(), GatherCycleSeconds / 2d, layers,
             candidate =>
             {
                 if (failedTargets.Contains(PositionKey(candidate.Position))) return false;
                 var def = view.Vegetation.Catalog[(int)candidate.Species];
-                if (wanted.Count > 0 ? !wanted.Contains(def.Id) : def.Layer != VegetationLayer.Plant) return false;
+                if (wanted.Count > 0 ? !wanted.Contains(def.Id) : def.Layer != VegetationLayer.Trees) return false;
                 return ClickToBuild.CanHarvestNow(def.Layer.ToString(), def.Id);
             },
-            out var cell, out _, out var source)) return false;
-        targetId = VegetationId.Format(cell, source.Index); target = source.Position; return true;
+            out var cell, out var layer, out var source)) return false;
+        targetId = VegetationId.Format(cell, layer, source.Index); target = source.Position; return true;
     }
 
     private bool QaProbe(Func<string[], (bool Ready, string Reason)> probe, params string[] args)

@@ -671,9 +671,9 @@ public sealed partial class ClientBotDriver : MonoBehaviour
         var origin = position.ToWorld();
         // Rocks come from the stone deposits; everything else from plants.
         var first = gatherItem == "Stone"
-            ? new[] { VegetationLayer.Stone }
-            : new[] { VegetationLayer.Plant };
-        if (!TryNearest(view, origin, first) && !TryNearest(view, origin, new[] { VegetationLayer.Stone, VegetationLayer.Root, VegetationLayer.Branch }))
+            ? new[] { VegetationLayer.Rocks }
+            : new[] { VegetationLayer.Trees };
+        if (!TryNearest(view, origin, first) && !TryNearest(view, origin, new[] { VegetationLayer.Rocks, VegetationLayer.Bushes, VegetationLayer.Details }))
         {
             StartWander(position.Up(), now, 5f);
             return;
@@ -699,7 +699,7 @@ public sealed partial class ClientBotDriver : MonoBehaviour
                 toolSkips++;
                 return false;
             },
-            out var cell, out _, out var source))
+            out var cell, out var layer, out var source))
         {
             if (toolSkips > 0 && Time.realtimeSinceStartup >= nextToolSkipLog)
             {
@@ -708,7 +708,7 @@ public sealed partial class ClientBotDriver : MonoBehaviour
             }
             return false;
         }
-        targetId = VegetationId.Format(cell, source.Index);
+        targetId = VegetationId.Format(cell, layer, source.Index);
         target = source.Position;
         return true;
     }

@@ -131,7 +131,7 @@ public sealed class ClientPerfMonitor : MonoBehaviour
             !spikeBudget.TryAcquire(Time.realtimeSinceStartup)) return;
         // frameId is the completed frame that frameMs measured. suppressed reports the lines the
         // budget held back.
-        var line = new StringBuilder(FormattableString.Invariant(
+        var line = new StringBuilder(string.Create(CultureInfo.InvariantCulture,
             $"[ClientSpike] utc={DateTime.UtcNow:O};frameId={Time.frameCount - 1};frame={frameMs:0.0}ms;" +
             $"suppressed={spikeBudget.TakeSuppressed()};" +
             $"play={UnitySceneManager.GameState};" +
@@ -148,11 +148,11 @@ public sealed class ClientPerfMonitor : MonoBehaviour
                 .Append(FrameTrace.Last[i].ToString("0.0", CultureInfo.InvariantCulture));
             line.Append(';').Append(FrameTrace.Names[i]).Append("Calls=").Append(FrameTrace.LastCalls[i]);
         }
-        line.Append(FormattableString.Invariant(
+        line.Append(string.Create(CultureInfo.InvariantCulture,
             $";untraced={Math.Max(0.0, frameMs - traced):0.0};" +
             $"gc0={FrameTrace.LastGcCollections};npcs={NetEntityUpdateHandler.NpcCount}"));
         var pointerStats = ClientPointerEventGate.ForFrame(Time.frameCount - 1);
-        line.Append(FormattableString.Invariant(
+        line.Append(string.Create(CultureInfo.InvariantCulture,
             $";guiDrags={pointerStats.Drags};guiDragsDropped={pointerStats.Dropped}" +
             $";guiDragLeaks={pointerStats.Leaks};guiDragCycleMs={pointerStats.CycleMs:0.00}" +
             $";guiDragDispatchMs={pointerStats.DispatchMs:0.00}"));
@@ -161,7 +161,7 @@ public sealed class ClientPerfMonitor : MonoBehaviour
                 line.Append(FormattableString.Invariant(
                     $";marker:{labels[i]}={recorders[i].LastValue * 1e-6:0.00}"));
         line.Append(OriginRenderDiagnostics.LastContext);
-        line.Append(FormattableString.Invariant(
+        line.Append(string.Create(CultureInfo.InvariantCulture,
             $";npcSource={NetEntityUpdateHandler.SourceTimedSnapshots};npcQueueMaxMs={NetEntityUpdateHandler.MaxQueueAgeMs:0.00};" +
             $"npcMovingGapMaxMs={NetEntityUpdateHandler.MaxMovingSourceGapMs:0.00};" +
             $"npcUnderflows={NetEntityUpdateHandler.BufferUnderrunEvaluations}/{NetEntityUpdateHandler.MovingPoseEvaluations}"));
@@ -173,7 +173,7 @@ public sealed class ClientPerfMonitor : MonoBehaviour
             AppendLod(line, "lava", terrain.Lava?.Lod);
             var vegetation = terrain.VegetationView;
             if (vegetation != null)
-                line.Append(FormattableString.Invariant(
+                line.Append(string.Create(CultureInfo.InvariantCulture,
                     $";vegCells={vegetation.CellCount};vegGroups={vegetation.SpatialGroups};" +
                     $"vegJobs={vegetation.ActiveJobs};vegPending={vegetation.PendingCount};" +
                     $"vegUploads={vegetation.PendingUploads};vegInstances={vegetation.InstanceCount};" +
@@ -194,7 +194,7 @@ public sealed class ClientPerfMonitor : MonoBehaviour
     {
         // A view without this LOD, for example no water, adds nothing to the line.
         if (lod == null) return;
-        text.Append(FormattableString.Invariant(
+        text.Append(string.Create(CultureInfo.InvariantCulture,
             $";{name}SelectMs={lod.LastSelectionMs:0.00};{name}ChunksMs={lod.LastChunkUpdateMs:0.00};" +
             $"{name}VisibleMs={lod.LastVisibilityMs:0.00};{name}Selected={lod.SelectedCount};" +
             $"{name}Shown={lod.ShownCount};{name}Pending={lod.Chunks.PendingCount};" +
@@ -314,7 +314,7 @@ public sealed class ClientPerfMonitor : MonoBehaviour
             }
             var avg = graphTime / graphFrames;
             graph.Add(samples, avg);
-            summary = FormattableString.Invariant(
+            summary = string.Create(CultureInfo.InvariantCulture,
                 $"Client: {1000f / Mathf.Max(0.01f, avg):0.0} FPS · Ø {avg:0.00} ms · max {graphMax:0} ms · " +
                 $"GC {graphGcBytes / graphFrames / 1024.0:0.0} KB/Frame · Mono {Profiler.GetMonoUsedSizeLong() / (1024.0 * 1024.0):0} MB");
             UpdateDisplayText();

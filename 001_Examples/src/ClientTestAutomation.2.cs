@@ -162,8 +162,8 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
         var origin = input.Character.Motor.TransientPosition;
         var layers = new[]
         {
-            forever.Terrain.VegetationLayer.Flora,
-            forever.Terrain.VegetationLayer.Fauna,
+            forever.Terrain.VegetationLayer.Trees,
+            forever.Terrain.VegetationLayer.Bushes,
             forever.Terrain.VegetationLayer.Grass,
         };
         forever.Terrain.VegetationInstance instance = default;

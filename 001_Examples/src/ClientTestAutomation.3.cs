@@ -4,12 +4,7 @@ using System.Linq;
 using System.Net.Sockets;
 using forever.LiveState;
 using forever.Networking.Assets;
-using forever.Networking.Auth;
-using forever.Networking.Authentication;
-using forever.Networking.Chunking;
-using forever.Networking.Entities;
 using forever.Networking.Equipment;
-using forever.Networking.NetworkClient;
 using forever.Networking.NetworkPacket;
 using forever.Networking.Serializers;
 using forever.Networking.Types;
@@ -121,7 +116,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour {
             // later checks. Only the shortfall is granted, with a negative Owned treated as 0. For
             // example, Amount 3 with Owned 1 queues 2.
             liveReceive = (packet,current)=>{ if(packet.PacketType!=(uint)PacketType.CraftResponse)return; var c=PlayerCraftCatalog.Decode(packet.PacketData); if(!c.Succeeded){Finish(false,"Craft catalog: "+c.Reason,current);return;} liveRecipe=c.Recipes.Where(r=>!r.Inputs.Any(i=>i.Key=="Axe")).OrderBy(r=>r.SecondsPerCycle).FirstOrDefault(); LiveRequire(liveRecipe!=null,"No inventory-craftable recipe offered.",current); if(finished)return; foreach(var item in liveRecipe.Inputs.Concat(liveRecipe.Tools)) if(item.Owned<item.Amount) liveIngredients.Enqueue(new PlayerCraftItem{Key=item.Key,Amount=item.Amount-Math.Max(0,item.Owned)}); LiveAdvance(); };
-            LiveSend(PacketType.CraftRequest, new PlayerCraftRequest { Action=PlayerCraftAction.Recipes, Context=PlayerCraftContext.Inventory }.Encode());
+            LiveSend(PacketType.CraftRequest, new PlayerCraftRequest { Action=PlayerCraftAction.List, Context=PlayerCraftContext.Inventory }.Encode());
             break;
         // Grants one queued ingredient per pass and steps back until the queue is empty.
         case 17: if (liveIngredients.Count==0) LiveAdvance(); else { var item=liveIngredients.Dequeue(); LiveEquipment(new EquipmentRequest{Action="grant",ItemKey=item.Key,Quantity=item.Amount,TargetContainer="backpack"},(r,current)=>liveStage--);} break;

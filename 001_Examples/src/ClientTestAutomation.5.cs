@@ -3,9 +3,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using KinematicCharacterController;
 using forever.Networking;
-using forever.Networking.Enums;
 using forever.Networking.Serializers;
-using forever.Networking.PropertySets;
 using forever.Goap.Authority;
 using forever.Networking.Types;
 using Newtonsoft.Json;
@@ -24,13 +22,11 @@ using System.Threading;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
-using ObjectWrapper = forever.Networking.PropertySets.ObjectWrapper;
 using Scene = UnityEngine.SceneManagement.Scene;
 using forever.Networking.Assets;
 using forever.LiveState;
 using forever.Movement;
 using forever.Networking.UdpServer;
-using forever.UnitySerializer;
 using Quaternion = UnityEngine.Quaternion;
 using Vector3 = UnityEngine.Vector3;
 
@@ -96,7 +92,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
         if (sessionVerifiedAt >= 0)
         {
             // After verification the probe only waits; Finish(true) comes two seconds later.
-            if (Time.realtimeSinceStartup - sessionVerifiedAt >= 2) Finish(true);
+            if (Time.realtimeSinceStartup - sessionVerifiedAt >= 2) Finish(true, "");
             return;
         }
         if (Time.realtimeSinceStartup - sessionLeaveAt > sessionProbeTimeout)

@@ -614,8 +614,8 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
         // harvest chain.
         if (view == null || view.Vegetation == null) return false;
         // Only a target the player could harvest now and can see is taken.
-        var finderLayers = new[] { VegetationLayer.StructureShelter,
-            VegetationLayer.Undergrowth, VegetationLayer.BedrockOutcrop, VegetationLayer.Ground };
+        var finderLayers = new[] { VegetationLayer.Trees,
+            VegetationLayer.Bushes, VegetationLayer.Rocks, VegetationLayer.Details };
         var position = input.Character.Motor.TransientPosition;
         const double HarvestReachMeters = 9;
         var eye = position + FloatingOrigin.Up(position) * 1.6f;
@@ -650,7 +650,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
                 out var instance,
                 // exact id: the automation's own tree, not any tree with fruit.
                 candidate => candidate == TreeProgressionEvent.PlayerLiveTreeId,
-                candidate => candidate.State == forever.Goap.ResourceState.Ready))
+                candidate => candidate.IsPlanted))
             return false;
         fruitTarget = instance;
         // Writes the parsed ID into the harvest fields, which FruitPickup reads.

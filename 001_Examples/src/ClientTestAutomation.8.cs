@@ -180,14 +180,14 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
     }
 
     /// <summary>
-    /// A vegetation occurrence is identified by its cell, layer and index together. This is a
+    /// A vegetation occurrence is identified by its position and index together. This is a
     /// linear scan of every rejected entry.
     /// </summary>
     bool isCandidate(VegetationInstance candidate)
     {
         foreach (var tried in rejectedFruit)
         {
-            if (tried.WorldCell == candidate.WorldCell && tried.Layer == candidate.Layer
+            if (tried.Position.Equals(candidate.Position)
                 && tried.Index == candidate.Index)
             {
                 return false;

@@ -18,10 +18,10 @@ public static class FloatingOrigin {
     /// <summary>
     /// Subtracting in double before the float cast loses precision only on the small local value.
     /// </summary>
-    public static Vector3 ToLocal(Vec3d world) => new((float)(world.X - Offset.X), (float)(world.Y - Offset.Y), (float)(world.Z - Offset.Z));
-    public static Vector3 ToLocal(Vector3 world) => new((float)(world.x - Offset.X), (float)(world.y - Offset.Y), (float)(world.z - Offset.Z));
-    public static Vec3d ToWorld(Vector3 local) => new(local.x + Offset.X, local.y + Offset.Y, local.z + Offset.Z);
-    public static Vector3 ToWorldVector3(Vector3 local) => TerrainConvert.ToVector3(ToWorld(local));
+    public static Vector3 ToLocal(this Vec3d world) => new((float)(world.X - Offset.X), (float)(world.Y - Offset.Y), (float)(world.Z - Offset.Z));
+    public static Vector3 ToLocal(this Vector3 world) => new((float)(world.x - Offset.X), (float)(world.y - Offset.Y), (float)(world.z - Offset.Z));
+    public static Vec3d ToWorld(this Vector3 local) => new(local.x + Offset.X, local.y + Offset.Y, local.z + Offset.Z);
+    public static Vector3 ToWorldVector3(this Vector3 local) => TerrainConvert.ToVector3(ToWorld(local));
     /// <summary>
     /// Math.Round sends halves to even, so 384 / 256 = 1.5 snaps to 512 and 128 / 256 = .5 snaps to
     /// 0.
@@ -29,7 +29,7 @@ public static class FloatingOrigin {
     public static Vec3d Snap(Vec3d world) => new(Math.Round(world.X / GridSize) * GridSize, Math.Round(world.Y / GridSize) * GridSize, Math.Round(world.Z / GridSize) * GridSize);
     public static bool IsNearCenter(Vector3 local, double radius = 1) => ToWorld(local).LengthSquared < radius * radius;
 
-    public static Vector3 Up(Vector3 local) {
+    public static Vector3 Up(this Vector3 local) {
         Vec3d w = ToWorld(local);
         double m = w.Length;
         // At the world centre the direction is undefined, so this falls back to Unity's up.

@@ -209,6 +209,7 @@ namespace UnityEngine
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => Control(text, GUILayoutUtility.GetRect(new GUIContent(text), GUI.skin.textField, options));
         public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => Control(text, GUILayoutUtility.GetRect(new GUIContent(text), style, options));
         public static string TextArea(string text, params GUILayoutOption[] options) => Control(text, GUILayoutUtility.GetRect(new GUIContent(text), GUI.skin.textArea, options));
+        public static string TextArea(string text, int maxLength, params GUILayoutOption[] options) => Control(text, GUILayoutUtility.GetRect(new GUIContent(text), GUI.skin.textArea, options));
         public static string TextArea(string text, GUIStyle style, params GUILayoutOption[] options) => Control(text, GUILayoutUtility.GetRect(new GUIContent(text), style, options));
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => Control(value);
         public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) => Control(selected);

@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine's value types (Mathf, Vector2/3/4, Quaternion, Matrix4x4, Color, Color32, Rect,
-// Bounds, Plane): the members the project calls, computed as the engine documents them.
+// Stand-in for UnityEngine's value types (Mathf, Vector2/3/4, Vector3Int, Quaternion, Matrix4x4, Color, Color32,
+// Rect, Bounds, Ray, Plane): the members the project calls, computed as the engine documents them.
 using System;
 using System.Runtime.CompilerServices;
 
@@ -342,6 +342,7 @@ namespace UnityEngine
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+        public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
         public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new(xmin, ymin, xmax - xmin, ymax - ymin);
         // Setting an edge moves that edge only, as in the engine.
         public float xMin { get => x; set { width += x - value; x = value; } }

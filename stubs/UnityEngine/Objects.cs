@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine's object model: Object (destroyed objects compare equal to null), GameObject,
 // Component, Transform (hierarchy with local and world pose), Behaviour and MonoBehaviour with their
-// messages (Awake, OnEnable, Start, Update, LateUpdate, OnRenderObject, OnGUI, OnApplicationQuit, OnDisable, OnDestroy)
-// and coroutines, driven by FrameLoop.Step; Instantiate clones a hierarchy with its components.
+// messages (Awake, OnEnable, Start, Update, LateUpdate, OnRenderObject, OnGUI, OnApplicationQuit, OnDisable,
+// OnDestroy) and coroutines, driven by FrameLoop.Step; Instantiate clones a hierarchy with its components.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -78,6 +78,7 @@ namespace UnityEngine
 
         public static bool operator ==(Object a, Object b) => ReferenceEquals(a, b) || (a is null ? b.destroyed : b is null && a.destroyed);
         public static bool operator !=(Object a, Object b) => !(a == b);
+        public static implicit operator bool(Object exists) => exists != null;
         public override bool Equals(object o) => o is Object other ? this == other : o is null && destroyed;
         public override int GetHashCode() => id;
     }
@@ -407,6 +408,15 @@ namespace UnityEngine
 
         // Sets a key held or released as a device would; it shows as pressed down (or up) in the next frame.
         public static void SetKey(KeyCode key, bool held) => Input.Set(key, held);
+
+        // Calls the static [RuntimeInitializeOnLoadMethod] methods of the program's assemblies for one phase,
+        // as the engine does before and after loading the first scene.
+        public static void RunInitializers(RuntimeInitializeLoadType phase, params Assembly[] assemblies)
+        {
+            foreach (MethodInfo m in assemblies.SelectMany(a => a.GetTypes()).SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)))
+                if (m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()?.loadType == phase && m.GetParameters().Length == 0)
+                    try { m.Invoke(null, null); } catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+        }
 
         public static void Step(float deltaTime)
         {

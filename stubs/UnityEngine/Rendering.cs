@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine's rendering types (Shader, Material, textures, Mesh, renderers, Camera, Light,
-// RenderSettings, probes, Graphics, GeometryUtility, UnityEngine.Rendering): they hold their data and draw
-// nothing. Camera frustum planes and corners are computed as the engine documents them.
+// RenderSettings, probes, Graphics, GL, GeometryUtility, ColorUtility, ScreenCapture, UnityEngine.Rendering): they
+// hold their data and draw nothing. Camera projections, frustum planes and corners and mesh combining are computed
+// as the engine documents them.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's runtime services (Time, Application, Debug, Random, Resources, JsonUtility,
+// Stand-in for UnityEngine's runtime services (Time, Application, Debug, Random, Resources, AssetBundle, JsonUtility,
 // SystemInfo, QualitySettings, FrameTimingManager, ScriptableObject, Profiler, script attributes) and for
 // Unity.Jobs / Unity.Collections / Unity.Profiling. Resources reads the project's
 // playgrounds/unity/3D/Assets/Resources folder. A graphics device is reported unless the player runs with
