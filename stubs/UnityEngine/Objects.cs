@@ -140,7 +140,8 @@ namespace UnityEngine
             mesh.vertices = Enumerable.Range(0, 8).Select(new Bounds(Vector3.zero, size).Corner).ToArray();
             mesh.RecalculateBounds();
             g.AddComponent<MeshFilter>().sharedMesh = mesh;
-            g.AddComponent<MeshRenderer>();
+            // As in the engine, a primitive is drawn with the default material.
+            g.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Default-Material" };
             if (type == PrimitiveType.Cube) g.AddComponent<BoxCollider>();
             else if (type == PrimitiveType.Sphere) g.AddComponent<SphereCollider>();
             else g.AddComponent<CapsuleCollider>();

@@ -1,0 +1,242 @@
+// Stand-in game server: one client connection. Reads framed NetworkPackets, hands each kind to the
+// authority that owns it and answers the rest plainly from the request, in the formats the client decodes.
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using forever.Goap.Authority;
+using forever.LiveState;
+using forever.Networking.Equipment;
+using forever.Networking.NetworkPacket;
+using forever.Networking.Serializers;
+using forever.Networking.Types;
+using forever.RuntimeSupport;
+using forever.Terrain;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace GameServer
+{
+    sealed class ClientSession : ISettingsPeer, IServicePeer
+    {
+        readonly Server server;
+        readonly TcpClient tcp;
+        readonly Stream stream;
+        readonly object sendLock = new();
+        readonly string context = Guid.NewGuid().ToString("N");
+        readonly Random random;
+        volatile string account;
+        Guid character, chest;
+        string displayName = "";
+        CharacterAppearance appearance = new();
+        long syncRevision;
+
+        public int SessionId { get; }
+        public string Account => account;
+        public bool Authenticated => account != null;
+
+        public ClientSession(Server server, TcpClient tcp, int sessionId)
+        {
+            this.server = server;
+            this.tcp = tcp;
+            tcp.NoDelay = true;
+            stream = tcp.GetStream();
+            SessionId = sessionId;
+            random = new Random(server.Parameters.Seed * 7919 + sessionId);
+        }
+
+        public void Run()
+        {
+            try
+            {
+                SendHello();
+                byte[] frame;
+                while ((frame = PacketFraming.ReadFrame(stream)) != null)
+                {
+                    var packet = NetworkPacketSerializer.FromBytes(frame);
+                    try { Handle(packet); }
+                    catch (Exception e) when (e is InvalidDataException or FormatException or ProtoBuf.ProtoException or JsonException or ArgumentException)
+                    { server.Log($"[UGS] session {SessionId}: bad {(PacketType)packet.PacketType} request: {e.Message}"); }
+                }
+            }
+            catch (Exception e) when (e is IOException or ObjectDisposedException or InvalidDataException) { }
+            finally { Close(); server.Remove(this); }
+        }
+
+        public void Close() { account = null; tcp.Close(); }
+
+        /// <summary>The session hello. No UDP socket is opened: the client sends nothing but keep-alives over UDP, so the TCP port is announced.</summary>
+        void SendHello()
+        {
+            var local = (IPEndPoint)tcp.Client.LocalEndPoint;
+            var address = local.Address.IsIPv4MappedToIPv6 ? local.Address.MapToIPv4() : local.Address;
+            string host = address.AddressFamily == AddressFamily.InterNetworkV6 ? "[" + address + "]" : address.ToString();
+            var hello = new JObject { ["Protocol"] = 1, ["SessionUri"] = $"udp://{host}:{local.Port}/{SessionId}", ["SessionContext"] = context };
+            Send(PacketType.Session, UnitySerializer.Serialize(hello.ToString(Formatting.None)));
+        }
+
+        public void Send(PacketType type, byte[] data, Action<NetworkPacket> fill = null)
+        {
+            var packet = new NetworkPacket { PacketType = (int)type, SessionId = SessionId, PacketData = data ?? Array.Empty<byte>() };
+            fill?.Invoke(packet);
+            var frame = PacketFraming.Frame(NetworkPacketSerializer.ToBytes(packet));
+            try { lock (sendLock) stream.Write(frame, 0, frame.Length); }
+            catch (Exception e) when (e is IOException or ObjectDisposedException) { Close(); }
+        }
+
+        void ISettingsPeer.Send(SettingsReply kind, byte[] payload) => Send(kind switch
+        {
+            SettingsReply.Manifest => PacketType.SETTINGS_MANIFEST,
+            SettingsReply.Documents => PacketType.SETTINGS_DOCUMENTS,
+            _ => PacketType.SETTINGS_ACK,
+        }, payload);
+
+        void IServicePeer.Send(ServiceReply kind, byte[] payload) => Send(kind switch
+        {
+            ServiceReply.GlobeSnapshot => PacketType.GLOBE_CHUNK,
+            ServiceReply.FeedbackResult => PacketType.FEEDBACK_RESULT,
+            _ => PacketType.FEEDBACK_HISTORY,
+        }, payload);
+
+        void Handle(NetworkPacket packet)
+        {
+            var data = packet.PacketData ?? Array.Empty<byte>();
+            var type = (PacketType)packet.PacketType;
+            if (type == PacketType.LOGIN_RESULT) { _ = LoginAsync(data); return; }
+            if (type == PacketType.CS_Logout) { Close(); return; }
+            if (type is PacketType.KeepAlive or PacketType.PathMtuReport or PacketType.PLAYER_INPUT) return;
+            if (!Authenticated) return;
+            switch (type)
+            {
+                case PacketType.CS_Broadcast:
+                    server.Broadcast(PacketType.CHAT, UnitySerializer.Serialize(data.ToSString()));
+                    break;
+                case PacketType.CS_RequestSpawnPlayer:
+                    var spawn = server.SurfacePoint(random);
+                    Send(PacketType.SPAWN_PLAYER, UnitySerializer.Serialize(new SpawnObjectData
+                    {
+                        WorldEntityId = character.ToString("D"), WorldEntityType = NetEntityDataType.Player.ToString(), AssetName = appearance.Body, Scale = 1,
+                        NetEntityData = new NetEntityData
+                        {
+                            Type = (int)EntityType.Player, worldEntityId = character.ToString("D"), worldEntityType = NetEntityDataType.Player.ToString(),
+                            positionX = (float)spawn.X, positionY = (float)spawn.Y, positionZ = (float)spawn.Z, rotationW = 1, scaleX = 1, scaleY = 1, scaleZ = 1,
+                            displayName = displayName, bodyAsset = appearance.Body, appearanceJson = JsonConvert.SerializeObject(appearance),
+                        },
+                    }));
+                    break;
+                case PacketType.CS_RP:
+                    var point = server.SurfacePoint(random);
+                    Send(PacketType.RANDOM_POSITION, UnitySerializer.Serialize(new SVector3 { X = (float)point.X, Y = (float)point.Y, Z = (float)point.Z }));
+                    break;
+                case PacketType.STATE_SYNC_REQUEST:
+                    // Nothing is state-synchronised here, so a resync is an empty snapshot.
+                    Send(PacketType.STATE_SYNC, new StateSyncBatch { Generation = 1, Revision = Interlocked.Increment(ref syncRevision), Snapshot = true }.Encode());
+                    break;
+                case PacketType.SETTINGS_DOCUMENTS: server.Settings.HandleRequest(this, data); break;
+                case PacketType.SETTINGS_ACK: server.Settings.HandleUpload(this, data); break;
+                case PacketType.GLOBE_CHUNK: server.Globe.Receive(this, server.Permissions.Has(account, ForeverPermissions.WorldGeo), data); break;
+                case PacketType.FEEDBACK_RESULT: _ = server.Feedback.Submit(this, data); break;
+                case PacketType.FEEDBACK_HISTORY: _ = server.Feedback.History(this, data); break;
+                case PacketType.ClientPerformance: server.Kpi.Receive(account, data); break;
+                case PacketType.EQUIPMENT_STATUS: _ = EquipmentAsync(EquipmentRequest.Decode(data)); break;
+                default: server.Log($"[UGS] session {SessionId}: {type} ({packet.PacketType}) is not served by the stand-in"); break;
+            }
+        }
+
+        /// <summary>LOGIN_RESULT carries the client's AccountLoginAttempt as JSON; the reply is the outcome, plus the appearance options while a character is chosen.</summary>
+        async Task LoginAsync(byte[] data)
+        {
+            AccountLoginOutcome outcome;
+            try
+            {
+                var attempt = JsonConvert.DeserializeObject<AccountLoginAttempt>(Encoding.UTF8.GetString(data)) ?? throw new JsonException("empty login");
+                // Selection tokens are bound to this connection, whatever context the client names.
+                attempt.SessionContext = context;
+                outcome = await server.Logins.LoginAsync(attempt, CancellationToken.None).ConfigureAwait(false);
+            }
+            catch (JsonException) { outcome = AccountLoginOutcome.Fail("malformed"); }
+            catch (Exception e) when (e is HttpRequestException or BusinessCentralApiException or InvalidDataException or ArgumentException)
+            {
+                server.Log($"[UGS] session {SessionId}: login failed: {e.Message}");
+                outcome = AccountLoginOutcome.Fail("unavailable");
+            }
+            var reply = JObject.FromObject(outcome);
+            if (outcome.SelectionRequired) reply["AppearanceOptions"] = JArray.FromObject(CharacterAppearanceCatalog.Options(CharacterBodyAssets.DefaultKey));
+            Send(PacketType.LOGIN_RESULT, Encoding.UTF8.GetBytes(reply.ToString(Formatting.None)));
+            if (!outcome.Ok || outcome.SelectionRequired) return;
+
+            character = Guid.TryParse(outcome.CharacterId, out var id) ? id : Guid.NewGuid();
+            displayName = string.IsNullOrWhiteSpace(outcome.DisplayName) ? outcome.Name : outcome.DisplayName;
+            appearance = outcome.Appearance ?? new CharacterAppearance();
+            account = outcome.Name;
+            server.Log($"[UGS] session {SessionId}: {account} plays {displayName} ({character})");
+            Send(PacketType.PERMISSIONS, Encoding.UTF8.GetBytes(server.Permissions.Text(account)));
+            Send(PacketType.PLAYER_SETTINGS, Encoding.UTF8.GetBytes(server.PlayerSettingsJson));
+            string details = TerrainDetailsDocument.LegacyJson;
+            Send(PacketType.WORLD_PARAMETERS, server.Parameters.ToBytes(), p =>
+            {
+                p.TerrainDetailsJson = details;
+                p.TerrainDetailsHash = TerrainDetailsDocument.ContentHash(details);
+            });
+            Send(PacketType.WORLD_TIME, server.TimeBytes());
+            Send(PacketType.SETTLEMENT_VIEW_RESPONSE, server.ViewBytes());
+            server.Settings.SendManifest(this);
+        }
+
+        /// <summary>Equipment snapshots and hand moves through the Business Central resource store.</summary>
+        async Task EquipmentAsync(EquipmentRequest request)
+        {
+            if (request.Action == EquipmentKeys.Close) { chest = Guid.Empty; return; }
+            var response = new EquipmentResponse { Id = request.Id, Action = request.Action, CharacterId = character, Reason = "ok" };
+            try
+            {
+                if (request.Action == EquipmentKeys.Open) chest = request.ChestId;
+                if (request.Action is EquipmentKeys.Equip or EquipmentKeys.Unequip)
+                {
+                    var move = await server.Resources.MoveAsync(new InventoryMoveRequest
+                    {
+                        CommandId = request.Id, CharacterId = character, Action = request.Action, SourceRole = request.SourceContainer,
+                        TargetRole = request.TargetContainer, EntryNo = request.EntryNo, Quantity = request.Quantity, Slot = request.Slot,
+                        ExpectedItemKey = request.ItemKey ?? "", WorldSeed = server.Parameters.Seed,
+                    }, CancellationToken.None).ConfigureAwait(false);
+                    if (!move.Succeeded) response.Reason = move.ReasonCode is { Length: > 0 } reason ? reason : "refused";
+                }
+                else if (request.Action == EquipmentKeys.Catalog)
+                {
+                    foreach (var item in await server.Resources.ReadItemCatalogAsync(EquipmentKeys.MaxCatalogItems, CancellationToken.None).ConfigureAwait(false))
+                        if (EquipmentKeys.IsItemKey(item.Key)) response.Catalog.Add(new EquipmentCatalogItem { ItemKey = item.Key, Category = item.Value ?? "" });
+                }
+                else if (request.Action is not (EquipmentKeys.Snapshot or EquipmentKeys.Open)) response.Reason = "unsupported_action";
+                if (response.Reason == "ok")
+                {
+                    var snapshot = await server.Resources.ReadEquipmentAsync(character, chest, CancellationToken.None).ConfigureAwait(false);
+                    response.ChestId = chest;
+                    response.Containers.Add(Container(snapshot, character, EquipmentKeys.Backpack));
+                    if (chest != Guid.Empty) response.Containers.Add(Container(snapshot, chest, EquipmentKeys.Chest));
+                    foreach (var hand in snapshot.HandContainers)
+                        foreach (var row in snapshot.In(hand.Value).Take(1))
+                            response.Hands.Add(new EquipmentHand { ItemId = row.ItemId, Slot = hand.Key, ItemKey = row.ItemKey, AssetKey = EquipmentCatalog.HandAssetKeyOf(row.ItemKey) });
+                }
+            }
+            catch (Exception e) when (e is HttpRequestException or BusinessCentralApiException or InvalidDataException or ArgumentException)
+            {
+                server.Log($"[UGS] session {SessionId}: equipment {request.Action} failed: {e.Message}");
+                response.Reason = "authority_unavailable";
+            }
+            response.Success = response.Reason == "ok";
+            if (!response.Success) { response.Containers.Clear(); response.Hands.Clear(); response.Catalog.Clear(); }
+            Send(PacketType.EQUIPMENT_STATUS, response.Encode());
+        }
+
+        static EquipmentContainer Container(EquipmentSnapshot snapshot, Guid id, string role) => new()
+        {
+            ContainerId = id, Role = role,
+            Entries = snapshot.In(id).Select(r => new EquipmentEntry { EntryNo = r.EntryNo, ItemId = r.ItemId, Quantity = r.Quantity, ItemKey = r.ItemKey }).ToList(),
+        };
+    }
+}

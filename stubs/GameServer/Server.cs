@@ -1,0 +1,298 @@
+// Stand-in for the game server the client connects to (not in the code): listens on the client's local
+// profile port, speaks the client's packets (011 NetworkPacket, PacketFraming, NetworkPacketSerializer),
+// hosts the GOAP AgentHost with a PlannerService, hands logins, settings, globe, feedback, permissions, KPI
+// reports, GOAP views and inventory requests to the 008 authorities over the Business Central stand-in,
+// and answers the rest plainly from the request (ClientSession.cs).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Threading;
+using BusinessCentral;
+using forever.Goap.Agents;
+using forever.Goap.Authority;
+using forever.Goap.Hosting;
+using forever.Goap.Protocol;
+using forever.Movement;
+using forever.Networking.Equipment;
+using forever.Networking.NetworkPacket;
+using forever.RuntimeSupport;
+using forever.Terrain;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace GameServer
+{
+    public sealed class ServerOptions
+    {
+        /// <summary>The port of the client's local profile (ServerProfiles.Local).</summary>
+        public int Port = 27017;
+        /// <summary>Null listens on every address (IPv6 and IPv4).</summary>
+        public string Bind;
+        public int Seed = 1;
+        /// <summary>The NpcData catalog directory; null finds the shipped one.</summary>
+        public string Data;
+        public string[] Admins = Array.Empty<string>();
+        public Action<string> Log = Console.WriteLine;
+    }
+
+    public sealed class Server : IDisposable
+    {
+        internal readonly ServerOptions Options;
+        internal readonly Action<string> Log;
+        internal readonly WorldParameters Parameters;
+        internal readonly PlanetTerrain Terrain;
+        internal readonly WorldClock Clock = new();
+        internal readonly string PlayerSettingsJson;
+        internal readonly AccountLoginService Logins;
+        internal readonly PermissionAuthority Permissions;
+        internal readonly SettingsAuthority Settings;
+        internal readonly GlobeAuthority Globe;
+        internal readonly FeedbackAuthority Feedback;
+        internal readonly ClientKpiAuthority Kpi;
+        internal readonly BusinessCentralResourceStore Resources;
+        internal AgentHost Host;
+        internal List<BlueprintOption> Blueprints = new();
+        readonly BusinessCentralService bc = new();
+        readonly BusinessCentralOptions bcOptions = BusinessCentralOptions.Load(Path.Combine(AppContext.BaseDirectory, "businesscentral.json"));
+        readonly AgentCatalog catalog;
+        readonly List<IDisposable> owned = new();
+        readonly List<ClientSession> sessions = new();
+        readonly CancellationTokenSource stop = new();
+        TcpListener listener;
+        PlannerService planner;
+        int nextSession;
+
+        public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+
+        public Server(ServerOptions options)
+        {
+            Options = options;
+            Log = options.Log ?? (_ => { });
+            Parameters = new WorldParameters { Seed = options.Seed };
+            Terrain = new PlanetTerrain(Parameters);
+            PlayerSettingsJson = PlayerSettings();
+            catalog = AgentCatalog.LoadDirectory(options.Data ?? AgentCatalog.FindDefaultDirectory());
+            var accounts = Own(new BusinessCentralAccountStore(bcOptions, bc));
+            Logins = new AccountLoginService(accounts, HashPassword, VerifyPassword, _ => null);
+            Permissions = Own(PermissionAuthority.BusinessCentral(new BusinessCentralPermissionStore(bcOptions, bc), options.Admins, Log, Log));
+            Settings = Own(new SettingsAuthority(new BusinessCentralSettingsStore(bcOptions, bc), Permissions.Has, new[]
+            {
+                GameDocumentPolicy.Designer(),
+                GameDocumentPolicy.EquipmentVisuals((item, slot) => EquipmentCatalog.TryGet(item, out var e) && e.Allows(slot)),
+                GameDocumentPolicy.ItemVisuals(_ => { }),
+            }, Log, Log));
+            Globe = new GlobeAuthority(Log, Log);
+            Feedback = new FeedbackAuthority(Log, Log);
+            Kpi = new ClientKpiAuthority(Log, Log);
+            Resources = Own(new BusinessCentralResourceStore(bcOptions, bc));
+        }
+
+        T Own<T>(T item) where T : IDisposable { owned.Add(item); return item; }
+
+        public void Start()
+        {
+            var world = new AgentWorld(catalog, new PlanetAdapter(Terrain, Clock));
+            Host = Own(new AgentHost(world, Own(new BusinessCentralSettlementStore(bcOptions, Parameters.Seed, bc)), new AgentHostOptions { Port = 0 }, Log));
+            Host.Start();
+            Host.Post(w => Blueprints = w.BlueprintOptions());
+            planner = Own(new PlannerService(new AgentBrains(catalog), new PlannerServiceOptions { Port = Host.Port }, Log));
+            planner.Start();
+            var run = Own(new BusinessCentralRunLogStore(bcOptions, bc)).CreateAsync(RunLog(), CancellationToken.None).GetAwaiter().GetResult();
+            Feedback.Start(() => new BusinessCentralFeedbackStore(bcOptions, bc), run.ServerRunId, run.SettingsVersion);
+            Kpi.Start(new BusinessCentralClientKpiStore(bcOptions, bc));
+
+            var address = Options.Bind == null ? IPAddress.IPv6Any : IPAddress.Parse(Options.Bind);
+            listener = new TcpListener(address, Options.Port);
+            if (Options.Bind == null) listener.Server.DualMode = true;
+            listener.Start();
+            new Thread(Accept) { IsBackground = true, Name = "game-server accept" }.Start();
+            new Thread(Pump) { IsBackground = true, Name = "game-server pump" }.Start();
+            Log($"[UGS] Network ready on {listener.LocalEndpoint} (seed {Parameters.Seed}, GOAP host port {Host.Port})");
+        }
+
+        void Accept()
+        {
+            while (!stop.IsCancellationRequested)
+            {
+                TcpClient tcp;
+                try { tcp = listener.AcceptTcpClient(); }
+                catch (Exception e) when (e is SocketException or ObjectDisposedException) { return; }
+                var session = new ClientSession(this, tcp, Interlocked.Increment(ref nextSession));
+                lock (sessions) sessions.Add(session);
+                new Thread(session.Run) { IsBackground = true, Name = "game-server session " + session.SessionId }.Start();
+            }
+        }
+
+        internal void Remove(ClientSession session)
+        {
+            lock (sessions) sessions.Remove(session);
+            Settings.Forget(session.SessionId);
+        }
+
+        internal ClientSession[] Sessions() { lock (sessions) return sessions.ToArray(); }
+
+        internal void Broadcast(PacketType type, byte[] data)
+        {
+            foreach (var session in Sessions().Where(s => s.Authenticated)) session.Send(type, data);
+        }
+
+        /// <summary>Advances the clock, pumps the globe and feedback replies, and pushes time and GOAP views when they change.</summary>
+        void Pump()
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            double last = 0, lastTime = 0;
+            object view = null, dashboard = null;
+            while (!stop.Token.WaitHandle.WaitOne(100))
+            {
+                double now = watch.Elapsed.TotalSeconds;
+                lock (Clock) Clock.Advance(now - last);
+                last = now;
+                Globe.Pump(peer => Permissions.Has(peer.Account, ForeverPermissions.WorldGeo),
+                    () => new GlobeTerrainSource(Terrain, false, GlobeRaster), Markers);
+                Feedback.Pump();
+                if (now - lastTime >= 10) { lastTime = now; Broadcast(PacketType.WORLD_TIME, TimeBytes()); }
+                if (Host.LatestView != null && !ReferenceEquals(view, Host.LatestView))
+                {
+                    view = Host.LatestView;
+                    Broadcast(PacketType.SETTLEMENT_VIEW_RESPONSE, ViewBytes());
+                }
+                if (Host.LatestDashboard != null && !ReferenceEquals(dashboard, Host.LatestDashboard))
+                {
+                    dashboard = Host.LatestDashboard;
+                    var bytes = Host.LatestDashboard.Serialize();
+                    foreach (var session in Sessions().Where(s => s.Authenticated && Permissions.Has(s.Account, ForeverPermissions.GoapUi)))
+                        session.Send(PacketType.GOAP_DASHBOARD, bytes);
+                }
+            }
+        }
+
+        internal byte[] TimeBytes() { lock (Clock) return Clock.ToBytes(); }
+
+        internal byte[] ViewBytes()
+        {
+            var view = Host.LatestView;
+            var packet = new SettlementViewPacket { Blueprints = Blueprints };
+            if (view != null) { packet.Settlements = view.Settlements; packet.Buildings = view.Buildings; }
+            return packet.Serialize();
+        }
+
+        void Markers(List<GlobeMarker> markers)
+        {
+            foreach (var s in Host.LatestView?.Settlements ?? new List<SettlementView>())
+                markers.Add(new GlobeMarker { Name = s.Name, X = s.Center.X, Y = s.Center.Y, Z = s.Center.Z, Settlement = true });
+        }
+
+        /// <summary>512 x 256 RGB, longitude across and latitude up: sea blue, land green to brown to white with height.</summary>
+        byte[] GlobeRaster()
+        {
+            var raster = new byte[GlobeProtocol.TerrainBytes];
+            double span = Math.Max(1, Terrain.MaxHeight - Parameters.SeaLevel);
+            for (int y = 0; y < 256; y++)
+                for (int x = 0; x < 512; x++)
+                {
+                    double lat = ((y + 0.5) / 256 - 0.5) * Math.PI, lon = ((x + 0.5) / 512 - 0.5) * 2 * Math.PI;
+                    double h = Terrain.Height(new Vec3d(Math.Cos(lat) * Math.Sin(lon), Math.Sin(lat), Math.Cos(lat) * Math.Cos(lon)));
+                    double t = Math.Clamp((h - Parameters.SeaLevel) / span, 0, 1);
+                    var rgb = h < Parameters.SeaLevel ? new[] { 30, 70, 150 } : t > 0.7 ? new[] { 235, 235, 235 }
+                        : new[] { (int)(60 + 120 * t), (int)(130 - 30 * t), (int)(50 + 20 * t) };
+                    for (int c = 0; c < 3; c++) raster[(y * 512 + x) * 3 + c] = (byte)rgb[c];
+                }
+            return raster;
+        }
+
+        /// <summary>The surface point above sea nearest to the seed's direction, for spawns and random positions.</summary>
+        internal Vec3d SurfacePoint(Random random)
+        {
+            Vec3d best = default;
+            for (int i = 0; i < 64; i++)
+            {
+                var d = new Vec3d(random.NextDouble() * 2 - 1, random.NextDouble() * 2 - 1, random.NextDouble() * 2 - 1);
+                if (d.LengthSquared < 1e-6) continue;
+                d = d.Normalized();
+                best = d * Terrain.SurfaceRadius(d);
+                if (Terrain.Height(d) > Parameters.SeaLevel + 1) break;
+            }
+            return best;
+        }
+
+        /// <summary>PLAYER_SETTINGS: the movement defaults of 002 and the tuning defaults of MotionTuning.</summary>
+        static string PlayerSettings()
+        {
+            var m = MovementSettings.Default;
+            var controller = new JObject
+            {
+                ["MaxStableMoveSpeed"] = m.MaxGroundSpeed, ["JumpUpSpeed"] = m.JumpSpeed, ["OrientationSharpness"] = 10,
+                ["OrientationMethod"] = "TowardsCamera", ["BonusOrientationMethod"] = "TowardsGravity", ["BonusOrientationSharpness"] = 10,
+                ["CrouchedSpeedFactor"] = m.CrouchSpeedFactor,
+            };
+            foreach (var field in MotionTuning.Fields)
+                controller[field.Name] = field.Boolean ? new JValue(field.Default != 0) : new JValue(field.Default);
+            controller["StableMovementSharpness"] = m.GroundSharpness; controller["MaxAirMoveSpeed"] = m.MaxAirSpeed;
+            controller["AirAccelerationSpeed"] = m.AirAcceleration; controller["Drag"] = m.AirDrag;
+            var json = new JObject
+            {
+                ["Planet"] = new JObject { ["GravityStrength"] = m.Gravity, ["OrbitAxisY"] = 1 },
+                ["Controller"] = controller,
+                ["Motor"] = new JObject
+                {
+                    ["CapsuleRadius"] = m.BodyRadius, ["CapsuleHeight"] = m.StandHeight, ["CapsuleYOffset"] = m.StandHeight / 2,
+                    ["MaxStepHeight"] = m.StepHeight, ["MaxStableSlopeAngle"] = m.MaxSlopeDegrees, ["GroundDetectionExtraDistance"] = m.GroundSnapDistance,
+                    ["StepHandling"] = "Standard", ["RigidbodyInteractionType"] = "Kinematic", ["MaxMovementIterations"] = 5, ["MaxDecollisionIterations"] = 1,
+                },
+            }.ToString(Formatting.None);
+            MovementSettingsCodec.Parse(json);
+            MotionTuning.Validate(json);
+            return json;
+        }
+
+        AuthorityRunLogSnapshot RunLog()
+        {
+            string world = JsonConvert.SerializeObject(new { seed = Parameters.Seed, radius = Parameters.Radius, mode = Parameters.Mode.ToString() });
+            return new AuthorityRunLogSnapshot
+            {
+                RunId = Guid.NewGuid(), StartedAtUtc = DateTime.UtcNow, WorldSeed = Parameters.Seed,
+                WorldSchemaId = "forever.world", WorldSchemaVersion = "1", WorldConfigurationJson = world,
+                GenerationSchemaId = "forever.terrain.world-parameters", GenerationSchemaVersion = "1",
+                GenerationConfigurationJson = JObject.FromObject(Parameters, JsonSerializer.Create(new JsonSerializerSettings { Converters = { new Newtonsoft.Json.Converters.StringEnumConverter() } })).ToString(),
+                SimulationSchemaId = "forever.goap.agent-world", SimulationSchemaVersion = string.IsNullOrEmpty(catalog.Version) ? "1" : catalog.Version,
+                SimulationConfigurationJson = JsonConvert.SerializeObject(new AgentWorldOptions()),
+                WorldClockCheckpoint = Convert.ToBase64String(TimeBytes()),
+            };
+        }
+
+        /// <summary>PBKDF2-SHA256 with a random salt: "pbkdf2$salt$hash".</summary>
+        static string HashPassword(string password)
+        {
+            var salt = RandomNumberGenerator.GetBytes(16);
+            return "pbkdf2$" + Convert.ToBase64String(salt) + "$" + Convert.ToBase64String(Rfc2898DeriveBytes.Pbkdf2(password, salt, 100_000, HashAlgorithmName.SHA256, 32));
+        }
+
+        static bool VerifyPassword(string password, string stored)
+        {
+            var parts = stored.Split('$');
+            if (parts.Length != 3 || parts[0] != "pbkdf2") return false;
+            var expected = Convert.FromBase64String(parts[2]);
+            return CryptographicOperations.FixedTimeEquals(expected,
+                Rfc2898DeriveBytes.Pbkdf2(password, Convert.FromBase64String(parts[1]), 100_000, HashAlgorithmName.SHA256, expected.Length));
+        }
+
+        public void Dispose()
+        {
+            if (stop.IsCancellationRequested) return;
+            stop.Cancel();
+            listener?.Stop();
+            foreach (var session in Sessions()) session.Close();
+            Feedback.Stop();
+            Kpi.Stop().ContinueWith(_ => { }).Wait(2000);
+            planner?.Dispose();
+            Host?.Stop(true);
+            for (int i = owned.Count - 1; i >= 0; i--)
+                if (owned[i] is not AgentHost && owned[i] is not PlannerService) owned[i].Dispose();
+            bc.Dispose();
+        }
+    }
+}
