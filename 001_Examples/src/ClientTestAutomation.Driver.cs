@@ -132,6 +132,8 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
         if (liveStateRun && !liveInteractionsDone) { UpdateLiveInteractions(input); return; }
         if (interactionsEnabled && step < Step.Done) { UpdateInteractions(input); return; }
         if (autoCommands != null) { UpdateCommands(input); return; }
+        // The final checks judge the spawn observation, so they wait until its window has passed.
+        if (spawnSeenAt < 0f || now - spawnSeenAt < SpawnObservationSeconds) return;
         FinishWithChecks(input);
     }
 

@@ -1,6 +1,7 @@
 // Stand-in game server: one client connection. Reads framed NetworkPackets, hands each kind to the
 // authority that owns it and answers the rest plainly from the request, in the formats the client decodes.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -35,6 +36,11 @@ namespace GameServer
         string displayName = "";
         CharacterAppearance appearance = new();
         long syncRevision;
+        PlayerMovement movement;
+        ExplorationMap explored;
+        readonly List<int> revealed = new();
+        /// <summary>Surface metres around the player that count as seen (fog of war).</summary>
+        const double RevealRadius = 100;
 
         public int SessionId { get; }
         public string Account => account;
@@ -109,22 +115,36 @@ namespace GameServer
             var type = (PacketType)packet.PacketType;
             if (type == PacketType.LOGIN_RESULT) { _ = LoginAsync(data); return; }
             if (type == PacketType.CS_Logout) { Close(); return; }
-            if (type is PacketType.KeepAlive or PacketType.PathMtuReport or PacketType.PLAYER_INPUT) return;
+            if (type is PacketType.KeepAlive or PacketType.PathMtuReport) return;
             if (!Authenticated) return;
             switch (type)
             {
+                case PacketType.PLAYER_INPUT:
+                    if (movement?.Step(data) is not { } state) break;
+                    Send(PacketType.STATE_PAYLOAD, state);
+                    revealed.Clear();
+                    if (explored.RevealAround(movement.Position, RevealRadius, server.Parameters.Radius, revealed) > 0)
+                        Send(PacketType.DISCOVERY_REVEAL, revealed.SelectMany(BitConverter.GetBytes).ToArray());
+                    break;
                 case PacketType.CS_Broadcast:
                     server.Broadcast(PacketType.CHAT, UnitySerializer.Serialize(data.ToSString()));
                     break;
                 case PacketType.CS_RequestSpawnPlayer:
                     var spawn = server.SurfacePoint(random);
+                    // Movement starts where the client places the player: at the spawn as sent, in floats.
+                    movement = new PlayerMovement(server, new Vec3d((float)spawn.X, (float)spawn.Y, (float)spawn.Z));
+                    var rotation = movement.Rotation();
+                    explored = ExplorationMap.For(server.Parameters);
+                    explored.RevealAround(movement.Position, RevealRadius, server.Parameters.Radius, null);
+                    Send(PacketType.EXPLORATION_STATE, Encoding.UTF8.GetBytes(explored.ToJson()));
                     Send(PacketType.SPAWN_PLAYER, UnitySerializer.Serialize(new SpawnObjectData
                     {
-                        WorldEntityId = character.ToString("D"), WorldEntityType = NetEntityDataType.Player.ToString(), AssetName = appearance.Body, Scale = 1,
+                        WorldEntityId = character.ToString("D"), WorldEntityType = NetEntityDataType.Player.ToString(), AssetName = CharacterBodyAssets.AssetPath(appearance.Body), Scale = 1,
                         NetEntityData = new NetEntityData
                         {
                             Type = (int)EntityType.Player, worldEntityId = character.ToString("D"), worldEntityType = NetEntityDataType.Player.ToString(),
-                            positionX = (float)spawn.X, positionY = (float)spawn.Y, positionZ = (float)spawn.Z, rotationW = 1, scaleX = 1, scaleY = 1, scaleZ = 1,
+                            positionX = (float)spawn.X, positionY = (float)spawn.Y, positionZ = (float)spawn.Z,
+                            rotationX = rotation.x, rotationY = rotation.y, rotationZ = rotation.z, rotationW = rotation.w, scaleX = 1, scaleY = 1, scaleZ = 1,
                             displayName = displayName, bodyAsset = appearance.Body, appearanceJson = JsonConvert.SerializeObject(appearance),
                         },
                     }));

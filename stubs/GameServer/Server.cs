@@ -2,7 +2,8 @@
 // profile port, speaks the client's packets (011 NetworkPacket, PacketFraming, NetworkPacketSerializer),
 // hosts the GOAP AgentHost with a PlannerService, hands logins, settings, globe, feedback, permissions, KPI
 // reports, GOAP views and inventory requests to the 008 authorities over the Business Central stand-in,
-// and answers the rest plainly from the request (ClientSession.cs).
+// runs each player's movement (PlayerMovement.cs), starts the asset host (AssetHost.cs) and answers
+// the rest plainly from the request (ClientSession.cs).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -36,6 +37,8 @@ namespace GameServer
         /// <summary>The NpcData catalog directory; null finds the shipped one.</summary>
         public string Data;
         public string[] Admins = Array.Empty<string>();
+        /// <summary>The asset host's port (the local profile's is 5080); 0 starts none.</summary>
+        public int AssetsPort;
         public Action<string> Log = Console.WriteLine;
     }
 
@@ -45,6 +48,8 @@ namespace GameServer
         internal readonly Action<string> Log;
         internal readonly WorldParameters Parameters;
         internal readonly PlanetTerrain Terrain;
+        internal readonly VegetationScatter Vegetation;
+        internal readonly MovementSettings Movement;
         internal readonly WorldClock Clock = new();
         internal readonly string PlayerSettingsJson;
         internal readonly AccountLoginService Logins;
@@ -63,6 +68,7 @@ namespace GameServer
         readonly List<ClientSession> sessions = new();
         readonly CancellationTokenSource stop = new();
         TcpListener listener;
+        AssetHost assets;
         PlannerService planner;
         int nextSession;
 
@@ -73,8 +79,16 @@ namespace GameServer
             Options = options;
             Log = options.Log ?? (_ => { });
             Parameters = new WorldParameters { Seed = options.Seed };
+            string details = TerrainDetailsDocument.LegacyJson;
+            Parameters.TerrainDetails = TerrainDetailsDocument.Parse(details, TerrainDetailsDocument.ContentHash(details));
+            // The planet as the client builds it from WORLD_PARAMETERS: rivers and standing water attached.
             Terrain = new PlanetTerrain(Parameters);
+            string cache = Path.Combine(Path.GetTempPath(), "forever-gameserver", "hydrology");
+            var hydrology = HydrologyMap.LoadOrBuild(Terrain, cache, log: m => Log("[Hydrology] " + m));
+            Terrain.AttachHydrology(hydrology, StandingWater.LoadOrBuild(Terrain, hydrology, cache, m => Log("[Hydrology] " + m)));
+            Vegetation = new VegetationScatter(Terrain, Parameters.TerrainDetails.Catalog);
             PlayerSettingsJson = PlayerSettings();
+            Movement = MovementSettingsCodec.Parse(PlayerSettingsJson);
             catalog = AgentCatalog.LoadDirectory(options.Data ?? AgentCatalog.FindDefaultDirectory());
             var accounts = Own(new BusinessCentralAccountStore(bcOptions, bc));
             Logins = new AccountLoginService(accounts, HashPassword, VerifyPassword, _ => null);
@@ -111,6 +125,7 @@ namespace GameServer
             listener.Start();
             new Thread(Accept) { IsBackground = true, Name = "game-server accept" }.Start();
             new Thread(Pump) { IsBackground = true, Name = "game-server pump" }.Start();
+            if (Options.AssetsPort > 0) assets = new AssetHost(Options.AssetsPort, Log);
             Log($"[UGS] Network ready on {listener.LocalEndpoint} (seed {Parameters.Seed}, GOAP host port {Host.Port})");
         }
 
@@ -285,6 +300,7 @@ namespace GameServer
             if (stop.IsCancellationRequested) return;
             stop.Cancel();
             listener?.Stop();
+            assets?.Dispose();
             foreach (var session in Sessions()) session.Close();
             Feedback.Stop();
             Kpi.Stop().ContinueWith(_ => { }).Wait(2000);

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.Globalization;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using GameServer;
 using UnityEngine;
@@ -16,12 +18,17 @@ namespace Program.Tests.Client
     public class ClientStartTests
     {
         [Fact]
-        public void StartSceneConnectsLogsInAndReceivesTheWorld()
+        public void StartSceneConnectsLogsInReceivesTheWorldAndMovesUnderServerAuthority()
         {
-            using var server = new Server(new ServerOptions { Port = 0, Bind = "127.0.0.1", Seed = 3, Log = _ => { } });
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int assets = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using var server = new Server(new ServerOptions { Port = 0, Bind = "127.0.0.1", Seed = 3, AssetsPort = assets, Log = _ => { } });
             server.Start();
             Environment.SetEnvironmentVariable("FOREVER_SERVER_HOST", "127.0.0.1");
             Environment.SetEnvironmentVariable("FOREVER_SERVER_PORT", server.Port.ToString(CultureInfo.InvariantCulture));
+            Environment.SetEnvironmentVariable("FOREVER_ASSET_BUNDLE_URL", $"http://127.0.0.1:{assets}/a/b/");
             try
             {
                 UnityPlayer.Player.Start();
@@ -39,6 +46,17 @@ namespace Program.Tests.Client
                 Assert.Equal(ForeverGameState.Loading, UnitySceneManager.GameState);
                 Assert.False(string.IsNullOrWhiteSpace(GameClient.LocalCharacterName));
                 Assert.Equal(3, MapManager.WorldParameters.Seed);
+
+                // Assets from the asset host, the player spawned, its inputs answered with the server's movement state.
+                InputClient input;
+                while ((input = UnityEngine.Object.FindObjectOfType<InputClient>()) == null || input.LastServerTick <= 0)
+                {
+                    Assert.True(watch.Elapsed.TotalSeconds < 30, "no movement state in state " + UnitySceneManager.GameState + "; assets " + AssetCache.LastError);
+                    FrameLoop.Step(UnityPlayer.Player.FrameSeconds);
+                    Thread.Sleep(1);
+                }
+                Assert.Equal(ForeverGameState.Play, UnitySceneManager.GameState);
+                Assert.Equal(0, input.Snaps);
             }
             finally
             {
@@ -47,6 +65,7 @@ namespace Program.Tests.Client
                 FrameLoop.Step(UnityPlayer.Player.FrameSeconds);
                 Environment.SetEnvironmentVariable("FOREVER_SERVER_HOST", null);
                 Environment.SetEnvironmentVariable("FOREVER_SERVER_PORT", null);
+                Environment.SetEnvironmentVariable("FOREVER_ASSET_BUNDLE_URL", null);
             }
         }
     }
