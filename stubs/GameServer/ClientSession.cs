@@ -23,7 +23,7 @@ using Newtonsoft.Json.Linq;
 
 namespace GameServer
 {
-    sealed class ClientSession : ISettingsPeer, IServicePeer
+    sealed partial class ClientSession : ISettingsPeer, IServicePeer
     {
         readonly Server server;
         readonly TcpClient tcp;
@@ -164,6 +164,13 @@ namespace GameServer
                 case PacketType.FEEDBACK_HISTORY: _ = server.Feedback.History(this, data); break;
                 case PacketType.ClientPerformance: server.Kpi.Receive(account, data); break;
                 case PacketType.EQUIPMENT_STATUS: _ = EquipmentAsync(EquipmentRequest.Decode(data)); break;
+                case PacketType.ITEM_ASSET_METADATA: SendItemMetadata(data); break;
+                case PacketType.BUILDABLE_ASSETS: SendBuildables(data); break;
+                case PacketType.INVENTORY_ITEMS or PacketType.UpdateInventoryDataReq: _ = InventoryAsync(UnitySerializer.Deserialize<Guid>(data)); break;
+                case PacketType.CRAFTING_RESPONSE when data.Length == 0: SendCraftStatus(); break;
+                case PacketType.CRAFTING_RESPONSE or PacketType.CRAFT_BUILDING_RESPONSE: _ = CraftAsync(type, PlayerCraftRequest.Decode(data)); break;
+                case PacketType.BUILDING_RESPONSE: _ = BuildingAsync(BuildingClientRequest.Decode(data), data); break;
+                case (PacketType)77: AcknowledgeBuilding(data); break;
                 default: server.Log($"[UGS] session {SessionId}: {type} ({packet.PacketType}) is not served by the stand-in"); break;
             }
         }

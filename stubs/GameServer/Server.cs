@@ -12,6 +12,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading;
+using System.Threading.Tasks;
 using BusinessCentral;
 using forever.Goap.Agents;
 using forever.Goap.Authority;
@@ -61,6 +62,7 @@ namespace GameServer
         internal readonly BusinessCentralResourceStore Resources;
         internal AgentHost Host;
         internal List<BlueprintOption> Blueprints = new();
+        internal readonly string DataDirectory;
         readonly BusinessCentralService bc = new();
         readonly BusinessCentralOptions bcOptions = BusinessCentralOptions.Load(Path.Combine(AppContext.BaseDirectory, "businesscentral.json"));
         readonly AgentCatalog catalog;
@@ -89,7 +91,8 @@ namespace GameServer
             Vegetation = new VegetationScatter(Terrain, Parameters.TerrainDetails.Catalog);
             PlayerSettingsJson = PlayerSettings();
             Movement = MovementSettingsCodec.Parse(PlayerSettingsJson);
-            catalog = AgentCatalog.LoadDirectory(options.Data ?? AgentCatalog.FindDefaultDirectory());
+            DataDirectory = options.Data ?? AgentCatalog.FindDefaultDirectory();
+            catalog = AgentCatalog.LoadDirectory(DataDirectory);
             var accounts = Own(new BusinessCentralAccountStore(bcOptions, bc));
             Logins = new AccountLoginService(accounts, HashPassword, VerifyPassword, _ => null);
             Permissions = Own(PermissionAuthority.BusinessCentral(new BusinessCentralPermissionStore(bcOptions, bc), options.Admins, Log, Log));
@@ -183,6 +186,14 @@ namespace GameServer
                         session.Send(PacketType.GOAP_DASHBOARD, bytes);
                 }
             }
+        }
+
+        /// <summary>Runs a query on the simulation thread, inside its next tick.</summary>
+        internal Task<T> OnWorld<T>(Func<AgentWorld, T> query)
+        {
+            var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+            Host.Post(w => { try { done.SetResult(query(w)); } catch (Exception e) { done.SetException(e); } });
+            return done.Task;
         }
 
         internal byte[] TimeBytes() { lock (Clock) return Clock.ToBytes(); }
