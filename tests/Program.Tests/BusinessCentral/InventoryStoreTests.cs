@@ -135,18 +135,8 @@ namespace Program.Tests.BusinessCentral
             Assert.Equal("insufficient_items", (await resources.TransferAsync(Gift(2), None)).ReasonCode);
         }
 
-        const string Supply = @"{""Version"":""v1"",""InventoryCapacity"":2,""MovementSpeed"":2,
- ""Facts"":[{""Id"":""location"",""Kind"":""Count"",""Minimum"":0,""Maximum"":1},{""Id"":""food"",""Kind"":""Count"",""Minimum"":0,""Maximum"":2},
-  {""Id"":""fed"",""Kind"":""Flag"",""Minimum"":0,""Maximum"":1},{""Id"":""source_well"",""Kind"":""Count"",""Minimum"":0,""Maximum"":5}],
- ""Actions"":[
-  {""Id"":""go_well"",""ExecutorKey"":""Move"",""TargetId"":""well"",""Amount"":0,""Cost"":1,""Preconditions"":[],""Effects"":[{""FactId"":""location"",""Kind"":""Set"",""Value"":1}]},
-  {""Id"":""pick"",""ExecutorKey"":""Pickup"",""TargetId"":""well"",""Amount"":1,""Cost"":1,
-   ""Preconditions"":[{""FactId"":""location"",""Comparison"":""Equal"",""Value"":1},{""FactId"":""source_well"",""Comparison"":""AtLeast"",""Value"":1}],
-   ""Effects"":[{""FactId"":""food"",""Kind"":""Add"",""Value"":1},{""FactId"":""source_well"",""Kind"":""Add"",""Value"":-1}]},
-  {""Id"":""eat"",""ExecutorKey"":""Consume"",""TargetId"":"""",""Amount"":1,""Cost"":1,""Preconditions"":[{""FactId"":""food"",""Comparison"":""AtLeast"",""Value"":1}],
-   ""Effects"":[{""FactId"":""food"",""Kind"":""Add"",""Value"":-1},{""FactId"":""fed"",""Kind"":""Set"",""Value"":1}]}],
- ""Sites"":[{""TargetId"":""well"",""QuantityFactId"":""source_well"",""LocationIndex"":1,""PositionX"":3,""PositionZ"":4.5,""InitialAmount"":2}],
- ""Goal"":{""Id"":""fed"",""Conditions"":[{""FactId"":""fed"",""Comparison"":""Equal"",""Value"":1}]}}";
+        // The supply test definition with the well half a metre further out.
+        static readonly string Supply = Program.Tests.Goap.Authority.SupplyTests.Json.Replace(@"""PositionZ"":4,", @"""PositionZ"":4.5,");
 
         sealed class NoWait : IMovementDelay
         {

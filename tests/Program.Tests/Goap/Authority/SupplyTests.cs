@@ -11,7 +11,7 @@ namespace Program.Tests.Goap.Authority
 {
     public class SupplyTests
     {
-        const string Json = @"{""Version"":""v1"",""InventoryCapacity"":2,""MovementSpeed"":2,
+        internal const string Json = @"{""Version"":""v1"",""InventoryCapacity"":2,""MovementSpeed"":2,
  ""Facts"":[{""Id"":""location"",""Kind"":""Count"",""Minimum"":0,""Maximum"":1},{""Id"":""food"",""Kind"":""Count"",""Minimum"":0,""Maximum"":2},
   {""Id"":""fed"",""Kind"":""Flag"",""Minimum"":0,""Maximum"":1},{""Id"":""source_well"",""Kind"":""Count"",""Minimum"":0,""Maximum"":5}],
  ""Actions"":[
