@@ -53,7 +53,8 @@ namespace GameServer
         /// <summary>The answer goes out on the request's own kind (64 from the crafting panel, 60 from older senders).</summary>
         async Task CraftAsync(PacketType kind, PlayerCraftRequest request)
         {
-            var answer = new PlayerCraftCatalog { Action = request.Action, Context = request.Context, SiteId = request.SiteId, Reason = "ok" };
+            // Starts may also come as v2 intents (56), bound to the definitions' hash.
+            var answer = new PlayerCraftCatalog { Action = request.Action, Context = request.Context, SiteId = request.SiteId, Reason = "ok", CraftV2Available = true, DefinitionHash = server.DefinitionHash };
             bool inventory = request.Context == PlayerCraftContext.Inventory;
             var (pack, held) = await CountsAsync().ConfigureAwait(false);
             answer.InventoryKnown = pack != null;
@@ -63,7 +64,7 @@ namespace GameServer
                 var (worksite, recipes) = await server.OnWorld(w =>
                 {
                     if (inventory) return ("", w.CaptureInventoryCrafting().Recipes());
-                    var site = w.PlayerCraftSitesNear(account, here, CraftReach, true).FirstOrDefault(s => s.SiteId == request.SiteId);
+                    var site = w.PlayerCraftSitesNear(Owner, here, CraftReach, true).FirstOrDefault(s => s.SiteId == request.SiteId);
                     return (site.WorksiteId, site.Recipes);
                 }).ConfigureAwait(false);
                 answer.WorksiteId = worksite ?? "";
@@ -101,8 +102,8 @@ namespace GameServer
             var here = Here;
             var (plan, error) = await server.OnWorld(w =>
             {
-                bool ok = inventory ? w.PlanPlayerInventoryCraft(account, request.Recipe, request.Cycles, out var p, out var e)
-                    : w.PlanPlayerCraft(account, here, CraftReach, request.Recipe, request.Cycles, out p, out e, request.SiteId);
+                bool ok = inventory ? w.PlanPlayerInventoryCraft(Owner, request.Recipe, request.Cycles, out var p, out var e)
+                    : w.PlanPlayerCraft(Owner, here, CraftReach, request.Recipe, request.Cycles, out p, out e, request.SiteId);
                 return (ok ? p : null, e);
             }).ConfigureAwait(false);
             if (plan == null) return error;
@@ -177,25 +178,26 @@ namespace GameServer
             Send(PacketType.BUILDING_RESPONSE, result);
         }
 
+        /// <summary>
+        /// Proposals, extensions and components become player sites of 008's AgentWorld (a component's worksite is a construction
+        /// module); materials go to the site, cancel and dismantle take it away with what was delivered; access grants the stand-in keeps.
+        /// </summary>
         async Task<string> BuildingReasonAsync(BuildingClientRequest request)
         {
             var at = new Vec3 { X = request.X, Y = request.Y, Z = request.Z };
             switch (request.Action)
             {
-                case BuildingClientAction.ProposeBuilding:
-                    return await server.OnWorld(w => w.PlacePlayerSite(account, request.Worksite, at, (float)request.Yaw, out _, out var error) ? "ok" : error).ConfigureAwait(false);
+                case BuildingClientAction.ProposeBuilding or BuildingClientAction.PlaceComponent:
+                    return await PlaceSiteAsync(request.Worksite, at, (float)request.Yaw).ConfigureAwait(false);
+                case BuildingClientAction.ProposeExtension:
+                    return await OwnsBuildingAsync(request.Building).ConfigureAwait(false) ? await PlaceSiteAsync(request.Worksite, at, (float)request.Yaw).ConfigureAwait(false) : "not_owner";
                 case BuildingClientAction.ContributeMaterials:
-                    // What the site still needs and the backpack holds is taken from the backpack and delivered.
-                    var needs = await server.OnWorld(w => w.PlayerSiteNeeds(request.Site)).ConfigureAwait(false);
-                    var (pack, _) = await CountsAsync().ConfigureAwait(false);
-                    if (pack == null) return "authority_unavailable";
-                    var give = needs.Select(n => (n.Key, Amount: Math.Min(n.Value, Count(pack, n.Key)))).Where(n => n.Amount > 0)
-                        .ToDictionary(n => n.Key, n => n.Amount, StringComparer.OrdinalIgnoreCase);
-                    if (give.Count == 0) return needs.Count == 0 ? "unknown_site" : "missing_materials";
-                    var consumed = await server.Resources.ConsumeAsync(new ItemConsumeRequest { ContainerId = character, CommandId = request.Id, Items = give }, CancellationToken.None).ConfigureAwait(false);
-                    if (!consumed.Succeeded) return consumed.ReasonCode is { Length: > 0 } r ? r : "missing_materials";
-                    return await server.OnWorld(w => w.DeliverToPlayerSite(request.Site, consumed.Consumed, out _) ? "ok" : "unknown_site").ConfigureAwait(false);
-                default: return "unsupported_action";
+                    var (_, _, _, refusal) = await DeliverAsync(request.Site, request.Id).ConfigureAwait(false);
+                    return refusal.Length == 0 ? "ok" : refusal;
+                case BuildingClientAction.CancelWithRefund or BuildingClientAction.DismantleForMaterials:
+                    return await RemoveSiteAsync(request.Site, true).ConfigureAwait(false);
+                default:
+                    return await ChangeAccessAsync(request).ConfigureAwait(false);
             }
         }
 

@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using forever.Goap.Agents;
 using forever.Goap.Authority;
 using forever.Networking.Assets;
+using forever.Networking.Equipment;
 using forever.Networking.Inventory;
 using forever.Networking.NetworkPacket;
 using forever.Networking.Serializers;
@@ -41,17 +42,20 @@ namespace GameServer
             foreach (var chunk in ItemAssetMetadataProtocol.EncodeAssets(Guid.NewGuid(), ItemModels.Value)) Send(PacketType.ITEM_ASSET_METADATA, chunk);
         }
 
-        /// <summary>The placeable prefabs: the construction catalog's module visuals and the crafted placements' models.</summary>
+        /// <summary>The placeable prefabs: the construction catalog's module visuals, the designer models the item metadata names, the storage chest and the crafted placements' models.</summary>
         void SendBuildables(byte[] data)
         {
             var id = Guid.NewGuid();
             if (!BuildableAssetsProtocol.ValidRequest(data)) { Send(PacketType.BUILDABLE_ASSETS, BuildableAssetsProtocol.EncodeError(id, "malformed")); return; }
-            var prefabs = new List<string>();
-            var file = Path.Combine(server.DataDirectory, ConstructionModuleCatalog.SourceFile);
-            if (File.Exists(file))
-                prefabs.AddRange(ConstructionModuleCatalog.FromSource(File.ReadAllText(file)).Modules.Values.Select(m => m.Visual?.Prefab).Where(p => !string.IsNullOrEmpty(p)));
-            prefabs.AddRange(CraftedPlacement.ItemByAsset.Keys.Select(k => ItemAssetMetadataProtocol.PrefabRoot + k + ".prefab"));
-            foreach (var chunk in BuildableAssetsProtocol.EncodeAssets(id, Set(prefabs.Distinct(StringComparer.OrdinalIgnoreCase), true))) Send(PacketType.BUILDABLE_ASSETS, chunk);
+            foreach (var chunk in BuildableAssetsProtocol.EncodeAssets(id, Set(BuildableAssets().OrderBy(p => p, StringComparer.Ordinal), true))) Send(PacketType.BUILDABLE_ASSETS, chunk);
+        }
+
+        HashSet<string> BuildableAssets()
+        {
+            var prefabs = new HashSet<string>(ItemAssetMetadataProtocol.ModelAssetNames, StringComparer.OrdinalIgnoreCase);
+            if (server.Modules != null) prefabs.UnionWith(server.Modules.Modules.Values.Select(m => m.Visual?.Prefab).Where(p => !string.IsNullOrEmpty(p)));
+            prefabs.UnionWith(CraftedPlacement.ItemByAsset.Keys.Append(EquipmentCatalog.ChestAssetKey).Select(k => ItemAssetMetadataProtocol.PrefabRoot + k + ".prefab"));
+            return prefabs;
         }
 
         /// <summary>A container's rows: the character's own id is its backpack, any other id is read as a chest.</summary>

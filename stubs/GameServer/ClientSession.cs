@@ -148,6 +148,7 @@ namespace GameServer
                             displayName = displayName, bodyAsset = appearance.Body, appearanceJson = JsonConvert.SerializeObject(appearance),
                         },
                     }));
+                    SendWorldState();
                     break;
                 case PacketType.CS_RP:
                     var point = server.SurfacePoint(random);
@@ -171,6 +172,17 @@ namespace GameServer
                 case PacketType.CRAFTING_RESPONSE or PacketType.CRAFT_BUILDING_RESPONSE: _ = CraftAsync(type, PlayerCraftRequest.Decode(data)); break;
                 case PacketType.BUILDING_RESPONSE: _ = BuildingAsync(BuildingClientRequest.Decode(data), data); break;
                 case (PacketType)77: AcknowledgeBuilding(data); break;
+                case PacketType.CS_RequestDestroyWorldEntity: _ = DestroyAsync(data.ToSString()); break;
+                case PacketType.CS_RequestSpawnObject: _ = SpawnObjectAsync(UnitySerializer.Deserialize<SpawnObjectData>(data)); break;
+                case PacketType.CS_RequestRandomSpawnObjectPosition: SendRandomObjectPosition(); break;
+                case PacketType.CS_Chunk: SendChunk(UnitySerializer.Deserialize<SVector3>(data)); break;
+                case PacketType.CS_PlantResource: Plant(data); break;
+                case PacketType.CS_RequestGmAddItemToInventoryMy: _ = GmAddItemAsync(UnitySerializer.Deserialize<forever.Networking.CrazyTypes.StringStringInt>(data)); break;
+                case PacketType.CS_PlaceBlueprint: _ = PlaceBlueprintAsync(data.ToSString()); break;
+                case PacketType.CS_DeliverToSite: _ = DeliverToSiteAsync(data.ToSString()); break;
+                case PacketType.CS_BuildingAccessQuery: _ = AccessPageAsync(data); break;
+                case PacketType.CraftClientIntent: _ = CraftIntentAsync(data); break;
+                case PacketType.CraftDeliveryAck: AcknowledgeCraft(data); break;
                 default: server.Log($"[UGS] session {SessionId}: {type} ({packet.PacketType}) is not served by the stand-in"); break;
             }
         }
@@ -215,7 +227,7 @@ namespace GameServer
             server.Settings.SendManifest(this);
         }
 
-        /// <summary>Equipment snapshots and hand moves through the Business Central resource store.</summary>
+        /// <summary>Equipment snapshots, moves, grants and ground items through the Business Central resource store.</summary>
         async Task EquipmentAsync(EquipmentRequest request)
         {
             if (request.Action == EquipmentKeys.Close) { chest = Guid.Empty; return; }
@@ -223,22 +235,22 @@ namespace GameServer
             try
             {
                 if (request.Action == EquipmentKeys.Open) chest = request.ChestId;
-                if (request.Action is EquipmentKeys.Equip or EquipmentKeys.Unequip)
+                if (request.Action is EquipmentKeys.Grant or EquipmentKeys.Spawn)
+                    response.Reason = await GrantAsync(request).ConfigureAwait(false);
+                if (request.Action is EquipmentKeys.Equip or EquipmentKeys.Unequip or EquipmentKeys.Transfer or EquipmentKeys.Drop or EquipmentKeys.Pickup
+                    || request.Action == EquipmentKeys.Spawn && response.Reason == "ok")
                 {
-                    var move = await server.Resources.MoveAsync(new InventoryMoveRequest
-                    {
-                        CommandId = request.Id, CharacterId = character, Action = request.Action, SourceRole = request.SourceContainer,
-                        TargetRole = request.TargetContainer, EntryNo = request.EntryNo, Quantity = request.Quantity, Slot = request.Slot,
-                        ExpectedItemKey = request.ItemKey ?? "", WorldSeed = server.Parameters.Seed,
-                    }, CancellationToken.None).ConfigureAwait(false);
-                    if (!move.Succeeded) response.Reason = move.ReasonCode is { Length: > 0 } reason ? reason : "refused";
+                    var (move, refusal) = await MoveOfAsync(request).ConfigureAwait(false);
+                    var moved = move == null ? null : await server.Resources.MoveAsync(move, CancellationToken.None).ConfigureAwait(false);
+                    response.Reason = moved == null ? refusal : moved.Succeeded ? "ok" : moved.ReasonCode is { Length: > 0 } reason ? reason : "refused";
+                    if (response.Reason == "ok") response.GroundId = await AfterMoveAsync(move).ConfigureAwait(false);
                 }
                 else if (request.Action == EquipmentKeys.Catalog)
                 {
                     foreach (var item in await server.Resources.ReadItemCatalogAsync(EquipmentKeys.MaxCatalogItems, CancellationToken.None).ConfigureAwait(false))
                         if (EquipmentKeys.IsItemKey(item.Key)) response.Catalog.Add(new EquipmentCatalogItem { ItemKey = item.Key, Category = item.Value ?? "" });
                 }
-                else if (request.Action is not (EquipmentKeys.Snapshot or EquipmentKeys.Open)) response.Reason = "unsupported_action";
+                else if (request.Action is not (EquipmentKeys.Snapshot or EquipmentKeys.Open or EquipmentKeys.Grant)) response.Reason = "unsupported_action";
                 if (response.Reason == "ok")
                 {
                     var snapshot = await server.Resources.ReadEquipmentAsync(character, chest, CancellationToken.None).ConfigureAwait(false);
@@ -256,7 +268,7 @@ namespace GameServer
                 response.Reason = "authority_unavailable";
             }
             response.Success = response.Reason == "ok";
-            if (!response.Success) { response.Containers.Clear(); response.Hands.Clear(); response.Catalog.Clear(); }
+            if (!response.Success) { response.Containers.Clear(); response.Hands.Clear(); response.Catalog.Clear(); response.GroundId = Guid.Empty; }
             Send(PacketType.EQUIPMENT_STATUS, response.Encode());
         }
 

@@ -5,6 +5,7 @@
 // runs each player's movement (PlayerMovement.cs), starts the asset host (AssetHost.cs) and answers
 // the rest plainly from the request (ClientSession.cs).
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -63,6 +64,12 @@ namespace GameServer
         internal AgentHost Host;
         internal List<BlueprintOption> Blueprints = new();
         internal readonly string DataDirectory;
+        /// <summary>The construction modules the catalog was loaded with (008's catalog binding for module sites).</summary>
+        internal readonly ConstructionModuleCatalog Modules;
+        /// <summary>008's hash of the loaded definitions: what a v2 craft intent must name.</summary>
+        internal readonly string DefinitionHash;
+        /// <summary>Objects placed in the world (designer assets, crafted placements, ground items) by id.</summary>
+        internal readonly ConcurrentDictionary<Guid, WorldObject> Objects = new();
         readonly BusinessCentralService bc = new();
         readonly BusinessCentralOptions bcOptions = BusinessCentralOptions.Load(Path.Combine(AppContext.BaseDirectory, "businesscentral.json"));
         readonly AgentCatalog catalog;
@@ -92,7 +99,10 @@ namespace GameServer
             PlayerSettingsJson = PlayerSettings();
             Movement = MovementSettingsCodec.Parse(PlayerSettingsJson);
             DataDirectory = options.Data ?? AgentCatalog.FindDefaultDirectory();
-            catalog = AgentCatalog.LoadDirectory(DataDirectory);
+            var definition = VersionedGoapDefinition.LoadDirectoryWithConstructionStability(DataDirectory);
+            catalog = definition.CreateCatalog();
+            Modules = definition.ConstructionModules;
+            DefinitionHash = definition.Hash;
             var accounts = Own(new BusinessCentralAccountStore(bcOptions, bc));
             Logins = new AccountLoginService(accounts, HashPassword, VerifyPassword, _ => null);
             Permissions = Own(PermissionAuthority.BusinessCentral(new BusinessCentralPermissionStore(bcOptions, bc), options.Admins, Log, Log));
@@ -198,13 +208,33 @@ namespace GameServer
 
         internal byte[] TimeBytes() { lock (Clock) return Clock.ToBytes(); }
 
+        /// <summary>The GOAP view with building rights on: player sites carry their building and owner ids, module sites the catalog they were placed under.</summary>
         internal byte[] ViewBytes()
         {
             var view = Host.LatestView;
-            var packet = new SettlementViewPacket { Blueprints = Blueprints };
-            if (view != null) { packet.Settlements = view.Settlements; packet.Buildings = view.Buildings; }
+            var packet = new SettlementViewPacket { Blueprints = Blueprints, BuildingRightsActive = true, ModuleCatalogId = Modules?.Id ?? "", ModuleCatalogHash = Modules?.Hash ?? "" };
+            if (Modules?.ToClientView() is { } modules) packet.ModuleCatalogs.Add(modules);
+            if (view != null)
+            {
+                packet.Settlements = view.Settlements;
+                packet.Buildings = view.Buildings.Select(b => new BuildingView
+                {
+                    Id = b.Id, SettlementId = b.SettlementId, WorksiteId = b.WorksiteId, Position = b.Position, Up = b.Up, Yaw = b.Yaw, Pitch = b.Pitch, Roll = b.Roll,
+                    Size = b.Size, ColorRgba = b.ColorRgba, Progress = b.Progress, Completed = b.Completed, Detail = b.Detail, OwnerPlayer = b.OwnerPlayer,
+                    BuildingId = b.OwnerPlayer.Length > 0 ? BuildingOf(b.Id) : b.BuildingId,
+                    OwnerId = b.OwnerPlayer.Length > 0 ? Owners.GetValueOrDefault(b.OwnerPlayer) : b.OwnerId,
+                    CatalogId = Modules != null && Modules.Modules.ContainsKey(b.WorksiteId) ? Modules.Id : b.CatalogId,
+                    CatalogHash = Modules != null && Modules.Modules.ContainsKey(b.WorksiteId) ? Modules.Hash : b.CatalogHash,
+                }).ToList();
+            }
             return packet.Serialize();
         }
+
+        /// <summary>The character id of each player that placed a site, by name.</summary>
+        internal readonly ConcurrentDictionary<string, Guid> Owners = new(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>A player site stands for one building: its id, derived from the site's.</summary>
+        internal static Guid BuildingOf(Guid site) => new(SHA256.HashData(site.ToByteArray().Concat(System.Text.Encoding.UTF8.GetBytes("forever.building")).ToArray()).AsSpan(0, 16));
 
         void Markers(List<GlobeMarker> markers)
         {
