@@ -1,7 +1,10 @@
 // Stand-in for the asset host beside the game server (the client's profile AssetUrl, local:
 // http://127.0.0.1:5080/a/b/): serves the release index (index.json, as VerifiedAssetBundleCache
 // reads it) and the bundles it lists, zips of blank placeholder assets (the Unity stand-in's
-// AssetBundle reads a zip), on loopback. Only the assets the client asks for: the body prefabs.
+// AssetBundle reads a zip), on loopback: the body prefabs and the animation mannequin (curatedb6), every
+// designer model the server names (the item models, their <key>_hand models, the placeable prefabs, the
+// chests designer_chest and "Apfelbox"), and the animation bundle animations_ual: its catalog
+// (AnimationPreviewCatalog's JSON) with the clips the client plays by name, and its controller.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,6 +14,9 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using forever.Goap.Authority;
+using forever.Networking.Assets;
+using forever.Networking.Equipment;
 using forever.RuntimeSupport;
 using Newtonsoft.Json.Linq;
 
@@ -20,12 +26,25 @@ namespace GameServer
     {
         readonly HttpListener listener = new();
         readonly Dictionary<string, byte[]> files = new();
+        const string AnimationFolder = "assets/thirdparty/quaternius/", AnimationController = AnimationFolder + "ual.controller";
+        /// <summary>The clips the client looks up by name: the idle of the previews and the torch arm pose.</summary>
+        static readonly string[] Clips = { "Idle_Loop", "Idle_Torch_Loop" };
 
         public AssetHost(int port, Action<string> log)
         {
-            var bodies = CharacterAppearanceCatalog.Options(CharacterBodyAssets.DefaultKey).Where(o => o.Field == "Body").SelectMany(o => o.Values);
             var index = new JArray();
-            Add(index, "curatedb6", bodies.Select(CharacterBodyAssets.AssetPath));
+            Add(index, "curatedb6", CharacterPreviewCatalog.AvailableBodies(_ => true).Select(CharacterBodyAssets.AssetPath));
+            var designer = EquipmentCatalog.All.Select(item => item.HandAssetKey).Concat(CraftedPlacement.ItemByAsset.Keys).Append(EquipmentCatalog.ChestAssetKey).Append("Apfelbox");
+            Add(index, "designer", ItemAssetMetadataProtocol.ModelAssetNames.Concat(designer.Select(key => ItemAssetMetadataProtocol.PrefabRoot + key + ".prefab")));
+            var catalog = new JObject
+            {
+                ["Libraries"] = new JArray(new JObject
+                {
+                    ["Key"] = "ual", ["Controller"] = AnimationController, ["Body"] = "ual_mannequin", ["Group"] = "",
+                    ["Clips"] = new JArray(Clips.Select(clip => new JObject { ["Name"] = clip, ["Length"] = 0f, ["Loop"] = clip.EndsWith("_Loop", StringComparison.Ordinal) })),
+                }),
+            };
+            Add(index, "animations_ual", new[] { AnimationController }, (AnimationFolder + "animationcatalog.json", catalog.ToString()));
             files["index.json"] = Encoding.UTF8.GetBytes(new JObject { ["bundles"] = index }.ToString());
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             listener.Start();
@@ -33,11 +52,16 @@ namespace GameServer
             log($"[Assets] serving {index.Count} bundle(s) on http://127.0.0.1:{port}/");
         }
 
-        void Add(JArray index, string name, IEnumerable<string> assets)
+        /// <summary>A bundle of blank assets, and text assets with their content.</summary>
+        void Add(JArray index, string name, IEnumerable<string> assets, params (string Path, string Text)[] texts)
         {
             using var data = new MemoryStream();
             using (var zip = new ZipArchive(data, ZipArchiveMode.Create))
-                foreach (var path in assets.Distinct()) zip.CreateEntry(path);
+            {
+                foreach (var path in assets.Distinct(StringComparer.OrdinalIgnoreCase)) zip.CreateEntry(path);
+                foreach (var (path, text) in texts)
+                    using (var writer = new StreamWriter(zip.CreateEntry(path).Open())) writer.Write(text);
+            }
             files[name] = data.ToArray();
             index.Add(new JObject { ["name"] = name, ["file"] = name, ["sha256"] = Convert.ToHexString(SHA256.HashData(files[name])) });
         }

@@ -15,6 +15,7 @@ using forever.Networking.Assets;
 using forever.Networking.Inventory;
 using forever.Networking.NetworkPacket;
 using forever.Networking.Serializers;
+using Newtonsoft.Json.Linq;
 
 namespace GameServer
 {
@@ -27,9 +28,20 @@ namespace GameServer
         {
             var set = new NetAssetDataSet();
             foreach (var name in prefabs)
-                set.Assets.Add(new NetAssetData { Id = AssetId(name).ToString("D"), Name = name, assetBundleName = "designer", isBuildable = buildable });
+                set.Assets.Add(new NetAssetData { Id = AssetId(name).ToString("D"), Name = name, assetBundleName = "designer", isBuildable = buildable, provenanceJson = Provenance(AssetId(name), name) });
             return set;
         }
+
+        /// <summary>
+        /// The one source of a model: the asset host's blank placeholder at the model's own path, cleared for
+        /// game use and runtime distribution (what AssetProvenanceDocument.RequireDistribution asks); no preview.
+        /// </summary>
+        static string Provenance(Guid id, string name)
+            => new JObject
+            {
+                ["assetId"] = id.ToString("D"),
+                ["sources"] = new JArray(new JObject { ["runtimePath"] = name, ["allowGameUse"] = true, ["allowRuntimeDistribution"] = true }),
+            }.ToString(Newtonsoft.Json.Formatting.None);
 
         /// <summary>A stable id per prefab path, so every session names a model alike.</summary>
         static Guid AssetId(string name)
