@@ -34,9 +34,10 @@ namespace UnityEngine
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>(bool includeInactive = false) where T : Object =>
             FindObjectsByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.None);
+        // A GameObject is found as itself, any other type among the components.
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
             GameObject.Scene.ToArray().Where(g => findObjectsInactive == FindObjectsInactive.Include || g.activeInHierarchy)
-                .SelectMany(g => g.Components.OfType<T>()).ToArray();
+                .SelectMany(g => g.Components.Cast<Object>().Prepend(g).OfType<T>()).ToArray();
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
@@ -252,7 +253,7 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
-        Vector3 LossyScale => parentTransform is null ? localScale : Vector3.Scale(parentTransform.LossyScale, localScale);
+        internal Vector3 LossyScale => parentTransform is null ? localScale : Vector3.Scale(parentTransform.LossyScale, localScale);
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
         public void SetParent(Transform newParent, bool worldPositionStays)
@@ -442,6 +443,7 @@ namespace UnityEngine
                 foreach (MonoBehaviour s in Scripts()) if (s.live && s.started && s.HasMessage("OnGUI")) { GUI.BeginOnGUI(e); s.Send("OnGUI"); }
             Event.current = null;
             for (Object[] batch; (batch = TakeDestroyed()).Length > 0;) foreach (Object o in batch) DestroyNow(o);
+            Profiling.Profiler.EndFrame();
             if (QuitRequested && !quitSent) { quitSent = true; foreach (MonoBehaviour s in Scripts()) s.Send("OnApplicationQuit"); }
         }
 

@@ -153,6 +153,8 @@ namespace UnityEngine
         List<int[]> subMeshes = new();
 
         public int vertexCount => vertexArray.Length;
+        internal Vector3[] VertexArray => vertexArray;
+        internal List<int[]> SubMeshes => subMeshes;
         public bool isReadable { get; private set; } = true;
         public Vector4[] tangents { get => (Vector4[])tangentArray.Clone(); set => tangentArray = (Vector4[])value.Clone(); }
         public Vector2[] uv2 { get => uvs[1]?.Select(v => new Vector2(v.x, v.y)).ToArray() ?? Array.Empty<Vector2>(); set => SetUVs(1, value); }

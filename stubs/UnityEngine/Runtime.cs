@@ -3,7 +3,8 @@
 // Unity.Jobs / Unity.Collections / Unity.Profiling. Resources reads the project's
 // playgrounds/unity/3D/Assets/Resources folder. A graphics device is reported unless the player runs with
 // -nographics, so rendering code takes its full path against the data-holding stand-ins. The player runs
-// in batch mode; its data paths lie under the temp folder.
+// in batch mode when started with -batchmode, as the engine; its data paths lie under the temp folder. While the
+// Profiler's binary log is on, each frame is written to its log file.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -50,7 +51,7 @@ namespace UnityEngine
         public static string version => Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? "0.1";
         public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer
             : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
-        public static bool isBatchMode => true;
+        public static bool isBatchMode => Environment.GetCommandLineArgs().Contains("-batchmode");
         public static bool isPlaying => true;
         public static bool isFocused => true;
         public static int targetFrameRate { get; set; } = -1;
@@ -289,11 +290,32 @@ namespace UnityEngine
 
 namespace UnityEngine.Profiling
 {
+    // While enabled with the binary log on, the log file (logFile, with ".raw" added unless it ends so, as in the
+    // engine) is written anew and holds one record per frame: the frame number and its unscaled time in seconds.
     public static class Profiler
     {
-        public static bool enabled { get; set; }
-        public static string logFile { get; set; } = "";
-        public static bool enableBinaryLog { get; set; }
+        static bool on, binaryLog;
+        static string file = "", openPath;
+        static BinaryWriter log;
+        public static bool enabled { get => on; set { on = value; OpenLog(); } }
+        public static string logFile { get => file; set { file = value ?? ""; OpenLog(); } }
+        public static bool enableBinaryLog { get => binaryLog; set { binaryLog = value; OpenLog(); } }
+        static void OpenLog()
+        {
+            string path = on && binaryLog && file.Length > 0 ? file.EndsWith(".raw", StringComparison.OrdinalIgnoreCase) ? file : file + ".raw" : null;
+            if (path == openPath) return;
+            log?.Dispose();
+            log = null;
+            openPath = path;
+            if (path != null) log = new BinaryWriter(new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete));
+        }
+        internal static void EndFrame()
+        {
+            if (log == null) return;
+            log.Write(Time.frameCount);
+            log.Write(Time.unscaledDeltaTime);
+            log.Flush();
+        }
         public static long GetMonoUsedSizeLong() => GC.GetTotalMemory(false);
         public static long GetTotalReservedMemoryLong() => GC.GetGCMemoryInfo().TotalCommittedBytes;
         public static void BeginSample(string name) { }
