@@ -59,17 +59,8 @@ namespace GameServer
             Send(PacketType.RESOURCE_DELTAS, VegetationDeltaCodec.Encode(server.Vegetation.Deltas.Now, true, deltas));
         }
 
-        /// <summary>What a source yields and which tools it takes: by layer and species, the tools as HarvestTools names them.</summary>
-        static HarvestSource HarvestOf(VegetationSpecies species) => new()
-        {
-            Species = species.Id,
-            Item = species.Layer == VegetationLayer.Trees ? "Wood" : species.Id switch
-            {
-                "branch" => "Branch", "mushroom" => "Mushroom", "apple" or "cherry" => "Apple",
-                "bush" or "grass" or "water_weed" => "PlantFiber", _ => "Stone",
-            },
-            Tools = HarvestTools.AcceptedFor(species.Layer.ToString(), species.Id),
-        };
+        /// <summary>What each species yields: 008's shipped resource rules.</summary>
+        static readonly ResourceCatalog HarvestRules = ResourceCatalog.LoadOrDefault(null);
 
         /// <summary>CS_RequestDestroyWorldEntity: a vegetation id is a harvest, goap:&lt;site&gt; a dismantle, any other id a placed object.</summary>
         async Task DestroyAsync(string id)
@@ -100,15 +91,17 @@ namespace GameServer
             if (!server.Vegetation.TryGetInstance(cell, layer, index, out var source)) { Reply(BuildRefusal + "Diese Ressource gibt es hier nicht."); return; }
             if (DistanceTo(source.Position) > CraftReach) { Reply(BuildRefusal + Describe("out_of_range")); return; }
             var species = server.Vegetation.Catalog[source.Species];
-            var yield = HarvestOf(species);
+            if (!HarvestRules.TryGet(species.Id, out var rule) || !rule.Harvestable) { Reply(BuildRefusal + Describe("not_harvestable")); return; }
+            var tools = HarvestTools.AcceptedFor(species.Layer.ToString(), species.Id);
             var (_, held) = await CountsAsync().ConfigureAwait(false);
             if (held == null) { Reply(HarvestRefusal + Describe("authority_unavailable")); return; }
-            if (yield.Tools.Count > 0 && !yield.Tools.Any(t => Count(held, t) > 0)) { Reply(HarvestRefusal + Describe("missing_tool") + " (" + string.Join(", ", yield.Tools) + ")"); return; }
+            if (tools.Count > 0 && !tools.Any(t => Count(held, t) > 0)) { Reply(HarvestRefusal + Describe("missing_tool") + " (" + string.Join(", ", tools) + ")"); return; }
             var result = await server.Resources.HarvestAsync(new ResourceHarvestRequest
             {
                 ContractVersion = 2, WorldSeed = server.Parameters.Seed, CellKey = cell.Id, Layer = (int)layer, InstanceIndex = index, Species = species.Id,
                 PositionX = source.Position.X, PositionY = source.Position.Y, PositionZ = source.Position.Z, ContainerId = character, ActorId = character,
-                ItemName = yield.Item, Quantity = yield.Quantity, InteractionId = "harvest", RecipeId = "harvest." + species.Id,
+                ItemName = rule.ItemName, ItemCategory = rule.ItemCategory, ItemSubcategory = rule.ItemSubcategory, Quantity = rule.Quantity,
+                InteractionId = "harvest", RecipeId = "harvest." + species.Id,
             }, CancellationToken.None).ConfigureAwait(false);
             if (!result.Succeeded) { Reply(HarvestRefusal + Describe(result.ReasonCode)); return; }
             var delta = new VegetationDelta
@@ -488,6 +481,7 @@ namespace GameServer
             "unknown_site" => "Diese Baustelle gibt es nicht.",
             "insufficient_items" or "missing_materials" => "Das hast du nicht im Inventar.",
             "source_depleted" => "Hier ist nichts mehr zu holen.",
+            "not_harvestable" => "Das lässt sich nicht ernten.",
             "authority_unavailable" => "Das Inventar ist gerade nicht erreichbar.",
             _ => reason,
         };
