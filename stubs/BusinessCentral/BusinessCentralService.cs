@@ -58,6 +58,15 @@ namespace BusinessCentral
             lock (tables) foreach (object row in rows) Insert(set, (JObject)Json(JsonConvert.SerializeObject(row)));
         }
 
+        /// <summary>Puts the rows of each &lt;set&gt;.json in a folder (a JSON array) into that set, as an operator would.</summary>
+        public BusinessCentralService SeedFolder(string folder)
+        {
+            lock (tables)
+                foreach (string file in Directory.GetFiles(folder, "*.json"))
+                    foreach (JObject row in (JArray)Json(File.ReadAllText(file))) Insert(Path.GetFileNameWithoutExtension(file), row);
+            return this;
+        }
+
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
             string text = request.Content == null ? "" : await request.Content.ReadAsStringAsync(ct).ConfigureAwait(false);

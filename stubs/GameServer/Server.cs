@@ -63,7 +63,7 @@ namespace GameServer
         internal AgentHost Host;
         internal List<BlueprintOption> Blueprints = new();
         internal readonly string DataDirectory;
-        readonly BusinessCentralService bc = new();
+        readonly BusinessCentralService bc = new BusinessCentralService().SeedFolder(Path.Combine(AppContext.BaseDirectory, "BusinessCentralData"));
         readonly BusinessCentralOptions bcOptions = BusinessCentralOptions.Load(Path.Combine(AppContext.BaseDirectory, "businesscentral.json"));
         readonly AgentCatalog catalog;
         readonly List<IDisposable> owned = new();
@@ -158,17 +158,25 @@ namespace GameServer
             foreach (var session in Sessions().Where(s => s.Authenticated)) session.Send(type, data);
         }
 
-        /// <summary>Advances the clock, pumps the globe and feedback replies, and pushes time and GOAP views when they change.</summary>
+        /// <summary>
+        /// Advances the clock, hands the players' positions to the world, pumps the globe and feedback replies, pushes time and
+        /// GOAP views when they change and the server's performance each second.
+        /// </summary>
         void Pump()
         {
             var watch = System.Diagnostics.Stopwatch.StartNew();
-            double last = 0, lastTime = 0;
+            double last = 0, lastTime = 0, lastPerf = 0;
             object view = null, dashboard = null;
+            var perf = new ClientSession.PerfMeter(this);
             while (!stop.Token.WaitHandle.WaitOne(100))
             {
                 double now = watch.Elapsed.TotalSeconds;
                 lock (Clock) Clock.Advance(now - last);
                 last = now;
+                var players = new Dictionary<string, Vec3>();
+                foreach (var session in Sessions().Where(s => s.Authenticated))
+                    if (session.Position is { } position) players[session.Account ?? ""] = position;
+                Host.Post(w => w.SetPlayerPositions(players));
                 Globe.Pump(peer => Permissions.Has(peer.Account, ForeverPermissions.WorldGeo),
                     () => new GlobeTerrainSource(Terrain, false, GlobeRaster), Markers);
                 Feedback.Pump();
@@ -177,6 +185,14 @@ namespace GameServer
                 {
                     view = Host.LatestView;
                     Broadcast(PacketType.SETTLEMENT_VIEW_RESPONSE, ViewBytes());
+                    var inspect = ClientSession.Inspect((AgentWorldView)view);
+                    foreach (var session in Sessions().Where(s => s.Authenticated)) session.SendInspect(inspect);
+                }
+                if (now - lastPerf >= 1)
+                {
+                    lastPerf = now;
+                    var (status, details) = perf.Sample(now);
+                    foreach (var session in Sessions().Where(s => s.Authenticated)) session.SendPerf(status, details);
                 }
                 if (Host.LatestDashboard != null && !ReferenceEquals(dashboard, Host.LatestDashboard))
                 {
@@ -210,6 +226,8 @@ namespace GameServer
         {
             foreach (var s in Host.LatestView?.Settlements ?? new List<SettlementView>())
                 markers.Add(new GlobeMarker { Name = s.Name, X = s.Center.X, Y = s.Center.Y, Z = s.Center.Z, Settlement = true });
+            foreach (var session in Sessions().Where(s => s.Authenticated))
+                if (session.Position is { } p) markers.Add(new GlobeMarker { Name = session.DisplayName, X = p.X, Y = p.Y, Z = p.Z });
         }
 
         /// <summary>512 x 256 RGB, longitude across and latitude up: sea blue, land green to brown to white with height.</summary>
