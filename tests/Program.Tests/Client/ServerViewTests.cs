@@ -1,0 +1,98 @@
+using System;
+using System.Diagnostics;
+using System.Globalization;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using GameServer;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests.Client
+{
+    // The client's own classes logged in at the game server stand-in as an admin, its player spawned:
+    // the views the server pushes (performance, GOAP inspect and dashboard, globe) and the settings it holds.
+    public sealed class ServerViewSession : IDisposable
+    {
+        public readonly Server Server = new(new ServerOptions { Port = 0, Bind = "127.0.0.1", Seed = 3, AssetsPort = 0, Admins = new[] { "viewer" }, Log = _ => { } });
+
+        public ServerViewSession()
+        {
+            Server.Start();
+            GameClient.Initialize();
+            Assert.True(GameClient.Connect(new IPEndPoint(IPAddress.Loopback, Server.Port), 0, false));
+            GameClient.Login("viewer", "geheim-Passwort1", false);
+            Until(() => ClientPermissions.Has("ui.perf.server"), 20);
+            GameClient.RequestSpawnPlayer();
+        }
+
+        public static void Until(Func<bool> done, double seconds = 30)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!done())
+            {
+                Assert.True(watch.Elapsed.TotalSeconds < seconds, "timed out");
+                GoapClientView.ProcessQueues();
+                Thread.Sleep(20);
+            }
+        }
+
+        public void Dispose()
+        {
+            GameClient.Disconnect();
+            GameClient.ResetSession();
+            GoapClientView.ResetSession();
+            ClientStateSync.Reset();
+            ClientPermissions.Clear();
+            UnitySceneManager.ProcessPendingStates();
+            foreach (var t in UnityEngine.Object.FindObjectsOfType<Transform>(true)) if (t.parent == null) UnityEngine.Object.Destroy(t.gameObject);
+            FrameLoop.Step(1f / 60f);
+            Server.Dispose();
+        }
+    }
+
+    [Collection(ClientStartCollection.Name)]
+    public class ServerViewTests : IClassFixture<ServerViewSession>
+    {
+        [Fact]
+        public void AdminReadsTheServersPerformance()
+        {
+            ServerViewSession.Until(() => ServerPerfPanel.Status.ContainsKey("processes") && ServerPerfPanel.Status.ContainsKey("ms.world"));
+            var status = ServerPerfPanel.Status;
+            Assert.Equal("1", status["players"]);
+            Assert.Equal(1, double.Parse(status["simSpeed"], CultureInfo.InvariantCulture), 2);
+            Assert.True(double.Parse(status["tickMs"], CultureInfo.InvariantCulture) >= 0);
+            Assert.StartsWith(Process.GetCurrentProcess().ProcessName + ",", status["processes"]);
+        }
+
+        [Fact]
+        public void InspectDescribesTheWorldsResidents()
+        {
+            ServerViewSession.Until(() => GoapClientView.Inspect?.Residents.Count > 0 && GoapClientView.Dashboard?.Agents.Count > 0);
+            var dashboard = GoapClientView.Dashboard;
+            var agent = dashboard.Agents[0];
+            var resident = GoapClientView.Inspect.Residents.First(r => r.Name == agent.Name && r.Settlement == agent.Settlement);
+            Assert.Equal(agent.JobId, resident.JobId);
+            Assert.Contains(GoapClientView.Inspect.Buildings, b => b.Settlement == agent.Settlement);
+        }
+
+        [Fact]
+        public void ResidentTiersSeeThePlayer()
+        {
+            // Without a player every resident is simulated abstractly; the spawned player brings the settlements near it to full or reduced detail.
+            ServerViewSession.Until(() => GoapClientView.Dashboard is { } d && d.HostMetrics.TryGetValue("residents_tier_full", out var full)
+                && d.HostMetrics.TryGetValue("residents_tier_reduced", out var reduced) && full + reduced > 0);
+        }
+
+        [Fact]
+        public void SettingSavesGoThroughAndComeBackFromTheServer()
+        {
+            ServerViewSession.Until(() => UserSettings.Synchronized);
+            Assert.True(UserSettings.Set("ui", "allowBots", "false", out string error), error);
+            // A fresh manifest from the authority lists the stored document; a lost save would bring back the old one.
+            UserSettings.RefreshDefaults();
+            ServerViewSession.Until(() => !UserSettings.DefaultsRequestPending && UserSettings.Synchronized);
+            Assert.Equal("false", UserSettings.Get("ui", "allowBots"));
+        }
+    }
+}
