@@ -62,6 +62,7 @@ public static class MovementSettingsCodec
             AirAcceleration = Number(root, "Controller", "AirAccelerationSpeed"),
             AirDrag = Number(root, "Controller", "Drag"),
             JumpSpeed = Number(root, "Controller", "JumpUpSpeed"),
+            CrouchSpeedFactor = (float)Number(root, "Controller", "CrouchedSpeedFactor", positive: true),
             Gravity = Number(root, "Planet", "GravityStrength", positive: true),
             BodyRadius = Number(root, "Motor", "CapsuleRadius", positive: true),
             StandHeight = Number(root, "Motor", "CapsuleHeight", positive: true),

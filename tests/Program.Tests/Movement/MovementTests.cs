@@ -307,7 +307,7 @@ namespace Program.Tests.Movement
         }
 
         const string Settings = @"{""Planet"":{""GravityStrength"":20},
- ""Controller"":{""MaxStableMoveSpeed"":8,""StableMovementSharpness"":12,""MaxAirMoveSpeed"":9,""AirAccelerationSpeed"":5,""Drag"":0.1,""JumpUpSpeed"":7,
+ ""Controller"":{""MaxStableMoveSpeed"":8,""StableMovementSharpness"":12,""MaxAirMoveSpeed"":9,""AirAccelerationSpeed"":5,""Drag"":0.1,""JumpUpSpeed"":7,""CrouchedSpeedFactor"":0.6,
   ""RollSpeed"":6,""RollDuration"":0.5,""RollCooldown"":2,""RollRecoveryDuration"":0.3,""ProneSpeedFactor"":0.2,""SwimSpeed"":3,""SwimSharpness"":2,""JumpGravityFactor"":1.5},
  ""Motor"":{""CapsuleRadius"":0.4,""CapsuleHeight"":1.8,""MaxStepHeight"":0.3,""MaxStableSlopeAngle"":45}}";
 
@@ -320,6 +320,7 @@ namespace Program.Tests.Movement
             Assert.Equal(1.8, settings.StandHeight);
             Assert.Equal(6f, settings.RollSpeed);
             Assert.Equal(1.5f, settings.JumpGravityFactor);
+            Assert.Equal(0.6f, settings.CrouchSpeedFactor);
             Assert.Throws<KeyNotFoundException>(() => MovementSettingsCodec.Parse(Settings.Replace(@"""SwimSharpness"":2,", "")));
         }
 
