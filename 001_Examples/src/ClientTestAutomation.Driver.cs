@@ -40,10 +40,11 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
         autoBots = Arg("-autoBots");
         string script = Arg("-autoCommands");
         if (script != null) autoCommands = File.ReadAllLines(script).Where(line => line.Trim().Length > 0).ToArray();
+        // Hooked before the profile is parsed, so an invalid -botProfile counts as an error.
+        Application.logMessageReceivedThreaded += OnLogMessage;
         botProfile = ClientBotDriver.ProfileFromArguments();
         botPlaySeconds = ArgFloat("-botPlaySeconds");
         botStopFile = Arg("-botStopFile");
-        Application.logMessageReceivedThreaded += OnLogMessage;
         NetEntityUpdateHandler.DiagnosticSample += OnNpcSample;
         Debug.Log(Tag + "started player=" + playerName + ";bot=" + (botProfile ?? "-"));
     }
