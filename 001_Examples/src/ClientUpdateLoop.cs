@@ -67,6 +67,7 @@ public class ClientUpdateLoop : MonoBehaviour
             case ForeverGameState.Loading:
                 break;
             case ForeverGameState.Play:
+                MapManager.UpdateSimulationClock();
                 {
                     // Each stage is timed on its own. The braces let every block declare its own
                     // t.

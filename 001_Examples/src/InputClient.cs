@@ -373,6 +373,8 @@ public class InputClient : MonoBehaviour
         Character.CameraFollowPoint.localPosition = Vector3.up * (characterCapsule.center.y + characterCapsule.height * 0.5f - MinSpeedFactor);
 
         HandleCameraInput();
+        // The sky's fog and liquid medium are centred on the rendered character.
+        if (MapManager.Sky != null) MapManager.Sky.SetMediumFocus(Character.Motor.Transform.position);
     }
 
     private void MeasureRenderSmoothness()

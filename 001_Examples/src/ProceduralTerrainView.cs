@@ -5,7 +5,8 @@ namespace forever.Terrain.Unity
 {
     /// <summary>
     /// The streamed view of a managed planet: LOD ground, water and lava spheres, ground colliders
-    /// with vegetation capsules, and instanced vegetation, all around the camera.
+    /// with vegetation capsules, instanced vegetation and weather particles, all around the camera; it
+    /// hands the weather, the horizon and the camera's liquid depth to the sky.
     /// </summary>
     public sealed class ProceduralTerrainView : MonoBehaviour
     {
@@ -16,6 +17,8 @@ namespace forever.Terrain.Unity
 
         PlanetTerrain terrain;
         WindField wind;
+        WeatherModel weather;
+        double underwater;
         readonly float[] ranges = new float[5];
         float nextVisibility;
 
@@ -25,6 +28,7 @@ namespace forever.Terrain.Unity
         public TerrainColliderSet Colliders { get; private set; }
         public VegetationScatter Vegetation { get; private set; }
         public VegetationRenderer VegetationView { get; private set; }
+        public WeatherEffects Weather { get; private set; }
         /// <summary>Times ground had to be built at once because the streamer had not loaded it yet.</summary>
         public int GroundFallbacks { get; private set; }
 
@@ -38,6 +42,8 @@ namespace forever.Terrain.Unity
             Lava = new WaterLodRenderer(planet, transform, true);
             Colliders = new TerrainColliderSet(planet, transform, null, 0, Vegetation);
             VegetationView = new VegetationRenderer(Vegetation);
+            weather = new WeatherModel(planet);
+            Weather = WeatherEffects.Create(transform);
             ApplyDistances();
             UserSettings.Changed += ApplyDistances;
         }
@@ -76,10 +82,27 @@ namespace forever.Terrain.Unity
             Colliders.RequireAround(GetInstanceID(), viewer, ColliderRadius, now);
             Colliders.Update(now, budget);
             VegetationView.Update(viewer, now);
+            // The camera's depth in the rendered liquid tints the sky and stops the weather particles.
+            var sky = MapManager.Sky;
+            Vec3d world = FloatingOrigin.ToWorld(viewer);
+            double depth = StandingWater.RenderedLiquidSubmersion(terrain, world, sample, seconds, out LiquidKind kind, out bool fresh);
+            underwater = WaterSurface.CameraImmersionDepth(depth, 0, underwater > 0);
+            Weather.SetSuppressed(underwater > 0);
+            if (sky != null) sky.SetUnderwater(underwater, fresh, kind == LiquidKind.Lava);
             if (now >= nextVisibility)
             {
                 nextVisibility = now + VisibilityInterval;
                 GoapClientView.UpdateVisibility(viewer, UserSettings.GraphicsDistance("objectDistance"));
+                // The weather at the viewer drives the particles and the sky; the horizon fog follows
+                // it and ends inside the nearer of the terrain's horizon and the camera's far plane.
+                if (clock != null)
+                {
+                    WeatherSample here = weather.Sample(world, clock);
+                    Weather.SetWeather(here);
+                    Weather.SetEnvironment(terrain, world);
+                    float horizon = TerrainLodRenderer.ViewDistance(terrain, viewer);
+                    if (sky != null) { sky.SetWeather(here); sky.SetHorizon(camera != null ? Mathf.Min(horizon, camera.farClipPlane) : horizon); }
+                }
             }
         }
 

@@ -1,8 +1,9 @@
 // Stand-in for the Unity player that runs the client: builds the start scene (the client object with
-// ClientUpdateLoop and its PlayerStateData, the automation object, the two teleport zones MapManager
-// finds), builds the scenes UnitySceneManager loads by name, runs the [RuntimeInitializeOnLoadMethod]
-// methods and steps 60 Hz frames, paced in real time (or as fast as possible with -fastFrames), until
-// Application.Quit. The client reads the command line itself (Environment.GetCommandLineArgs).
+// ClientUpdateLoop and its PlayerStateData, the automation object, the ThreadedDataRequester, the two
+// teleport zones MapManager finds), builds the scenes UnitySceneManager loads by name, runs the
+// [RuntimeInitializeOnLoadMethod] methods and steps 60 Hz frames, paced in real time (or as fast as
+// possible with -fastFrames), until Application.Quit. The client reads the command line itself
+// (Environment.GetCommandLineArgs).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -47,7 +48,7 @@ namespace UnityPlayer
                 });
             },
             ["Loading"] = () => Script<Loading>("Loading", s => s.slider = Widget<Slider>("Slider", Canvas())),
-            ["Play"] = () => Script<SimpleChatHandler>("Chat", null),
+            ["Play"] = () => { Script<SimpleChatHandler>("Chat", null); Script<UnityMouseCapture>("MouseCapture", null); },
         };
 
         static int Main(string[] args)
@@ -81,6 +82,7 @@ namespace UnityPlayer
             new GameObject("CubeTPSphereToFloor").AddComponent<Teleporter>();
             new GameObject("CubeTPFloorToSphere").AddComponent<Teleporter>();
             Script<ClientTestAutomation>("ClientTestAutomation", null);
+            Script<ThreadedDataRequester>("ThreadedDataRequester", null);
             Script<ClientUpdateLoop>("Client", s => s.LocalPlayer = ScriptableObject.CreateInstance<PlayerStateData>());
         }
 

@@ -57,6 +57,12 @@ namespace Program.Tests.Client
                 }
                 Assert.Equal(ForeverGameState.Play, UnitySceneManager.GameState);
                 Assert.Equal(0, input.Snaps);
+
+                // The terrain view hands the clock's weather to the particles and the sky, with the horizon fog on.
+                for (int i = 0; i < 120; i++) { MapManager.Clock.WeatherOverride = forever.Terrain.WeatherKind.Rain; FrameLoop.Step(UnityPlayer.Player.FrameSeconds); }
+                Assert.True(MapManager.Sky.HorizonFog);
+                Assert.InRange(MapManager.ProceduralView.Weather.RainIntensity, 0.1f, 0.5f);
+                Assert.InRange(MapManager.Sky.Cloudiness, 0.1f, 0.9f);
             }
             finally
             {
