@@ -57,6 +57,14 @@ namespace Program.Tests.Client
                 }
                 Assert.Equal(ForeverGameState.Play, UnitySceneManager.GameState);
                 Assert.Equal(0, input.Snaps);
+
+                // The item models' metadata, each model with its provenance as the model info reads it.
+                while (!AssetPreviewResolver.ItemIconSource("Campfire").Contains("sourceCount=1", StringComparison.Ordinal))
+                {
+                    Assert.True(watch.Elapsed.TotalSeconds < 40, AssetPreviewResolver.ItemIconSource("Campfire"));
+                    FrameLoop.Step(UnityPlayer.Player.FrameSeconds);
+                    Thread.Sleep(1);
+                }
             }
             finally
             {
