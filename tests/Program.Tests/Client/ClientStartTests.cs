@@ -34,7 +34,8 @@ namespace Program.Tests.Client
                 UnityPlayer.Player.Start();
                 var watch = Stopwatch.StartNew();
                 bool loginSent = false;
-                while (MapManager.WorldParameters == null)
+                // A warm server can answer the login before the client leaves its login state.
+                while (MapManager.WorldParameters == null || UnitySceneManager.GameState == ForeverGameState.Login)
                 {
                     Assert.True(watch.Elapsed.TotalSeconds < 20, "no world in state " + UnitySceneManager.GameState + "; login " + ForeverLogin.LastFailure);
                     FrameLoop.Step(UnityPlayer.Player.FrameSeconds);

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading;
 using GameServer;
 using UnityEngine;
@@ -22,7 +23,8 @@ namespace Program.Tests.Client
             GameClient.Initialize();
             Assert.True(GameClient.Connect(new IPEndPoint(IPAddress.Loopback, Server.Port), 0, false));
             GameClient.Login("viewer", "geheim-Passwort1", false);
-            Until(() => ClientPermissions.Has("ui.perf.server"), 20);
+            // The world is taken in on the socket thread; it is done before the session is left.
+            Until(() => ClientPermissions.Has("ui.perf.server") && MapManager.Terrain != null, 20);
             GameClient.RequestSpawnPlayer();
         }
 
@@ -41,12 +43,17 @@ namespace Program.Tests.Client
         {
             GameClient.Disconnect();
             GameClient.ResetSession();
+            // The world session's caches, as ClientWorldSession.Teardown clears them.
+            MapManager.ResetSession();
             GoapClientView.ResetSession();
+            NetEntityUpdateHandler.ResetSession();
+            UnityQueuedObjectSpawner.ResetSession();
             ClientStateSync.Reset();
-            ClientPermissions.Clear();
             UnitySceneManager.ProcessPendingStates();
             foreach (var t in UnityEngine.Object.FindObjectsOfType<Transform>(true)) if (t.parent == null) UnityEngine.Object.Destroy(t.gameObject);
             FrameLoop.Step(1f / 60f);
+            // The login's building identity made ServerProfiles read its profile, once per process: the next client start reads it anew.
+            typeof(ServerProfiles).GetField("active", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             Server.Dispose();
         }
     }
