@@ -126,9 +126,8 @@ namespace GameServer
                     if (explored.RevealAround(movement.Position, RevealRadius, server.Parameters.Radius, revealed) > 0)
                         Send(PacketType.DISCOVERY_REVEAL, revealed.SelectMany(BitConverter.GetBytes).ToArray());
                     break;
-                case PacketType.CS_Broadcast:
-                    server.Broadcast(PacketType.CHAT, UnitySerializer.Serialize(data.ToSString()));
-                    break;
+                case PacketType.CS_Broadcast: Chat(data); break;
+                case PacketType.CS_NpcTalk: NpcTalk(data); break;
                 case PacketType.CS_RequestSpawnPlayer:
                     var spawn = server.SurfacePoint(random);
                     // Movement starts where the client places the player: at the spawn as sent, in floats.

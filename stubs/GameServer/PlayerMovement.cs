@@ -54,11 +54,29 @@ namespace GameServer
             };
             // Players share the vegetation scatter.
             lock (server.Vegetation) solver.Step(ref state, in move, MovementPrediction.TickSeconds);
+            return Payload(input.tick, Rotation(move.CameraForward));
+        }
+
+        /// <summary>Puts the player at rest at a point on its current tick (a teleport), in the same form.</summary>
+        public byte[] Teleport(Vec3d position)
+        {
+            // Under the step's lock: an admin may move another player while its session steps.
+            lock (server.Vegetation)
+            {
+                var tick = state.LastTick;
+                state = MovementState.At(position);
+                state.LastTick = tick;
+                return Payload((int)tick, Rotation());
+            }
+        }
+
+        byte[] Payload(int tick, Quaternion rotation)
+        {
             return new StatePayload
             {
-                tick = input.tick,
+                tick = tick,
                 position = V(state.Position), velocity = V(state.Velocity),
-                rotation = Rotation(move.CameraForward),
+                rotation = rotation,
                 flying = state.Posture == CharacterPosture.Flying, posture = (int)state.Posture,
                 rollRemaining = state.RollRemaining, rollCooldown = state.RollCooldown,
                 movementState = MovementStateCodec.Encode(state),
