@@ -227,7 +227,7 @@ namespace GameServer
         async Task<bool> FruitAsync(string[] args)
         {
             if (args.Length != 2 || !int.TryParse(args[1], NumberStyles.None, CultureInfo.InvariantCulture, out var amount) || amount < 1 || amount > GrantCommand.MaxQuantity) return false;
-            var fruit = ResourceCatalog().FirstOrDefault(r => r.Value.Contains("fruit")).Key;
+            var fruit = server.Catalog.Resources.Values.FirstOrDefault(r => r.Tags.Contains("fruit"))?.Key;
             if (fruit == null) { Reply("unknown_item", ("item", "fruit")); return true; }
             var result = await server.Resources.GrantAsync(new ItemGrantRequest
             {
@@ -237,15 +237,6 @@ namespace GameServer
             if (result.Succeeded) Reply("fruit_given", ("amount", amount.ToString(CultureInfo.InvariantCulture)), ("item", fruit));
             else Reply("grant_failed", ("reason", result.ReasonCode.Length > 0 ? result.ReasonCode : "refused"));
             return true;
-        }
-
-        /// <summary>The shipped resource catalog's keys with their tags.</summary>
-        IEnumerable<KeyValuePair<string, string[]>> ResourceCatalog()
-        {
-            var file = Path.Combine(server.DataDirectory, "resource_definitions.json");
-            if (!File.Exists(file)) return Enumerable.Empty<KeyValuePair<string, string[]>>();
-            return Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(file))["resources"]?.Select(r => new KeyValuePair<string, string[]>(
-                (string)r["resourceKey"], r["tags"]?.Select(t => (string)t).ToArray() ?? Array.Empty<string>())) ?? Enumerable.Empty<KeyValuePair<string, string[]>>();
         }
 
         bool Goap(string[] args)

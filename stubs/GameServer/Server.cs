@@ -66,6 +66,7 @@ namespace GameServer
         readonly BusinessCentralService bc = new();
         readonly BusinessCentralOptions bcOptions = BusinessCentralOptions.Load(Path.Combine(AppContext.BaseDirectory, "businesscentral.json"));
         readonly AgentCatalog catalog;
+        internal AgentCatalog Catalog => catalog;
         readonly List<IDisposable> owned = new();
         readonly List<ClientSession> sessions = new();
         readonly CancellationTokenSource stop = new();
@@ -106,6 +107,8 @@ namespace GameServer
             Feedback = new FeedbackAuthority(Log, Log);
             Kpi = new ClientKpiAuthority(Log, Log);
             Resources = Own(new BusinessCentralResourceStore(bcOptions, bc));
+            // The item master an operator keeps: the shipped catalog's resources, so they can be granted, traded and crafted.
+            bc.Seed("items", catalog.Resources.Values.Select(r => (object)new { id = Guid.NewGuid(), name = r.Key, category = r.Tags.FirstOrDefault() ?? "" }).ToArray());
         }
 
         T Own<T>(T item) where T : IDisposable { owned.Add(item); return item; }
