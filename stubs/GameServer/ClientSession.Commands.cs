@@ -109,7 +109,7 @@ namespace GameServer
                     Reply("commands_info", ("commands", string.Join(" ", Commands.Where(c => c.Permission == null || server.Permissions.Has(account, c.Permission)).Select(c => c.Name))));
                     return true;
                 case "/perms":
-                    Reply("permissions_info", ("group", server.Permissions.GroupOf(account) ?? "-"), ("permissions", string.Join(",", server.Permissions.PermissionsOf(account).OrderBy(p => p, StringComparer.Ordinal))));
+                    Reply("permissions_info", ("group", server.Permissions.GroupOf(account) ?? "-"), ("permissions", server.Permissions.PermissionsOf(account).Count == 0 ? "-" : string.Join(",", server.Permissions.PermissionsOf(account).OrderBy(p => p, StringComparer.Ordinal))));
                     return true;
                 case "/time": return Time(args);
                 case "/tp" or "/teleport": return Teleport(args);
