@@ -262,12 +262,14 @@ namespace GameServer
 
         List<Guid> Memberships() => memberships.GetOrAdd(account, _ => new List<Guid>());
 
-        /// <summary>The player's settlements as the world view shows them (a settlement gone from the world is dropped).</summary>
-        List<SettlementView> OwnSettlements()
+        /// <summary>The player's settlements as the world shows them now (a settlement gone from the world is dropped).</summary>
+        async Task<List<SettlementView>> OwnSettlementsAsync()
         {
-            var view = server.Host.LatestView;
             var own = Memberships();
-            lock (own) return own.Select(id => view?.Settlements.FirstOrDefault(s => s.Id == id)).Where(s => s != null).ToList();
+            Guid[] ids;
+            lock (own) ids = own.ToArray();
+            var view = await server.OnWorld(w => w.BuildView()).ConfigureAwait(false);
+            return ids.Select(id => view.Settlements.FirstOrDefault(s => s.Id == id)).Where(s => s != null).ToList();
         }
 
         async Task<bool> SettlementAsync(string[] args)
@@ -275,7 +277,7 @@ namespace GameServer
             string action = args.Length > 1 ? args[1].ToLowerInvariant() : "";
             if (action == "status" && args.Length == 2)
             {
-                var own = OwnSettlements();
+                var own = await OwnSettlementsAsync().ConfigureAwait(false);
                 if (own.Count == 0) { Reply("settlement_none"); return true; }
                 var hours = await server.OnWorld(w => own.Select(s => w.SettlementFoodHours(s.Id)).ToList()).ConfigureAwait(false);
                 foreach (var (s, food) in own.Zip(hours))
@@ -305,7 +307,7 @@ namespace GameServer
                 && Guid.TryParse(args[2], out var settlement) && Guid.TryParse(args[3], out var fire))
             {
                 if (Replayed(request)) return true;
-                var target = OwnSettlements().FirstOrDefault(s => s.Id == settlement);
+                var target = (await OwnSettlementsAsync().ConfigureAwait(false)).FirstOrDefault(s => s.Id == settlement);
                 if (target == null) Answer(request, ServerReplyKeys.Format("settlement_none"));
                 else if (!centres.TryAdd(fire, settlement)) Answer(request, ServerReplyKeys.Format("settlement_centre_taken"));
                 else Answer(request, ServerReplyKeys.Format("settlement_centre_added", ("settlement", settlement.ToString("D")), ("name", target.Name)));
@@ -350,7 +352,7 @@ namespace GameServer
             Guid chosen = Guid.Empty;
             if (args.Length == 4 && !Guid.TryParse(args[3], out chosen)) return false;
             if (Replayed(request)) return true;
-            var own = OwnSettlements();
+            var own = await OwnSettlementsAsync().ConfigureAwait(false);
             if (own.Count == 0) { Reply("settlement_none"); return true; }
             if (chosen == Guid.Empty && own.Count > 1)
             {
