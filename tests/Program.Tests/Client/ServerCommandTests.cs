@@ -143,7 +143,7 @@ namespace Program.Tests.Client
         }
 
         [Fact]
-        public void FoundedSettlementRecruitsAResidentThroughTheWorldAndARequestIsAnsweredOnce()
+        public async System.Threading.Tasks.Task FoundedSettlementRecruitsAResidentThroughTheWorldAndARequestIsAnsweredOnce()
         {
             using var carla = new Player(server, "carla");
             Assert.Equal("[Server] Du gehörst zu keiner Siedlung.", carla.Say("/settlement status"));
@@ -162,7 +162,7 @@ namespace Program.Tests.Client
             var resident = Resident(r => r.SettlementId != settlement);
             var recruited = carla.Raw("/recruit " + resident.Id + " " + Guid.NewGuid());
             Assert.Equal("[Server] " + resident.Name + " wurde für " + fields["name"] + " angeworben.", Localization.ServerMessage(recruited));
-            Assert.Equal(settlement, server.OnWorld(w => w.BuildView().Residents.Single(r => r.Id == resident.Id).SettlementId).Result);
+            Assert.Equal(settlement, await server.OnWorld(w => w.BuildView().Residents.Single(r => r.Id == resident.Id).SettlementId));
         }
 
         // A resident of the running world, once the host has residents.
