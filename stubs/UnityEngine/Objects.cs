@@ -403,6 +403,9 @@ namespace UnityEngine
         internal static readonly List<Object> DestroyQueue = new();
         internal static readonly List<(float, Object)> DelayedDestroy = new();
         public static bool QuitRequested { get; internal set; }
+        // Application.isBatchMode: asked for with -batchmode, as in the engine; a host that runs the player inside
+        // its own process (a test) sets it.
+        public static bool BatchMode { get; set; } = Environment.GetCommandLineArgs().Contains("-batchmode");
         public static int ExitCode { get; internal set; }
 
         static bool quitSent;

@@ -2,9 +2,9 @@
 // SystemInfo, QualitySettings, FrameTimingManager, ScriptableObject, Profiler, script attributes) and for
 // Unity.Jobs / Unity.Collections / Unity.Profiling. Resources reads the project's
 // playgrounds/unity/3D/Assets/Resources folder. A graphics device is reported unless the player runs with
-// -nographics, so rendering code takes its full path against the data-holding stand-ins. The player runs
-// in batch mode when started with -batchmode, as the engine; its data paths lie under the temp folder. While the
-// Profiler's binary log is on, each frame is written to its log file.
+// -nographics, so rendering code takes its full path against the data-holding stand-ins. The player runs in
+// batch mode when started with -batchmode, as in the engine (FrameLoop.BatchMode); its data paths lie under the
+// temp folder. While the Profiler's binary log is on, each frame is written to its log file.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -51,7 +51,7 @@ namespace UnityEngine
         public static string version => Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? "0.1";
         public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer
             : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
-        public static bool isBatchMode => Environment.GetCommandLineArgs().Contains("-batchmode");
+        public static bool isBatchMode => FrameLoop.BatchMode;
         public static bool isPlaying => true;
         public static bool isFocused => true;
         public static int targetFrameRate { get; set; } = -1;

@@ -29,6 +29,8 @@ namespace Program.Tests.Client
             Environment.SetEnvironmentVariable("FOREVER_SERVER_HOST", "127.0.0.1");
             Environment.SetEnvironmentVariable("FOREVER_SERVER_PORT", server.Port.ToString(CultureInfo.InvariantCulture));
             Environment.SetEnvironmentVariable("FOREVER_ASSET_BUNDLE_URL", $"http://127.0.0.1:{assets}/a/b/");
+            // The headless run of a player started with -batchmode.
+            FrameLoop.BatchMode = true;
             try
             {
                 UnityPlayer.Player.Start();
@@ -57,12 +59,24 @@ namespace Program.Tests.Client
                 }
                 Assert.Equal(ForeverGameState.Play, UnitySceneManager.GameState);
                 Assert.Equal(0, input.Snaps);
+
+                // Leaving the session tears down what it made: back at the server prompt with no player rig left.
+                int teardowns = ClientWorldSession.TeardownCount;
+                GameClient.LeaveSession();
+                while (UnitySceneManager.GameState != ForeverGameState.AskForServerIP || ClientWorldSession.TeardownCount == teardowns || !ClientWorldSession.AssetsUnloaded)
+                {
+                    Assert.True(watch.Elapsed.TotalSeconds < 40, "no teardown in state " + UnitySceneManager.GameState);
+                    FrameLoop.Step(UnityPlayer.Player.FrameSeconds);
+                    Thread.Sleep(1);
+                }
+                Assert.Equal("", ClientWorldSession.Leftovers());
             }
             finally
             {
                 GameClient.Disconnect();
                 foreach (var t in UnityEngine.Object.FindObjectsOfType<Transform>(true)) if (t.parent == null) UnityEngine.Object.Destroy(t.gameObject);
                 FrameLoop.Step(UnityPlayer.Player.FrameSeconds);
+                FrameLoop.BatchMode = false;
                 Environment.SetEnvironmentVariable("FOREVER_SERVER_HOST", null);
                 Environment.SetEnvironmentVariable("FOREVER_SERVER_PORT", null);
                 Environment.SetEnvironmentVariable("FOREVER_ASSET_BUNDLE_URL", null);

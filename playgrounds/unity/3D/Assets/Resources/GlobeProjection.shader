@@ -1,0 +1,1 @@
+Shader "GlobeProjection" { SubShader { Pass { } } }
