@@ -49,8 +49,9 @@ namespace UnityEngine
             if (!enabled || !gameObject.activeInHierarchy || ray.direction == Vector3.zero) return false;
             return Physics.Hit(this, transform.localToWorldMatrix, ray.origin, ray.direction, maxDistance, out hitInfo);
         }
-        // Where a ray (unit direction) first enters the shape placed by toWorld, and the outward normal there.
-        internal virtual bool Enter(Matrix4x4 toWorld, Vector3 origin, Vector3 direction, out float distance, out Vector3 normal)
+        // Where a ray (unit direction) first enters the shape placed by toWorld, and the outward normal there; a shape
+        // whose box the ray does not reach within maxDistance is passed by.
+        internal virtual bool Enter(Matrix4x4 toWorld, Vector3 origin, Vector3 direction, float maxDistance, out float distance, out Vector3 normal)
         {
             distance = 0; normal = default;
             return false;
@@ -74,11 +75,12 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
         internal override Bounds LocalBounds => new(center, size);
-        internal override bool Enter(Matrix4x4 toWorld, Vector3 origin, Vector3 direction, out float distance, out Vector3 normal)
+        internal override bool Enter(Matrix4x4 toWorld, Vector3 origin, Vector3 direction, float maxDistance, out float distance, out Vector3 normal)
         {
-            Matrix4x4 toLocal = toWorld.inverse;
             Bounds box = LocalBounds;
             normal = default;
+            if (!Physics.Reaches(box.TransformedBy(toWorld), origin, direction, maxDistance)) { distance = 0; return false; }
+            Matrix4x4 toLocal = toWorld.inverse;
             // The box is entered in front of the origin: a ray starting inside misses it.
             if (!Physics.Slab(toLocal.MultiplyPoint3x4(origin), toLocal.MultiplyVector(direction), box.min, box.max, out distance, out _, out Vector3 face) || distance < 0) return false;
             normal = Physics.NormalToWorld(toLocal, face);
@@ -93,7 +95,7 @@ namespace UnityEngine
         public float radius { get; set; } = 0.5f;
         internal override Bounds LocalBounds => new(center, Vector3.one * radius * 2);
         float WorldRadius(Matrix4x4 toWorld) => radius * Math.Max(Physics.Column(toWorld, 0).magnitude, Math.Max(Physics.Column(toWorld, 1).magnitude, Physics.Column(toWorld, 2).magnitude));
-        internal override bool Enter(Matrix4x4 toWorld, Vector3 origin, Vector3 direction, out float distance, out Vector3 normal)
+        internal override bool Enter(Matrix4x4 toWorld, Vector3 origin, Vector3 direction, float maxDistance, out float distance, out Vector3 normal)
         {
             Vector3 c = toWorld.MultiplyPoint3x4(center);
             return Physics.EnterCapsule(origin, direction, c, c, WorldRadius(toWorld), out distance, out normal);
@@ -112,14 +114,13 @@ namespace UnityEngine
         public Mesh sharedMesh { get; set; }
         public MeshColliderCookingOptions cookingOptions { get; set; }
         internal override Bounds LocalBounds => sharedMesh == null ? default : sharedMesh.bounds;
-        internal override bool Enter(Matrix4x4 toWorld, Vector3 origin, Vector3 direction, out float distance, out Vector3 normal)
+        internal override bool Enter(Matrix4x4 toWorld, Vector3 origin, Vector3 direction, float maxDistance, out float distance, out Vector3 normal)
         {
             distance = float.PositiveInfinity; normal = default;
             Mesh mesh = sharedMesh;
-            if (mesh == null) return false;
+            if (mesh == null || !Physics.Reaches(mesh.bounds.TransformedBy(toWorld), origin, direction, maxDistance)) return false;
             Matrix4x4 toLocal = toWorld.inverse;
             Vector3 o = toLocal.MultiplyPoint3x4(origin), d = toLocal.MultiplyVector(direction);
-            if (!Physics.Slab(o, d, mesh.bounds.min, mesh.bounds.max, out _, out float far, out _) || far < 0) return false;
             // The local direction keeps the world's ray parameter, so a local distance is the world distance.
             Vector3[] v = mesh.VertexArray;
             Vector3 face = default;
@@ -181,7 +182,7 @@ namespace UnityEngine
             Vector3 c = toWorld.MultiplyPoint3x4(center), along = length > 0 ? axis / length * Math.Max(0f, height * length * 0.5f - r) : Vector3.zero;
             p0 = c - along; p1 = c + along;
         }
-        internal override bool Enter(Matrix4x4 toWorld, Vector3 origin, Vector3 direction, out float distance, out Vector3 normal)
+        internal override bool Enter(Matrix4x4 toWorld, Vector3 origin, Vector3 direction, float maxDistance, out float distance, out Vector3 normal)
         {
             Segment(toWorld, out Vector3 p0, out Vector3 p1, out float r);
             return Physics.EnterCapsule(origin, direction, p0, p1, r, out distance, out normal);
@@ -244,15 +245,29 @@ namespace UnityEngine
         // The enabled colliders of active objects in the layers of the mask, each with its object's placement.
         static IEnumerable<(Collider collider, Matrix4x4 toWorld)> Candidates(int layerMask, QueryTriggerInteraction triggers)
         {
+            var placed = new Dictionary<Transform, Matrix4x4>();
             foreach (GameObject g in GameObject.Scene.ToArray())
             {
                 if ((layerMask & (1 << g.layer)) == 0 || !g.activeInHierarchy) continue;
                 Matrix4x4? toWorld = null;
-                foreach (Component c in g.Components.ToArray())
+                foreach (Component c in g.Components)
                     if (c is Collider collider && collider.enabled && !(collider.isTrigger && triggers == QueryTriggerInteraction.Ignore))
-                        yield return (collider, toWorld ??= g.transform.localToWorldMatrix);
+                        yield return (collider, toWorld ??= ToWorld(g.transform, placed));
             }
         }
+
+        // A transform's localToWorldMatrix, its parents' taken from (and kept in) placed.
+        static Matrix4x4 ToWorld(Transform t, Dictionary<Transform, Matrix4x4> placed)
+        {
+            if (placed.TryGetValue(t, out Matrix4x4 m)) return m;
+            m = Matrix4x4.TRS(t.localPosition, t.localRotation, t.localScale);
+            if (t.parent is not null) m = ToWorld(t.parent, placed) * m;
+            return placed[t] = m;
+        }
+
+        // Whether the ray meets the world box within maxDistance.
+        internal static bool Reaches(Bounds box, Vector3 origin, Vector3 direction, float maxDistance) =>
+            Slab(origin, direction, box.min, box.max, out float near, out float far, out _) && far >= 0 && near <= maxDistance;
 
         // One hit per collider the ray enters within maxDistance, nearest first.
         static RaycastHit[] Hits(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction triggers)
@@ -268,7 +283,7 @@ namespace UnityEngine
         internal static bool Hit(Collider collider, Matrix4x4 toWorld, Vector3 origin, Vector3 direction, float maxDistance, out RaycastHit hit)
         {
             hit = default;
-            if (!collider.Enter(toWorld, origin, direction, out float distance, out Vector3 normal) || distance > maxDistance) return false;
+            if (!collider.Enter(toWorld, origin, direction, maxDistance, out float distance, out Vector3 normal) || distance > maxDistance) return false;
             hit = new RaycastHit { point = origin + direction * distance, normal = normal, distance = distance, collider = collider };
             return true;
         }
