@@ -84,6 +84,19 @@ namespace Program.Tests.Client
         }
 
         [Fact]
+        public void GlobeShowsThePlayerBesideTheSettlements()
+        {
+            var globe = new GameObject("Globe").AddComponent<GlobeView>();
+            try
+            {
+                FrameLoop.Step(1f / 60f);
+                globe.Open();
+                ServerViewSession.Until(() => { FrameLoop.Step(0.25f); return globe.PlayerMarkers == 1 && globe.SettlementMarkers > 0; });
+            }
+            finally { UnityEngine.Object.Destroy(globe.gameObject); }
+        }
+
+        [Fact]
         public void ResidentTiersSeeThePlayer()
         {
             // Without a player every resident is simulated abstractly; the spawned player brings the settlements near it to full or reduced detail.
