@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine's animation types (Animator, AnimationClip, RuntimeAnimatorController, Avatar,
 // HumanPoseHandler, HumanTrait, the legacy Animation component) and UnityEngine.Playables / .Animations: they
-// hold their settings and parameter values and animate nothing. Assets load as blank placeholders, so no
-// avatar is humanoid and no controller has clips or parameters.
+// hold their settings and parameter values and animate nothing. A humanoid avatar (a rig's, see Asset) maps
+// human bones to the bones under its Animator; controllers hold the clips their asset names, and no parameters.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -35,6 +35,8 @@ namespace UnityEngine
     {
         public bool isValid { get; set; }
         public bool isHuman { get; set; }
+        /// <summary>Human bone name to the name of its bone.</summary>
+        internal Dictionary<string, string> Human = new();
     }
 
     public sealed class AnimatorControllerParameter
@@ -86,8 +88,9 @@ namespace UnityEngine
         public void Play(int stateNameHash, int layer, float normalizedTime) => state = new AnimatorStateInfo { NameHash = stateNameHash, Time = normalizedTime };
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => state;
         public void Rebind() { values.Clear(); state = default; }
-        // Bones are found through a humanoid avatar's mapping; a placeholder avatar maps none.
-        public Transform GetBoneTransform(HumanBodyBones humanBoneId) => null;
+        // Bones are found through a humanoid avatar's mapping: the bone of that name under the animator.
+        public Transform GetBoneTransform(HumanBodyBones humanBoneId) =>
+            isHuman && avatar.Human.TryGetValue(humanBoneId.ToString(), out string bone) ? gameObject.Subtree().FirstOrDefault(g => g.name == bone)?.transform : null;
     }
 
     public struct HumanPose
@@ -111,7 +114,7 @@ namespace UnityEngine
         public static int MuscleCount => MuscleName.Length;
     }
 
-    // Reads and writes a pose as muscle values; with no humanoid mapping the pose is only held.
+    // Reads and writes a pose as muscle values; the pose is only held, no bone is moved.
     public sealed class HumanPoseHandler : IDisposable
     {
         HumanPose held = new() { bodyRotation = Quaternion.identity, muscles = new float[HumanTrait.MuscleCount] };

@@ -127,9 +127,18 @@ namespace UnityEngine
     }
 
     // The assets of the stand-in: text files load as TextAsset, art as a blank placeholder of the asked type
-    // (or, when none is asked, of the type its file extension stands for).
+    // (or, when none is asked, of the type its file extension stands for). A prefab or controller file that
+    // holds text is read as what the engine imports from it (JSON of the fields below): a prefab as a humanoid
+    // rig (its skeleton's bones built under it, and an Animator whose avatar maps each human bone to its bone),
+    // a controller as the clips it holds (blank clips of that name, length and looping).
     internal static class Asset
     {
+        sealed class HumanDescription { public HumanBone[] human = Array.Empty<HumanBone>(); public SkeletonBone[] skeleton = Array.Empty<SkeletonBone>(); }
+        sealed class HumanBone { public string humanName = "", boneName = ""; }
+        sealed class SkeletonBone { public string name = "", parentName = ""; public Vector3 position; }
+        sealed class Controller { public Clip[] animationClips = Array.Empty<Clip>(); }
+        sealed class Clip { public string name = ""; public float length; public bool isLooping; }
+
         static readonly string[] Text = { ".json", ".txt", ".bytes", ".csv", ".xml" };
         static readonly Dictionary<string, Type> Art = new()
         {
@@ -148,7 +157,27 @@ namespace UnityEngine
                 : t == typeof(Material) ? new Material(new Shader(name))
                 : !t.IsAbstract && t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes) != null ? (Object)Activator.CreateInstance(t, true) : null;
             if (asset != null) asset.name = name;
+            byte[] text = asset is GameObject && ext == ".prefab" || asset is RuntimeAnimatorController ? data() : null;
+            if (text is { Length: > 0 } && asset is GameObject model) Rig(model, JsonUtility.FromJson<HumanDescription>(System.Text.Encoding.UTF8.GetString(text)));
+            if (text is { Length: > 0 } && asset is RuntimeAnimatorController controller)
+                controller.animationClips = JsonUtility.FromJson<Controller>(System.Text.Encoding.UTF8.GetString(text)).animationClips
+                    .Select(c => new AnimationClip { name = c.name, length = c.length, isLooping = c.isLooping }).ToArray();
             return asset;
+        }
+
+        // A bone without a parent sits under the model's root; the avatar is valid when each mapped bone is in the skeleton.
+        static void Rig(GameObject model, HumanDescription rig)
+        {
+            var bones = new Dictionary<string, Transform>();
+            foreach (SkeletonBone bone in rig.skeleton)
+            {
+                Transform t = new GameObject(bone.name, false).transform;
+                t.SetParent(bones.TryGetValue(bone.parentName, out Transform parent) ? parent : model.transform, false);
+                t.localPosition = bone.position;
+                bones[bone.name] = t;
+            }
+            var human = rig.human.ToDictionary(b => b.humanName, b => b.boneName);
+            model.AddComponent<Animator>().avatar = new Avatar { name = model.name + "Avatar", Human = human, isHuman = human.Count > 0, isValid = human.Values.All(bones.ContainsKey) };
         }
     }
 
@@ -156,7 +185,7 @@ namespace UnityEngine
     // archive format holds only art, so such a bundle loads with no assets. Other data is no bundle.
     public sealed class AssetBundle : Object
     {
-        readonly Dictionary<string, byte[]> files = new();
+        readonly Dictionary<string, (string Path, byte[] Data)> files = new();
         readonly Dictionary<string, Object> loaded = new();
         public static AssetBundle LoadFromMemory(byte[] binary)
         {
@@ -169,17 +198,18 @@ namespace UnityEngine
                 foreach (var entry in zip.Entries.Where(e => e.Name.Length > 0))
                 {
                     using var stream = entry.Open(); var copy = new MemoryStream(); stream.CopyTo(copy);
-                    bundle.files[entry.FullName.ToLowerInvariant()] = copy.ToArray();
+                    bundle.files[entry.FullName.ToLowerInvariant()] = (entry.FullName, copy.ToArray());
                 }
             }
             catch (InvalidDataException) { return null; }
             return bundle;
         }
         public string[] GetAllAssetNames() => files.Keys.ToArray();
+        // Names are looked up ignoring case; the asset keeps its own name.
         public Object LoadAsset(string name)
         {
             name = name.ToLowerInvariant();
-            if (!loaded.TryGetValue(name, out Object asset) && files.TryGetValue(name, out byte[] data)) loaded[name] = asset = Asset.Make(typeof(Object), name, () => data);
+            if (!loaded.TryGetValue(name, out Object asset) && files.TryGetValue(name, out var file)) loaded[name] = asset = Asset.Make(typeof(Object), file.Path, () => file.Data);
             return asset;
         }
         public void Unload(bool unloadAllLoadedObjects)
