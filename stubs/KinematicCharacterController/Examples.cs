@@ -1,7 +1,7 @@
 // Stand-in for the package's example scripts the project uses beside its own ExampleCharacterController:
 // the types ExampleCharacterController.cs declared (which the project replaced with its own file without them),
 // ExampleCharacterCamera (an orbit camera with the project's origin shift and delayed follow), ExamplePlayer and
-// Teleporter. Physics hits nothing, so the camera is never pulled in by obstructions.
+// Teleporter. The camera casts for no obstructions, so it is never pulled in by them.
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -1,6 +1,7 @@
 // Stand-in for the KinematicCharacterController package's motor: KinematicCharacterMotor, the controller
-// interface it calls back (ICharacterController) and its state and grounding reports. The Unity stand-in's
-// physics hits nothing, so the ground probe finds no ground and a move is the velocity integrated over the step.
+// interface it calls back (ICharacterController) and its state and grounding reports. The Unity stand-in answers
+// ray and box queries from the scenes' colliders, but the motor sweeps and overlaps its capsule against none, so
+// the ground probe finds no ground and a move is the velocity integrated over the step.
 using UnityEngine;
 
 namespace KinematicCharacterController
@@ -119,7 +120,7 @@ namespace KinematicCharacterController
 
         public void ForceUnground(float time = 0.1f) => ungroundTime = time;
 
-        // No collider overlaps the capsule: physics hits nothing.
+        // The capsule is checked against no collider, so none overlaps it.
         public int CharacterOverlap(Vector3 position, Quaternion rotation, Collider[] overlappedColliders, LayerMask layers, QueryTriggerInteraction triggerInteraction, float inflate = 0f) => 0;
 
         public Vector3 GetDirectionTangentToSurface(Vector3 direction, Vector3 surfaceNormal) =>
