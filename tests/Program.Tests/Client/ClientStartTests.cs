@@ -24,7 +24,7 @@ namespace Program.Tests.Client
             probe.Start();
             int assets = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            using var server = new Server(new ServerOptions { Port = 0, Bind = "127.0.0.1", Seed = 3, AssetsPort = assets, Log = _ => { } });
+            using var server = new Server(new ServerOptions { Port = 0, Bind = "127.0.0.1", Seed = 3, AssetsPort = assets, Admins = new[] { "tester" }, Log = _ => { } });
             server.Start();
             Environment.SetEnvironmentVariable("FOREVER_SERVER_HOST", "127.0.0.1");
             Environment.SetEnvironmentVariable("FOREVER_SERVER_PORT", server.Port.ToString(CultureInfo.InvariantCulture));
@@ -73,6 +73,22 @@ namespace Program.Tests.Client
                     FrameLoop.Step(UnityPlayer.Player.FrameSeconds);
                     Thread.Sleep(1);
                 }
+
+                // The fitting editor holds the hand model on the body's humanoid rig, plays the animation bundle's idle and saves the preset.
+                Assert.True(EquipmentFittingPanel.Open());
+                string fittingError = null;
+                bool Fitting(params string[] args)
+                {
+                    while (EquipmentFittingPanel.HasPendingRequest)
+                    {
+                        Assert.True(watch.Elapsed.TotalSeconds < 40, "fitting request pending");
+                        FrameLoop.Step(UnityPlayer.Player.FrameSeconds);
+                        Thread.Sleep(1);
+                    }
+                    return EquipmentFittingPanel.RunProbe(args, out fittingError);
+                }
+                Assert.True(Fitting("visual") && Fitting("base-clip", "Idle_Loop") && Fitting("save") && Fitting("confirmed"), fittingError);
+                EquipmentFittingPanel.ClosePanel();
 
                 // Leaving the session tears down what it made: back at the server prompt with no player rig left.
                 int teardowns = ClientWorldSession.TeardownCount;
