@@ -43,10 +43,7 @@ namespace GameServer
 
         /// <summary>The player's name as the client knows it (the character's display name); player sites carry it as owner.</summary>
         string Owner => displayName;
-        internal string DisplayName => displayName;
         internal Guid Character => character;
-
-        void Reply(string text) => Send(PacketType.CHAT, UnitySerializer.Serialize(text));
 
         double DistanceTo(Vec3d point) => movement == null ? double.PositiveInfinity : (movement.Position - point).Length;
 

@@ -24,17 +24,20 @@ namespace Program.Tests.Client
             probe.Start();
             int assets = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            using var server = new Server(new ServerOptions { Port = 0, Bind = "127.0.0.1", Seed = 3, AssetsPort = assets, Log = _ => { } });
+            using var server = new Server(new ServerOptions { Port = 0, Bind = "127.0.0.1", Seed = 3, AssetsPort = assets, Admins = new[] { "tester" }, Log = _ => { } });
             server.Start();
             Environment.SetEnvironmentVariable("FOREVER_SERVER_HOST", "127.0.0.1");
             Environment.SetEnvironmentVariable("FOREVER_SERVER_PORT", server.Port.ToString(CultureInfo.InvariantCulture));
             Environment.SetEnvironmentVariable("FOREVER_ASSET_BUNDLE_URL", $"http://127.0.0.1:{assets}/a/b/");
+            // The headless run of a player started with -batchmode.
+            FrameLoop.BatchMode = true;
             try
             {
                 UnityPlayer.Player.Start();
                 var watch = Stopwatch.StartNew();
                 bool loginSent = false;
-                while (MapManager.WorldParameters == null)
+                // A warm server can answer the login before the client leaves its login state.
+                while (MapManager.WorldParameters == null || UnitySceneManager.GameState == ForeverGameState.Login)
                 {
                     Assert.True(watch.Elapsed.TotalSeconds < 20, "no world in state " + UnitySceneManager.GameState + "; login " + ForeverLogin.LastFailure);
                     FrameLoop.Step(UnityPlayer.Player.FrameSeconds);
@@ -57,12 +60,54 @@ namespace Program.Tests.Client
                 }
                 Assert.Equal(ForeverGameState.Play, UnitySceneManager.GameState);
                 Assert.Equal(0, input.Snaps);
+
+                // The terrain view hands the clock's weather to the particles and the sky, with the horizon fog on.
+                for (int i = 0; i < 120; i++) { MapManager.Clock.WeatherOverride = forever.Terrain.WeatherKind.Rain; FrameLoop.Step(UnityPlayer.Player.FrameSeconds); }
+                Assert.True(MapManager.Sky.HorizonFog);
+                Assert.InRange(MapManager.ProceduralView.Weather.RainIntensity, 0.1f, 0.5f);
+                Assert.InRange(MapManager.Sky.Cloudiness, 0.1f, 0.9f);
+
+                // The item models' metadata, each model with its provenance as the model info reads it.
+                while (!AssetPreviewResolver.ItemIconSource("Campfire").Contains("sourceCount=1", StringComparison.Ordinal))
+                {
+                    Assert.True(watch.Elapsed.TotalSeconds < 40, AssetPreviewResolver.ItemIconSource("Campfire"));
+                    FrameLoop.Step(UnityPlayer.Player.FrameSeconds);
+                    Thread.Sleep(1);
+                }
+
+                // The fitting editor holds the hand model on the body's humanoid rig, plays the animation bundle's idle and saves the preset.
+                Assert.True(EquipmentFittingPanel.Open());
+                string fittingError = null;
+                bool Fitting(params string[] args)
+                {
+                    while (EquipmentFittingPanel.HasPendingRequest)
+                    {
+                        Assert.True(watch.Elapsed.TotalSeconds < 40, "fitting request pending");
+                        FrameLoop.Step(UnityPlayer.Player.FrameSeconds);
+                        Thread.Sleep(1);
+                    }
+                    return EquipmentFittingPanel.RunProbe(args, out fittingError);
+                }
+                Assert.True(Fitting("visual") && Fitting("base-clip", "Idle_Loop") && Fitting("save") && Fitting("confirmed"), fittingError);
+                EquipmentFittingPanel.ClosePanel();
+
+                // Leaving the session tears down what it made: back at the server prompt with no player rig left.
+                int teardowns = ClientWorldSession.TeardownCount;
+                GameClient.LeaveSession();
+                while (UnitySceneManager.GameState != ForeverGameState.AskForServerIP || ClientWorldSession.TeardownCount == teardowns || !ClientWorldSession.AssetsUnloaded)
+                {
+                    Assert.True(watch.Elapsed.TotalSeconds < 40, "no teardown in state " + UnitySceneManager.GameState);
+                    FrameLoop.Step(UnityPlayer.Player.FrameSeconds);
+                    Thread.Sleep(1);
+                }
+                Assert.Equal("", ClientWorldSession.Leftovers());
             }
             finally
             {
                 GameClient.Disconnect();
                 foreach (var t in UnityEngine.Object.FindObjectsOfType<Transform>(true)) if (t.parent == null) UnityEngine.Object.Destroy(t.gameObject);
                 FrameLoop.Step(UnityPlayer.Player.FrameSeconds);
+                FrameLoop.BatchMode = false;
                 Environment.SetEnvironmentVariable("FOREVER_SERVER_HOST", null);
                 Environment.SetEnvironmentVariable("FOREVER_SERVER_PORT", null);
                 Environment.SetEnvironmentVariable("FOREVER_ASSET_BUNDLE_URL", null);
