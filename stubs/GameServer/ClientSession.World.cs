@@ -290,8 +290,14 @@ namespace GameServer
             var lines = (text ?? "").Split('\n');
             var numbers = lines.Length == 2 ? lines[1].Split(';').Select(v => double.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var n) ? n : double.NaN).ToArray() : Array.Empty<double>();
             if (numbers.Length != 4 || numbers.Any(double.IsNaN)) { Reply(BuildRefusal + Describe("invalid_request")); return; }
-            string reason = await PlaceSiteAsync(lines[0], new Vec3 { X = numbers[0], Y = numbers[1], Z = numbers[2] }, (float)numbers[3]).ConfigureAwait(false);
-            Reply(reason == "ok" ? $"[Bauen] {lines[0]} platziert." : BuildRefusal + Describe(reason));
+            var at = new Vec3 { X = numbers[0], Y = numbers[1], Z = numbers[2] };
+            if (DistanceTo(new Vec3d(at.X, at.Y, at.Z)) > CraftReach * 2) { Reply(BuildRefusal + Describe("out_of_range")); return; }
+            server.Owners[Owner] = character;
+            var (site, reason) = await server.OnWorld(w => w.PlacePlayerSite(Owner, lines[0], at, (float)numbers[3], out var id, out var error) ? (id, "ok") : (id, error)).ConfigureAwait(false);
+            if (reason != "ok") { Reply(BuildRefusal + Describe(reason)); return; }
+            // The placement's acknowledgement names the site; the line after it is the one the players read.
+            Reply("site_placed " + site.ToString("D"));
+            Reply($"[Bauen] {lines[0]} platziert.");
         }
 
         /// <summary>A player site of the worksite at the point: within reach, placed by 008's AgentWorld.</summary>
