@@ -3,9 +3,10 @@
 // reads it) and the bundles it lists, zips of blank placeholder assets (the Unity stand-in's
 // AssetBundle reads a zip), on loopback: the body prefabs and the animation mannequin (curatedb6), each a
 // humanoid rig as the Unity stand-in reads one, every designer model the server names (the item models, their
-// <key>_hand models, the placeable prefabs, the chests designer_chest and "Apfelbox"), and the animation bundle
-// animations_ual: its catalog (AnimationPreviewCatalog's JSON) with the clips the client plays by name, and its
-// controller holding those clips, blank.
+// <key>_hand models, the placeable prefabs, the chests designer_chest and "Apfelbox"), each holding its mesh
+// collider "Collision" of a plain box, and the animation bundle animations_ual: its catalog
+// (AnimationPreviewCatalog's JSON) with the clips the client plays by name, and its controller holding those
+// clips, blank.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -36,7 +37,8 @@ namespace GameServer
             var index = new JArray();
             Add(index, "curatedb6", Array.Empty<string>(), CharacterPreviewCatalog.AvailableBodies(_ => true).Select(key => (CharacterBodyAssets.AssetPath(key), Rig())).ToArray());
             var designer = EquipmentCatalog.All.Select(item => item.HandAssetKey).Concat(CraftedPlacement.ItemByAsset.Keys).Append(EquipmentCatalog.ChestAssetKey).Append("Apfelbox");
-            Add(index, "designer", ItemAssetMetadataProtocol.ModelAssetNames.Concat(designer.Select(key => ItemAssetMetadataProtocol.PrefabRoot + key + ".prefab")));
+            Add(index, "designer", Array.Empty<string>(), ItemAssetMetadataProtocol.ModelAssetNames.Concat(designer.Select(key => ItemAssetMetadataProtocol.PrefabRoot + key + ".prefab"))
+                .Distinct(StringComparer.OrdinalIgnoreCase).Select(path => (path, Collision)).ToArray());
             var catalog = new JObject
             {
                 ["Libraries"] = new JArray(new JObject
@@ -53,6 +55,20 @@ namespace GameServer
             new Thread(Serve) { IsBackground = true, Name = "asset host" }.Start();
             log($"[Assets] serving {index.Count} bundle(s) on http://127.0.0.1:{port}/");
         }
+
+        /// <summary>
+        /// A designer model's colliders: its child "Collision", a mesh collider of a unit box standing on the model's
+        /// pivot (each triangle's front outward), as the Unity stand-in reads a prefab's mesh colliders.
+        /// </summary>
+        static readonly string Collision = new JObject
+        {
+            ["meshColliders"] = new JArray(new JObject
+            {
+                ["name"] = "Collision",
+                ["vertices"] = new JArray(Enumerable.Range(0, 8).Select(i => new JObject { ["x"] = (i & 1) - .5f, ["y"] = (i & 2) / 2, ["z"] = (i & 4) / 4 - .5f })),
+                ["triangles"] = new JArray(0, 6, 2, 0, 4, 6, 1, 3, 7, 1, 7, 5, 0, 1, 5, 0, 5, 4, 2, 7, 3, 2, 6, 7, 0, 3, 1, 0, 2, 3, 4, 5, 7, 4, 7, 6),
+            }),
+        }.ToString();
 
         /// <summary>
         /// A body's rig: a plain humanoid skeleton standing in T-pose (facing +z, its right along +x), each bone

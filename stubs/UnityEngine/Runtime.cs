@@ -129,11 +129,13 @@ namespace UnityEngine
     // The assets of the stand-in: text files load as TextAsset, art as a blank placeholder of the asked type
     // (or, when none is asked, of the type its file extension stands for). A prefab or controller file that
     // holds text is read as what the engine imports from it (JSON of the fields below): a prefab as a humanoid
-    // rig (its skeleton's bones built under it, and an Animator whose avatar maps each human bone to its bone),
-    // a controller as the clips it holds (blank clips of that name, length and looping).
+    // rig (its skeleton's bones built under it, and an Animator whose avatar maps each human bone to its bone)
+    // and its mesh colliders (children of that name, each a MeshCollider of its mesh), a controller as the
+    // clips it holds (blank clips of that name, length and looping).
     internal static class Asset
     {
-        sealed class HumanDescription { public HumanBone[] human = Array.Empty<HumanBone>(); public SkeletonBone[] skeleton = Array.Empty<SkeletonBone>(); }
+        sealed class HumanDescription { public HumanBone[] human = Array.Empty<HumanBone>(); public SkeletonBone[] skeleton = Array.Empty<SkeletonBone>(); public MeshPart[] meshColliders = Array.Empty<MeshPart>(); }
+        sealed class MeshPart { public string name = ""; public Vector3[] vertices = Array.Empty<Vector3>(); public int[] triangles = Array.Empty<int>(); }
         sealed class HumanBone { public string humanName = "", boneName = ""; }
         sealed class SkeletonBone { public string name = "", parentName = ""; public Vector3 position; }
         sealed class Controller { public Clip[] animationClips = Array.Empty<Clip>(); }
@@ -165,7 +167,8 @@ namespace UnityEngine
             return asset;
         }
 
-        // A bone without a parent sits under the model's root; the avatar is valid when each mapped bone is in the skeleton.
+        // A bone without a parent and each collider sit under the model's root; a model with a skeleton gets an Animator,
+        // its avatar valid when each mapped bone is in the skeleton.
         static void Rig(GameObject model, HumanDescription rig)
         {
             var bones = new Dictionary<string, Transform>();
@@ -176,8 +179,14 @@ namespace UnityEngine
                 t.localPosition = bone.position;
                 bones[bone.name] = t;
             }
+            foreach (MeshPart part in rig.meshColliders)
+            {
+                var collider = new GameObject(part.name, false);
+                collider.transform.SetParent(model.transform, false);
+                collider.AddComponent<MeshCollider>().sharedMesh = new Mesh { name = part.name, vertices = part.vertices, triangles = part.triangles };
+            }
             var human = rig.human.ToDictionary(b => b.humanName, b => b.boneName);
-            model.AddComponent<Animator>().avatar = new Avatar { name = model.name + "Avatar", Human = human, isHuman = human.Count > 0, isValid = human.Values.All(bones.ContainsKey) };
+            if (rig.skeleton.Length > 0) model.AddComponent<Animator>().avatar = new Avatar { name = model.name + "Avatar", Human = human, isHuman = human.Count > 0, isValid = human.Values.All(bones.ContainsKey) };
         }
     }
 
