@@ -54,7 +54,7 @@ namespace GameServer
             foreach (var chunk in ItemAssetMetadataProtocol.EncodeAssets(Guid.NewGuid(), ItemModels.Value)) Send(PacketType.ITEM_ASSET_METADATA, chunk);
         }
 
-        /// <summary>The placeable prefabs: the construction catalog's module visuals, the designer models the item metadata names, the storage chest and the crafted placements' models.</summary>
+        /// <summary>The placeable prefabs: the construction catalog's module visuals, the designer models the item metadata names, the storage chests (designer_chest, "Apfelbox") and the crafted placements' models.</summary>
         void SendBuildables(byte[] data)
         {
             var id = Guid.NewGuid();
@@ -66,7 +66,7 @@ namespace GameServer
         {
             var prefabs = new HashSet<string>(ItemAssetMetadataProtocol.ModelAssetNames, StringComparer.OrdinalIgnoreCase);
             if (server.Modules != null) prefabs.UnionWith(server.Modules.Modules.Values.Select(m => m.Visual?.Prefab).Where(p => !string.IsNullOrEmpty(p)));
-            prefabs.UnionWith(CraftedPlacement.ItemByAsset.Keys.Append(EquipmentCatalog.ChestAssetKey).Select(k => ItemAssetMetadataProtocol.PrefabRoot + k + ".prefab"));
+            prefabs.UnionWith(CraftedPlacement.ItemByAsset.Keys.Append(EquipmentCatalog.ChestAssetKey).Append("Apfelbox").Select(k => ItemAssetMetadataProtocol.PrefabRoot + k + ".prefab"));
             return prefabs;
         }
 
