@@ -24,7 +24,7 @@ namespace forever.Networking.NetworkPacket
         INVENTORY_ITEMS = 15, InventoryQuery = INVENTORY_ITEMS,
         UpdateInventoryDataReq = 16,
         INVENTORY_ITEM_CREATED_RESPONSE = 17, CS_RequestGmAddItemToInventoryMy = INVENTORY_ITEM_CREATED_RESPONSE,
-        BUILDABLE_ASSETS = 18,
+        BUILDABLE_ASSETS = 18, ItemMetadata = BUILDABLE_ASSETS,
         CHUNK_UNLOAD = 19, ChunkUnload = CHUNK_UNLOAD,
         WORLD_PARAMETERS = 20,
         PLAYER_SETTINGS = 21,
@@ -71,7 +71,7 @@ namespace forever.Networking.NetworkPacket
         SETTLEMENT_VIEW_RESPONSE = 63,
         CRAFT_BUILDING_RESPONSE = 64,
         SETTLEMENT_MUTATION_RESULT = 65,
-        ITEM_ASSET_METADATA = 66, ItemMetadata = ITEM_ASSET_METADATA,
+        ITEM_ASSET_METADATA = 66,
         BUILDING_RESPONSE = 73,
     }
 }
