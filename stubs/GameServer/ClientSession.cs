@@ -88,6 +88,7 @@ namespace GameServer
 
         public void Send(PacketType type, byte[] data, Action<NetworkPacket> fill = null)
         {
+            if (Synchronized(type) && fill == null) { Replicate(new[] { Operation(type, data ?? Array.Empty<byte>()) }); return; }
             var packet = new NetworkPacket { PacketType = (int)type, SessionId = SessionId, PacketData = data ?? Array.Empty<byte>() };
             fill?.Invoke(packet);
             var frame = PacketFraming.Frame(NetworkPacketSerializer.ToBytes(packet));
@@ -130,7 +131,7 @@ namespace GameServer
                     server.Broadcast(PacketType.CHAT, UnitySerializer.Serialize(data.ToSString()));
                     break;
                 case PacketType.CS_RequestSpawnPlayer:
-                    var spawn = server.SurfacePoint(random);
+                    var spawn = SpawnPoint();
                     // Movement starts where the client places the player: at the spawn as sent, in floats.
                     movement = new PlayerMovement(server, new Vec3d((float)spawn.X, (float)spawn.Y, (float)spawn.Z));
                     var rotation = movement.Rotation();
@@ -148,15 +149,13 @@ namespace GameServer
                             displayName = displayName, bodyAsset = appearance.Body, appearanceJson = JsonConvert.SerializeObject(appearance),
                         },
                     }));
+                    Resync(gap: false);
                     break;
                 case PacketType.CS_RP:
                     var point = server.SurfacePoint(random);
                     Send(PacketType.RANDOM_POSITION, UnitySerializer.Serialize(new SVector3 { X = (float)point.X, Y = (float)point.Y, Z = (float)point.Z }));
                     break;
-                case PacketType.STATE_SYNC_REQUEST:
-                    // Nothing is state-synchronised here, so a resync is an empty snapshot.
-                    Send(PacketType.STATE_SYNC, new StateSyncBatch { Generation = 1, Revision = Interlocked.Increment(ref syncRevision), Snapshot = true }.Encode());
-                    break;
+                case PacketType.STATE_SYNC_REQUEST: Resync(gap: true); break;
                 case PacketType.SETTINGS_DOCUMENTS: server.Settings.HandleRequest(this, data); break;
                 case PacketType.SETTINGS_ACK: server.Settings.HandleUpload(this, data); break;
                 case PacketType.GLOBE_CHUNK: server.Globe.Receive(this, server.Permissions.Has(account, ForeverPermissions.WorldGeo), data); break;

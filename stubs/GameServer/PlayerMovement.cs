@@ -19,6 +19,7 @@ namespace GameServer
         bool started;
 
         public Vec3d Position => state.Position;
+        public MovementState State => state;
 
         public PlayerMovement(Server server, Vec3d spawn)
         {

@@ -173,6 +173,7 @@ namespace GameServer
                     () => new GlobeTerrainSource(Terrain, false, GlobeRaster), Markers);
                 Feedback.Pump();
                 if (now - lastTime >= 10) { lastTime = now; Broadcast(PacketType.WORLD_TIME, TimeBytes()); }
+                ClientSession.Replicate(this, Sessions());
                 if (Host.LatestView != null && !ReferenceEquals(view, Host.LatestView))
                 {
                     view = Host.LatestView;
