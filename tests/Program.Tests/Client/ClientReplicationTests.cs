@@ -1,0 +1,161 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using forever.LiveState;
+using forever.Networking;
+using forever.Networking.NetworkPacket;
+using forever.Networking.Serializers;
+using GameServer;
+using Newtonsoft.Json;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests.Client
+{
+    // The client's handlers (GameClient, ClientStateSync, NetEntityUpdateHandler) logged in and spawned on the
+    // game server stand-in; a second player on the same stand-in speaks the client's packets over its own socket.
+    [Collection(ClientStartCollection.Name)]
+    public class ClientReplicationTests
+    {
+        sealed class Player : IDisposable
+        {
+            readonly TcpClient socket = new();
+            readonly NetworkStream stream;
+            public readonly BlockingCollection<NetworkPacket> Received = new();
+            int tick;
+
+            public Player(int port, string name)
+            {
+                socket.Connect(IPAddress.Loopback, port);
+                stream = socket.GetStream();
+                new Thread(() => { try { byte[] frame; while ((frame = PacketFraming.ReadFrame(stream)) != null) Received.Add(NetworkPacketSerializer.FromBytes(frame)); } catch (Exception) { } }) { IsBackground = true }.Start();
+                Send(PacketType.LOGIN_RESULT, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { Name = name, Password = "geheim-Passwort1" })));
+                Next(PacketType.LOGIN_RESULT);
+                Send(PacketType.CS_RequestSpawnPlayer, Array.Empty<byte>());
+                Next(PacketType.SPAWN_PLAYER);
+            }
+
+            public void Send(PacketType type, byte[] data)
+            {
+                byte[] frame = PacketFraming.Frame(NetworkPacketSerializer.ToBytes(new NetworkPacket { PacketType = (int)type, PacketData = data }));
+                stream.Write(frame, 0, frame.Length);
+            }
+
+            public NetworkPacket Next(PacketType type)
+            {
+                while (Received.TryTake(out var packet, 10000)) if (packet.PacketType == (int)type) return packet;
+                throw new TimeoutException("no " + type);
+            }
+
+            public void Walk() => Send(PacketType.PLAYER_INPUT, new InputPayload { tick = ++tick, MoveAxisForward = 1, CameraRotation = Quaternion.identity }.Serialize());
+
+            public void Dispose() => socket.Dispose();
+        }
+
+        static void Until(Func<bool> done, string what, Action step = null)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!done())
+            {
+                Assert.True(watch.Elapsed.TotalSeconds < 20, "timed out: " + what);
+                step?.Invoke();
+                NetEntityUpdateHandler.ProcessQueues();
+                Thread.Sleep(15);
+            }
+        }
+
+        /// <summary>A stand-in whose world has founded its first settlement (players spawn beside it), and the client logged in and spawned there.</summary>
+        static Server Start()
+        {
+            var server = new Server(new ServerOptions { Port = 0, Bind = "127.0.0.1", Seed = 3, Log = _ => { } });
+            server.Start();
+            ClientStateSync.Reset();
+            GameClient.Initialize();
+            Assert.True(GameClient.Connect(new IPEndPoint(IPAddress.Loopback, server.Port), 0, false));
+            ClientLogin.Begin("anna", "geheim-Passwort1", false, false);
+            LoginResult login = null;
+            Until(() => (login ??= ClientLogin.TakeResult()) != null, "login");
+            Assert.True(login.Ok, login.Reason);
+            Until(() => { GoapClientView.ProcessQueues(); return GoapClientView.Settlements.Count > 0; }, "first settlement");
+            GameClient.RequestSpawnPlayer();
+            Until(() => ClientStateSync.Enabled && !ClientStateSync.IsStale, "first snapshot");
+            return server;
+        }
+
+        static void Stop(Server server)
+        {
+            GameClient.Disconnect();
+            GameClient.ResetSession();
+            NetEntityUpdateHandler.ResetSession();
+            ClientStateSync.Reset();
+            server.Dispose();
+            UnitySceneManager.ProcessPendingStates();
+            foreach (var t in UnityEngine.Object.FindObjectsOfType<Transform>(true)) if (t.parent == null) UnityEngine.Object.Destroy(t.gameObject);
+            FrameLoop.Step(1f / 60f);
+        }
+
+        [Fact]
+        public void AnotherPlayerWalksAndLeavesAndTheResidentsNearbyAppear()
+        {
+            var server = Start();
+            try
+            {
+                Until(() => NetEntityUpdateHandler.NpcCount > 0, "residents near the spawn");
+                var resident = NetEntityUpdateHandler.Npcs().First();
+                Assert.True(Guid.TryParse(resident.Id, out _) && resident.Name.Length > 0);
+
+                using var bert = new Player(server.Port, "bert");
+                Vector3? first = null;
+                Until(() => NetEntityUpdateHandler.RemotePlayers().Any(p => (first ??= p.Position) != p.Position && Vector3.Distance(first.Value, p.Position) > 1),
+                    "bert seen walking", bert.Walk);
+                bert.Send(PacketType.CS_Logout, Array.Empty<byte>());
+                Until(() => NetEntityUpdateHandler.RemotePlayerCount == 0, "bert gone after logout");
+            }
+            finally { Stop(server); }
+        }
+        [Fact]
+        public void EachResyncIsAGapThenASnapshotOfANewGenerationAndMovementGoesOnInDeltas()
+        {
+            var server = Start();
+            var received = new ConcurrentQueue<(int Type, StateSyncBatch Batch)>();
+            EventHandler<NetworkPacketReceivedEventArgs> record = (_, e) => received.Enqueue((e.Packet.PacketType,
+                e.Packet.PacketType == (int)PacketType.STATE_SYNC ? StateSyncBatch.Decode(e.Packet.PacketData) : null));
+            int states = 0;
+            NetworkClientPacketHandler.ReceiveStatePayload count = _ => Interlocked.Increment(ref states);
+            GameClient.NetworkClient.NetworkPacketReceived += record;
+            NetworkClientPacketHandler.OnStatePayloadReceived += count;
+            try
+            {
+                long generation = 0;
+                for (int i = 0; i < 2; i++)
+                {
+                    received.Clear();
+                    GameClient.NetworkClient.Send(new NetworkPacket { PacketType = (int)PacketType.STATE_SYNC_REQUEST, PacketData = Array.Empty<byte>() });
+                    Until(() => received.Any(p => p.Batch?.Snapshot == true), "snapshot " + i);
+                    Assert.Equal((int)PacketType.StateSyncGap, received.First().Type);
+                    var snapshot = received.First(p => p.Batch?.Snapshot == true).Batch;
+                    Assert.True(snapshot.Generation > generation);
+                    generation = snapshot.Generation;
+                }
+                received.Clear();
+                for (int tick = 1; tick <= 5; tick++)
+                    GameClient.NetworkClient.Send(new NetworkPacket { PacketType = (int)PacketType.PLAYER_INPUT, PacketData = new InputPayload { tick = tick, CameraRotation = Quaternion.identity }.Serialize() });
+                Until(() => Volatile.Read(ref states) >= 5, "movement after two resyncs");
+                Assert.False(ClientStateSync.IsStale);
+                var deltas = received.Where(p => p.Batch != null).Select(p => p.Batch).ToList();
+                Assert.All(deltas, d => Assert.Equal(generation, d.Generation));
+                Assert.Equal(Enumerable.Range(0, deltas.Count).Select(k => deltas[0].Revision + k), deltas.Select(d => d.Revision));
+            }
+            finally
+            {
+                NetworkClientPacketHandler.OnStatePayloadReceived -= count;
+                Stop(server);
+            }
+        }
+    }
+}
