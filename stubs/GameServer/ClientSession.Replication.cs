@@ -5,7 +5,7 @@
 // DE_SPAWN_PLAYER / DE_SPAWN_NPC for those that left range, logged out or died; a player's jump
 // goes as SOUND_PLAYBACK (CharacterSound) to the players near it. The kinds ClientStateSync takes
 // only in batches go, once the player has spawned, as 005 StateSyncBatch deltas; a spawn and each
-// STATE_SYNC_REQUEST get a snapshot of a new generation.
+// STATE_SYNC_REQUEST get a snapshot of a new generation. Players spawn beside the first settlement.
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
@@ -16,7 +16,6 @@ using System.Threading;
 using forever.Goap.Agents;
 using forever.LiveState;
 using forever.Movement;
-using forever.Networking;
 using forever.Networking.NetworkPacket;
 using forever.Networking.Serializers;
 using forever.Networking.Types;
@@ -139,18 +138,6 @@ namespace GameServer
                         return direction * server.Terrain.SurfaceRadius(direction);
                 }
             return server.SurfacePoint(random);
-        }
-
-        /// <summary>Puts the player at the position, at rest, and tells its client to start over there (tick -1: a hard reset).</summary>
-        internal void Teleport(Vec3d position)
-        {
-            var moved = new PlayerMovement(server, position);
-            movement = moved;
-            Send(PacketType.TELEPORT, new StatePayload
-            {
-                tick = -1, position = new Vector3((float)position.X, (float)position.Y, (float)position.Z), rotation = moved.Rotation(),
-                movementState = MovementStateCodec.Encode(moved.State),
-            }.Serialize());
         }
 
         /// <summary>One player as the others see it, sampled now.</summary>
