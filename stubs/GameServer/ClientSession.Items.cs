@@ -12,9 +12,11 @@ using System.Threading.Tasks;
 using forever.Goap.Agents;
 using forever.Goap.Authority;
 using forever.Networking.Assets;
+using forever.Networking.Equipment;
 using forever.Networking.Inventory;
 using forever.Networking.NetworkPacket;
 using forever.Networking.Serializers;
+using Newtonsoft.Json.Linq;
 
 namespace GameServer
 {
@@ -27,9 +29,20 @@ namespace GameServer
         {
             var set = new NetAssetDataSet();
             foreach (var name in prefabs)
-                set.Assets.Add(new NetAssetData { Id = AssetId(name).ToString("D"), Name = name, assetBundleName = "designer", isBuildable = buildable });
+                set.Assets.Add(new NetAssetData { Id = AssetId(name).ToString("D"), Name = name, assetBundleName = "designer", isBuildable = buildable, provenanceJson = Provenance(AssetId(name), name) });
             return set;
         }
+
+        /// <summary>
+        /// The one source of a model: the asset host's blank placeholder at the model's own path, cleared for
+        /// game use and runtime distribution (what AssetProvenanceDocument.RequireDistribution asks); no preview.
+        /// </summary>
+        static string Provenance(Guid id, string name)
+            => new JObject
+            {
+                ["assetId"] = id.ToString("D"),
+                ["sources"] = new JArray(new JObject { ["runtimePath"] = name, ["allowGameUse"] = true, ["allowRuntimeDistribution"] = true }),
+            }.ToString(Newtonsoft.Json.Formatting.None);
 
         /// <summary>A stable id per prefab path, so every session names a model alike.</summary>
         static Guid AssetId(string name)
@@ -41,17 +54,20 @@ namespace GameServer
             foreach (var chunk in ItemAssetMetadataProtocol.EncodeAssets(Guid.NewGuid(), ItemModels.Value)) Send(PacketType.ITEM_ASSET_METADATA, chunk);
         }
 
-        /// <summary>The placeable prefabs: the construction catalog's module visuals and the crafted placements' models.</summary>
+        /// <summary>The placeable prefabs: the construction catalog's module visuals, the designer models the item metadata names, the storage chest and the crafted placements' models.</summary>
         void SendBuildables(byte[] data)
         {
             var id = Guid.NewGuid();
             if (!BuildableAssetsProtocol.ValidRequest(data)) { Send(PacketType.BUILDABLE_ASSETS, BuildableAssetsProtocol.EncodeError(id, "malformed")); return; }
-            var prefabs = new List<string>();
-            var file = Path.Combine(server.DataDirectory, ConstructionModuleCatalog.SourceFile);
-            if (File.Exists(file))
-                prefabs.AddRange(ConstructionModuleCatalog.FromSource(File.ReadAllText(file)).Modules.Values.Select(m => m.Visual?.Prefab).Where(p => !string.IsNullOrEmpty(p)));
-            prefabs.AddRange(CraftedPlacement.ItemByAsset.Keys.Select(k => ItemAssetMetadataProtocol.PrefabRoot + k + ".prefab"));
-            foreach (var chunk in BuildableAssetsProtocol.EncodeAssets(id, Set(prefabs.Distinct(StringComparer.OrdinalIgnoreCase), true))) Send(PacketType.BUILDABLE_ASSETS, chunk);
+            foreach (var chunk in BuildableAssetsProtocol.EncodeAssets(id, Set(BuildableAssets().OrderBy(p => p, StringComparer.Ordinal), true))) Send(PacketType.BUILDABLE_ASSETS, chunk);
+        }
+
+        HashSet<string> BuildableAssets()
+        {
+            var prefabs = new HashSet<string>(ItemAssetMetadataProtocol.ModelAssetNames, StringComparer.OrdinalIgnoreCase);
+            if (server.Modules != null) prefabs.UnionWith(server.Modules.Modules.Values.Select(m => m.Visual?.Prefab).Where(p => !string.IsNullOrEmpty(p)));
+            prefabs.UnionWith(CraftedPlacement.ItemByAsset.Keys.Append(EquipmentCatalog.ChestAssetKey).Select(k => ItemAssetMetadataProtocol.PrefabRoot + k + ".prefab"));
+            return prefabs;
         }
 
         /// <summary>A container's rows: the character's own id is its backpack, any other id is read as a chest.</summary>

@@ -5,6 +5,7 @@
 // runs each player's movement (PlayerMovement.cs), starts the asset host (AssetHost.cs) and answers
 // the rest plainly from the request (ClientSession.cs).
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -63,9 +64,16 @@ namespace GameServer
         internal AgentHost Host;
         internal List<BlueprintOption> Blueprints = new();
         internal readonly string DataDirectory;
-        readonly BusinessCentralService bc = new();
+        /// <summary>The construction modules the catalog was loaded with (008's catalog binding for module sites).</summary>
+        internal readonly ConstructionModuleCatalog Modules;
+        /// <summary>008's hash of the loaded definitions: what a v2 craft intent must name.</summary>
+        internal readonly string DefinitionHash;
+        /// <summary>Objects placed in the world (designer assets, crafted placements, ground items) by id.</summary>
+        internal readonly ConcurrentDictionary<Guid, WorldObject> Objects = new();
+        readonly BusinessCentralService bc = new BusinessCentralService().SeedFolder(Path.Combine(AppContext.BaseDirectory, "BusinessCentralData"));
         readonly BusinessCentralOptions bcOptions = BusinessCentralOptions.Load(Path.Combine(AppContext.BaseDirectory, "businesscentral.json"));
         readonly AgentCatalog catalog;
+        internal AgentCatalog Catalog => catalog;
         readonly List<IDisposable> owned = new();
         readonly List<ClientSession> sessions = new();
         readonly CancellationTokenSource stop = new();
@@ -92,7 +100,10 @@ namespace GameServer
             PlayerSettingsJson = PlayerSettings();
             Movement = MovementSettingsCodec.Parse(PlayerSettingsJson);
             DataDirectory = options.Data ?? AgentCatalog.FindDefaultDirectory();
-            catalog = AgentCatalog.LoadDirectory(DataDirectory);
+            var definition = VersionedGoapDefinition.LoadDirectoryWithConstructionStability(DataDirectory);
+            catalog = definition.CreateCatalog();
+            Modules = definition.ConstructionModules;
+            DefinitionHash = definition.Hash;
             var accounts = Own(new BusinessCentralAccountStore(bcOptions, bc));
             Logins = new AccountLoginService(accounts, HashPassword, VerifyPassword, _ => null);
             Permissions = Own(PermissionAuthority.BusinessCentral(new BusinessCentralPermissionStore(bcOptions, bc), options.Admins, Log, Log));
@@ -106,6 +117,8 @@ namespace GameServer
             Feedback = new FeedbackAuthority(Log, Log);
             Kpi = new ClientKpiAuthority(Log, Log);
             Resources = Own(new BusinessCentralResourceStore(bcOptions, bc));
+            // The item master an operator keeps: the shipped catalog's resources, so they can be granted, traded and crafted.
+            bc.Seed("items", catalog.Resources.Values.Select(r => (object)new { id = Guid.NewGuid(), name = r.Key, category = r.Tags.FirstOrDefault() ?? "" }).ToArray());
         }
 
         T Own<T>(T item) where T : IDisposable { owned.Add(item); return item; }
@@ -158,17 +171,25 @@ namespace GameServer
             foreach (var session in Sessions().Where(s => s.Authenticated)) session.Send(type, data);
         }
 
-        /// <summary>Advances the clock, pumps the globe and feedback replies, and pushes time and GOAP views when they change.</summary>
+        /// <summary>
+        /// Advances the clock, hands the players' positions to the world, pumps the globe and feedback replies, pushes time and
+        /// GOAP views when they change and the server's performance each second.
+        /// </summary>
         void Pump()
         {
             var watch = System.Diagnostics.Stopwatch.StartNew();
-            double last = 0, lastTime = 0;
+            double last = 0, lastTime = 0, lastPerf = 0;
             object view = null, dashboard = null;
+            var perf = new ClientSession.PerfMeter(this);
             while (!stop.Token.WaitHandle.WaitOne(100))
             {
                 double now = watch.Elapsed.TotalSeconds;
                 lock (Clock) Clock.Advance(now - last);
                 last = now;
+                var players = new Dictionary<string, Vec3>();
+                foreach (var session in Sessions().Where(s => s.Authenticated))
+                    if (session.Position is { } position) players[session.Account ?? ""] = position;
+                Host.Post(w => w.SetPlayerPositions(players));
                 Globe.Pump(peer => Permissions.Has(peer.Account, ForeverPermissions.WorldGeo),
                     () => new GlobeTerrainSource(Terrain, false, GlobeRaster), Markers);
                 Feedback.Pump();
@@ -178,6 +199,14 @@ namespace GameServer
                 {
                     view = Host.LatestView;
                     Broadcast(PacketType.SETTLEMENT_VIEW_RESPONSE, ViewBytes());
+                    var inspect = ClientSession.Inspect((AgentWorldView)view);
+                    foreach (var session in Sessions().Where(s => s.Authenticated)) session.SendInspect(inspect);
+                }
+                if (now - lastPerf >= 1)
+                {
+                    lastPerf = now;
+                    var (status, details) = perf.Sample(now);
+                    foreach (var session in Sessions().Where(s => s.Authenticated)) session.SendPerf(status, details);
                 }
                 if (Host.LatestDashboard != null && !ReferenceEquals(dashboard, Host.LatestDashboard))
                 {
@@ -199,18 +228,40 @@ namespace GameServer
 
         internal byte[] TimeBytes() { lock (Clock) return Clock.ToBytes(); }
 
+        /// <summary>The GOAP view with building rights on: player sites carry their building and owner ids, module sites the catalog they were placed under.</summary>
         internal byte[] ViewBytes()
         {
             var view = Host.LatestView;
-            var packet = new SettlementViewPacket { Blueprints = Blueprints };
-            if (view != null) { packet.Settlements = view.Settlements; packet.Buildings = view.Buildings; }
+            var packet = new SettlementViewPacket { Blueprints = Blueprints, BuildingRightsActive = true, ModuleCatalogId = Modules?.Id ?? "", ModuleCatalogHash = Modules?.Hash ?? "" };
+            if (Modules?.ToClientView() is { } modules) packet.ModuleCatalogs.Add(modules);
+            if (view != null)
+            {
+                packet.Settlements = view.Settlements;
+                packet.Buildings = view.Buildings.Select(b => new BuildingView
+                {
+                    Id = b.Id, SettlementId = b.SettlementId, WorksiteId = b.WorksiteId, Position = b.Position, Up = b.Up, Yaw = b.Yaw, Pitch = b.Pitch, Roll = b.Roll,
+                    Size = b.Size, ColorRgba = b.ColorRgba, Progress = b.Progress, Completed = b.Completed, Detail = b.Detail, OwnerPlayer = b.OwnerPlayer,
+                    BuildingId = b.OwnerPlayer.Length > 0 ? BuildingOf(b.Id) : b.BuildingId,
+                    OwnerId = b.OwnerPlayer.Length > 0 ? Owners.GetValueOrDefault(b.OwnerPlayer) : b.OwnerId,
+                    CatalogId = Modules != null && Modules.Modules.ContainsKey(b.WorksiteId) ? Modules.Id : b.CatalogId,
+                    CatalogHash = Modules != null && Modules.Modules.ContainsKey(b.WorksiteId) ? Modules.Hash : b.CatalogHash,
+                }).ToList();
+            }
             return packet.Serialize();
         }
+
+        /// <summary>The character id of each player that placed a site, by name.</summary>
+        internal readonly ConcurrentDictionary<string, Guid> Owners = new(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>A player site stands for one building: its id, derived from the site's.</summary>
+        internal static Guid BuildingOf(Guid site) => new(SHA256.HashData(site.ToByteArray().Concat(System.Text.Encoding.UTF8.GetBytes("forever.building")).ToArray()).AsSpan(0, 16));
 
         void Markers(List<GlobeMarker> markers)
         {
             foreach (var s in Host.LatestView?.Settlements ?? new List<SettlementView>())
                 markers.Add(new GlobeMarker { Name = s.Name, X = s.Center.X, Y = s.Center.Y, Z = s.Center.Z, Settlement = true });
+            foreach (var session in Sessions().Where(s => s.Authenticated))
+                if (session.Position is { } p) markers.Add(new GlobeMarker { Name = session.DisplayName, X = p.X, Y = p.Y, Z = p.Z });
         }
 
         /// <summary>512 x 256 RGB, longitude across and latitude up: sea blue, land green to brown to white with height.</summary>
