@@ -117,8 +117,10 @@ namespace GameServer
             Feedback = new FeedbackAuthority(Log, Log);
             Kpi = new ClientKpiAuthority(Log, Log);
             Resources = Own(new BusinessCentralResourceStore(bcOptions, bc));
-            // The item master an operator keeps: the shipped catalog's resources, so they can be granted, traded and crafted.
-            bc.Seed("items", catalog.Resources.Values.Select(r => (object)new { id = Guid.NewGuid(), name = r.Key, category = r.Tags.FirstOrDefault() ?? "" }).ToArray());
+            // The item master an operator keeps: the shipped catalog's resources, so they can be granted, traded and crafted,
+            // and the equippable items the client's equipment catalog names.
+            bc.Seed("items", catalog.Resources.Values.Select(r => (object)new { id = Guid.NewGuid(), name = r.Key, category = r.Tags.FirstOrDefault() ?? "" })
+                .Concat(EquipmentCatalog.All.Where(e => !catalog.Resources.ContainsKey(e.ItemKey)).Select(e => (object)new { id = Guid.NewGuid(), name = e.ItemKey, category = "tool" })).ToArray());
         }
 
         T Own<T>(T item) where T : IDisposable { owned.Add(item); return item; }
