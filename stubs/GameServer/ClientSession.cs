@@ -228,7 +228,8 @@ namespace GameServer
         /// <summary>Equipment snapshots, moves, grants and ground items through the Business Central resource store.</summary>
         async Task EquipmentAsync(EquipmentRequest request)
         {
-            if (request.Action == EquipmentKeys.Close) { chest = Guid.Empty; return; }
+            // Closing the chest is answered with the inventory without it, as a change the server pushes.
+            if (request.Action == EquipmentKeys.Close) { chest = Guid.Empty; request.Action = EquipmentKeys.Changed; }
             var response = new EquipmentResponse { Id = request.Id, Action = request.Action, CharacterId = character, Reason = "ok" };
             try
             {
@@ -248,7 +249,7 @@ namespace GameServer
                     foreach (var item in await server.Resources.ReadItemCatalogAsync(EquipmentKeys.MaxCatalogItems, CancellationToken.None).ConfigureAwait(false))
                         if (EquipmentKeys.IsItemKey(item.Key)) response.Catalog.Add(new EquipmentCatalogItem { ItemKey = item.Key, Category = item.Value ?? "" });
                 }
-                else if (request.Action is not (EquipmentKeys.Snapshot or EquipmentKeys.Open or EquipmentKeys.Grant)) response.Reason = "unsupported_action";
+                else if (request.Action is not (EquipmentKeys.Snapshot or EquipmentKeys.Open or EquipmentKeys.Grant or EquipmentKeys.Changed)) response.Reason = "unsupported_action";
                 if (response.Reason == "ok")
                 {
                     var snapshot = await server.Resources.ReadEquipmentAsync(character, chest, CancellationToken.None).ConfigureAwait(false);
