@@ -116,6 +116,8 @@ namespace GameServer
             server.Vegetation.Deltas.Apply(delta);
             server.Broadcast(PacketType.RESOURCE_DELTAS, VegetationDeltaCodec.Encode(server.Vegetation.Deltas.Now, false,
                 new[] { new VegetationDeltaCodec.Entry { Operation = VegetationDeltaCodec.Operation.Upsert, Delta = delta } }));
+            // The plain acknowledgement the harvest request waits for, then the booked yield.
+            Reply("ok");
             Reply($"[Ernte] +{result.Quantity} {result.ItemName} geerntet.");
         }
 
