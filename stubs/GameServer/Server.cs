@@ -123,12 +123,15 @@ namespace GameServer
                 .Concat(EquipmentCatalog.All.Where(e => !catalog.Resources.ContainsKey(e.ItemKey)).Select(e => (object)new { id = Guid.NewGuid(), name = e.ItemKey, category = "tool" })).ToArray());
         }
 
+        /// <summary>World views at the client's entity cadence (NetEntityUpdateHandler.SendInterval): the residents' poses come from them.</summary>
+        const double ResidentSampleSeconds = 0.1;
+
         T Own<T>(T item) where T : IDisposable { owned.Add(item); return item; }
 
         public void Start()
         {
             var world = new AgentWorld(catalog, new PlanetAdapter(Terrain, Clock));
-            Host = Own(new AgentHost(world, Own(new BusinessCentralSettlementStore(bcOptions, Parameters.Seed, bc)), new AgentHostOptions { Port = 0 }, Log));
+            Host = Own(new AgentHost(world, Own(new BusinessCentralSettlementStore(bcOptions, Parameters.Seed, bc)), new AgentHostOptions { Port = 0, ViewIntervalSeconds = ResidentSampleSeconds }, Log));
             Host.Start();
             Host.Post(w => Blueprints = w.BlueprintOptions());
             planner = Own(new PlannerService(new AgentBrains(catalog), new PlannerServiceOptions { Port = Host.Port }, Log));
