@@ -107,7 +107,13 @@ namespace Program.Tests.Client
             {
                 Until(() => NetEntityUpdateHandler.NpcCount > 0, "residents near the spawn");
                 var resident = NetEntityUpdateHandler.Npcs().First();
-                Assert.True(Guid.TryParse(resident.Id, out _) && resident.Name.Length > 0);
+                // Its click target carries its id and name; talking to it is answered by the world that holds it.
+                var target = UnityEngine.Object.FindObjectsOfType<NpcTarget>().Single(t => t.Id == resident.Id);
+                Assert.Equal(resident.Name, target.DisplayName);
+                var said = new ConcurrentQueue<string>();
+                GameClient.NetworkClient.NetworkPacketReceived += (_, e) => { if (e.Packet.PacketType == (int)PacketType.CHAT) said.Enqueue(UnitySerializer.ToSString(e.Packet.PacketData)); };
+                GameClient.RequestNpcTalk(target.Id);
+                Until(() => said.Any(line => line.Contains(resident.Name)), "the resident's answer");
 
                 using var bert = new Player(server.Port, "bert");
                 Vector3? first = null;
