@@ -198,8 +198,6 @@ namespace GameServer
                 Globe.Pump(peer => Permissions.Has(peer.Account, ForeverPermissions.WorldGeo),
                     () => new GlobeTerrainSource(Terrain, false, GlobeRaster), Markers);
                 Feedback.Pump();
-                var all = Sessions();
-                foreach (var session in all) session.RelayPlayers(all);
                 if (now - lastTime >= 10) { lastTime = now; Broadcast(PacketType.WORLD_TIME, TimeBytes()); }
                 ClientSession.Replicate(this, Sessions());
                 if (Host.LatestView != null && !ReferenceEquals(view, Host.LatestView))

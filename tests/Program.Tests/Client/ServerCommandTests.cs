@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using forever.Goap.Authority;
 using forever.Goap.Protocol;
+using forever.LiveState;
 using forever.Networking.NetworkPacket;
 using forever.Networking.Serializers;
 using forever.Networking.Types;
@@ -48,7 +49,17 @@ namespace Program.Tests.Client
                 stream = tcp.GetStream();
                 new Thread(() =>
                 {
-                    try { byte[] frame; while ((frame = PacketFraming.ReadFrame(stream)) != null) inbox.Add(NetworkPacketSerializer.FromBytes(frame)); }
+                    try
+                    {
+                        byte[] frame;
+                        while ((frame = PacketFraming.ReadFrame(stream)) != null)
+                        {
+                            var packet = NetworkPacketSerializer.FromBytes(frame);
+                            // After the spawn the synchronised kinds come in state sync batches, applied in order as the client does.
+                            if (packet.PacketType != (int)PacketType.STATE_SYNC) inbox.Add(packet);
+                            else foreach (var operation in StateSyncBatch.Decode(packet.PacketData).Operations) inbox.Add(new NetworkPacket { PacketType = operation.PacketType, PacketData = operation.Payload });
+                        }
+                    }
                     catch (Exception e) when (e is IOException or ObjectDisposedException or InvalidDataException) { }
                 }) { IsBackground = true }.Start();
                 Send(PacketType.LOGIN_RESULT, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new AccountLoginAttempt { Name = name, Password = password })));
@@ -152,7 +163,8 @@ namespace Program.Tests.Client
             var view = server.Host.LatestView;
             var free = Enumerable.Range(0, 36).Select(i => (Lat: -60 + i % 6 * 24, Lon: -150 + i / 6 * 60))
                 .First(g => view.Settlements.All(s => Distance(s.Center, g.Lat, g.Lon) > 700));
-            carla.Say(FormattableString.Invariant($"/tp geo {free.Lat} {free.Lon}"));
+            // Players spawn beside the first settlement: an admin moves her there.
+            using (var alice = new Player(server, "alice")) Assert.EndsWith("teleportiert.", alice.Say(FormattableString.Invariant($"/tp move carla geo {free.Lat} {free.Lon}")));
             Guid campfire = Guid.NewGuid(), request = Guid.NewGuid();
             var founded = carla.Raw("/settlement found " + campfire + " " + request);
             Assert.True(ServerReplyKeys.TryParse(founded, out var key, out var fields) && key == "settlement_founded", founded);
