@@ -20,7 +20,7 @@ namespace Program.Tests.Client
     // The client's handlers (GameClient, ClientStateSync, NetEntityUpdateHandler) logged in and spawned on the
     // game server stand-in; a second player on the same stand-in speaks the client's packets over its own socket.
     [Collection(ClientStartCollection.Name)]
-    public class ClientReplicationTests
+    public class ClientLiveStateTests
     {
         sealed class Player : IDisposable
         {
@@ -162,6 +162,23 @@ namespace Program.Tests.Client
                 NetworkClientPacketHandler.OnStatePayloadReceived -= count;
                 Stop(server);
             }
+        }
+        [Fact]
+        public void TheLiveStateProofsFirstRequestIsAnsweredUnderTheNameItWaitsFor()
+        {
+            var server = Start();
+            var buildables = new forever.Networking.Assets.BuildableAssetsAssembler();
+            forever.Networking.Assets.ItemAssetMetadataResult result = null;
+            EventHandler<NetworkPacketReceivedEventArgs> record = (_, e) =>
+            { if (e.Packet.PacketType == (int)PacketType.ItemMetadata) lock (buildables) result = buildables.Accept(e.Packet.PacketData, DateTime.UtcNow); };
+            GameClient.NetworkClient.NetworkPacketReceived += record;
+            try
+            {
+                NetworkClientPacketHandler.RequestBuildableAssets();
+                Until(() => { lock (buildables) return result?.Status == forever.Networking.Assets.ItemAssetMetadataStatus.Complete; }, "the buildable catalogue");
+                Assert.NotEmpty(result.Assets.Assets);
+            }
+            finally { Stop(server); }
         }
     }
 }
