@@ -92,6 +92,7 @@ namespace Program.Tests.Client
             GameClient.Disconnect();
             GameClient.ResetSession();
             NetEntityUpdateHandler.ResetSession();
+            GoapClientView.ResetSession();
             ClientStateSync.Reset();
             server.Dispose();
             UnitySceneManager.ProcessPendingStates();
@@ -143,8 +144,10 @@ namespace Program.Tests.Client
                     received.Clear();
                     GameClient.NetworkClient.Send(new NetworkPacket { PacketType = (int)PacketType.STATE_SYNC_REQUEST, PacketData = Array.Empty<byte>() });
                     Until(() => received.Any(p => p.Batch?.Snapshot == true), "snapshot " + i);
-                    Assert.Equal((int)PacketType.StateSyncGap, received.First().Type);
-                    var snapshot = received.First(p => p.Batch?.Snapshot == true).Batch;
+                    var seen = received.ToList();
+                    int at = seen.FindIndex(p => p.Batch?.Snapshot == true);
+                    Assert.Equal((int)PacketType.StateSyncGap, seen[at - 1].Type);
+                    var snapshot = seen[at].Batch;
                     Assert.True(snapshot.Generation > generation);
                     generation = snapshot.Generation;
                 }
