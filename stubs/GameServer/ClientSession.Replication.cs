@@ -13,7 +13,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using forever.Goap.Agents;
 using forever.LiveState;
 using forever.Movement;
 using forever.Networking.NetworkPacket;
