@@ -49,10 +49,12 @@ namespace Program.Tests.Networking
         {
             var rotation = new Quaternion(0, 0.6f, 0, 0.8f);
             var a = new InputPayload { tick = 5, MoveAxisForward = 1, CameraRotation = rotation };
-            Assert.True(a == a);
+            var same = a;
+            Assert.True(a == same);
             Assert.True(a != new InputPayload { tick = 5, MoveAxisForward = 1, CameraRotation = rotation, CrouchUp = true });
             var nan = new InputPayload { tick = 5, MoveAxisForward = float.NaN, CameraRotation = rotation };
-            Assert.False(nan == nan);
+            var nanCopy = nan;
+            Assert.False(nan == nanCopy);
             Assert.False(nan.Equals(nan));
         }
     }
