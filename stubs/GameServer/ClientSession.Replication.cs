@@ -227,7 +227,7 @@ namespace GameServer
         static Quaternion Facing(Vec3d position, StateSyncOperation last)
         {
             var up = position.Normalized();
-            var before = last == null ? null : UnitySerializer.Deserialize<NetEntityDataSet>(last.Payload).Entities[0];
+            var before = last?.PacketType == (int)PacketType.ENTITIES ? UnitySerializer.Deserialize<NetEntityDataSet>(last.Payload).Entities[0] : null;
             var facing = before == null ? default : MovementMath.Tangent(position - new Vec3d(before.positionX, before.positionY, before.positionZ), up);
             if (facing.LengthSquared < 0.01)
                 return before != null ? new Quaternion(before.rotationX, before.rotationY, before.rotationZ, before.rotationW)
