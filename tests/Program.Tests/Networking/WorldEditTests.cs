@@ -7,6 +7,7 @@ using System.Text;
 using forever.Goap.Agents;
 using forever.Goap.Authority;
 using forever.Goap.Protocol;
+using forever.LiveState;
 using forever.Networking.Assets;
 using forever.Networking.Equipment;
 using forever.Networking.NetworkPacket;
@@ -62,6 +63,8 @@ namespace Program.Tests.Networking
             stream.Write(frame, 0, frame.Length);
         }
 
+        readonly Queue<NetworkPacket> batched = new();
+
         // The next packet of this kind (and matching, when given) the server sends; others are skipped.
         public NetworkPacket Next(PacketType type, Func<NetworkPacket, bool> match = null)
         {
@@ -69,8 +72,11 @@ namespace Program.Tests.Networking
             for (;;)
             {
                 Assert.True(watch.Elapsed.TotalSeconds < 20, "no " + type);
-                var packet = NetworkPacketSerializer.FromBytes(PacketFraming.ReadFrame(stream) ?? throw new EndOfStreamException());
-                if (packet.PacketType == (int)type && (match == null || match(packet))) return packet;
+                var packet = batched.Count > 0 ? batched.Dequeue() : NetworkPacketSerializer.FromBytes(PacketFraming.ReadFrame(stream) ?? throw new EndOfStreamException());
+                // After the spawn the synchronised kinds come in state sync batches, applied in order as the client does.
+                if (packet.PacketType == (int)PacketType.STATE_SYNC)
+                    foreach (var operation in StateSyncBatch.Decode(packet.PacketData).Operations) batched.Enqueue(new NetworkPacket { PacketType = operation.PacketType, PacketData = operation.Payload });
+                else if (packet.PacketType == (int)type && (match == null || match(packet))) return packet;
             }
         }
 
