@@ -293,10 +293,11 @@ namespace GameServer
             var numbers = lines.Length == 2 ? lines[1].Split(';').Select(v => double.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var n) ? n : double.NaN).ToArray() : Array.Empty<double>();
             if (numbers.Length != 4 || numbers.Any(double.IsNaN)) { Reply(BuildRefusal + Describe("invalid_request")); return; }
             var at = new Vec3 { X = numbers[0], Y = numbers[1], Z = numbers[2] };
-            if (DistanceTo(new Vec3d(at.X, at.Y, at.Z)) > CraftReach * 2) { Reply(BuildRefusal + Describe("out_of_range")); return; }
+            if (DistanceTo(new Vec3d(at.X, at.Y, at.Z)) > CraftReach * 2) { Reply(ServerReplyKeys.OutOfRange); Reply(BuildRefusal + Describe("out_of_range")); return; }
             server.Owners[Owner] = character;
             var (site, reason) = await server.OnWorld(w => w.PlacePlayerSite(Owner, lines[0], at, (float)numbers[3], out var id, out var error) ? (id, "ok") : (id, error)).ConfigureAwait(false);
-            if (reason != "ok") { Reply(BuildRefusal + Describe(reason)); return; }
+            // A refusal, like the acknowledgement, comes as its reply key and as the line the players read.
+            if (reason != "ok") { Reply(reason); Reply(BuildRefusal + Describe(reason)); return; }
             // The placement's acknowledgement names the site; the line after it is the one the players read.
             Reply("site_placed " + site.ToString("D"));
             Reply($"[Bauen] {lines[0]} platziert.");

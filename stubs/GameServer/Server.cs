@@ -41,6 +41,8 @@ namespace GameServer
         public string[] Admins = Array.Empty<string>();
         /// <summary>The asset host's port (the local profile's is 5080); 0 starts none.</summary>
         public int AssetsPort;
+        /// <summary>Building rights in the settlement view: building requests and modules; off, blueprints are placed the older way.</summary>
+        public bool BuildingRights = true;
         public Action<string> Log = Console.WriteLine;
     }
 
@@ -237,7 +239,7 @@ namespace GameServer
         internal byte[] ViewBytes()
         {
             var view = Host.LatestView;
-            var packet = new SettlementViewPacket { Blueprints = Blueprints, BuildingRightsActive = true, ModuleCatalogId = Modules?.Id ?? "", ModuleCatalogHash = Modules?.Hash ?? "" };
+            var packet = new SettlementViewPacket { Blueprints = Blueprints, BuildingRightsActive = Options.BuildingRights, ModuleCatalogId = Modules?.Id ?? "", ModuleCatalogHash = Modules?.Hash ?? "" };
             if (Modules?.ToClientView() is { } modules) packet.ModuleCatalogs.Add(modules);
             if (view != null)
             {
