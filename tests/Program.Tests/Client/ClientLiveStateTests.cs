@@ -72,7 +72,7 @@ namespace Program.Tests.Client
         /// <summary>A stand-in whose world has founded its first settlement (players spawn beside it), and the client logged in and spawned there.</summary>
         static Server Start()
         {
-            var server = new Server(new ServerOptions { Port = 0, Bind = "127.0.0.1", Seed = 3, Log = _ => { } });
+            var server = new Server(new ServerOptions { Port = 0, Bind = "127.0.0.1", Seed = 3, Admins = new[] { "anna" }, Log = _ => { } });
             server.Start();
             ClientStateSync.Reset();
             GameClient.Initialize();
@@ -111,6 +111,8 @@ namespace Program.Tests.Client
                 // Its click target carries its id and name; talking to it is answered by the world that holds it.
                 var target = UnityEngine.Object.FindObjectsOfType<NpcTarget>().Single(t => t.Id == resident.Id);
                 Assert.Equal(resident.Name, target.DisplayName);
+                // The floating labels (F7) find its inspect data, which an admin receives, by the same id.
+                Until(() => { GoapClientView.ProcessQueues(); return GoapClientView.Inspect?.Residents.Any(r => r.Id.ToString() == resident.Id && r.Name == resident.Name) == true; }, "the resident's inspect data");
                 var said = new ConcurrentQueue<string>();
                 GameClient.NetworkClient.NetworkPacketReceived += (_, e) => { if (e.Packet.PacketType == (int)PacketType.CHAT) said.Enqueue(UnitySerializer.ToSString(e.Packet.PacketData)); };
                 GameClient.RequestNpcTalk(target.Id);
