@@ -88,6 +88,7 @@ namespace GameServer
 
         public void Send(PacketType type, byte[] data, Action<NetworkPacket> fill = null)
         {
+            if (Synchronized(type) && fill == null) { Replicate(new[] { Operation(type, data ?? Array.Empty<byte>()) }); return; }
             var packet = new NetworkPacket { PacketType = (int)type, SessionId = SessionId, PacketData = data ?? Array.Empty<byte>() };
             fill?.Invoke(packet);
             var frame = PacketFraming.Frame(NetworkPacketSerializer.ToBytes(packet));
@@ -129,7 +130,7 @@ namespace GameServer
                 case PacketType.CS_Broadcast: Chat(data); break;
                 case PacketType.CS_NpcTalk: NpcTalk(data); break;
                 case PacketType.CS_RequestSpawnPlayer:
-                    var spawn = server.SurfacePoint(random);
+                    var spawn = SpawnPoint();
                     // Movement starts where the client places the player: at the spawn as sent, in floats.
                     movement = new PlayerMovement(server, new Vec3d((float)spawn.X, (float)spawn.Y, (float)spawn.Z));
                     var rotation = movement.Rotation();
@@ -147,16 +148,14 @@ namespace GameServer
                             displayName = displayName, bodyAsset = appearance.Body, appearanceJson = JsonConvert.SerializeObject(appearance),
                         },
                     }));
+                    Resync(gap: false);
                     SendWorldState();
                     break;
                 case PacketType.CS_RP:
                     var point = server.SurfacePoint(random);
                     Send(PacketType.RANDOM_POSITION, UnitySerializer.Serialize(new SVector3 { X = (float)point.X, Y = (float)point.Y, Z = (float)point.Z }));
                     break;
-                case PacketType.STATE_SYNC_REQUEST:
-                    // Nothing is state-synchronised here, so a resync is an empty snapshot.
-                    Send(PacketType.STATE_SYNC, new StateSyncBatch { Generation = 1, Revision = Interlocked.Increment(ref syncRevision), Snapshot = true }.Encode());
-                    break;
+                case PacketType.STATE_SYNC_REQUEST: Resync(gap: true); break;
                 case PacketType.SETTINGS_DOCUMENTS: server.Settings.HandleRequest(this, data); break;
                 case PacketType.SETTINGS_ACK: server.Settings.HandleUpload(this, data); break;
                 case PacketType.GLOBE_CHUNK: server.Globe.Receive(this, server.Permissions.Has(account, ForeverPermissions.WorldGeo), data); break;
@@ -229,7 +228,8 @@ namespace GameServer
         /// <summary>Equipment snapshots, moves, grants and ground items through the Business Central resource store.</summary>
         async Task EquipmentAsync(EquipmentRequest request)
         {
-            if (request.Action == EquipmentKeys.Close) { chest = Guid.Empty; return; }
+            // Closing the chest is answered with the inventory without it, as a change the server pushes.
+            if (request.Action == EquipmentKeys.Close) { chest = Guid.Empty; request.Action = EquipmentKeys.Changed; }
             var response = new EquipmentResponse { Id = request.Id, Action = request.Action, CharacterId = character, Reason = "ok" };
             try
             {
@@ -249,7 +249,7 @@ namespace GameServer
                     foreach (var item in await server.Resources.ReadItemCatalogAsync(EquipmentKeys.MaxCatalogItems, CancellationToken.None).ConfigureAwait(false))
                         if (EquipmentKeys.IsItemKey(item.Key)) response.Catalog.Add(new EquipmentCatalogItem { ItemKey = item.Key, Category = item.Value ?? "" });
                 }
-                else if (request.Action is not (EquipmentKeys.Snapshot or EquipmentKeys.Open or EquipmentKeys.Grant)) response.Reason = "unsupported_action";
+                else if (request.Action is not (EquipmentKeys.Snapshot or EquipmentKeys.Open or EquipmentKeys.Grant or EquipmentKeys.Changed)) response.Reason = "unsupported_action";
                 if (response.Reason == "ok")
                 {
                     var snapshot = await server.Resources.ReadEquipmentAsync(character, chest, CancellationToken.None).ConfigureAwait(false);

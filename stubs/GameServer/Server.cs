@@ -41,6 +41,8 @@ namespace GameServer
         public string[] Admins = Array.Empty<string>();
         /// <summary>The asset host's port (the local profile's is 5080); 0 starts none.</summary>
         public int AssetsPort;
+        /// <summary>Building rights in the settlement view: building requests and modules; off, blueprints are placed the older way.</summary>
+        public bool BuildingRights = true;
         public Action<string> Log = Console.WriteLine;
     }
 
@@ -117,16 +119,21 @@ namespace GameServer
             Feedback = new FeedbackAuthority(Log, Log);
             Kpi = new ClientKpiAuthority(Log, Log);
             Resources = Own(new BusinessCentralResourceStore(bcOptions, bc));
-            // The item master an operator keeps: the shipped catalog's resources, so they can be granted, traded and crafted.
-            bc.Seed("items", catalog.Resources.Values.Select(r => (object)new { id = Guid.NewGuid(), name = r.Key, category = r.Tags.FirstOrDefault() ?? "" }).ToArray());
+            // The item master an operator keeps: the shipped catalog's resources, so they can be granted, traded and crafted,
+            // and the equippable items the client's equipment catalog names.
+            bc.Seed("items", catalog.Resources.Values.Select(r => (object)new { id = Guid.NewGuid(), name = r.Key, category = r.Tags.FirstOrDefault() ?? "" })
+                .Concat(EquipmentCatalog.All.Where(e => !catalog.Resources.ContainsKey(e.ItemKey)).Select(e => (object)new { id = Guid.NewGuid(), name = e.ItemKey, category = "tool" })).ToArray());
         }
+
+        /// <summary>World views at the client's entity cadence (NetEntityUpdateHandler.SendInterval): the residents' poses come from them.</summary>
+        const double ResidentSampleSeconds = 0.1;
 
         T Own<T>(T item) where T : IDisposable { owned.Add(item); return item; }
 
         public void Start()
         {
             var world = new AgentWorld(catalog, new PlanetAdapter(Terrain, Clock));
-            Host = Own(new AgentHost(world, Own(new BusinessCentralSettlementStore(bcOptions, Parameters.Seed, bc)), new AgentHostOptions { Port = 0 }, Log));
+            Host = Own(new AgentHost(world, Own(new BusinessCentralSettlementStore(bcOptions, Parameters.Seed, bc)), new AgentHostOptions { Port = 0, ViewIntervalSeconds = ResidentSampleSeconds }, Log));
             Host.Start();
             Host.Post(w => Blueprints = w.BlueprintOptions());
             planner = Own(new PlannerService(new AgentBrains(catalog), new PlannerServiceOptions { Port = Host.Port }, Log));
@@ -193,9 +200,8 @@ namespace GameServer
                 Globe.Pump(peer => Permissions.Has(peer.Account, ForeverPermissions.WorldGeo),
                     () => new GlobeTerrainSource(Terrain, false, GlobeRaster), Markers);
                 Feedback.Pump();
-                var all = Sessions();
-                foreach (var session in all) session.RelayPlayers(all);
                 if (now - lastTime >= 10) { lastTime = now; Broadcast(PacketType.WORLD_TIME, TimeBytes()); }
+                ClientSession.Replicate(this, Sessions());
                 if (Host.LatestView != null && !ReferenceEquals(view, Host.LatestView))
                 {
                     view = Host.LatestView;
@@ -233,7 +239,7 @@ namespace GameServer
         internal byte[] ViewBytes()
         {
             var view = Host.LatestView;
-            var packet = new SettlementViewPacket { Blueprints = Blueprints, BuildingRightsActive = true, ModuleCatalogId = Modules?.Id ?? "", ModuleCatalogHash = Modules?.Hash ?? "" };
+            var packet = new SettlementViewPacket { Blueprints = Blueprints, BuildingRightsActive = Options.BuildingRights, ModuleCatalogId = Modules?.Id ?? "", ModuleCatalogHash = Modules?.Hash ?? "" };
             if (Modules?.ToClientView() is { } modules) packet.ModuleCatalogs.Add(modules);
             if (view != null)
             {
