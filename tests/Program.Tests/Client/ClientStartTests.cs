@@ -1,9 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.Globalization;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using forever.Networking.Serializers;
 using GameServer;
 using UnityEngine;
 using Xunit;
@@ -74,6 +76,19 @@ namespace Program.Tests.Client
                     FrameLoop.Step(UnityPlayer.Player.FrameSeconds);
                     Thread.Sleep(1);
                 }
+
+                // A designer chest placed beside the player reaches the chest spawner with its model's "Collision" mesh collider.
+                var motor = input.Character.Motor;
+                GameClient.RequestSpawnObject(forever.Networking.Assets.ItemAssetMetadataProtocol.PrefabRoot + "Apfelbox.prefab",
+                    forever.Terrain.Unity.FloatingOrigin.ToWorldVector3(motor.TransientPosition + motor.CharacterForward * 2f).ToSVector3(), motor.TransientRotation.ToSQuaternion());
+                Transform chest;
+                while ((chest = UnityQueuedObjectSpawner.Objects.Values.FirstOrDefault(o => o != null && o.name.EndsWith("-Apfelbox", StringComparison.Ordinal))) == null)
+                {
+                    Assert.True(watch.Elapsed.TotalSeconds < 40, "no chest spawned");
+                    FrameLoop.Step(UnityPlayer.Player.FrameSeconds);
+                    Thread.Sleep(1);
+                }
+                Assert.Contains(chest.GetComponentsInChildren<Collider>(), c => c is MeshCollider && c.name == "Collision");
 
                 // The fitting editor holds the hand model on the body's humanoid rig, plays the animation bundle's idle and saves the preset.
                 Assert.True(EquipmentFittingPanel.Open());
