@@ -22,41 +22,6 @@ namespace Program.Tests.Client
     [Collection(ClientStartCollection.Name)]
     public class ClientLiveStateTests
     {
-        sealed class Player : IDisposable
-        {
-            readonly TcpClient socket = new();
-            readonly NetworkStream stream;
-            public readonly BlockingCollection<NetworkPacket> Received = new();
-            int tick;
-
-            public Player(int port, string name)
-            {
-                socket.Connect(IPAddress.Loopback, port);
-                stream = socket.GetStream();
-                new Thread(() => { try { byte[] frame; while ((frame = PacketFraming.ReadFrame(stream)) != null) Received.Add(NetworkPacketSerializer.FromBytes(frame)); } catch (Exception) { } }) { IsBackground = true }.Start();
-                Send(PacketType.LOGIN_RESULT, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { Name = name, Password = "geheim-Passwort1" })));
-                Next(PacketType.LOGIN_RESULT);
-                Send(PacketType.CS_RequestSpawnPlayer, Array.Empty<byte>());
-                Next(PacketType.SPAWN_PLAYER);
-            }
-
-            public void Send(PacketType type, byte[] data)
-            {
-                byte[] frame = PacketFraming.Frame(NetworkPacketSerializer.ToBytes(new NetworkPacket { PacketType = (int)type, PacketData = data }));
-                stream.Write(frame, 0, frame.Length);
-            }
-
-            public NetworkPacket Next(PacketType type)
-            {
-                while (Received.TryTake(out var packet, 10000)) if (packet.PacketType == (int)type) return packet;
-                throw new TimeoutException("no " + type);
-            }
-
-            public void Walk() => Send(PacketType.PLAYER_INPUT, new InputPayload { tick = ++tick, MoveAxisForward = 1, CameraRotation = Quaternion.identity }.Serialize());
-
-            public void Dispose() => socket.Dispose();
-        }
-
         static void Until(Func<bool> done, string what, Action step = null)
         {
             var watch = Stopwatch.StartNew();
@@ -118,7 +83,7 @@ namespace Program.Tests.Client
                 GameClient.RequestNpcTalk(target.Id);
                 Until(() => said.Any(line => line.Contains(resident.Name)), "the resident's answer");
 
-                using var bert = new Player(server.Port, "bert");
+                using var bert = new Player(server, "bert", "geheim-Passwort1");
                 Vector3? first = null;
                 Until(() => NetEntityUpdateHandler.RemotePlayers().Any(p => (first ??= p.Position) != p.Position && Vector3.Distance(first.Value, p.Position) > 1),
                     "bert seen walking", bert.Walk);
