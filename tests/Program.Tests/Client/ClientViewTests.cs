@@ -47,6 +47,28 @@ namespace Program.Tests.Client
         }
 
         [Fact]
+        public void TheCrosshairTargetsAShownBuilding()
+        {
+            using var peer = new ClientPeer();
+            try
+            {
+                BuildingView site = Site(1, true);
+                Show(peer, new SettlementViewPacket { Buildings = { site } }.Serialize(), () => GoapClientView.BuildingCount == 1);
+                Assert.True(GoapClientView.TryGetBuilding(site.Id, out GameObject cube));
+                // The player's camera 8 m before the building, looking at it with the cursor locked, as in play.
+                var camera = new GameObject("Camera").AddComponent<Camera>();
+                camera.transform.position = cube.transform.position - Vector3.forward * 8f;
+                new GameObject("LocalUser").AddComponent<ClickToBuild>().LocalUserCharacterCamera = camera;
+                Cursor.lockState = CursorLockMode.Locked;
+                FrameLoop.Step(1f / 60f);
+                Assert.True(TargetingOverlay.TryGetFocus(out var focus));
+                Assert.Equal(TargetingOverlay.FocusKind.Building, focus.Kind);
+                Assert.Equal(site.Id, focus.Building.Id);
+            }
+            finally { Cursor.lockState = CursorLockMode.None; GoapClientView.ResetSession(); }
+        }
+
+        [Fact]
         public void UndecodableViewClearsTheShownView()
         {
             using var peer = new ClientPeer();
