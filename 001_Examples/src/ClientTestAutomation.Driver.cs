@@ -206,9 +206,12 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
     // The movement test walks straight ahead for its window.
     static bool Walking => instance != null && instance.moveSeconds > 0f && instance.moveStart != null && !instance.moveFinished;
 
-    public static float OverrideForward(float forward) => ActiveBot != null ? ActiveBot.Forward : Walking ? 1f : forward;
-    public static float OverrideRight(float right) => ActiveBot != null ? ActiveBot.Right : Walking ? 0f : right;
-    public static Quaternion OverrideCameraRotation(Quaternion rotation) => ActiveBot?.LookRotation ?? rotation;
+    // The live-state proof walks while it seeks ground or a harvest target.
+    static bool LiveSeeking => instance != null && instance.liveSeeking && !instance.finished;
+
+    public static float OverrideForward(float forward) => ActiveBot != null ? ActiveBot.Forward : Walking ? 1f : LiveSeeking ? instance.liveSeekForward : forward;
+    public static float OverrideRight(float right) => ActiveBot != null ? ActiveBot.Right : Walking || LiveSeeking ? 0f : right;
+    public static Quaternion OverrideCameraRotation(Quaternion rotation) => ActiveBot?.LookRotation ?? (LiveSeeking ? instance.liveSeekRotation : rotation);
     public static bool FlightAscentRequested => instance != null && Time.realtimeSinceStartup < instance.moderationAscentUntil;
 
     public static bool ConsumeJump()
