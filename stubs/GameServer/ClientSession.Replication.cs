@@ -5,7 +5,8 @@
 // DE_SPAWN_PLAYER / DE_SPAWN_NPC for those that left range, logged out or died; a player's jump
 // goes as SOUND_PLAYBACK (CharacterSound) to the players near it. The kinds ClientStateSync takes
 // only in batches go, once the player has spawned, as 005 StateSyncBatch deltas; a spawn and each
-// STATE_SYNC_REQUEST get a snapshot of a new generation. Players spawn beside the first settlement.
+// STATE_SYNC_REQUEST get a snapshot of a new generation. Players spawn beside the first settlement, with room to
+// build clear of the world's buildings.
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
@@ -122,8 +123,12 @@ namespace GameServer
         /// </summary>
         Vec3d SpawnPoint()
         {
-            var settlements = server.Host.LatestView?.Settlements;
+            var view = server.Host.LatestView;
+            var settlements = view?.Settlements;
             if (settlements == null || settlements.Count == 0) return server.SurfacePoint(random);
+            // Room to build: each building's footprint lies farther than 008's placement clearance for the largest
+            // blueprint (both footprints plus one unit) from every point the player may place at from the spawn.
+            double room = server.Blueprints.Select(b => Footprint(b.Size)).DefaultIfEmpty(0).Max() + 1 + CraftReach * 2;
             var center = settlements[0].Center;
             var up = new Vec3d(center.X, center.Y, center.Z).Normalized();
             var east = MovementMath.AnyTangent(up).Normalized();
@@ -133,11 +138,16 @@ namespace GameServer
                 {
                     double angle = (step + SessionId) * Math.PI / 8;
                     var direction = (up * server.Parameters.Radius + (east * Math.Cos(angle) + north * Math.Sin(angle)) * distance).Normalized();
-                    if (server.Terrain.Height(direction) >= StandingWater.WaterLevelAt(server.Terrain, direction) + 1)
-                        return direction * server.Terrain.SurfaceRadius(direction);
+                    var point = direction * server.Terrain.SurfaceRadius(direction);
+                    if (server.Terrain.Height(direction) >= StandingWater.WaterLevelAt(server.Terrain, direction) + 1
+                        && view.Buildings.All(b => (new Vec3d(b.Position.X, b.Position.Y, b.Position.Z) - point).Length >= Footprint(b.Size) + room))
+                        return point;
                 }
             return server.SurfacePoint(random);
         }
+
+        /// <summary>A building's footprint radius from its scaled size, as 008's AgentWorld takes it: half the diagonal of its base.</summary>
+        static double Footprint(forever.Goap.Protocol.Vec3 size) => 0.5 * Math.Sqrt(size.X * size.X + size.Z * size.Z);
 
         /// <summary>One player as the others see it, sampled now.</summary>
         sealed class PlayerSample
