@@ -327,7 +327,12 @@ namespace GameServer
                 var (delivered, needs, completed, refusal) = await DeliverAsync(site, Guid.NewGuid()).ConfigureAwait(false);
                 if (refusal == "missing_materials") Reply("[Bauen] Du hast nichts dabei. Benötigt: " + Items(needs));
                 else if (refusal.Length > 0) Reply(BuildRefusal + Describe(refusal));
-                else Reply("[Bauen] Geliefert: " + Items(delivered) + ". " + (completed ? "Das Gebäude ist fertig." : "Es fehlt noch: " + Items(needs)));
+                else
+                {
+                    // The delivery's acknowledgement is its reply key; the line after it is the one the players read.
+                    Reply("ok");
+                    Reply("[Bauen] Geliefert: " + Items(delivered) + ". " + (completed ? "Das Gebäude ist fertig." : "Es fehlt noch: " + Items(needs)));
+                }
             }
             catch (Exception e) when (e is HttpRequestException or BusinessCentralApiException or InvalidDataException or ArgumentException)
             { server.Log($"[UGS] session {SessionId}: delivery failed: {e.Message}"); Reply(BuildRefusal + Describe("authority_unavailable")); }
