@@ -55,6 +55,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
         "moved_steps",
         "moved",
         "fallen",
+        "ok",
     };
     static ClientTestAutomation instance;
     string playerName;
