@@ -8,8 +8,10 @@ using System.Text;
 using System.Threading;
 using forever.LiveState;
 using forever.Networking;
+using forever.Networking.Equipment;
 using forever.Networking.NetworkPacket;
 using forever.Networking.Serializers;
+using forever.Networking.Types;
 using GameServer;
 using Newtonsoft.Json;
 using UnityEngine;
@@ -34,14 +36,22 @@ namespace Program.Tests.Client
             }
         }
 
+        static Vector3 spawn;
+
         /// <summary>A stand-in whose world has founded its first settlement (players spawn beside it), and the client logged in and spawned there.</summary>
-        static Server Start()
+        static Server Start(int seed = 3, bool rights = true)
         {
-            var server = new Server(new ServerOptions { Port = 0, Bind = "127.0.0.1", Seed = 3, Admins = new[] { "anna" }, Log = _ => { } });
+            var server = new Server(new ServerOptions { Port = 0, Bind = "127.0.0.1", Seed = seed, Admins = new[] { "anna" }, BuildingRights = rights, Log = _ => { } });
             server.Start();
             ClientStateSync.Reset();
             GameClient.Initialize();
             Assert.True(GameClient.Connect(new IPEndPoint(IPAddress.Loopback, server.Port), 0, false));
+            GameClient.NetworkClient.NetworkPacketReceived += (_, e) =>
+            {
+                if (e.Packet.PacketType != (int)PacketType.SPAWN_PLAYER) return;
+                var at = UnitySerializer.Deserialize<SpawnObjectData>(e.Packet.PacketData).NetEntityData;
+                spawn = new Vector3(at.positionX, at.positionY, at.positionZ);
+            };
             ClientLogin.Begin("anna", "geheim-Passwort1", false, false);
             LoginResult login = null;
             Until(() => (login ??= ClientLogin.TakeResult()) != null, "login");
@@ -132,6 +142,37 @@ namespace Program.Tests.Client
                 NetworkClientPacketHandler.OnStatePayloadReceived -= count;
                 Stop(server);
             }
+        }
+        [Fact]
+        public void TheLiveStateProofsHouseIsPlacedBesideTheSpawnWithoutBuildingRightsAndCompletedByItsDelivery()
+        {
+            // Seed 1 is the runs' world, whose first settlement's town centre took in the points beside it.
+            var server = Start(seed: 1, rights: false);
+            var said = new ConcurrentQueue<string>();
+            int answered = 0;
+            GameClient.NetworkClient.NetworkPacketReceived += (_, e) =>
+            {
+                if (e.Packet.PacketType == (int)PacketType.CHAT) said.Enqueue(UnitySerializer.ToSString(e.Packet.PacketData));
+                if (e.Packet.PacketType == (int)PacketType.EquipmentResponse) Interlocked.Increment(ref answered);
+            };
+            try
+            {
+                Until(() => { GoapClientView.ProcessQueues(); return GoapClientView.ViewReceived; }, "the settlement view");
+                Assert.False(GoapClientView.BuildingRightsActive);
+                // The proof's farthest probe, 7 m from the player, here towards the settlement.
+                var center = GoapClientView.Settlements[0].Center;
+                var point = spawn + (new Vector3((float)center.X, (float)center.Y, (float)center.Z) - spawn).normalized * 7;
+                GameClient.RequestPlaceBlueprint("House", point, 0);
+                Until(() => said.Any(line => line.StartsWith("site_placed ", StringComparison.Ordinal)), "the placement's acknowledgement");
+                var site = Guid.Parse(said.First(line => line.StartsWith("site_placed ", StringComparison.Ordinal)).Substring(12));
+                foreach (var (item, amount) in new[] { ("Wood", 6), ("Stone", 4) })
+                    GameClient.NetworkClient.Send(new NetworkPacket { PacketType = (int)PacketType.EquipmentRequest, PacketData = new EquipmentRequest { Id = Guid.NewGuid(), Action = EquipmentKeys.Grant, ItemKey = item, Quantity = amount, TargetContainer = EquipmentKeys.Backpack }.Encode() });
+                Until(() => Volatile.Read(ref answered) == 2, "the grants of the costs");
+                Assert.True(GameClient.RequestDeliverToSite(site.ToString("D")));
+                Until(() => said.Contains("ok"), "the delivery's acknowledgement");
+                Until(() => { GoapClientView.ProcessQueues(); return GoapClientView.TryGetBuilding(site, out var house) && house.GetComponent<GoapBuildingTarget>().Completed; }, "the completed house");
+            }
+            finally { Stop(server); }
         }
         [Fact]
         public void TheLiveStateProofsFirstRequestIsAnsweredUnderTheNameItWaitsFor()
