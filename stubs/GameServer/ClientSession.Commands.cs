@@ -21,6 +21,7 @@ using forever.Goap.Agents;
 using forever.Goap.Authority;
 using forever.Goap.Protocol;
 using forever.Goap.Speech;
+using forever.Movement;
 using forever.Networking.NetworkPacket;
 using forever.Networking.Serializers;
 using forever.RuntimeSupport;
@@ -114,7 +115,7 @@ namespace GameServer
                 case "/time": return Time(args);
                 case "/tp" or "/teleport": return Teleport(args);
                 case "/water": return Water();
-                case "/fruit": return await FruitAsync(args).ConfigureAwait(false);
+                case "/fruit": return Fruit(args);
                 case "/goap": return Goap(args);
                 case "/settlement": return await SettlementAsync(args).ConfigureAwait(false);
                 case "/recruit": return await RecruitAsync(args).ConfigureAwait(false);
@@ -223,19 +224,36 @@ namespace GameServer
             return true;
         }
 
-        /// <summary>Fruit into the player's backpack: the first food the catalog tags as fruit, granted by the inventory authority.</summary>
-        async Task<bool> FruitAsync(string[] args)
+        /// <summary>Fruit dropped around the player: the fruit of the first tree 008's resource rules let bear it, planted ripe in 004's deltas and sent to all.</summary>
+        bool Fruit(string[] args)
         {
             if (args.Length != 2 || !int.TryParse(args[1], NumberStyles.None, CultureInfo.InvariantCulture, out var amount) || amount < 1 || amount > GrantCommand.MaxQuantity) return false;
-            var fruit = server.Catalog.Resources.Values.FirstOrDefault(r => r.Tags.Contains("fruit"))?.Key;
-            if (fruit == null) { Reply("unknown_item", ("item", "fruit")); return true; }
-            var result = await server.Resources.GrantAsync(new ItemGrantRequest
+            if (movement == null) { Reply("position_unavailable", ("name", displayName)); return true; }
+            var fruit = HarvestRules.Rules.FirstOrDefault(r => r.BearsFruit)?.FruitSpecies ?? "";
+            int species = server.Vegetation.Catalog.IndexOf(fruit);
+            if (species < 0) { Reply("unknown_item", ("item", "fruit")); return true; }
+            var layer = server.Vegetation.Catalog[species].Layer;
+            var up = movement.Position.Normalized();
+            var side = MovementMath.AnyTangent(up);
+            var ahead = Vec3d.Cross(up, side);
+            long now = server.Vegetation.Deltas.Now;
+            var entries = new List<VegetationDeltaCodec.Entry>();
+            for (int i = 0; i < amount; i++)
             {
-                CommandId = Guid.NewGuid(), GranterCharacterId = character, RecipientId = character, GranterAccount = account,
-                ItemKey = fruit, Quantity = amount, WorldSeed = server.Parameters.Seed,
-            }, CancellationToken.None).ConfigureAwait(false);
-            if (result.Succeeded) Reply("fruit_given", ("amount", amount.ToString(CultureInfo.InvariantCulture)), ("item", fruit));
-            else Reply("grant_failed", ("reason", result.ReasonCode.Length > 0 ? result.ReasonCode : "refused"));
+                // On a ring two metres around the feet, within a pickup's reach and clear of the player's own body.
+                double angle = 2 * Math.PI * i / amount;
+                var dir = (movement.Position + (side * Math.Cos(angle) + ahead * Math.Sin(angle)) * 2).Normalized();
+                var cell = server.Vegetation.CellOf(IcoSphere.Locate(dir, server.Vegetation.CellDepth));
+                var delta = new VegetationDelta
+                {
+                    Id = Guid.NewGuid(), Cell = cell, Layer = layer, Index = server.Vegetation.Deltas.NextPlantedIndex(cell, layer), State = VegetationDeltaState.Planted,
+                    Species = (short)species, Position = dir * server.Terrain.SurfaceRadius(dir), Scale = 1, PlantedAt = now, MatureAt = now,
+                };
+                server.Vegetation.Deltas.Apply(delta);
+                entries.Add(new VegetationDeltaCodec.Entry { Operation = VegetationDeltaCodec.Operation.Upsert, Delta = delta });
+            }
+            server.Broadcast(PacketType.RESOURCE_DELTAS, VegetationDeltaCodec.Encode(now, false, entries));
+            Reply("fruit_given", ("amount", amount.ToString(CultureInfo.InvariantCulture)), ("item", fruit));
             return true;
         }
 

@@ -121,6 +121,9 @@ namespace GameServer
             switch (type)
             {
                 case PacketType.PLAYER_INPUT:
+                    // The fall guard: a player more than a unit under the ground (a teleport into it) is put back on the surface.
+                    if (movement != null && movement.Position.Length < server.Terrain.SurfaceRadius(movement.Position.Normalized()) - 1)
+                        Send(PacketType.TELEPORT, movement.Teleport(Surface(movement.Position)));
                     if (movement?.Step(data) is not { } state) break;
                     Send(PacketType.STATE_PAYLOAD, state);
                     revealed.Clear();

@@ -2,8 +2,8 @@
 // ClientUpdateLoop and its PlayerStateData, the automation object, the ThreadedDataRequester, the two
 // teleport zones MapManager finds), builds the scenes UnitySceneManager loads by name, runs the
 // [RuntimeInitializeOnLoadMethod] methods and steps 60 Hz frames, paced in real time (or as fast as
-// possible with -fastFrames), until Application.Quit. The client reads the command line itself
-// (Environment.GetCommandLineArgs).
+// possible with -fastFrames, each as long as it took), until Application.Quit. The client reads the
+// command line itself (Environment.GetCommandLineArgs).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -56,9 +56,13 @@ namespace UnityPlayer
             bool fast = args.Contains("-fastFrames");
             Start();
             var clock = Stopwatch.StartNew();
+            TimeSpan last = TimeSpan.Zero;
             for (long frame = 1; ; frame++)
             {
-                FrameLoop.Step(FrameSeconds);
+                // Unpaced frames take the real time since the last one, as the engine's do.
+                TimeSpan now = clock.Elapsed;
+                FrameLoop.Step(fast ? (float)(now - last).TotalSeconds : FrameSeconds);
+                last = now;
                 if (FrameLoop.QuitRequested) return FrameLoop.ExitCode;
                 TimeSpan ahead = TimeSpan.FromSeconds(frame * (double)FrameSeconds) - clock.Elapsed;
                 if (!fast && ahead > TimeSpan.Zero) Thread.Sleep(ahead);
