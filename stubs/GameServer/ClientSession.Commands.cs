@@ -253,7 +253,7 @@ namespace GameServer
                 entries.Add(new VegetationDeltaCodec.Entry { Operation = VegetationDeltaCodec.Operation.Upsert, Delta = delta });
             }
             server.Broadcast(PacketType.RESOURCE_DELTAS, VegetationDeltaCodec.Encode(now, false, entries));
-            Reply("fruit_given", ("amount", amount.ToString(CultureInfo.InvariantCulture)), ("item", fruit));
+            Reply("fruit_given", ("amount", amount.ToString(CultureInfo.InvariantCulture)), ("item", HarvestRules.TryGet(fruit, out var yield) ? yield.ItemName : fruit));
             return true;
         }
 

@@ -55,6 +55,31 @@ namespace Program.Tests.Client
         }
 
         [Fact]
+        public void FruitFallsRipeWithinPickupReachAndAPlayerTeleportedUnderTheGroundIsPutBackOnIt()
+        {
+            using var alice = new Player(server, "alice");
+            alice.Walk();
+            var at = UnitySerializer.Deserialize<SStatePayload>(alice.Next(PacketType.STATE_PAYLOAD).PacketData).ToStatePayload().position;
+            var feet = new Vec3d(at.x, at.y, at.z);
+            Assert.Equal("[Server] 2× Apfel erhalten.", alice.Say("/fruit 2"));
+            var entries = new List<VegetationDeltaCodec.Entry>();
+            long now = 0;
+            alice.Next(PacketType.RESOURCE_DELTAS, p => { entries.Clear(); VegetationDeltaCodec.Decode(p.PacketData, out now, out bool all, entries); return !all; });
+            Assert.All(entries, e => Assert.True(e.Delta.State == VegetationDeltaState.Planted && e.Delta.Growth(now) == 1f
+                && server.Vegetation.Catalog[e.Delta.Species].Id == "apple" && (e.Delta.Position - feet).Length < ClickToBuild.PickupRadius));
+            Assert.Equal(2, entries.Count);
+
+            // The interaction run's fall guard: 25 m into the ground, the next step puts the player back on it.
+            var inside = feet - feet.Normalized() * 25;
+            alice.Say(FormattableString.Invariant($"/tp {inside.X} {inside.Y} {inside.Z}"));
+            alice.Next(PacketType.TELEPORT);
+            alice.Walk();
+            var back = UnitySerializer.Deserialize<SStatePayload>(alice.Next(PacketType.TELEPORT).PacketData).ToStatePayload().position;
+            var up = new Vec3d(back.x, back.y, back.z);
+            Assert.True(up.Length >= server.Terrain.SurfaceRadius(up.Normalized()), up.ToString());
+        }
+
+        [Fact]
         public void BotsCycleSendsTheLaunchPacketOfTheSlotsBotWhichLogsInWithIt()
         {
             using var alice = new Player(server, "alice", spawn: false);
