@@ -49,11 +49,14 @@ namespace GameServer
             ("/movement", ForeverPermissions.MovementTune, "/movement reset"),
         };
         /// <summary>How far a player reaches to talk, to give and to see markets.</summary>
-        const double TalkReach = 12, GiveReach = 10, MarketRadius = 400;
+        const double TalkReach = 12, GiveReach = 10, MarketRadius = 400, ArrivalReach = 10;
         const int MaxFastForwardHours = 24 * 30;
         /// <summary>The settlements each account founded or was given a centre in, and their campfire centres.</summary>
         static readonly ConcurrentDictionary<string, List<Guid>> memberships = new(StringComparer.OrdinalIgnoreCase);
         static readonly ConcurrentDictionary<Guid, Guid> centres = new();
+        /// <summary>The wood each settlement's fires were fed (its upkeep) and the residents players recruited into a settlement.</summary>
+        static readonly ConcurrentDictionary<Guid, int> fuel = new();
+        static readonly ConcurrentDictionary<Guid, Guid> recruits = new();
         /// <summary>Answers by request id, so a resent settlement request gets its first answer.</summary>
         static readonly ConcurrentDictionary<Guid, string> settlementAnswers = new();
         /// <summary>Bot accounts are created by their first login with the password they were launched with.</summary>
@@ -195,7 +198,8 @@ namespace GameServer
             }
             else return false;
             who.Send(PacketType.TELEPORT, who.movement.Teleport(target));
-            Reply("teleported", ("name", who.displayName), ("x", Number(target.X)), ("y", Number(target.Y)), ("z", Number(target.Z)));
+            // A geo teleport is committed as tp_committed, the key the QA bots' -qaGeo waits for.
+            Reply(form == "geo" ? "tp_committed" : "teleported", ("name", who.displayName), ("x", Number(target.X)), ("y", Number(target.Y)), ("z", Number(target.Z)));
             return true;
         }
 
@@ -298,10 +302,17 @@ namespace GameServer
                 var own = await OwnSettlementsAsync().ConfigureAwait(false);
                 if (own.Count == 0) { Reply("settlement_none"); return true; }
                 var hours = await server.OnWorld(w => own.Select(s => w.SettlementFoodHours(s.Id)).ToList()).ConfigureAwait(false);
+                var residents = server.Host.LatestView?.Residents ?? new List<ResidentView>();
                 foreach (var (s, food) in own.Zip(hours))
+                {
                     Reply("settlement_status", ("settlement", s.Id.ToString("D")), ("name", s.Name), ("residents", s.Residents.ToString(CultureInfo.InvariantCulture)),
                         ("centres", centres.Count(c => c.Value == s.Id).ToString(CultureInfo.InvariantCulture)), ("radius", Number(s.TerritoryRadius)),
-                        ("hours", Number(food)));
+                        ("hours", Number(food)), ("reason", fuel.GetValueOrDefault(s.Id) > 0 ? "settlement_upkeep_active" : "settlement_upkeep_unpaid"));
+                    // A recruit is on its way until it stands at the settlement's centre.
+                    foreach (var r in residents.Where(r => recruits.GetValueOrDefault(r.Id) == s.Id))
+                        Reply("settlement_resident", ("resident", r.Name), ("settlement", s.Id.ToString("D")),
+                            ("reason", Vec3.Distance(r.Position, s.Center) <= ArrivalReach ? "settlement_relocation_arrived" : "settlement_relocation_walking"));
+                }
                 return true;
             }
             Guid request = Guid.Empty;
@@ -342,6 +353,7 @@ namespace GameServer
                     ContainerId = character, CommandId = request == Guid.Empty ? Guid.NewGuid() : request,
                     Items = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase) { ["Wood"] = amount },
                 }, CancellationToken.None).ConfigureAwait(false);
+                if (consumed.Succeeded) fuel.AddOrUpdate(centres[fuelled], amount, (_, fed) => fed + amount);
                 Answer(request, consumed.Succeeded
                     ? ServerReplyKeys.Format("settlement_fueled", ("item", "Wood"), ("quantity", amount.ToString(CultureInfo.InvariantCulture)))
                     : ServerReplyKeys.Format(consumed.ReasonCode is { Length: > 0 } reason ? reason : "missing_materials"));
@@ -382,6 +394,7 @@ namespace GameServer
             if (into == null) { Reply("settlement_none"); return true; }
             var name = server.Host.LatestView?.Residents.FirstOrDefault(r => r.Id == resident)?.Name ?? resident.ToString("D");
             var reason = await server.OnWorld(w => w.RecruitResident(resident, into.Id)).ConfigureAwait(false);
+            if (reason.Length == 0) recruits[resident] = into.Id;
             Answer(request, reason.Length == 0
                 ? ServerReplyKeys.Format("settlement_recruited", ("resident", name), ("settlement", into.Id.ToString("D")), ("name", into.Name))
                 : ServerReplyKeys.Format("settlement_resident_waiting", ("resident", name), ("reason", reason), ("settlement", into.Id.ToString("D"))));
