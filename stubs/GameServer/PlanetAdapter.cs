@@ -1,22 +1,30 @@
-// Stand-in for the game world the GOAP AgentWorld runs on (IWorldAdapter): the generated planet of the
-// world parameters, the server's world clock, straight-line paths, and every resource kind growing
-// everywhere (a search finds a node 30 m from where it is asked).
+// Stand-in for the game world the GOAP AgentWorld runs on (IResourceInteractionAdapter): the generated planet
+// of the world parameters, the server's world clock, straight-line paths, resource nodes the nearest source
+// in 004's scatter whose species yields the worksite's item by 008's resource rules, harvested by residents
+// through 008's harvest command like a player's harvest, and settlement sites on dry ground.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using forever.Goap.Agents;
+using forever.Goap.Authority;
 using forever.Goap.Protocol;
+using forever.Networking.NetworkPacket;
 using forever.Terrain;
 
 namespace GameServer
 {
-    sealed class PlanetAdapter : IWorldAdapter
+    sealed class PlanetAdapter : IResourceInteractionAdapter
     {
+        readonly Server server;
         readonly PlanetTerrain terrain;
         readonly WorldClock clock;
-        int nodes;
 
-        public PlanetAdapter(PlanetTerrain terrain, WorldClock clock) { this.terrain = terrain; this.clock = clock; }
+        /// <summary>What each species yields: 008's shipped resource rules.</summary>
+        static readonly ResourceCatalog HarvestRules = ResourceCatalog.LoadOrDefault(null);
+
+        public PlanetAdapter(Server server) { this.server = server; terrain = server.Terrain; clock = server.Clock; }
 
         public double GameHours { get { lock (clock) return clock.ElapsedHours; } }
         public double NormalHoursPerSecond { get { lock (clock) return clock.HoursPerSecond; } }
@@ -35,12 +43,52 @@ namespace GameServer
         public void ClearFootprint(Vec3 center, double radius) { }
         public void FindPath(Vec3 from, Vec3 to, Action<IReadOnlyList<Vec3>> done) => done(new[] { ProjectToSurface(to) });
 
-        public void FindResource(List<string> kinds, Vec3 near, double radius, List<string> reserved, Action<ResourceNode> done)
+        /// <summary>The nearest unreserved source within radius whose species yields the item the kind's worksite harvests.</summary>
+        public void FindResource(List<string> kinds, Vec3 near, double radius, List<string> reserved, Action<ResourceNode> done) => Task.Run(() =>
         {
-            if (kinds.Count == 0 || radius < 30) { done(null); return; }
-            int n = System.Threading.Interlocked.Increment(ref nodes);
-            done(new ResourceNode { Id = "node:" + n, WorksiteKind = kinds[n % kinds.Count], Position = Around(near, 30, n) });
-        }
+            var vegetation = server.Vegetation;
+            var yields = kinds.Where(k => server.Catalog.Worksites.TryGetValue(k, out var w) && w.HarvestedResourceKey.Length > 0)
+                .SelectMany(k => HarvestRules.Rules.Where(r => r.Harvestable && r.ItemName == server.Catalog.Worksites[k].HarvestedResourceKey)
+                    .Select(r => (Kind: k, Rule: r, Species: vegetation.Catalog.IndexOf(r.Species)))).Where(y => y.Species >= 0).ToList();
+            string Id(VegetationInstance v) => VegetationId.Format(vegetation.CellOf(IcoSphere.Locate(v.Position.Normalized(), vegetation.CellDepth)), vegetation.Catalog[v.Species].Layer, v.Index);
+            if (yields.Count == 0 || !vegetation.FindNearest(new Vec3d(near.X, near.Y, near.Z), radius, yields.Select(y => vegetation.Catalog[y.Species].Layer).Distinct().ToArray(),
+                v => yields.Any(y => y.Species == v.Species) && !reserved.Contains(Id(v)), out var cell, out var layer, out var source)) { done(null); return; }
+            var (kind, rule, _) = yields.First(y => y.Species == source.Species);
+            done(new ResourceNode
+            {
+                Id = VegetationId.Format(cell, layer, source.Index), WorksiteKind = kind, Position = new Vec3(source.Position.X, source.Position.Y, source.Position.Z),
+                HarvestRequest = new ResourceHarvestRequest
+                {
+                    ContractVersion = 2, WorldSeed = server.Parameters.Seed, CellKey = cell.Id, Layer = (int)layer, InstanceIndex = source.Index, Species = rule.Species,
+                    PositionX = source.Position.X, PositionY = source.Position.Y, PositionZ = source.Position.Z,
+                    ItemName = rule.ItemName, ItemCategory = rule.ItemCategory, ItemSubcategory = rule.ItemSubcategory, Quantity = rule.Quantity, InteractionId = "harvest",
+                },
+            });
+        });
+
+        /// <summary>A resident's harvest, booked by 008's harvest command as a player's is; the source taken is sent to every player.</summary>
+        public void Harvest(ResourceHarvestRequest request, Action<ResourceHarvestResult> done) => Task.Run(async () =>
+        {
+            ResourceHarvestResult result;
+            try { result = await server.Resources.HarvestAsync(request, CancellationToken.None).ConfigureAwait(false); }
+            catch (Exception e) when (e is BusinessCentralApiException or System.IO.InvalidDataException or ArgumentException)
+            {
+                result = new ResourceHarvestResult { CommandId = request.CommandId, RequestFingerprint = request.Fingerprint(), ReasonCode = "authority_unavailable" };
+            }
+            var layer = (VegetationLayer)request.Layer;
+            if (result.Succeeded && ChunkKey.TryParse(request.CellKey, out var cell) && server.Vegetation.TryGetInstance(cell, layer, request.InstanceIndex, out var source))
+            {
+                var delta = new VegetationDelta
+                {
+                    Id = result.DeltaId, Cell = cell, Layer = layer, Index = request.InstanceIndex, State = VegetationDeltaState.Removed,
+                    Species = source.Species, Position = source.Position, Scale = source.Scale,
+                };
+                server.Vegetation.Deltas.Apply(delta);
+                server.Broadcast(PacketType.RESOURCE_DELTAS, VegetationDeltaCodec.Encode(server.Vegetation.Deltas.Now, false,
+                    new[] { new VegetationDeltaCodec.Entry { Operation = VegetationDeltaCodec.Operation.Upsert, Delta = delta } }));
+            }
+            done(result);
+        });
 
         public void FindSettlementSiteNear(Vec3 near, List<Vec3> centers, double spacing, double radius, Action<Vec3?> done)
         {
@@ -48,7 +96,8 @@ namespace GameServer
                 for (int k = 0; k < 12; k++)
                 {
                     var site = Around(near, d, k);
-                    if (centers.All(c => Vec3.Distance(c, site) >= spacing)) { done(site); return; }
+                    var up = new Vec3d(site.X, site.Y, site.Z).Normalized();
+                    if (centers.All(c => Vec3.Distance(c, site) >= spacing) && terrain.Height(up) >= StandingWater.WaterLevelAt(terrain, up)) { done(site); return; }
                 }
             done(null);
         }

@@ -132,7 +132,7 @@ namespace GameServer
 
         public void Start()
         {
-            var world = new AgentWorld(catalog, new PlanetAdapter(Terrain, Clock));
+            var world = new AgentWorld(catalog, new PlanetAdapter(this));
             Host = Own(new AgentHost(world, Own(new BusinessCentralSettlementStore(bcOptions, Parameters.Seed, bc)), new AgentHostOptions { Port = 0, ViewIntervalSeconds = ResidentSampleSeconds }, Log));
             Host.Start();
             Host.Post(w => Blueprints = w.BlueprintOptions());
