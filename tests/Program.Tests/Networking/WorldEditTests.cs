@@ -232,6 +232,29 @@ namespace Program.Tests.Networking
         }
 
         [Fact]
+        public void ResidentGatherTakesASourceOfTheScatterThroughTheHarvestCommand()
+        {
+            using var server = new Server(new ServerOptions { Port = 0, Log = _ => { } });
+            var world = new AgentWorld(server.Catalog, new PlanetAdapter(server), Goap.Agents.AgentSim.Options());
+            var results = new List<ResultMessage>();
+            world.ResultReady += results.Add;
+            var at = server.SurfacePoint(new Random(1));
+            var town = world.FoundPlayerSettlement(new Vec3(at.X, at.Y, at.Z), out _);
+            world.Execute(new IntentMessage { CommandId = Guid.NewGuid(), ActorId = town, Kind = "spawn_resident" });
+            var gather = new IntentMessage { CommandId = Guid.NewGuid(), ActorId = world.AllResidentIds().Single(), Kind = "gather", Target = "Stone" };
+            world.Execute(gather);
+            for (int i = 0; i < 3000 && !results.Any(r => r.CommandId == gather.CommandId && r.Status != CommandStatus.Accepted); i++)
+            {
+                server.Clock.ElapsedHours += 1 / 120.0;
+                world.Tick();
+                System.Threading.Thread.Sleep(2);
+            }
+            Assert.Equal(CommandStatus.Completed, results.Last(r => r.CommandId == gather.CommandId).Status);
+            Assert.Contains("Stone", world.BuildView().Residents.Single().Carry);
+            Assert.Contains(server.Vegetation.Deltas.Snapshot(false), d => d.State == VegetationDeltaState.Removed);
+        }
+
+        [Fact]
         public void ShippedEconomyHasPlayerMarketsAndTraders()
         {
             var economy = AgentCatalog.LoadDirectory(AgentCatalog.FindDefaultDirectory()).Economy;
