@@ -68,7 +68,7 @@ namespace forever.Goap.Agents
             // Passing a null settlement means player sites show only construction detail, or an
             // empty string once completed.
             foreach (var b in playerSites)
-                v.Buildings.Add(new BuildingView { Id = b.Record.Id, SettlementId = b.Record.SettlementId, WorksiteId = b.Record.WorksiteId, Position = b.Record.Position, Up = b.Record.Position.Normalized(), Yaw = b.Record.Yaw, Size = new Vec3(b.Def.ScaleX, b.Def.ScaleY, b.Def.ScaleZ) * options.BuildingScale, ColorRgba = b.Def.ColorRgba, Progress = b.Progress, Completed = b.Record.Completed, Detail = BuildingDetail(null, b), OwnerPlayer = b.Record.OwnerPlayer });
+                v.Buildings.Add(new BuildingView { Id = b.Record.Id, SettlementId = b.Record.SettlementId, WorksiteId = b.Record.WorksiteId, Position = b.Record.Position, Up = b.Record.Position.Normalized(), Yaw = b.Record.Yaw, Size = new Vec3(b.Def.ScaleX, b.Def.ScaleY, b.Def.ScaleZ) * Scale(b.Def), ColorRgba = b.Def.ColorRgba, Progress = b.Progress, Completed = b.Record.Completed, Detail = BuildingDetail(null, b), OwnerPlayer = b.Record.OwnerPlayer });
             foreach (var r in residentById.Values)
             {
                 // StepProgress is the completed fraction of the current WorkStep: with Total 10

@@ -223,7 +223,9 @@ public sealed partial class AgentWorld
     /// Half the X/Z diagonal, scaled. Scales 6 by 8 give a diagonal of 10, so the radius is 5 *
     /// BuildingScale.
     /// </summary>
-    private double FootprintRadius(WorksiteDef def) => 0.5 * Math.Sqrt(def.ScaleX * def.ScaleX + def.ScaleZ * def.ScaleZ) * options.BuildingScale;
+    private double FootprintRadius(WorksiteDef def) => 0.5 * Math.Sqrt(def.ScaleX * def.ScaleX + def.ScaleZ * def.ScaleZ) * Scale(def);
+    // A construction module (a component worksite) is sized in metres by its catalog; BuildingScale scales the others.
+    private double Scale(WorksiteDef def) => def.PlacementMode == "Component" ? 1 : options.BuildingScale;
     private bool IsChild(Resident r) => (Hours - r.Record.BornHours) / 24.0 < options.ChildDays;
     /// <summary>
     /// Work begins before childhood ends. With ChildDays = 18, a resident can work from day 14 but
@@ -300,10 +302,12 @@ public sealed partial class AgentWorld
         if (string.IsNullOrWhiteSpace(ownerPlayer)) { error = "unknown_player"; return false; }
         if (!catalog.Blueprints.ContainsKey(worksiteId) || !catalog.Worksites.TryGetValue(worksiteId, out var def)) { error = "unknown_blueprint"; return false; }
         double radius = FootprintRadius(def);
-        Vec3 surface = adapter.ProjectToSurface(position);
+        // A module stands where it was fitted (on the ground or on its host), beside and on other modules.
+        bool module = def.PlacementMode == "Component";
+        Vec3 surface = module ? position : adapter.ProjectToSurface(position);
         // Every known building, player sites included, blocks placement within both radii plus one
-        // unit of clearance.
-        if (buildingById.Values.Any(b => Vec3.Distance(b.Record.Position, surface) < b.Radius + radius + 1.0)) { error = "occupied"; return false; }
+        // unit of clearance; modules do not block one another.
+        if (buildingById.Values.Any(b => !(module && b.Def.PlacementMode == "Component") && Vec3.Distance(b.Record.Position, surface) < b.Radius + radius + 1.0)) { error = "occupied"; return false; }
         // A site outside any territory is recorded with an empty settlement id.
         var record = new BuildingRecord { Id = Guid.NewGuid(), SettlementId = TerritoryOwner(surface) ?? Guid.Empty, WorksiteId = def.Id, Position = surface, Yaw = yaw, OwnerPlayer = ownerPlayer };
         var building = AddPlayerSite(record);
@@ -377,7 +381,7 @@ public sealed partial class AgentWorld
         {
             if (!catalog.Worksites.TryGetValue(definition.WorksiteId, out var def)) continue;
             options.Add(new BlueprintOption {
-                WorksiteId = def.Id, Size = new Vec3(def.ScaleX, def.ScaleY, def.ScaleZ) * this.options.BuildingScale,
+                WorksiteId = def.Id, Size = new Vec3(def.ScaleX, def.ScaleY, def.ScaleZ) * Scale(def),
                 // Keep the costs=/tools= columns as the site ledger.
                 Costs = string.Join(";", definition.Costs.Select(c => { var key = CostKey(c); return key == null ? null : key + "=" + c.Amount.ToString(CultureInfo.InvariantCulture); }).Where(x => x != null)),
                 Tools = string.Join(";", definition.Tools.Select(CostKey).Where(k => k != null)),
