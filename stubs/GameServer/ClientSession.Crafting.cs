@@ -187,10 +187,10 @@ namespace GameServer
             var at = new Vec3 { X = request.X, Y = request.Y, Z = request.Z };
             switch (request.Action)
             {
-                case BuildingClientAction.ProposeBuilding or BuildingClientAction.PlaceComponent:
-                    return await PlaceSiteAsync(request.Worksite, at, (float)request.Yaw).ConfigureAwait(false);
-                case BuildingClientAction.ProposeExtension:
-                    return await OwnsBuildingAsync(request.Building).ConfigureAwait(false) ? await PlaceSiteAsync(request.Worksite, at, (float)request.Yaw).ConfigureAwait(false) : "not_owner";
+                case BuildingClientAction.ProposeBuilding or BuildingClientAction.PlaceComponent when request.Building == Guid.Empty:
+                    return await PlaceSiteAsync(request.Worksite, at, (float)request.Yaw, Guid.Empty).ConfigureAwait(false);
+                case BuildingClientAction.ProposeExtension or BuildingClientAction.PlaceComponent:
+                    return await OwnsBuildingAsync(request.Building).ConfigureAwait(false) ? await PlaceSiteAsync(request.Worksite, at, (float)request.Yaw, request.Building).ConfigureAwait(false) : "not_owner";
                 case BuildingClientAction.ContributeMaterials:
                     var (_, _, _, refusal) = await DeliverAsync(request.Site, request.Id).ConfigureAwait(false);
                     return refusal.Length == 0 ? "ok" : refusal;

@@ -117,11 +117,13 @@ namespace GameServer
         }
 
         /// <summary>
-        /// Where players spawn: dry ground next to the world's first settlement, so players meet each other and the residents;
-        /// each session starts its search on its own bearing. A random surface point while the world has no settlement yet.
+        /// Where players spawn: a character that played before where it left; else dry ground next to the world's first settlement,
+        /// so players meet each other and the residents; each session starts its search on its own bearing. A random surface point
+        /// while the world has no settlement yet.
         /// </summary>
         Vec3d SpawnPoint()
         {
+            if (server.LeftAt.TryGetValue(character, out var left)) return left;
             var settlements = server.Host.LatestView?.Settlements;
             if (settlements == null || settlements.Count == 0) return server.SurfacePoint(random);
             var center = settlements[0].Center;

@@ -303,12 +303,17 @@ namespace GameServer
             Reply($"[Bauen] {lines[0]} platziert.");
         }
 
-        /// <summary>A player site of the worksite at the point: within reach, placed by 008's AgentWorld.</summary>
-        async Task<string> PlaceSiteAsync(string worksite, Vec3 at, float yaw)
+        /// <summary>A player site of the worksite at the point: within reach, placed by 008's AgentWorld, a part of the building given.</summary>
+        async Task<string> PlaceSiteAsync(string worksite, Vec3 at, float yaw, Guid building)
         {
             if (DistanceTo(new Vec3d(at.X, at.Y, at.Z)) > CraftReach * 2) return "out_of_range";
             server.Owners[Owner] = character;
-            return await server.OnWorld(w => w.PlacePlayerSite(Owner, worksite, at, yaw, out _, out var error) ? "ok" : error).ConfigureAwait(false);
+            return await server.OnWorld(w =>
+            {
+                if (!w.PlacePlayerSite(Owner, worksite, at, yaw, out var site, out var error)) return error;
+                if (building != Guid.Empty) server.SiteBuildings[site] = building;
+                return "ok";
+            }).ConfigureAwait(false);
         }
 
         /// <summary>CS_DeliverToSite (legacy): the site id, or "cancel &lt;id&gt;"; answered in the chat lines the bots read.</summary>
@@ -383,7 +388,7 @@ namespace GameServer
         static readonly ConcurrentDictionary<(Guid Building, BuildingAccessList List), ConcurrentDictionary<Guid, BuildingAccessEntry>> accessGrants = new();
 
         async Task<bool> OwnsBuildingAsync(Guid building)
-            => await server.OnWorld(w => w.PlayerSites.Any(s => Server.BuildingOf(s.Id) == building && string.Equals(s.OwnerPlayer, Owner, StringComparison.OrdinalIgnoreCase))).ConfigureAwait(false);
+            => await server.OnWorld(w => w.PlayerSites.Any(s => server.BuildingOf(s.Id) == building && string.Equals(s.OwnerPlayer, Owner, StringComparison.OrdinalIgnoreCase))).ConfigureAwait(false);
 
         /// <summary>Grants add a principal to the building's list, revokes remove the grant they name; only the owner changes them.</summary>
         async Task<string> ChangeAccessAsync(BuildingClientRequest request)
@@ -404,7 +409,7 @@ namespace GameServer
         async Task AccessPageAsync(byte[] data)
         {
             var query = BuildingAccessQuery.Decode(data);
-            var owner = await server.OnWorld(w => w.PlayerSites.FirstOrDefault(s => Server.BuildingOf(s.Id) == query.Building)?.OwnerPlayer).ConfigureAwait(false);
+            var owner = await server.OnWorld(w => w.PlayerSites.FirstOrDefault(s => server.BuildingOf(s.Id) == query.Building)?.OwnerPlayer).ConfigureAwait(false);
             var page = new BuildingAccessPage { Query = query, Status = owner == null ? BuildingAccessStatus.NotFound : string.Equals(owner, Owner, StringComparison.OrdinalIgnoreCase) ? BuildingAccessStatus.Ok : BuildingAccessStatus.NotOwner };
             if (page.Status == BuildingAccessStatus.Ok)
             {

@@ -71,7 +71,11 @@ namespace GameServer
                 }
             }
             catch (Exception e) when (e is IOException or ObjectDisposedException or InvalidDataException) { }
-            finally { Close(); server.Remove(this); }
+            finally
+            {
+                if (movement != null) server.LeftAt[character] = movement.Position;
+                Close(); server.Remove(this);
+            }
         }
 
         public void Close() { account = null; tcp.Close(); }

@@ -1,5 +1,6 @@
 // Stand-in for the game server's movement host: one player's authoritative movement, 002's
-// KinematicCharacterSolver over the ProceduralMovementWorld the client predicts on, stepped on the
+// KinematicCharacterSolver over the world the client predicts on (the server's ProceduralMovementWorld with the completed
+// modules' solids, shared by the players), stepped on the
 // client's PLAYER_INPUT ticks (InputPayload via UnitySerializer) and answered as STATE_PAYLOAD in the
 // form 001 InputClient reconciles (SStatePayload, movementState = MovementStateCodec bytes).
 using forever.Movement;
@@ -24,7 +25,7 @@ namespace GameServer
         public PlayerMovement(Server server, Vec3d spawn)
         {
             this.server = server;
-            solver = new KinematicCharacterSolver(server.Movement, new ProceduralMovementWorld(server.Vegetation));
+            solver = new KinematicCharacterSolver(server.Movement, server.Structures);
             state = MovementState.At(spawn);
         }
 

@@ -53,6 +53,8 @@ namespace GameServer
         internal readonly WorldParameters Parameters;
         internal readonly PlanetTerrain Terrain;
         internal readonly VegetationScatter Vegetation;
+        /// <summary>The ground the players move on: the planet, its vegetation and the completed player modules.</summary>
+        internal readonly StructureMovementWorld Structures;
         internal readonly MovementSettings Movement;
         internal readonly WorldClock Clock = new();
         internal readonly string PlayerSettingsJson;
@@ -99,6 +101,7 @@ namespace GameServer
             var hydrology = HydrologyMap.LoadOrBuild(Terrain, cache, log: m => Log("[Hydrology] " + m));
             Terrain.AttachHydrology(hydrology, StandingWater.LoadOrBuild(Terrain, hydrology, cache, m => Log("[Hydrology] " + m)));
             Vegetation = new VegetationScatter(Terrain, Parameters.TerrainDetails.Catalog);
+            Structures = new StructureMovementWorld(new ProceduralMovementWorld(Vegetation));
             PlayerSettingsJson = PlayerSettings();
             Movement = MovementSettingsCodec.Parse(PlayerSettingsJson);
             DataDirectory = options.Data ?? AgentCatalog.FindDefaultDirectory();
@@ -205,6 +208,7 @@ namespace GameServer
                 if (Host.LatestView != null && !ReferenceEquals(view, Host.LatestView))
                 {
                     view = Host.LatestView;
+                    Structures.Replace(Solids((AgentWorldView)view));
                     Broadcast(PacketType.SETTLEMENT_VIEW_RESPONSE, ViewBytes());
                     var inspect = ClientSession.Inspect((AgentWorldView)view);
                     foreach (var session in Sessions().Where(s => s.Authenticated)) session.SendInspect(inspect);
@@ -257,11 +261,29 @@ namespace GameServer
             return packet.Serialize();
         }
 
+        /// <summary>Where each character was when its session ended: it spawns there when it plays again.</summary>
+        internal readonly ConcurrentDictionary<Guid, Vec3d> LeftAt = new();
+
+        /// <summary>The solids of the completed module sites, upright on their origin as the client builds them from the view.</summary>
+        List<MovementSolid> Solids(AgentWorldView view)
+        {
+            var solids = new List<MovementSolid>();
+            foreach (var b in view.Buildings.Where(b => b.Completed && Modules != null && Modules.Modules.ContainsKey(b.WorksiteId)))
+                foreach (var part in Modules.Modules[b.WorksiteId].Solids)
+                    if (MovementSolid.TryUpright(new Vec3d(b.Position.X, b.Position.Y, b.Position.Z), new Vec3d(b.Up.X, b.Up.Y, b.Up.Z), b.Yaw,
+                        new Vec3d(part.Center.X, part.Center.Y, part.Center.Z), new Vec3d(part.Size.X, part.Size.Y, part.Size.Z), out var solid)) solids.Add(solid);
+            return solids;
+        }
+
         /// <summary>The character id of each player that placed a site, by name.</summary>
         internal readonly ConcurrentDictionary<string, Guid> Owners = new(StringComparer.OrdinalIgnoreCase);
 
-        /// <summary>A player site stands for one building: its id, derived from the site's.</summary>
-        internal static Guid BuildingOf(Guid site) => new(SHA256.HashData(site.ToByteArray().Concat(System.Text.Encoding.UTF8.GetBytes("forever.building")).ToArray()).AsSpan(0, 16));
+        /// <summary>A player site stands for one building: the one it was placed onto, else its own, derived from the site's id.</summary>
+        internal Guid BuildingOf(Guid site) => SiteBuildings.TryGetValue(site, out var building) ? building
+            : new(SHA256.HashData(site.ToByteArray().Concat(System.Text.Encoding.UTF8.GetBytes("forever.building")).ToArray()).AsSpan(0, 16));
+
+        /// <summary>The building each site placed onto another (a part, an extension) belongs to.</summary>
+        internal readonly ConcurrentDictionary<Guid, Guid> SiteBuildings = new();
 
         void Markers(List<GlobeMarker> markers)
         {
