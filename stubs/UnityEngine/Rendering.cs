@@ -265,8 +265,13 @@ namespace UnityEngine
         public bool forceRenderingOff { get; set; }
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        // Nothing is drawn, so no renderer is ever seen by a camera.
-        public bool isVisible => false;
+        // As the engine culls: seen while enabled and active, its bounds inside the frustum of an enabled camera that draws its layer.
+        public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy && Camera.allCameras.Any(c =>
+        {
+            var planes = new Plane[6];
+            GeometryUtility.CalculateFrustumPlanes(c, planes);
+            return (c.cullingMask & (1 << gameObject.layer)) != 0 && GeometryUtility.TestPlanesAABB(planes, bounds);
+        });
         readonly Dictionary<int, MaterialPropertyBlock> blocks = new();
         public void GetPropertyBlock(MaterialPropertyBlock properties) => GetPropertyBlock(properties, -1);
         public void SetPropertyBlock(MaterialPropertyBlock properties) => SetPropertyBlock(properties, -1);
