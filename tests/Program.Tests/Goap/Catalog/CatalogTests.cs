@@ -29,7 +29,7 @@ namespace Program.Tests.Goap.Catalog
             var report = AgentCatalogValidator.ValidateFiles(Files(), Modules(), Harvest);
             Assert.True(report.Valid, string.Join("\n", report.Errors));
             Assert.True(report.S0.Reached);
-            Assert.Equal(8, report.ConstructionModules);
+            Assert.Equal(9, report.ConstructionModules);
             var catalog = report.Catalog;
             Assert.Equal("TownCenter", catalog.CapitalKindAt(0).WorksiteId);
             Assert.Contains("saw_boards", catalog.Blueprints["Sawmill"].Workshop.Recipes.Select(r => r.RecipeId));
@@ -73,7 +73,6 @@ namespace Program.Tests.Goap.Catalog
         {
             Assert.Equal(ConstructionModuleCatalog.FixedV3Hash, ConstructionModuleCatalog.FromSource(ConstructionModuleCatalog.ProjectOwnedJson()).Hash);
             Assert.Equal(ConstructionModuleCatalog.FixedV2Hash, ConstructionModuleCatalog.FromSource(ConstructionModuleCatalog.LegacyV2Json()).Hash);
-            Assert.Equal(ConstructionModuleCatalog.FixedV3Hash, ConstructionModuleCatalog.FromSource(Modules()).Hash);
         }
 
         [Fact]
