@@ -173,8 +173,8 @@ public sealed partial class ClientBotDriver
             case 1:
                 // No reply is a failure; never manufacture one locally.
                 if (qaGeoReply == null) { if (now - qaGeoAt > 45f) QaFail("qa_teleport_no_answer"); return false; }
-                // Only a reply starting with "tp_committed" continues.
-                if (!qaGeoReply.StartsWith("tp_committed", StringComparison.Ordinal)) { QaFail("qa_teleport_rejected " + qaGeoReply); return false; }
+                // Only a reply starting with "teleported" continues.
+                if (!qaGeoReply.StartsWith("teleported", StringComparison.Ordinal)) { QaFail("qa_teleport_rejected " + qaGeoReply); return false; }
                 qaGeoState = 2; qaGeoAt = now; return false;
         }
         if (now - qaGeoAt < 12f) return false;
@@ -192,8 +192,8 @@ public sealed partial class ClientBotDriver
 
     private void QaObserveReply(string reply)
     {
-        // While waiting, the latest "tp_" reply is kept.
-        if (qaGeoState == 1 && reply != null && reply.StartsWith("tp_", StringComparison.Ordinal)) qaGeoReply = reply;
+        // While waiting, the latest "teleported" reply is kept.
+        if (qaGeoState == 1 && reply != null && reply.StartsWith("teleported", StringComparison.Ordinal)) qaGeoReply = reply;
     }
 
     private static string FloatingOriginWorld(Vector3 local) => FloatingOrigin.ToWorldVector3(local).ToString("F1");
