@@ -47,6 +47,24 @@ namespace Program.Tests.Client
         }
 
         [Fact]
+        public void ShownSiteIsSeenByACameraLookingAtIt()
+        {
+            using var peer = new ClientPeer();
+            var camera = new GameObject("Camera").AddComponent<Camera>();
+            try
+            {
+                BuildingView site = Site(1, true);
+                Show(peer, new SettlementViewPacket { Buildings = { site } }.Serialize(), () => GoapClientView.BuildingCount == 1);
+                Assert.True(GoapClientView.TryGetBuilding(site.Id, out GameObject cube));
+                camera.transform.SetPositionAndRotation(cube.transform.position - Vector3.forward * 12f, Quaternion.identity);
+                Assert.True(GoapClientView.ShownRenderer(cube).isVisible);
+                camera.transform.rotation = Quaternion.LookRotation(Vector3.back, Vector3.up);
+                Assert.False(GoapClientView.ShownRenderer(cube).isVisible);
+            }
+            finally { UnityEngine.Object.DestroyImmediate(camera.gameObject); GoapClientView.ResetSession(); }
+        }
+
+        [Fact]
         public void UndecodableViewClearsTheShownView()
         {
             using var peer = new ClientPeer();

@@ -8,6 +8,7 @@ using forever.Goap.Agents;
 using forever.Goap.Authority;
 using forever.Goap.Protocol;
 using forever.LiveState;
+using forever.Networking;
 using forever.Networking.Assets;
 using forever.Networking.Equipment;
 using forever.Networking.NetworkPacket;
@@ -194,6 +195,57 @@ namespace Program.Tests.Networking
             Assert.True(peer.Equipment(new EquipmentRequest { Action = EquipmentKeys.Grant, TargetContainer = EquipmentKeys.Backpack, ItemKey = "Wood", Quantity = 2 }).Success);
             Assert.Equal("ok", peer.Building(new BuildingClientRequest { Action = BuildingClientAction.ContributeMaterials, Site = site.Id }).Reason);
             Assert.Equal(0, peer.Backpack("Wood"));
+        }
+
+        // A module of the player's building, placed within reach beside the spawn (away from the other tests' sites) as the view shows it.
+        BuildingView Module(string worksite, Vec3d at, Guid building = default, Guid host = default)
+        {
+            Assert.Equal("ok", peer.Building(new BuildingClientRequest { Action = BuildingClientAction.PlaceComponent, Worksite = worksite, Building = building, Host = host, X = at.X, Y = at.Y, Z = at.Z }).Reason);
+            bool Placed(BuildingView b) => b.WorksiteId == worksite && Math.Abs(b.Position.X - at.X) < 1e-3 && Math.Abs(b.Position.Z - at.Z) < 1e-3;
+            return SettlementViewPacket.Deserialize(peer.Next(PacketType.SETTLEMENT_VIEW_RESPONSE, p => SettlementViewPacket.Deserialize(p.PacketData).Buildings.Any(Placed)).PacketData).Buildings.Single(Placed);
+        }
+
+        Vec3d Beside(double side)
+        {
+            var up = peer.Spawn.Normalized();
+            var d = (peer.Spawn + forever.Movement.MovementMath.AnyTangent(up).Normalized() * (19 * side)).Normalized();
+            return d * (peer.Server.Terrain.SurfaceRadius(d) + 2);
+        }
+
+        [Fact]
+        public void PartPlacedOntoAFoundationJoinsItsBuildingAndModulesKeepTheirSizeInMetres()
+        {
+            var at = Beside(1);
+            var foundation = Module("construction.module.foundation.v1", at);
+            Assert.Equal((4.0, 0.5, 4.0), (foundation.Size.X, foundation.Size.Y, foundation.Size.Z));
+            var floor = Module("construction.module.floor.v1", at + at.Normalized() * 0.5, foundation.BuildingId, foundation.Id);
+            Assert.Equal(foundation.BuildingId, floor.BuildingId);
+            Assert.Equal(at.Length + 0.5, new Vec3d(floor.Position.X, floor.Position.Y, floor.Position.Z).Length, 3);
+        }
+
+        [Fact]
+        public void CompletedModuleCarriesThePlayer()
+        {
+            var at = Beside(-1);
+            var slab = Module("construction.module.foundation.v1", at);
+            Assert.True(peer.Equipment(new EquipmentRequest { Action = EquipmentKeys.Grant, TargetContainer = EquipmentKeys.Backpack, ItemKey = "Stone", Quantity = 8 }).Success);
+            Assert.True(peer.Equipment(new EquipmentRequest { Action = EquipmentKeys.Grant, TargetContainer = EquipmentKeys.Backpack, ItemKey = "Boards", Quantity = 4 }).Success);
+            Assert.Equal("ok", peer.Building(new BuildingClientRequest { Action = BuildingClientAction.ContributeMaterials, Site = slab.Id }).Reason);
+            peer.Next(PacketType.SETTLEMENT_VIEW_RESPONSE, p => SettlementViewPacket.Deserialize(p.PacketData).Buildings.Any(b => b.Id == slab.Id && b.Completed));
+
+            // Dropped onto it from a metre above, the player comes to rest on its top, two metres above the ground.
+            void Teleport(Vec3d to) => peer.Send(PacketType.CS_Broadcast, UnitySerializer.Serialize(FormattableString.Invariant($"{peer.Name}: /tp {to.X} {to.Y} {to.Z}")));
+            Teleport(at + at.Normalized() * 1.5);
+            peer.Next(PacketType.TELEPORT);
+            StatePayload state = default;
+            for (int tick = 1; tick <= 50; tick++)
+            {
+                peer.Send(PacketType.PLAYER_INPUT, new InputPayload { tick = tick, CameraRotation = UnityEngine.Quaternion.identity }.Serialize());
+                state = peer.Next(PacketType.STATE_PAYLOAD).PacketData.DeserializeStatePayload();
+            }
+            Assert.Equal(at.Length + 0.5, new Vec3d(state.position.x, state.position.y, state.position.z).Length, 1);
+            Teleport(peer.Spawn);
+            peer.Next(PacketType.TELEPORT);
         }
 
         [Fact]
