@@ -65,7 +65,25 @@ namespace Program.Tests.Client
                 Assert.Equal(TargetingOverlay.FocusKind.Building, focus.Kind);
                 Assert.Equal(site.Id, focus.Building.Id);
             }
-            finally { Cursor.lockState = CursorLockMode.None; GoapClientView.ResetSession(); }
+            finally { Cursor.lockState = CursorLockMode.None; UnityEngine.Object.DestroyImmediate(GameObject.Find("LocalUser")); UnityEngine.Object.DestroyImmediate(GameObject.Find("Camera")); GoapClientView.ResetSession(); }
+        }
+
+        [Fact]
+        public void ShownSiteIsSeenByACameraLookingAtIt()
+        {
+            using var peer = new ClientPeer();
+            var camera = new GameObject("Camera").AddComponent<Camera>();
+            try
+            {
+                BuildingView site = Site(1, true);
+                Show(peer, new SettlementViewPacket { Buildings = { site } }.Serialize(), () => GoapClientView.BuildingCount == 1);
+                Assert.True(GoapClientView.TryGetBuilding(site.Id, out GameObject cube));
+                camera.transform.SetPositionAndRotation(cube.transform.position - Vector3.forward * 12f, Quaternion.identity);
+                Assert.True(GoapClientView.ShownRenderer(cube).isVisible);
+                camera.transform.rotation = Quaternion.LookRotation(Vector3.back, Vector3.up);
+                Assert.False(GoapClientView.ShownRenderer(cube).isVisible);
+            }
+            finally { UnityEngine.Object.DestroyImmediate(camera.gameObject); GoapClientView.ResetSession(); }
         }
 
         [Fact]
