@@ -1,7 +1,8 @@
 // Stand-in for the package's example scripts the project uses beside its own ExampleCharacterController:
 // the types ExampleCharacterController.cs declared (which the project replaced with its own file without them),
 // ExampleCharacterCamera (an orbit camera with the project's origin shift and delayed follow), ExamplePlayer and
-// Teleporter. The camera casts for no obstructions, so it is never pulled in by them.
+// Teleporter. As in the package, the nearest collider between the followed point and the camera (triggers and the ignored
+// colliders aside) pulls the camera in; a ray stands in for the package's sphere cast, the sphere's radius kept clear.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -23,6 +24,8 @@ namespace KinematicCharacterController.Examples
         public float DefaultDistance = 6f, MinDistance = 0f, MaxDistance = 10f, DistanceMovementSpeed = 5f, DistanceMovementSharpness = 10f;
         public float DefaultVerticalAngle = 20f, MinVerticalAngle = -90f, MaxVerticalAngle = 90f, RotationSpeed = 1f;
         public bool RotateWithPhysicsMover;
+        public float ObstructionCheckRadius = 0.2f, ObstructionSharpness = 10000f;
+        public LayerMask ObstructionLayers = -1;
         public List<Collider> IgnoredColliders = new();
         // Delayed follow: the followed point holds while the target stays within FollowDeadzone, and after the
         // target has been outside it for FollowDelay seconds it closes in with time constant FollowSmoothTime.
@@ -90,7 +93,12 @@ namespace KinematicCharacterController.Examples
 
             if (zoomInput != 0f) TargetDistance += zoomInput * DistanceMovementSpeed;
             TargetDistance = Mathf.Clamp(TargetDistance, MinDistance, MaxDistance);
-            currentDistance = Mathf.Lerp(currentDistance, TargetDistance, 1f - Mathf.Exp(-DistanceMovementSharpness * deltaTime));
+            float obstructed = float.PositiveInfinity;
+            foreach (RaycastHit hit in Physics.RaycastAll(followPosition, rotation * Vector3.back, TargetDistance + ObstructionCheckRadius, ObstructionLayers.value, QueryTriggerInteraction.Ignore))
+                if (!IgnoredColliders.Contains(hit.collider)) obstructed = Mathf.Min(obstructed, Mathf.Max(0f, hit.distance - ObstructionCheckRadius));
+            currentDistance = obstructed < float.PositiveInfinity
+                ? Mathf.Lerp(currentDistance, obstructed, 1f - Mathf.Exp(-ObstructionSharpness * deltaTime))
+                : Mathf.Lerp(currentDistance, TargetDistance, 1f - Mathf.Exp(-DistanceMovementSharpness * deltaTime));
 
             Transform.SetPositionAndRotation(followPosition - rotation * Vector3.forward * currentDistance, rotation);
         }
