@@ -146,6 +146,9 @@ namespace Program.Tests.Client
         [Fact]
         public void TheLiveStateProofsHouseIsPlacedBesideTheSpawnWithoutBuildingRightsAndCompletedByItsDelivery()
         {
+            // Legacy writes wait while any building-request journal lies in the user's data folder: this run keeps its own.
+            string data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "forever-" + Guid.NewGuid().ToString("N")));
             // Seed 1 is the runs' world, whose first settlement's town centre took in the points beside it.
             var server = Start(seed: 1, rights: false);
             var said = new ConcurrentQueue<string>();
@@ -172,7 +175,7 @@ namespace Program.Tests.Client
                 Until(() => said.Contains("ok"), "the delivery's acknowledgement");
                 Until(() => { GoapClientView.ProcessQueues(); return GoapClientView.TryGetBuilding(site, out var house) && house.GetComponent<GoapBuildingTarget>().Completed; }, "the completed house");
             }
-            finally { Stop(server); }
+            finally { Stop(server); Environment.SetEnvironmentVariable("XDG_DATA_HOME", data); }
         }
         [Fact]
         public void TheLiveStateProofsFirstRequestIsAnsweredUnderTheNameItWaitsFor()
