@@ -236,27 +236,17 @@ namespace GameServer
             var fruit = HarvestRules.Rules.FirstOrDefault(r => r.BearsFruit)?.FruitSpecies ?? "";
             int species = server.Vegetation.Catalog.IndexOf(fruit);
             if (species < 0) { Reply("unknown_item", ("item", "fruit")); return true; }
-            var layer = server.Vegetation.Catalog[species].Layer;
             var up = movement.Position.Normalized();
             var side = MovementMath.AnyTangent(up);
             var ahead = Vec3d.Cross(up, side);
-            long now = server.Vegetation.Deltas.Now;
             var entries = new List<VegetationDeltaCodec.Entry>();
             for (int i = 0; i < amount; i++)
             {
                 // On a ring two metres around the feet, within a pickup's reach and clear of the player's own body.
                 double angle = 2 * Math.PI * i / amount;
-                var dir = (movement.Position + (side * Math.Cos(angle) + ahead * Math.Sin(angle)) * 2).Normalized();
-                var cell = server.Vegetation.CellOf(IcoSphere.Locate(dir, server.Vegetation.CellDepth));
-                var delta = new VegetationDelta
-                {
-                    Id = Guid.NewGuid(), Cell = cell, Layer = layer, Index = server.Vegetation.Deltas.NextPlantedIndex(cell, layer), State = VegetationDeltaState.Planted,
-                    Species = (short)species, Position = dir * server.Terrain.SurfaceRadius(dir), Scale = 1, PlantedAt = now, MatureAt = now,
-                };
-                server.Vegetation.Deltas.Apply(delta);
-                entries.Add(new VegetationDeltaCodec.Entry { Operation = VegetationDeltaCodec.Operation.Upsert, Delta = delta });
+                entries.Add(server.PlantRipe((short)species, (movement.Position + (side * Math.Cos(angle) + ahead * Math.Sin(angle)) * 2).Normalized()));
             }
-            server.Broadcast(PacketType.RESOURCE_DELTAS, VegetationDeltaCodec.Encode(now, false, entries));
+            server.Broadcast(PacketType.RESOURCE_DELTAS, VegetationDeltaCodec.Encode(server.Vegetation.Deltas.Now, false, entries));
             Reply("fruit_given", ("amount", amount.ToString(CultureInfo.InvariantCulture)), ("item", HarvestRules.TryGet(fruit, out var yield) ? yield.ItemName : fruit));
             return true;
         }
@@ -303,15 +293,17 @@ namespace GameServer
                 if (own.Count == 0) { Reply("settlement_none"); return true; }
                 var hours = await server.OnWorld(w => own.Select(s => w.SettlementFoodHours(s.Id)).ToList()).ConfigureAwait(false);
                 var residents = server.Host.LatestView?.Residents ?? new List<ResidentView>();
+                var buildings = server.Host.LatestView?.Buildings ?? new List<BuildingView>();
                 foreach (var (s, food) in own.Zip(hours))
                 {
                     Reply("settlement_status", ("settlement", s.Id.ToString("D")), ("name", s.Name), ("residents", s.Residents.ToString(CultureInfo.InvariantCulture)),
                         ("centres", centres.Count(c => c.Value == s.Id).ToString(CultureInfo.InvariantCulture)), ("radius", Number(s.TerritoryRadius)),
                         ("hours", Number(food)), ("reason", fuel.GetValueOrDefault(s.Id) > 0 ? "settlement_upkeep_active" : "settlement_upkeep_unpaid"));
-                    // A recruit is on its way until it stands at the settlement's centre.
+                    // A recruit is on its way until it stands at one of the settlement's buildings, beside its footprint where residents store their goods.
                     foreach (var r in residents.Where(r => recruits.GetValueOrDefault(r.Id) == s.Id))
                         Reply("settlement_resident", ("resident", r.Name), ("settlement", s.Id.ToString("D")),
-                            ("reason", Vec3.Distance(r.Position, s.Center) <= ArrivalReach ? "settlement_relocation_arrived" : "settlement_relocation_walking"));
+                            ("reason", buildings.Any(b => b.SettlementId == s.Id && Vec3.Distance(r.Position, b.Position) <= 0.5 * Math.Sqrt(b.Size.X * b.Size.X + b.Size.Z * b.Size.Z) + ArrivalReach)
+                                ? "settlement_relocation_arrived" : "settlement_relocation_walking"));
                 }
                 return true;
             }

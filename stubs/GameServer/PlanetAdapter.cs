@@ -1,8 +1,10 @@
 // Stand-in for the game world the GOAP AgentWorld runs on (IResourceInteractionAdapter): the generated planet
 // of the world parameters, the server's world clock, straight-line paths, resource nodes the nearest source
-// in 004's scatter whose species yields the worksite's item by 008's resource rules, harvested by residents
-// through 008's harvest command like a player's harvest, and settlement sites on dry ground.
+// in 004's scatter whose species yields the worksite's item by 008's resource rules (a tree that bears the fruit drops
+// one when none lies near), harvested by residents through 008's harvest command like a player's harvest, and
+// settlement sites on dry ground.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -10,6 +12,7 @@ using System.Threading.Tasks;
 using forever.Goap.Agents;
 using forever.Goap.Authority;
 using forever.Goap.Protocol;
+using forever.Movement;
 using forever.Networking.NetworkPacket;
 using forever.Terrain;
 
@@ -50,9 +53,12 @@ namespace GameServer
             var yields = kinds.Where(k => server.Catalog.Worksites.TryGetValue(k, out var w) && w.HarvestedResourceKey.Length > 0)
                 .SelectMany(k => HarvestRules.Rules.Where(r => r.Harvestable && r.ItemName == server.Catalog.Worksites[k].HarvestedResourceKey)
                     .Select(r => (Kind: k, Rule: r, Species: vegetation.Catalog.IndexOf(r.Species)))).Where(y => y.Species >= 0).ToList();
-            string Id(VegetationInstance v) => VegetationId.Format(vegetation.CellOf(IcoSphere.Locate(v.Position.Normalized(), vegetation.CellDepth)), vegetation.Catalog[v.Species].Layer, v.Index);
-            if (yields.Count == 0 || !vegetation.FindNearest(new Vec3d(near.X, near.Y, near.Z), radius, yields.Select(y => vegetation.Catalog[y.Species].Layer).Distinct().ToArray(),
-                v => yields.Any(y => y.Species == v.Species) && !reserved.Contains(Id(v)), out var cell, out var layer, out var source)) { done(null); return; }
+            var at = new Vec3d(near.X, near.Y, near.Z);
+            bool Find(out ChunkKey cell, out VegetationLayer layer, out VegetationInstance source) =>
+                vegetation.FindNearest(at, radius, yields.Select(y => vegetation.Catalog[y.Species].Layer).Distinct().ToArray(),
+                    v => yields.Any(y => y.Species == v.Species) && !reserved.Contains(Id(v)), out cell, out layer, out source);
+            if (yields.Count == 0 || !Find(out var cell, out var layer, out var source) && !(DropFruit(yields.Select(y => y.Species).ToList(), at, radius) && Find(out cell, out layer, out source)))
+            { done(null); return; }
             var (kind, rule, _) = yields.First(y => y.Species == source.Species);
             done(new ResourceNode
             {
@@ -65,6 +71,32 @@ namespace GameServer
                 },
             });
         });
+
+        /// <summary>The tree in 004's scatter as its id names it.</summary>
+        string Id(VegetationInstance v) => VegetationId.Format(server.Vegetation.CellOf(IcoSphere.Locate(v.Position.Normalized(), server.Vegetation.CellDepth)), server.Vegetation.Catalog[v.Species].Layer, v.Index);
+
+        /// <summary>The game hour from which each tree that dropped its fruit bears again.</summary>
+        readonly ConcurrentDictionary<string, double> bearsAgain = new();
+
+        /// <summary>
+        /// Fruit lies under the trees that bear it: the nearest tree within radius whose fruit (008's resource rules) is one of
+        /// these species drops one ripe beside its trunk and sends it to every player, once each seed interval of its rule.
+        /// </summary>
+        bool DropFruit(List<int> fruits, Vec3d near, double radius)
+        {
+            var vegetation = server.Vegetation;
+            var bearers = HarvestRules.Rules.Where(r => r.BearsFruit && fruits.Contains(vegetation.Catalog.IndexOf(r.FruitSpecies)) && vegetation.Catalog.IndexOf(r.Species) >= 0)
+                .ToDictionary(r => vegetation.Catalog.IndexOf(r.Species));
+            double hours = GameHours;
+            if (bearers.Count == 0 || !vegetation.FindNearest(near, radius, bearers.Keys.Select(k => vegetation.Catalog[k].Layer).Distinct().ToArray(),
+                v => bearers.ContainsKey(v.Species) && hours >= bearsAgain.GetValueOrDefault(Id(v)), out _, out _, out var tree)) return false;
+            var rule = bearers[tree.Species];
+            bearsAgain[Id(tree)] = hours + rule.SeedIntervalMinutes / 60;
+            var up = tree.Position.Normalized();
+            var entry = server.PlantRipe((short)vegetation.Catalog.IndexOf(rule.FruitSpecies), (tree.Position + MovementMath.AnyTangent(up)).Normalized());
+            server.Broadcast(PacketType.RESOURCE_DELTAS, VegetationDeltaCodec.Encode(vegetation.Deltas.Now, false, new[] { entry }));
+            return true;
+        }
 
         /// <summary>A resident's harvest, booked by 008's harvest command as a player's is; the source taken is sent to every player.</summary>
         public void Harvest(ResourceHarvestRequest request, Action<ResourceHarvestResult> done) => Task.Run(async () =>

@@ -181,6 +181,26 @@ namespace GameServer
             foreach (var session in Sessions().Where(s => s.Authenticated)) session.Send(type, data);
         }
 
+        readonly object planting = new();
+
+        /// <summary>Ripe fruit of a species planted on the ground at a surface direction, as 004's planted delta; the caller sends it.</summary>
+        internal VegetationDeltaCodec.Entry PlantRipe(short species, Vec3d dir)
+        {
+            var layer = Vegetation.Catalog[species].Layer;
+            var cell = Vegetation.CellOf(IcoSphere.Locate(dir, Vegetation.CellDepth));
+            lock (planting)
+            {
+                long now = Vegetation.Deltas.Now;
+                var delta = new VegetationDelta
+                {
+                    Id = Guid.NewGuid(), Cell = cell, Layer = layer, Index = Vegetation.Deltas.NextPlantedIndex(cell, layer), State = VegetationDeltaState.Planted,
+                    Species = species, Position = dir * Terrain.SurfaceRadius(dir), Scale = 1, PlantedAt = now, MatureAt = now,
+                };
+                Vegetation.Deltas.Apply(delta);
+                return new VegetationDeltaCodec.Entry { Operation = VegetationDeltaCodec.Operation.Upsert, Delta = delta };
+            }
+        }
+
         /// <summary>
         /// Advances the clock, hands the players' positions to the world, pumps the globe and feedback replies, pushes time and
         /// GOAP views when they change and the server's performance each second.

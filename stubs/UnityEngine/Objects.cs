@@ -96,6 +96,7 @@ namespace UnityEngine
         internal static readonly List<GameObject> Scene = new();
         internal readonly List<Component> Components = new();
         bool active = true;
+        readonly bool inScene;
         internal int sceneHandle = SceneManagement.SceneManager.Active;
 
         public GameObject(string name) : this(name, true) { }
@@ -106,7 +107,7 @@ namespace UnityEngine
             this.name = name;
             transform = new Transform { gameObject = this };
             Components.Add(transform);
-            if (inScene) Scene.Add(this);
+            if (this.inScene = inScene) Scene.Add(this);
         }
 
         public Transform transform { get; private set; }
@@ -187,6 +188,7 @@ namespace UnityEngine
                 return rect;
             }
             Components.Add(component);
+            if (component is Collider collider && inScene) Collider.Live.Add(collider);
             if (wake) (component as Behaviour)?.Sync();
             return component;
         }
@@ -249,9 +251,13 @@ namespace UnityEngine
             return t;
         }
 
-        public Vector3 localPosition { get; set; }
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
-        public Vector3 localScale { get; set; } = Vector3.one;
+        // Counts the changes of any placement, so that Physics keeps the placements it worked out while none moves.
+        internal static int Moves;
+        Vector3 position0, scale0 = Vector3.one;
+        Quaternion rotation0 = Quaternion.identity;
+        public Vector3 localPosition { get => position0; set { position0 = value; Moves++; } }
+        public Quaternion localRotation { get => rotation0; set { rotation0 = value; Moves++; } }
+        public Vector3 localScale { get => scale0; set { scale0 = value; Moves++; } }
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
         internal Vector3 LossyScale => parentTransform is null ? localScale : Vector3.Scale(parentTransform.LossyScale, localScale);
 
@@ -263,6 +269,7 @@ namespace UnityEngine
             parentTransform?.Children.Remove(this);
             parentTransform = newParent;
             newParent?.Children.Add(this);
+            Moves++;
             if (worldPositionStays)
             {
                 position = worldPosition;

@@ -32,9 +32,22 @@ namespace UnityEngine
 
     public class Collider : Component
     {
+        // The colliders of objects in the loaded scenes, which the queries search; destroyed ones are dropped there.
+        internal static readonly List<Collider> Live = new();
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         internal virtual Bounds LocalBounds => default;
+        int placedAt = -1;
+        Bounds placedLocal, placedBox;
+        // The local box placed by toWorld, the collider's placement; kept while no transform moves and the box stays.
+        internal Bounds Placed(Bounds local, Matrix4x4 toWorld)
+        {
+            if (placedAt != Transform.Moves || placedLocal.center != local.center || placedLocal.extents != local.extents)
+            {
+                placedAt = Transform.Moves; placedLocal = local; placedBox = local.TransformedBy(toWorld);
+            }
+            return placedBox;
+        }
         public Bounds bounds
         {
             get
@@ -80,7 +93,7 @@ namespace UnityEngine
         {
             Bounds box = LocalBounds;
             normal = default;
-            if (!Physics.Reaches(box.TransformedBy(toWorld), origin, direction, maxDistance)) { distance = 0; return false; }
+            if (!Physics.Reaches(Placed(box, toWorld), origin, direction, maxDistance)) { distance = 0; return false; }
             Matrix4x4 toLocal = toWorld.inverse;
             // The box is entered in front of the origin: a ray starting inside misses it.
             if (!Physics.Slab(toLocal.MultiplyPoint3x4(origin), toLocal.MultiplyVector(direction), box.min, box.max, out distance, out _, out Vector3 face) || distance < 0) return false;
@@ -119,7 +132,7 @@ namespace UnityEngine
         {
             distance = float.PositiveInfinity; normal = default;
             Mesh mesh = sharedMesh;
-            if (mesh == null || !Physics.Reaches(mesh.bounds.TransformedBy(toWorld), origin, direction, maxDistance)) return false;
+            if (mesh == null || !Physics.Reaches(Placed(mesh.bounds, toWorld), origin, direction, maxDistance)) return false;
             Matrix4x4 toLocal = toWorld.inverse;
             Vector3 o = toLocal.MultiplyPoint3x4(origin), d = toLocal.MultiplyVector(direction);
             // The local direction keeps the world's ray parameter, so a local distance is the world distance.
@@ -246,16 +259,19 @@ namespace UnityEngine
         // The enabled colliders of active objects in the layers of the mask, each with its object's placement.
         static IEnumerable<(Collider collider, Matrix4x4 toWorld)> Candidates(int layerMask, QueryTriggerInteraction triggers)
         {
-            var placed = new Dictionary<Transform, Matrix4x4>();
-            foreach (GameObject g in GameObject.Scene.ToArray())
+            if (placedAt != Transform.Moves) { placed.Clear(); placedAt = Transform.Moves; }
+            Collider.Live.RemoveAll(c => c.destroyed);
+            foreach (Collider collider in Collider.Live.ToArray())
             {
-                if ((layerMask & (1 << g.layer)) == 0 || !g.activeInHierarchy) continue;
-                Matrix4x4? toWorld = null;
-                foreach (Component c in g.Components)
-                    if (c is Collider collider && collider.enabled && !(collider.isTrigger && triggers == QueryTriggerInteraction.Ignore))
-                        yield return (collider, toWorld ??= ToWorld(g.transform, placed));
+                GameObject g = collider.gameObject;
+                if ((layerMask & (1 << g.layer)) == 0 || !collider.enabled || (collider.isTrigger && triggers == QueryTriggerInteraction.Ignore) || !g.activeInHierarchy) continue;
+                yield return (collider, ToWorld(g.transform, placed));
             }
         }
+
+        // The placements worked out since the last move of a transform.
+        static readonly Dictionary<Transform, Matrix4x4> placed = new();
+        static int placedAt = -1;
 
         // A transform's localToWorldMatrix, its parents' taken from (and kept in) placed.
         static Matrix4x4 ToWorld(Transform t, Dictionary<Transform, Matrix4x4> placed)

@@ -284,25 +284,33 @@ namespace Program.Tests.Networking
         }
 
         [Fact]
-        public void ResidentGatherTakesASourceOfTheScatterThroughTheHarvestCommand()
+        public void ResidentGatherTakesASourceOfTheScatterThroughTheHarvestCommandAndFoodFromTheFruitATreeDrops()
         {
             using var server = new Server(new ServerOptions { Port = 0, Log = _ => { } });
             var world = new AgentWorld(server.Catalog, new PlanetAdapter(server), Goap.Agents.AgentSim.Options());
             var results = new List<ResultMessage>();
             world.ResultReady += results.Add;
-            var at = server.SurfacePoint(new Random(1));
+            // A town among the trees that bear apples, the only wild food of the shipped recipes.
+            var random = new Random(1);
+            int bearer = server.Vegetation.Catalog.IndexOf("deciduous");
+            Vec3d at;
+            do at = server.SurfacePoint(random);
+            while (!server.Vegetation.FindNearest(at, 200, new[] { VegetationLayer.Trees }, v => v.Species == bearer, out _, out _, out _));
             var town = world.FoundPlayerSettlement(new Vec3(at.X, at.Y, at.Z), out _);
-            world.Execute(new IntentMessage { CommandId = Guid.NewGuid(), ActorId = town, Kind = "spawn_resident" });
-            var gather = new IntentMessage { CommandId = Guid.NewGuid(), ActorId = world.AllResidentIds().Single(), Kind = "gather", Target = "Stone" };
-            world.Execute(gather);
-            for (int i = 0; i < 3000 && !results.Any(r => r.CommandId == gather.CommandId && r.Status != CommandStatus.Accepted); i++)
+            foreach (var target in new[] { "Stone", "food" })
             {
-                server.Clock.ElapsedHours += 1 / 120.0;
-                world.Tick();
-                System.Threading.Thread.Sleep(2);
+                world.Execute(new IntentMessage { CommandId = Guid.NewGuid(), ActorId = town, Kind = "spawn_resident" });
+                var gather = new IntentMessage { CommandId = Guid.NewGuid(), ActorId = world.AllResidentIds().Last(), Kind = "gather", Target = target };
+                world.Execute(gather);
+                for (int i = 0; i < 3000 && !results.Any(r => r.CommandId == gather.CommandId && r.Status != CommandStatus.Accepted); i++)
+                {
+                    server.Clock.ElapsedHours += 1 / 120.0;
+                    world.Tick();
+                    System.Threading.Thread.Sleep(2);
+                }
+                Assert.Equal(CommandStatus.Completed, results.Last(r => r.CommandId == gather.CommandId).Status);
             }
-            Assert.Equal(CommandStatus.Completed, results.Last(r => r.CommandId == gather.CommandId).Status);
-            Assert.Contains("Stone", world.BuildView().Residents.Single().Carry);
+            Assert.Equal(new[] { "Apple", "Stone" }, world.BuildView().Residents.Select(r => r.Carry.Split(' ')[0]).OrderBy(c => c));
             Assert.Contains(server.Vegetation.Deltas.Snapshot(false), d => d.State == VegetationDeltaState.Removed);
         }
 
