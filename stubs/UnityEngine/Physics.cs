@@ -265,7 +265,7 @@ namespace UnityEngine
             {
                 GameObject g = collider.gameObject;
                 if ((layerMask & (1 << g.layer)) == 0 || !collider.enabled || (collider.isTrigger && triggers == QueryTriggerInteraction.Ignore) || !g.activeInHierarchy) continue;
-                yield return (collider, ToWorld(g.transform, placed));
+                yield return (collider, ToWorld(g.transform));
             }
         }
 
@@ -274,11 +274,11 @@ namespace UnityEngine
         static int placedAt = -1;
 
         // A transform's localToWorldMatrix, its parents' taken from (and kept in) placed.
-        static Matrix4x4 ToWorld(Transform t, Dictionary<Transform, Matrix4x4> placed)
+        static Matrix4x4 ToWorld(Transform t)
         {
             if (placed.TryGetValue(t, out Matrix4x4 m)) return m;
             m = Matrix4x4.TRS(t.localPosition, t.localRotation, t.localScale);
-            if (t.parent is not null) m = ToWorld(t.parent, placed) * m;
+            if (t.parent is not null) m = ToWorld(t.parent) * m;
             return placed[t] = m;
         }
 
