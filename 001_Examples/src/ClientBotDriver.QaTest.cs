@@ -116,7 +116,7 @@ public sealed partial class ClientBotDriver
     private float qaGeoAt;
     private string qaGeoReply;
     /// <summary>
-    /// The screen point, spread and yaw of the chosen candidate, reused by the click sub-step and
+    /// The aim point, spread and yaw of the chosen candidate, reused by the click sub-step and
     /// its log line.
     /// </summary>
     private (Vector3, float, float) qaPlaceAim;
@@ -396,7 +396,11 @@ public sealed partial class ClientBotDriver
         }
         else if (qaSub == 3)
         {
-            ClickToBuild.AutomationAimScreen = qaPlaceAim.Item1;
+            // The camera has turned toward the candidate since it was chosen: the draft's yaw starts
+            // afresh from this view, and the aim point is projected through it.
+            ClickToBuild.AutomationLeaveBlueprintMode();
+            ClickToBuild.AutomationSelectComponent(QaBlueprint);
+            ClickToBuild.AutomationAimScreen = Camera.main.WorldToScreenPoint(qaPlaceAim.Item1);
             ClientScreenshotter.CaptureNow();
             var overlay = TargetingOverlay.Instance;
             if (overlay == null || overlay.Builder == null) return;
@@ -427,7 +431,7 @@ public sealed partial class ClientBotDriver
             qaCandidates++;
             qaWaitUntil = now + 0.1f;
             var yaw = ClickToBuild.BlueprintYaw(candidate, direction);
-            var draft = new BuildingComponentDraft { Yaw = yaw };
+            var draft = new BuildingComponentDraft { Yaw = yaw, Snap = true };
             // For a house row every later foundation must fit the ground as well.
             if (!(QaFoundationRoot(candidate, up, draft, out var aim, out var spread, out var why) && spread >= QaMinimumSpread())
                 || ReferenceEquals(QaSteps, QaHousePlan) && !QaRowFits(candidate, up, draft, aim, out why))
@@ -457,7 +461,7 @@ public sealed partial class ClientBotDriver
                 else
                 {
                     ClickToBuild.AutomationAimScreen = screen;
-                    qaPlaceAim = (screen, spread, yaw);
+                    qaPlaceAim = (faceAim, spread, yaw);
                     qaSub = 3;
                     qaWaitUntil = now + 1.5f;
                 }
