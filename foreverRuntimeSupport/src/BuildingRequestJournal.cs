@@ -164,7 +164,7 @@ internal sealed class RequestJournalFile : IDisposable
         Directory.CreateDirectory(directory);
         path = PathOf(directory, identity, extension);
         try { lockStream = new FileStream(path + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
-        catch (IOException) { throw new BuildingRequestCapacityException("journal_in_use"); }
+        catch (IOException) when (extension == ".journal") { throw new BuildingRequestCapacityException("journal_in_use"); }
         try
         {
             if (File.Exists(path))

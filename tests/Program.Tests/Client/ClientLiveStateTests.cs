@@ -12,6 +12,7 @@ using forever.Networking.Equipment;
 using forever.Networking.NetworkPacket;
 using forever.Networking.Serializers;
 using forever.Networking.Types;
+using forever.RuntimeSupport;
 using GameServer;
 using Newtonsoft.Json;
 using UnityEngine;
@@ -39,7 +40,7 @@ namespace Program.Tests.Client
         static Vector3 spawn;
 
         /// <summary>A stand-in whose world has founded its first settlement (players spawn beside it), and the client logged in and spawned there.</summary>
-        static Server Start(int seed = 3, bool rights = true)
+        static Server Start(int seed = 3, bool rights = true, Action loggedIn = null)
         {
             var server = new Server(new ServerOptions { Port = 0, Bind = "127.0.0.1", Seed = seed, Admins = new[] { "anna" }, BuildingRights = rights, Log = _ => { } });
             server.Start();
@@ -56,6 +57,7 @@ namespace Program.Tests.Client
             LoginResult login = null;
             Until(() => (login ??= ClientLogin.TakeResult()) != null, "login");
             Assert.True(login.Ok, login.Reason);
+            loggedIn?.Invoke();
             Until(() => { GoapClientView.ProcessQueues(); return GoapClientView.Settlements.Count > 0; }, "first settlement");
             GameClient.RequestSpawnPlayer();
             Until(() => ClientStateSync.Enabled && !ClientStateSync.IsStale, "first snapshot");
@@ -176,6 +178,35 @@ namespace Program.Tests.Client
                 Until(() => { GoapClientView.ProcessQueues(); return GoapClientView.TryGetBuilding(site, out var house) && house.GetComponent<GoapBuildingTarget>().Completed; }, "the completed house");
             }
             finally { Stop(server); Environment.SetEnvironmentVariable("XDG_DATA_HOME", data); }
+        }
+        [Fact]
+        public void ACraftJournalHeldByAnotherClientOfTheAccountIsReportedOnceAndPlayGoesOn()
+        {
+            // The other client shares the user's data folder and holds the craft journal from the login on.
+            string data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "forever-" + Guid.NewGuid().ToString("N")));
+            CraftRequestJournal other = null;
+            Server server = null;
+            int failed = 0;
+            Application.LogCallback count = (message, _, _) => { if (message.StartsWith("[CraftRequestClient]", StringComparison.Ordinal)) Interlocked.Increment(ref failed); };
+            Application.logMessageReceivedThreaded += count;
+            try
+            {
+                server = Start(loggedIn: () =>
+                {
+                    Assert.True(ClientLogin.TryGetBuildingIdentity(out var identity, out _));
+                    other = new CraftRequestJournal(CraftRequestJournal.DefaultDirectory(), identity, 64);
+                });
+                for (int frame = 0; frame < 60; frame++) GoapClientView.ProcessQueues();
+                Assert.Equal(1, Volatile.Read(ref failed));
+            }
+            finally
+            {
+                Application.logMessageReceivedThreaded -= count;
+                other?.Dispose();
+                if (server != null) Stop(server);
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            }
         }
         [Fact]
         public void TheLiveStateProofsFirstRequestIsAnsweredUnderTheNameItWaitsFor()
