@@ -460,7 +460,7 @@ public sealed class EquipmentFittingPanel : MonoBehaviour
             if (save) submitted = draft!.Copy();
             GameClient.NetworkClient.Send(new NetworkPacket
             {
-                PacketType = save ? 43 : 41,
+                PacketType = save ? (int)PacketType.SETTINGS_ACK : (int)PacketType.SETTINGS_DOCUMENTS,
                 PacketData = SettingsSync.Encode(new[] { new SettingsDocumentData
                 {
                     // Sending the current hash allows a reply with no content when nothing
