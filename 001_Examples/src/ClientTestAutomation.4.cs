@@ -120,7 +120,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
             }
             if (raw == "@equipment verify_campfire")
             {
-                // Campfires are counted by component rather than id. Exactly one must exist, and
+                // Campfires are counted by asset key rather than id. Exactly one must exist, and
                 // its id becomes the fixture.
                 var crafted = FindObjectsOfType<WorldEntityComponent>()
                     .Where(entity => entity.AssetKey == "designer_campfire")

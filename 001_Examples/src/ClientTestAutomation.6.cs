@@ -43,7 +43,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
                 var own = System.Array.Find(
                     UnityEngine.Object.FindObjectsOfType<InventoryComponent>(),
                     i => i.IsPlayer);
-                // With no inventory whose Id equals its OwnerId, the step returns false without a
+                // With no player inventory, the step returns false without a
                 // result entry or Finish.
                 if (own == null) return false;
                 GameClient.NetworkClient.Send(new NetworkPacket

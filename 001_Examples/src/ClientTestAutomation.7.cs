@@ -548,7 +548,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
                     return false;
                 }
 
-                // Any status other than Accepted or Rejected keeps the step waiting for further
+                // Any status other than Complete or Failed keeps the step waiting for further
                 // metadata packets.
                 if (buildableResult.Status != ItemAssetMetadataStatus.Complete)
                 {
