@@ -18,6 +18,8 @@ namespace GameServer
         readonly KinematicCharacterSolver solver;
         MovementState state;
         bool started;
+        /// <summary>The way the player last faced; a still player goes on facing it, also across a teleport.</summary>
+        Vec3d faced;
 
         public Vec3d Position => state.Position;
         public MovementState State => state;
@@ -29,13 +31,15 @@ namespace GameServer
             state = MovementState.At(spawn);
         }
 
-        /// <summary>Upright on the planet (up radial), facing along the velocity, else along the camera.</summary>
+        /// <summary>Upright on the planet (up radial), facing along the velocity, else along the camera, else as it faced.</summary>
         public Quaternion Rotation(Vec3d camera = default)
         {
             var up = state.Position.Normalized();
             var facing = MovementMath.Tangent(state.Velocity, up);
             if (facing.LengthSquared < 0.01) facing = MovementMath.TangentDirection(camera, up);
+            if (facing.LengthSquared == 0) facing = MovementMath.TangentDirection(faced, up);
             if (facing.LengthSquared == 0) facing = MovementMath.AnyTangent(up);
+            faced = facing;
             return Quaternion.LookRotation(V(facing.Normalized()), V(up));
         }
 
