@@ -330,7 +330,7 @@ namespace GameServer
                     return;
                 }
                 var (delivered, needs, completed, refusal) = await DeliverAsync(site, Guid.NewGuid()).ConfigureAwait(false);
-                if (refusal == "missing_materials") Reply("[Bauen] Du hast nichts dabei. Benötigt: " + Items(needs));
+                if (refusal == "missing_materials") Reply("[Bauen] Du hast nichts dabei. Benötigt werden " + Items(needs) + ".");
                 else if (refusal.Length > 0) Reply(BuildRefusal + Describe(refusal));
                 else
                 {

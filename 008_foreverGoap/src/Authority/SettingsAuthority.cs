@@ -430,6 +430,13 @@ public sealed class SettingsAuthority : IDisposable
             ["ackHash"] = SettingsSync.Hash(acknowledgement)
         };
         await bc.ApplyUserDefaultsAsync(defaults, account, request, ct).ConfigureAwait(false);
+        // The designer's wheel steps come with the defaults as a document of their own.
+        if (decision == "accept" && bundle["designer"] is Newtonsoft.Json.Linq.JObject steps)
+        {
+            var current = users.FirstOrDefault(r => r.Name == "designer");
+            var designer = UserDefaults.Apply(current?.Content, steps);
+            await bc.SaveExactAsync(current, "USER", account, "designer", designer, SettingsSync.Hash(designer), account, ct).ConfigureAwait(false);
+        }
         cache.TryRemove(account, out _);
     }
 

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using forever.LiveState;
@@ -170,6 +171,12 @@ namespace Program.Tests.Client
                 GameClient.RequestPlaceBlueprint("House", point, 0);
                 Until(() => said.Any(line => line.StartsWith("site_placed ", StringComparison.Ordinal)), "the placement's acknowledgement");
                 var site = Guid.Parse(said.First(line => line.StartsWith("site_placed ", StringComparison.Ordinal)).Substring(12));
+                // With nothing carried the delivery is refused in a line that the interaction run takes for the server's reply, naming what is missing.
+                Assert.True(GameClient.RequestDeliverToSite(site.ToString("D")));
+                Until(() => said.Any(line => line.Contains("nichts dabei")), "the refusal");
+                var refusal = said.First(line => line.Contains("nichts dabei"));
+                Assert.Contains("Wood", refusal);
+                Assert.True((bool)typeof(ClientTestAutomation).GetMethod("IsAutomationSystemReply", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { refusal }));
                 foreach (var (item, amount) in new[] { ("Wood", 6), ("Stone", 4) })
                     GameClient.NetworkClient.Send(new NetworkPacket { PacketType = (int)PacketType.EquipmentRequest, PacketData = new EquipmentRequest { Id = Guid.NewGuid(), Action = EquipmentKeys.Grant, ItemKey = item, Quantity = amount, TargetContainer = EquipmentKeys.Backpack }.Encode() });
                 Until(() => Volatile.Read(ref answered) == 2, "the grants of the costs");

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Threading;
+using forever.RuntimeSupport;
 using GameServer;
 using UnityEngine;
 using Xunit;
@@ -113,6 +114,14 @@ namespace Program.Tests.Client
             UserSettings.RefreshDefaults();
             ServerViewSession.Until(() => !UserSettings.DefaultsRequestPending && UserSettings.Synchronized);
             Assert.Equal("false", UserSettings.Get("ui", "allowBots"));
+        }
+
+        [Fact]
+        public void ANewAccountTakesTheDesignersWheelStepsFromTheDefaults()
+        {
+            ServerViewSession.Until(() => UserSettings.Synchronized && UserSettings.Get("designer", "yawStep") != null);
+            Assert.True(DesignerWorkflow.TryStep("yawStep", UserSettings.Get("designer", "yawStep"), out _));
+            Assert.True(DesignerWorkflow.TryStep("heightStep", UserSettings.Get("designer", "heightStep"), out _));
         }
     }
 }
