@@ -75,9 +75,10 @@ public sealed partial class ClientBotDriver
     private static readonly QaTask[] QaPilotPlan = new[]
     {
         QaTask.Placed(QaBlueprint, "foundation"),
+        new QaTask(QaKind.Deliver, QaBlueprint, "", 0),
         new QaTask(QaKind.Gather, "Stone", "Stone", 1, "stone", "river_stone"),
         new QaTask(QaKind.Craft, QaPilotRecipe, "StoneBlade", 1),
-        QaTask.Attached(QaPilotWall, "floor", "pilot-wall", 0),
+        QaTask.Attached(QaPilotWall, "foundation", "pilot-wall", 0),
         new QaTask(QaKind.Gather, "Wood", "Wood", 8),
         new QaTask(QaKind.Craft, "boards_with_axe_by_hand", "Boards", 1),
         new QaTask(QaKind.Craft, "boards_with_axe_by_hand", "Boards", 1),
