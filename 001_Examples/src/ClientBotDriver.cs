@@ -330,7 +330,7 @@ public sealed partial class ClientBotDriver : MonoBehaviour
                 }
                 else if (now - phaseStartedAt > ApproachTimeout || IsStuck(position, now))
                 {
-                    failedTargets.Add(targetId);
+                    failedTargets.Add(PositionKey(target));
                     StartWander(up, now, 4f);
                 }
                 break;
