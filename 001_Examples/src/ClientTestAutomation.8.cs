@@ -117,13 +117,13 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
             UnityEngine.Debug.Log(Tag + "harvest_species_rejected species="
                 + harvestSpecies);
             // Clearing liveStarted lets the live stage pick a new target that avoids the refused
-            // species. Past eight refused species, this reply matches no branch and is dropped.
+            // species. Past eight refused species, this reply fails the run.
             liveStarted = false;
         }
-        else if (reply.Length > 0 && reply.All(c => c == '.'))
+        else if (reply.Length > 0 && IsAutomationSystemReply(reply))
         {
-            // Only a non-empty reply made entirely of dots fails the run. Any other unrecognised
-            // text is ignored.
+            // Any other reply of the server (not a player's chat line or a presence notice) is a
+            // refusal and fails the run.
             Finish(false, "Harvest rejected: " + reply, current);
         }
     }
