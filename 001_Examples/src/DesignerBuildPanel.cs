@@ -307,7 +307,7 @@ public sealed class DesignerBuildPanel : MonoBehaviour
     public static void ResetSession()
     {
         if (instance == null) return;
-        instance.presets.Clear(); instance.hash = null; instance.pending = false;
+        instance.presets.Clear(); instance.hash = null; instance.pending = false; instance.status = "";
         instance.loadedYawStep = instance.loadedHeightStep = instance.yawStepText = instance.heightStepText = null; instance.stepStatus = "";
         // Discards replies queued before the reset so they cannot apply to the new session.
         while (instance.received.TryDequeue(out _)) { }
