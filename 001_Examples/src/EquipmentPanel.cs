@@ -650,9 +650,9 @@ public sealed class EquipmentPanel : MonoBehaviour
                 CancelDrag();
             }
         }
-        // Unscaled time keeps the timeout independent of Time.timeScale. This check runs only
-        // while the panel is open.
-        if (open && pending != Guid.Empty && Time.unscaledTime - sentAt > 20f)
+        // Unscaled time keeps the timeout independent of Time.timeScale. This check runs whether
+        // or not the panel is open.
+        if (pending != Guid.Empty && Time.unscaledTime - sentAt > 20f)
         {
             pending = Guid.Empty;
             status = Localization.Ui("equipment_unconfirmed");

@@ -124,6 +124,12 @@ namespace Program.Tests.Client
             Assert.Equal(5, EquipmentPanel.BackpackQuantity("Stone"));
             Assert.True(EquipmentPanel.HasEquippedItem("Axe"));
             Assert.False(EquipmentPanel.HasPendingRequest);
+
+            // A refresh sent while the panel is closed and never answered stops blocking after 20 s.
+            Assert.True(EquipmentPanel.RequestRefresh());
+            peer.Next(PacketType.EQUIPMENT_STATUS);
+            FrameLoop.Step(21f);
+            Assert.True(EquipmentPanel.RequestRefresh());
         }
     }
 }
