@@ -86,8 +86,12 @@ public static class FloatingOriginScene
       transform.localRotation == Quaternion.identity &&
       transform.localScale == Vector3.one)
     {
-      // Containers at depth 4 stop the descent, and nothing beneath them is shifted.
-      if (depth >= MaxContainerDepth) return;
+      // Containers at depth 4 stop the descent and are shifted as a whole.
+      if (depth >= MaxContainerDepth)
+      {
+        transform.position -= delta;
+        return;
+      }
       for (var i = 0; i < transform.childCount; i++)
         Shift(transform.GetChild(i), delta, depth + 1);
     }
