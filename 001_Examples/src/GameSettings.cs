@@ -127,8 +127,12 @@ public class GameSettings
         catch (Exception) { }
         // Both sides are parsed and re-serialized, so formatting, field order and unknown keys in
         // the files do not count as differences.
-        localFileDiffers = localJson == null
-            || JsonUtility.ToJson(Parse(localJson)) != JsonUtility.ToJson(settings);
+        try
+        {
+            localFileDiffers = localJson == null
+                || JsonUtility.ToJson(Parse(localJson)) != JsonUtility.ToJson(settings);
+        }
+        catch (Exception) { localFileDiffers = true; }
         serverJson = json;
         shared = settings;
         UnityLogger.Info(string.Format(

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using forever.RuntimeSupport;
@@ -26,6 +27,25 @@ namespace Program.Tests.Client
                 Assert.Equal(KeyCode.None, KeyBindings.Get("fly"));
             }
             finally { Controls("{}"); KeyBindings.Reload(); }
+        }
+
+        [Fact]
+        public void ServerSettingsApplyOverALocalSettingsFileThatLacksASection()
+        {
+            string local = Path.GetTempFileName(), before = Environment.GetEnvironmentVariable("FOREVER_PLAYER_SETTINGS_PATH"), previous = GameSettings.ServerSettingsJson;
+            try
+            {
+                File.WriteAllText(local, "{\"Planet\":{}}");
+                Environment.SetEnvironmentVariable("FOREVER_PLAYER_SETTINGS_PATH", local);
+                GameSettings.ApplyServerSettings("{\"Planet\":{},\"Controller\":{\"MaxStableMoveSpeed\":6.5},\"Motor\":{}}");
+                Assert.Equal(6.5f, GameSettings.Shared.Controller.MaxStableMoveSpeed);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("FOREVER_PLAYER_SETTINGS_PATH", before);
+                File.Delete(local);
+                if (previous != null) GameSettings.ApplyServerSettings(previous);
+            }
         }
 
         [Fact]
