@@ -398,7 +398,7 @@ public static class NetEntityUpdateHandler
     {
         position = default;
         if (id == null || !npcs.TryGetValue(id, out var proxy) || proxy.Root == null) return false;
-        position = proxy.Root.position;
+        position = proxy.Body != null ? proxy.Body.position : proxy.Root.position;
         return true;
     }
 
