@@ -60,7 +60,7 @@ public static class SphereMath
 
         // This turns the unit direction of fromPosition about world Y by the azimuth difference. A
         // zero fromPosition yields a zero vector.
-        Quaternion rotation = Quaternion.Euler(0, azimuthAngle * Mathf.Rad2Deg, 0);
+        Quaternion rotation = Quaternion.Euler(0, -azimuthAngle * Mathf.Rad2Deg, 0);
         return rotation * fromPosition.normalized;
 
     }
@@ -73,7 +73,7 @@ public static class SphereMath
         float azimuthAngle;
         AzimuthAngle(fromPosition, toPosition, out azimuthAngle);
 
-        Quaternion rotation = Quaternion.Euler(0, azimuthAngle * Mathf.Rad2Deg, 0);
+        Quaternion rotation = Quaternion.Euler(0, -azimuthAngle * Mathf.Rad2Deg, 0);
         direction = rotation * fromPosition.normalized;
     }
 
@@ -99,7 +99,7 @@ public static class SphereMath
       Vector3 toPosition,
       ref Vector3 direction)
     {
-        direction = CalculatePerpendicularVector(fromPosition, toPosition).normalized;
+        direction = Vector3.Cross(CalculatePerpendicularVector(fromPosition, toPosition), fromPosition).normalized;
     }
 
     /// <summary>
@@ -133,7 +133,7 @@ public static class SphereMath
         Vector3 toPos;
         CartesianToSpherical(fromPosition, out fromPos);
         CartesianToSpherical(toPosition, out toPos);
-        float arclen = toPos.y - fromPos.y;
+        float arclen = Vector3.Angle(fromPosition, toPosition) * Mathf.Deg2Rad;
         distance = arclen * fromPos.x;
     }
 
@@ -153,7 +153,7 @@ public static class SphereMath
     {
         return new Vector2(
             (float)Mathf.Acos(position.y / sphereRadius),
-            (float)Mathf.Atan(position.x / position.z));
+            (float)Mathf.Atan2(position.x, position.z));
     }
 
 
