@@ -83,7 +83,7 @@ public class Starfield : MonoBehaviour
             for (int j = 1; j < 1000; j++)
             {
                 batches[i][j - 1] = Matrix4x4.TRS(
-                    skyOrigin + persistentTransforms[i][j].position,
+                    skyOrigin + normalized * persistentTransforms[i][j].position,
                     normalized, persistentTransforms[i][j].scale);
             }
         }
@@ -92,8 +92,8 @@ public class Starfield : MonoBehaviour
     private void RenderBatches()
     {
         int index = 0;
-        // Groups cycle through the first three materials, so group 3 reuses materials[0].
-        int maxMaterials = 3;
+        // Groups cycle through the first three materials (or fewer if fewer are assigned).
+        int maxMaterials = Mathf.Min(3, materials.Length);
 
         foreach (var batch in batches)
         {
