@@ -212,8 +212,8 @@ public class TargetingOverlay : MonoBehaviour {
     if (isVegetation) {
       var vegetation = MapManager.ProceduralView; var species01 = vegetation.Vegetation.Catalog[(int)vi.Species];
       Vector3 base01 = vegetation.Vegetation.BaseUnityPosition(vi);
-      // Up is taken as the direction from the Unity origin to the trunk base.
-      Vector3 up = base01.normalized;
+      // Up is the world up at the trunk base, independent of the floating origin.
+      Vector3 up = FloatingOrigin.Up(base01);
       // Physical radius scales with the instance, for example 0.3 at scale 2 gives 0.6. A value of
       // zero or less keeps the point-based reach from Builder.InReach.
       float pr = species01.ColliderRadius * vi.Scale;
