@@ -235,7 +235,7 @@ public static class UnityQueuedObjectSpawner
             var asset = (GameObject)rawAsset;
             // Player spawns have no duplicate check here; NPC duplicates are checked through
             // NetEntityUpdateHandler.
-            switch (spawnObjectData.NetEntityData.Type)
+            switch (spawnObjectData.NetEntityData?.Type)
             {
                 case (int)EntityType.Player:
                     PlayerSpawner.SpawnPlayer(asset, spawnObjectData, out var playerObject);
@@ -271,7 +271,9 @@ public static class UnityQueuedObjectSpawner
                     }
                     else
                     {
-                        gameObject = UnityEngine.Object.Instantiate(asset, FloatingOrigin.ToLocal(new Vector3(spawnObjectData.NetEntityData.positionX, spawnObjectData.NetEntityData.positionY, spawnObjectData.NetEntityData.positionZ)), new Quaternion(spawnObjectData.NetEntityData.rotationX, spawnObjectData.NetEntityData.rotationY, spawnObjectData.NetEntityData.rotationZ, spawnObjectData.NetEntityData.rotationW));
+                        gameObject = spawnObjectData.NetEntityData == null
+                            ? UnityEngine.Object.Instantiate(asset)
+                            : UnityEngine.Object.Instantiate(asset, FloatingOrigin.ToLocal(new Vector3(spawnObjectData.NetEntityData.positionX, spawnObjectData.NetEntityData.positionY, spawnObjectData.NetEntityData.positionZ)), new Quaternion(spawnObjectData.NetEntityData.rotationX, spawnObjectData.NetEntityData.rotationY, spawnObjectData.NetEntityData.rotationZ, spawnObjectData.NetEntityData.rotationW));
                         // Instantiate names the copy "<prefab>(Clone)", so the result is
                         // "<id>-<prefab>(Clone)".
                         gameObject.name = spawnObjectData.WorldEntityId + "-" + gameObject.name;
