@@ -102,9 +102,9 @@ public sealed class KinematicCharacterSolver
         double verticalInput = 0;
         if (state.Swimming)
         {
-            Vec3d swimForward = input.CameraForward.LengthSquared > 1e-12
+            Vec3d swimForward = IsFinite(input.CameraForward) && input.CameraForward.LengthSquared > 1e-12
                 ? input.CameraForward.Normalized() : reference;
-            Vec3d swim = swimForward * input.Forward + side * input.Right
+            Vec3d swim = swimForward * forward + side * right
                 + up * ((input.Jump ? 1 : 0) - (input.CrouchPressed ? 1 : 0));
             if (swim.LengthSquared > 1) swim = swim.Normalized();
             desired = MovementMath.Tangent(swim, up);
