@@ -898,9 +898,24 @@ namespace forever.Terrain
             return $"hydrology-v{FormatVersion}-g2-{hash:x16}";
         }
 
+        // FNV-1a over the classification settings that shape bodies, seas and straits.
+        private static string SettingsHash(HydrologySettings s)
+        {
+            string text = FormattableString.Invariant(
+                $"{s.StraitCells}|{s.StraitRadiusFactor}|{s.MarginalSeaArea}|{s.MarginalSeaOceanShare}|{s.EnclosureRays}|{s.EnclosureRadiusFactor}|{s.EnclosureThreshold}|{s.EnclosureGrowThreshold}|{s.InlandSeaArea}|{s.OceanicInlandSeaArea}|{s.OceanicInlandSeaMinDepth}|{s.LargeLakeArea}|{s.MediumLakeArea}|{s.PondArea}");
+            ulong hash = 14695981039346656037UL;
+            foreach (byte value in Encoding.UTF8.GetBytes(text))
+            {
+                hash ^= value;
+                hash *= 1099511628211UL;
+            }
+            return hash.ToString("x16");
+        }
+
         public static HydrologyMap LoadOrBuild(PlanetTerrain terrain, string cacheDirectory, HydrologySettings settings = null, CancellationToken cancellation = default, Action<string> log = null)
         {
             string key = CacheKey(terrain.Parameters);
+            if (settings != null) key += "-s" + SettingsHash(settings);
             // A null or empty directory turns caching off for both reading and writing.
             string path = string.IsNullOrEmpty(cacheDirectory) ? null : Path.Combine(cacheDirectory, key + ".bin");
             if (path != null && File.Exists(path))
