@@ -69,9 +69,16 @@ public sealed class PlanetTerrain
     public HydrologyMap Hydrology
     {
         get => System.Threading.Volatile.Read(ref hydrology);
-        // This setter leaves the cached standing water as it is. AttachHydrology replaces both
-        // together.
-        set => System.Threading.Volatile.Write(ref hydrology, value);
+        // This setter drops the cached standing water, so it is built again for the new map.
+        // AttachHydrology replaces both together.
+        set
+        {
+            lock (standingWaterLock)
+            {
+                System.Threading.Volatile.Write(ref standingWater, null);
+                System.Threading.Volatile.Write(ref hydrology, value);
+            }
+        }
     }
 
     /// <summary>Standing water of the attached hydrology, built on first use;
@@ -96,6 +103,11 @@ public sealed class PlanetTerrain
 
             lock (standingWaterLock)
             {
+                map = hydrology;
+                if (map == null)
+                {
+                    return null;
+                }
                 if (standingWater == null)
                 {
                     System.Threading.Volatile.Write(ref standingWater, forever.Terrain.StandingWater.Build(this, map));
