@@ -505,9 +505,14 @@ public readonly struct LocalMob
 		double blend = Math.Min(1.0, turning / 16.0);
 		var direction = (from * (1 - blend) + to * blend).Normalized();
 		facing = (to - from).Normalized();
-		// After walking 16 s, the mob holds at the corner and turns at 0.35 rad/s, which reaches
-		// 2.8 rad by the end of the leg.
-		if (turning > 16.0) facing = (facing * Math.Cos((turning - 16.0) * 0.35) + right * Math.Sin((turning - 16.0) * 0.35)).Normalized();
+		// After walking 16 s, the mob holds at the corner and turns at a steady rate, which
+		// reaches the next leg's direction by the end of the leg.
+		if (turning > 16.0)
+		{
+			var next = (Corner((start + 2) % 3, right) - to).Normalized();
+			double turn = Vec3d.Angle(facing, next) * (turning - 16.0) / 8.0;
+			facing = (facing * Math.Cos(turn) + Vec3d.Cross(direction, facing).Normalized() * Math.Sin(turn)).Normalized();
+		}
 		return direction;
 	}
 	private Vec3d Corner(int index, Vec3d right)
