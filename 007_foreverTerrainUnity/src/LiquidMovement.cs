@@ -13,10 +13,10 @@ namespace forever.Terrain.Unity
             // Positions within one unit of the planet centre count as out of liquid, so nothing is
             // sampled there.
             if (world.Length < 1d)           { return 1f; }
-            // This cheap cell check runs before the full submersion query. Without standing water,
-            // speed stays 1.
+            // This cheap cell check runs before the full submersion query. Only lava slows, so
+            // away from lava, and without standing water, speed stays 1.
             if (terrain.StandingWater == null ||
-                !terrain.StandingWater.MayContainLiquid(terrain.Hydrology.CellAt(world), LiquidKind.Water)) { return 1f; }
+                !terrain.StandingWater.MayContainLiquid(terrain.Hydrology.CellAt(world), LiquidKind.Lava)) { return 1f; }
             double depth = StandingWater.LiquidSubmersion(terrain, world, out LiquidKind kind, out bool _);
             return (float)StandingWater.MovementSpeedFactor(depth, kind);
         }
