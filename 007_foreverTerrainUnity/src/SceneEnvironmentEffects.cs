@@ -120,7 +120,8 @@ namespace forever.Terrain.Unity
             if (material != null)
             {
                 // Runtime-created material: release GPU resources now.
-                Object.Destroy(material);
+                if (Application.isPlaying) Object.Destroy(material);
+                else Object.DestroyImmediate(material);
             }
             material = null;
         }
