@@ -347,6 +347,7 @@ public static partial class AgentCatalogValidator
             var blocked = producers
                 .Where(p => p.Outputs.Contains(current, StringComparer.OrdinalIgnoreCase))
                 .Select(p => (Producer: p, Missing: p.Requirements.Where(r => !r.Candidates.Any(owned.Contains)).ToList()))
+                .Where(c => c.Missing.Count > 0)
                 .OrderBy(c => c.Missing.Count)
                 .ThenBy(c => c.Missing.Sum(m => m.Candidates.Length == 0 ? 1 : 0))
                 .ToList();
