@@ -480,7 +480,7 @@ namespace forever.Goap.Agents
             // or more residents is refused.
             if (to.Residents.Count >= options.PopulationCap * 3 / 4)
                 return "target_crowded";
-            var mover = Emigrant(from);
+            var mover = Emigrant(from, true);
             if (mover == null)
                 return "no_emigrant";
             // A coupled resident takes their partner along when the partner
