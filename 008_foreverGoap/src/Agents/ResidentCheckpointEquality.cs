@@ -29,6 +29,7 @@ namespace forever.Goap.Agents
         {
             // Same instance, or both null, counts as equal.
             if (ReferenceEquals(a,b)) return true;
+            if (a==null || b==null) return false;
             return a.FormatVersion==b.FormatVersion && a.StateVersion==b.StateVersion &&
                 a.SimulationTimeHours.Equals(b.SimulationTimeHours) && a.Goal==b.Goal && a.CurrentAction==b.CurrentAction &&
                 a.TaskKind==b.TaskKind && a.TaskTarget==b.TaskTarget && a.UnitKey==b.UnitKey && a.ActiveCommandId==b.ActiveCommandId &&
