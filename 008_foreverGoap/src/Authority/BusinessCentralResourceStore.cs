@@ -700,7 +700,7 @@ namespace forever.Goap.Authority
                 }
             }
             catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException ||
-                ex is JsonException || ex is FormatException ||
+                ex is BusinessCentralApiException || ex is JsonException || ex is FormatException ||
                 ex is InvalidCastException || ex is OverflowException)
             {
                 ItemGrantResult recovered = await LookupGrantAsync(request, ct).ConfigureAwait(false);
@@ -808,7 +808,7 @@ namespace forever.Goap.Authority
                 }
             }
             catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException ||
-                ex is JsonException || ex is FormatException ||
+                ex is BusinessCentralApiException || ex is JsonException || ex is FormatException ||
                 ex is InvalidCastException || ex is OverflowException)
             {
                 ItemTransferResult recovered = await LookupTransferAsync(request, ct).ConfigureAwait(false);
