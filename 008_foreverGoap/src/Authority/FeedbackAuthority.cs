@@ -101,7 +101,7 @@ public sealed class FeedbackAuthority
         if (peer is null || !peer.Authenticated || string.IsNullOrWhiteSpace(peer.Account)) return null;
         var account = peer.Account; FeedbackHistoryRequest request;
         // A malformed history request gets no reply at all, unlike a malformed submission.
-        try { request = FeedbackProtocol.DecodeHistoryRequest(data ?? []); } catch (Exception ex) when (ex is IOException or JsonException or System.Text.DecoderFallbackException or ArgumentException) { return null; }
+        try { request = FeedbackProtocol.DecodeHistoryRequest(data ?? []); } catch (Exception ex) when (ex is InvalidDataException or IOException or JsonException or System.Text.DecoderFallbackException or ArgumentException) { return null; }
         // The response is prefilled so that every rejection still echoes the request id and
         // offset.
         var reply = new FeedbackHistoryResponse { RequestId = request.RequestId, Offset = request.Offset }; CancellationToken token; Func<IFeedbackStorage> factory; int current;
