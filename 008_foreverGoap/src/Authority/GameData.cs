@@ -16,6 +16,7 @@ namespace forever.Goap.Authority
             public ResourceDeltaRecord Create;
             public Action<string> Failed;
             public long Sequence;
+            public bool ReplacesDelete;
         }
 
         private readonly object gate = new object();
@@ -49,7 +50,11 @@ namespace forever.Goap.Authority
             // A later Create for the same id replaces whatever is queued for it, including a
             // pending Delete, and takes a new sequence number, so it moves to the end of the batch
             // order.
-            lock (gate) queued[record.Id] = new Pending { Id = record.Id, Create = record, Failed = failed, Sequence = ++sequence };
+            lock (gate)
+            {
+                bool replacesDelete = queued.TryGetValue(record.Id, out Pending prior) && (prior.Create is null || prior.ReplacesDelete);
+                queued[record.Id] = new Pending { Id = record.Id, Create = record, Failed = failed, Sequence = ++sequence, ReplacesDelete = replacesDelete };
+            }
             signal.Release();
         }
 
@@ -57,9 +62,10 @@ namespace forever.Goap.Authority
         {
             lock (gate)
             {
-                // Only a queued create is cancelled this way. A queued delete falls through and is
-                // re-queued, and the dropped create's failure callback never runs.
-                if (queued.TryGetValue(id, out Pending pending) && pending.Create is not null)
+                // Only a queued create that did not replace a delete is cancelled this way. Anything
+                // else falls through and is re-queued as a delete, and the dropped create's failure
+                // callback never runs.
+                if (queued.TryGetValue(id, out Pending pending) && pending.Create is not null && !pending.ReplacesDelete)
                 {
                     // The insert never reached the store, so dropping it is enough.
                     queued.Remove(id);
@@ -94,7 +100,16 @@ namespace forever.Goap.Authority
                 // The write delegate must return one entry per record, in batch order. A null or
                 // empty entry means that record succeeded.
                 try { errors = await write(writes, ct).ConfigureAwait(false); }
-                catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
+                {
+                    // The cancelled batch goes back on the queue unless a newer change for the same
+                    // id is already there.
+                    lock (gate)
+                        foreach (var p in batch)
+                            if (!queued.TryGetValue(p.Id, out Pending newer)) queued[p.Id] = p;
+                            else if (newer.Create is not null && (p.Create is null || p.ReplacesDelete)) newer.ReplacesDelete = true;
+                    throw;
+                }
                 catch (Exception ex)
                 {
                     string message = ex.GetBaseException().Message;
