@@ -76,7 +76,7 @@ public sealed class GlobeAuthority
             peer.Send(ServiceReply.GlobeSnapshot,payload);
         }
     }
-    public void Clear() { while(requests.TryDequeue(out _)); }
+    public void Clear() { while(requests.TryDequeue(out var request)){ var state=states.GetOrCreateValue(request.Peer); lock(state) state.Pending=false; } }
     private void Terrain(GlobeSnapshot snapshot,GlobeTerrainSource? available)
     {
         if(!available.HasValue){ snapshot.Error="terrain_unavailable"; return; }
