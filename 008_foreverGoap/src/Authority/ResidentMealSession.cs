@@ -59,6 +59,14 @@ namespace forever.Goap.Authority
                     journal.CompleteCycle(ct);
                     return new ResidentMealStep("meal_confirmed", null, completed: true);
                 }
+                // A finished plan whose goal does not hold is discarded, so this call replans.
+                if (checkpoint?.PendingRequest == null && checkpoint != null &&
+                    checkpoint.Cursor == checkpoint.ActionIds.Count)
+                {
+                    journal.ClearPlan(ct);
+                    executor = null;
+                    checkpoint = null;
+                }
                 // With no plan and a Fed actor, a begin_meal demand is persisted first and then
                 // sent.
                 if (checkpoint == null && snapshot.Actor.Fed)
@@ -104,8 +112,14 @@ namespace forever.Goap.Authority
                     // also hold in a newly captured authoritative state.
                     var confirmed = await port.CaptureAsync(journal.ActorId, ct).ConfigureAwait(false);
                     if (!definition.Domain.IsGoalSatisfied(confirmed.Facts))
-                        throw new InvalidOperationException("Completed plan did not satisfy the authoritative meal goal.");
-                    journal.CompleteCycle(ct);
+                    {
+                        // The plan is discarded so the next call replans from a fresh snapshot.
+                        journal.ClearPlan(ct);
+                        executor = null;
+                        completed = false;
+                    }
+                    else
+                        journal.CompleteCycle(ct);
                 }
                 return new ResidentMealStep(completed ? "meal_confirmed" : "acknowledged:" + receipt.Request.ActionId,
                     receipt, completed, selected);
