@@ -267,6 +267,7 @@ public sealed class SettingsAuthority : IDisposable
                         // gets policy.Changed instead of an overwrite.
                         if (request.Hash != policy.Hash(content)) throw new InvalidOperationException(policy.Changed);
                         var next = policy.Merge(content, request.Content ?? "");
+                        policy.Validate(next);
                         var saved = await bc.SaveExactAsync(current, "GAME", "", policy.Document, next,
                             policy.Hash(next), peer.Account!, timeout.Token).ConfigureAwait(false);
                         content = saved.Content;
