@@ -286,6 +286,8 @@ namespace forever.Goap.Hosting
 				log("[GOAP] persistence operation still running: final snapshot deliberately suppressed.");
 				return;
 			}
+			// The simulation thread has stopped, so completions it never applied run here.
+			while (persistenceCompletions.TryDequeue(out Action completion)) completion();
 			if (!saveFinal)
 			{
 				log("[GOAP] host stopped without saving (state discarded).");
