@@ -97,7 +97,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
     void ReceiveLiveHarvest(forever.Networking.NetworkPacket.NetworkPacket packet, InputClient current)
     {
         // Only type-1 packets carry a harvest reply. Every other type is ignored here.
-        if (packet.PacketType != 1)
+        if (packet.PacketType != (int)forever.Networking.NetworkPacket.PacketType.ChatMessage)
         {
             return;
         }

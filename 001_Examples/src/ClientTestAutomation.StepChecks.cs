@@ -237,7 +237,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
         // FruitDrop. It shares the fruitDrops counter, so there are at most 7 counted drops in
         // total.
         if (step == Step.FruitPickup
-            && packet.PacketType == 1
+            && packet.PacketType == (int)PacketType.ChatMessage
             && fruitTarget.HasValue
             && fruitDrops < 7
             && UnitySerializer.ToSString(packet.PacketData).StartsWith(BuildRejectPrefix)
@@ -255,7 +255,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
 
         if ((step == Step.Build || step == Step.Destroy || step == Step.Harvest
                                 || step == Step.FruitPickup)
-            && packet.PacketType == 1
+            && packet.PacketType == (int)PacketType.ChatMessage
             && UnitySerializer.ToSString(packet.PacketData).StartsWith(BuildRejectPrefix))
         {
             // Post-increment means retries happen while the counter was 0..3. That allows four
@@ -279,7 +279,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
         // Every step from AdminTime onward is handled here by comparing enum values, so reordering
         // Step changes which steps read system replies; the same holds for the
         // PlayerBlueprint..PlayerSiteRemove ranges below.
-        if (step >= Step.AdminTime && packet.PacketType == 1)
+        if (step >= Step.AdminTime && packet.PacketType == (int)PacketType.ChatMessage)
         {
             var reply = UnitySerializer.ToSString(packet.PacketData);
             // Replies that are not automation system replies are ignored and never finish the run.
@@ -531,12 +531,12 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
         switch (step)
         {
             case Step.Chat:
-                return packet.PacketType == 1
+                return packet.PacketType == (int)PacketType.ChatMessage
                        && UnitySerializer.ToSString(packet.PacketData) == chatToken;
 
             case Step.BuildableAssets:
                 // Type 18 is the buildables metadata packet.
-                if (packet.PacketType != 18)
+                if (packet.PacketType != (int)PacketType.ItemMetadata)
                 {
                     return false;
                 }
@@ -572,22 +572,22 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
                 return false;
 
             case Step.Inventory:
-                return packet.PacketType == 15;
+                return packet.PacketType == (int)PacketType.INVENTORY_ITEMS;
 
             case Step.BuildRejected:
                 // Type 7 is the spawn packet (see Build), so a spawn here means the server built
                 // something it should have refused.
-                if (packet.PacketType == 7)
+                if (packet.PacketType == (int)PacketType.SPAWN_OBJECT)
                 {
                     Finish(false, "Interaction BuildRejected: the server built an object out of reach.");
                     return false;
                 }
 
-                return packet.PacketType == 1
+                return packet.PacketType == (int)PacketType.ChatMessage
                        && UnitySerializer.ToSString(packet.PacketData).StartsWith(BuildRejectPrefix);
 
             case Step.Build:
-                if (packet.PacketType != 7)
+                if (packet.PacketType != (int)PacketType.SPAWN_OBJECT)
                 {
                     return false;
                 }
@@ -612,21 +612,21 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
 
             case Step.DestroyRejected:
                 // Type 12 is the despawn packet that carries the entity id (see Destroy).
-                if (packet.PacketType == 12)
+                if (packet.PacketType == (int)PacketType.DE_SPAWN_OBJECT)
                 {
                     Finish(false, "Interaction DestroyRejected: the server despawned an object for an unknown id.");
                     return false;
                 }
 
-                return packet.PacketType == 1
+                return packet.PacketType == (int)PacketType.ChatMessage
                        && UnitySerializer.ToSString(packet.PacketData).StartsWith(BuildRejectPrefix);
 
             case Step.Destroy:
-                return packet.PacketType == 12
+                return packet.PacketType == (int)PacketType.DE_SPAWN_OBJECT
                        && UnitySerializer.Deserialize<Guid>(packet.PacketData) == builtEntityId;
 
             case Step.HarvestRejected:
-                return packet.PacketType == 1
+                return packet.PacketType == (int)PacketType.ChatMessage
                        && UnitySerializer.ToSString(packet.PacketData).StartsWith(BuildRejectPrefix);
 
             case Step.Harvest:
@@ -634,7 +634,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
 
             case Step.HarvestBooked:
             case Step.FruitBooked:
-                if (packet.PacketType != 1)
+                if (packet.PacketType != (int)PacketType.ChatMessage)
                 {
                     return false;
                 }
