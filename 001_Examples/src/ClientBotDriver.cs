@@ -287,7 +287,7 @@ public sealed partial class ClientBotDriver : MonoBehaviour
                         requestedInventory = true;
                         GameClient.NetworkClient.Send(new NetworkPacket
                         {
-                            PacketType = 15,
+                            PacketType = (int)PacketType.InventoryQuery,
                             PacketData = forever.Networking.Serializers.UnitySerializer.Serialize(backpack.Id),
                         });
                     }
@@ -801,9 +801,9 @@ public sealed partial class ClientBotDriver : MonoBehaviour
         // bot has sent one.
         client.NetworkPacketReceived += (sender, e) =>
         {
-            if (e.Packet.PacketType == 1)
+            if (e.Packet.PacketType == (int)PacketType.CHAT)
                 replies.Enqueue(forever.Networking.Serializers.UnitySerializer.ToSString(e.Packet.PacketData));
-            if (e.Packet.PacketType == 15 && requestedInventory)
+            if (e.Packet.PacketType == (int)PacketType.INVENTORY_ITEMS && requestedInventory)
                 System.Threading.Interlocked.Increment(ref inventoryReplies);
         };
     }
