@@ -128,9 +128,9 @@ public static class ClientStateSync
         }
     }
 
-    private static bool Allowed(int type) => type == 7 || type == 9 || type == 10 ||
-        type == 12 || type == 14 || type == 13 ||
-        type == 22 || type == 63 || type == 6 ||
+    private static bool Allowed(int type) => type == (int)PacketType.SPAWN_OBJECT || type == (int)PacketType.ENTITIES || type == (int)PacketType.SPAWN_NPC ||
+        type == (int)PacketType.DE_SPAWN_OBJECT || type == (int)PacketType.DE_SPAWN_NPC || type == (int)PacketType.DE_SPAWN_PLAYER ||
+        type == (int)PacketType.RESOURCE_DELTAS || type == (int)PacketType.SETTLEMENT_VIEW_RESPONSE || type == (int)PacketType.STATE_PAYLOAD ||
         type == (int)PacketType.SETTLEMENT_MUTATION_RESULT;
 
     private static void RequestResync(bool requestedByCursor = false)
