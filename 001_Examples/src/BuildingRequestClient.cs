@@ -344,7 +344,7 @@ public static class BuildingRequestClient
                 // The retry time is set before sending, so a send that throws still waits five
                 // seconds instead of retrying every call.
                 nextRetry[record.Id] = Time.realtimeSinceStartup + 5f;
-                try { GameClient.NetworkClient.Send(new forever.Networking.NetworkPacket.NetworkPacket { PacketType = 73, Flags = 1, PacketData = record.RequestBytes }); }
+                try { GameClient.NetworkClient.Send(new forever.Networking.NetworkPacket.NetworkPacket { PacketType = (int)forever.Networking.NetworkPacket.PacketType.BUILDING_RESPONSE, Flags = 1, PacketData = record.RequestBytes }); }
                 catch (Exception e) when (e is IOException || e is System.Net.Sockets.SocketException || e is ObjectDisposedException || e is InvalidOperationException)
                 { UnityLogger.Warn("[BuildingRequestClient] send interrupted: " + e.GetType().Name); }
             }

@@ -335,7 +335,7 @@ public sealed class CraftingPanel : MonoBehaviour
         }
         else
         {
-            GameClient.NetworkClient.Send(new NetworkPacket { PacketType = 64, PacketData = request.Encode() });
+            GameClient.NetworkClient.Send(new NetworkPacket { PacketType = (int)PacketType.CraftRequest, PacketData = request.Encode() });
         }
         pending = request.Action;
         // Removes the previous answer so verify_answer cannot match a reply to an earlier request.

@@ -516,7 +516,7 @@ public sealed class EquipmentPanel : MonoBehaviour
         if (chest != Guid.Empty && GameClient.NetworkClient != null)
             GameClient.NetworkClient.Send(new NetworkPacket
             {
-                PacketType = 62,
+                PacketType = (int)PacketType.EquipmentRequest,
                 PacketData = new EquipmentRequest { Id = Guid.NewGuid(), Action = "close" }.Encode()
             });
         chest = Guid.Empty;
@@ -551,7 +551,7 @@ public sealed class EquipmentPanel : MonoBehaviour
         }
         GameClient.NetworkClient.Send(new NetworkPacket
         {
-            PacketType = 62,
+            PacketType = (int)PacketType.EquipmentRequest,
             PacketData = request.Encode()
         });
         // Pending is set only after the packet was handed to the network client. With no client,

@@ -145,7 +145,7 @@ public class GlobeView : MonoBehaviour
             // At most one request per second. The single byte is 0 once terrain is held and 1
             // before.
             nextRequest=Time.unscaledTime+1f;
-            GameClient.NetworkClient.Send(new forever.Networking.NetworkPacket.NetworkPacket{PacketType=50,Flags=1,PacketData=new[]{hasTexture?byte.MinValue:(byte)1}});
+            GameClient.NetworkClient.Send(new forever.Networking.NetworkPacket.NetworkPacket{PacketType=(int)forever.Networking.NetworkPacket.PacketType.GLOBE_CHUNK,Flags=1,PacketData=new[]{hasTexture?byte.MinValue:(byte)1}});
         }
 
         Vector2 mouse=Input.mousePosition;

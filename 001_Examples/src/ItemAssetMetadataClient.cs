@@ -24,7 +24,7 @@ public static class ItemAssetMetadataClient
             assembler.Reset(); requestedAt=n; requested=true;
             // On a send failure, clearing requested lets a later call retry after the 10 second
             // gap.
-            try{GameClient.NetworkClient.Send(new NetworkPacket{PacketType=66,PacketData=ItemAssetMetadataProtocol.EncodeRequest(),Flags=1});}
+            try{GameClient.NetworkClient.Send(new NetworkPacket{PacketType=(int)PacketType.ITEM_ASSET_METADATA,PacketData=ItemAssetMetadataProtocol.EncodeRequest(),Flags=1});}
             catch(Exception e) when(e is IOException || e is SocketException || e is ObjectDisposedException || e is InvalidOperationException){requested=false;UnityLogger.Warn("[ItemAssetMetadata] request send failed: "+e.Message);}
         }
     }

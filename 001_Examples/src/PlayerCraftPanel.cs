@@ -98,7 +98,7 @@ public sealed class PlayerCraftPanel : MonoBehaviour
 
     private void Start()
     {
-        GameClient.NetworkClient?.Send(new NetworkPacket { PacketType = 60, PacketData = Array.Empty<byte>() });
+        GameClient.NetworkClient?.Send(new NetworkPacket { PacketType = (int)PacketType.CRAFTING_RESPONSE, PacketData = Array.Empty<byte>() });
     }
 
     private void Update()
