@@ -94,7 +94,7 @@ public static class UserSettings
                 }
             }
             catch (FormatException) { error = "settings_invalid_document"; return false; }
-            if (!Send(43, uploads, out error)) return false;
+            if (!Send((int)PacketType.SETTINGS_ACK, uploads, out error)) return false;
             foreach (var upload in uploads) Store(upload);
         }
         changed = true;
@@ -117,7 +117,7 @@ public static class UserSettings
     public static void RefreshDefaults()
     {
         if (DefaultsRequestPending) return;
-        if (Send(41, new List<SettingsDocumentData> { new SettingsDocumentData { Name = "defaults_offer" } }, out _)) DefaultsRequestPending = true;
+        if (Send((int)PacketType.SETTINGS_DOCUMENTS, new List<SettingsDocumentData> { new SettingsDocumentData { Name = "defaults_offer" } }, out _)) DefaultsRequestPending = true;
     }
 
     public static void OnManifest(byte[] payload)
@@ -147,7 +147,7 @@ public static class UserSettings
             manifestReceived = true;
             DefaultsRequestPending = false;
         }
-        if (request.Count > 0) Send(41, request, out _);
+        if (request.Count > 0) Send((int)PacketType.SETTINGS_DOCUMENTS, request, out _);
         changed = true;
     }
 
@@ -184,7 +184,7 @@ public static class UserSettings
                     resync.Add(new SettingsDocumentData { Name = document.Name });
             }
         }
-        if (resync.Count > 0) Send(41, resync, out _);
+        if (resync.Count > 0) Send((int)PacketType.SETTINGS_DOCUMENTS, resync, out _);
         changed = true;
     }
 
@@ -202,7 +202,7 @@ public static class UserSettings
             request["revision"] = offerRevision;
             request["hash"] = offerHash;
         }
-        if (!Send(43, new List<SettingsDocumentData> { new SettingsDocumentData { Name = name, Content = request.ToString(Formatting.None) } }, out error)) return false;
+        if (!Send((int)PacketType.SETTINGS_ACK, new List<SettingsDocumentData> { new SettingsDocumentData { Name = name, Content = request.ToString(Formatting.None) } }, out error)) return false;
         DefaultsRequestPending = true;
         DefaultsStatus = "";
         return true;
