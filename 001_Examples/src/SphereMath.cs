@@ -7,7 +7,7 @@ public static class SphereMath
     public static Vector3 NormalizeVertexOnUnitSphere(Vector3 v)
     {
         v.Normalize();
-        float magnitude = (float)Mathf.Sqrt(v.x * v.x + v.y * v.y + v.z * v.z);
+        float magnitude = Mathf.Sqrt(v.x * v.x + v.y * v.y + v.z * v.z);
         return new Vector3(v.x / magnitude, v.y / magnitude, v.z / magnitude);
     }
 
@@ -130,9 +130,7 @@ public static class SphereMath
     {
        
         Vector3 fromPos;
-        Vector3 toPos;
         CartesianToSpherical(fromPosition, out fromPos);
-        CartesianToSpherical(toPosition, out toPos);
         float arclen = Vector3.Angle(fromPosition, toPosition) * Mathf.Deg2Rad;
         distance = arclen * fromPos.x;
     }
@@ -152,8 +150,8 @@ public static class SphereMath
     public static Vector2 ToLatLong(Vector3 position, float sphereRadius)
     {
         return new Vector2(
-            (float)Mathf.Acos(position.y / sphereRadius),
-            (float)Mathf.Atan2(position.x, position.z));
+            Mathf.Acos(position.y / sphereRadius),
+            Mathf.Atan2(position.x, position.z));
     }
 
 
