@@ -18,7 +18,7 @@ public static class EquipmentVisuals
     // stays.
     EquipmentVisualPresets.Encode(presets);
     confirmed.Clear();
-    // Two presets with the same key make Add throw after the table has already been cleared.
+    // Encode has already refused two presets with the same key, so Add cannot throw here.
     foreach (var p in presets) confirmed.Add(EquipmentVisualPresets.Key(p), p.Copy());
     CharacterEquipmentRenderer.RefreshPresets();
   }
