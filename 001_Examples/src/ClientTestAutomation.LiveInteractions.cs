@@ -164,7 +164,8 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
         {
             forever.Terrain.VegetationLayer.Trees,
             forever.Terrain.VegetationLayer.Bushes,
-            forever.Terrain.VegetationLayer.Grass,
+            forever.Terrain.VegetationLayer.Rocks,
+            forever.Terrain.VegetationLayer.Details,
         };
         forever.Terrain.VegetationInstance instance = default;
         if (!vegetation.FindNearest(
