@@ -210,25 +210,25 @@ public class TargetingOverlay : MonoBehaviour {
         && VegetationPicking.TryRenderedBounds(resourceId, in vi, out worldBox, out worldToBox);
     }
     if (isVegetation) {
-      var vegetation = MapManager.ProceduralView; var species01 = vegetation.Vegetation.Catalog[(int)vi.Species];
-      Vector3 base01 = vegetation.Vegetation.BaseUnityPosition(vi);
+      var vegetation = MapManager.ProceduralView; var speciesDefinition = vegetation.Vegetation.Catalog[(int)vi.Species];
+      Vector3 trunkBase = vegetation.Vegetation.BaseUnityPosition(vi);
       // Up is the world up at the trunk base, independent of the floating origin.
-      Vector3 up = FloatingOrigin.Up(base01);
+      Vector3 up = FloatingOrigin.Up(trunkBase);
       // Physical radius scales with the instance, for example 0.3 at scale 2 gives 0.6. A value of
       // zero or less keeps the point-based reach from Builder.InReach.
-      float pr = species01.ColliderRadius * vi.Scale;
+      float pr = speciesDefinition.ColliderRadius * vi.Scale;
       // For the reach test the trunk is at least NavClearance.DefaultHeight tall, even for short
       // plants.
-      if (pr > 0f) inReach = Builder.InTrunkReach(base01, up, pr,
-        Mathf.Max(species01.ColliderHeight * vi.Scale, NavClearance.DefaultHeight),
+      if (pr > 0f) inReach = Builder.InTrunkReach(trunkBase, up, pr,
+        Mathf.Max(speciesDefinition.ColliderHeight * vi.Scale, NavClearance.DefaultHeight),
         out float unusedTrunkEdge);
       focus = new Focus {
-        Kind = species01.Pickable ? FocusKind.Pickup : FocusKind.Vegetation,
+        Kind = speciesDefinition.Pickable ? FocusKind.Pickup : FocusKind.Vegetation,
         ResourceId = resourceId, Species = species, InReach = inReach,
         BoxToWorld = worldToBox, LocalBox = worldBox,
-        PhysicalBase = base01, PhysicalUp = up, PhysicalRadius = pr,
-        PhysicalHeight = Mathf.Max(species01.ColliderHeight, 2f * species01.ColliderRadius) * vi.Scale,
-        CollisionProfile = species01.CollisionProfile
+        PhysicalBase = trunkBase, PhysicalUp = up, PhysicalRadius = pr,
+        PhysicalHeight = Mathf.Max(speciesDefinition.ColliderHeight, 2f * speciesDefinition.ColliderRadius) * vi.Scale,
+        CollisionProfile = speciesDefinition.CollisionProfile
       };
       return;
     }
