@@ -193,8 +193,8 @@ public class TargetingOverlay : MonoBehaviour {
   void ResolveHit(RaycastHit hit) {
     bool inReach = Builder.InReach(hit.point);
     string resourceId = null, species = null;
-    VegetationInstance vi = default(VegetationInstance); Bounds worldBox = default(Bounds);
-    Matrix4x4 worldToBox = default(Matrix4x4);
+    VegetationInstance vi = default(VegetationInstance); Bounds localBox = default(Bounds);
+    Matrix4x4 boxToWorld = default(Matrix4x4);
     // Building and NPC are found from the collider, but the world entity from hit.transform, which
     // is the rigidbody's transform when there is one. ResolveHit uses the same lookups further
     // down, so both places must agree.
@@ -207,7 +207,7 @@ public class TargetingOverlay : MonoBehaviour {
       // A Building / NPC / WorldEntity collider always outranks vegetation.
       isVegetation = !isServerEntity
         && ClickToBuild.TryPickVegetation(hit, out resourceId, out species, out vi)
-        && VegetationPicking.TryRenderedBounds(resourceId, in vi, out worldBox, out worldToBox);
+        && VegetationPicking.TryRenderedBounds(resourceId, in vi, out localBox, out boxToWorld);
     }
     if (isVegetation) {
       var vegetation = MapManager.ProceduralView; var speciesDefinition = vegetation.Vegetation.Catalog[(int)vi.Species];
@@ -225,7 +225,7 @@ public class TargetingOverlay : MonoBehaviour {
       focus = new Focus {
         Kind = speciesDefinition.Pickable ? FocusKind.Pickup : FocusKind.Vegetation,
         ResourceId = resourceId, Species = species, InReach = inReach,
-        BoxToWorld = worldToBox, LocalBox = worldBox,
+        BoxToWorld = boxToWorld, LocalBox = localBox,
         PhysicalBase = trunkBase, PhysicalUp = up, PhysicalRadius = pr,
         PhysicalHeight = Mathf.Max(speciesDefinition.ColliderHeight, 2f * speciesDefinition.ColliderRadius) * vi.Scale,
         CollisionProfile = speciesDefinition.CollisionProfile
