@@ -413,10 +413,10 @@ public class TargetingOverlay : MonoBehaviour {
     UnityEngine.Object.DestroyImmediate(ghost.GetComponent<Collider>());
     // Unit cube scaled to the blueprint size.
     ghost.transform.localScale = new Vector3((float)blueprint.Size.X, (float)blueprint.Size.Y, (float)blueprint.Size.Z);
-    var renderer2 = ghost.GetComponent<Renderer>();
-    renderer2.sharedMaterial = GhostMaterial;
-    renderer2.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-    renderer2.receiveShadows = false;
+    var cubeRenderer = ghost.GetComponent<Renderer>();
+    cubeRenderer.sharedMaterial = GhostMaterial;
+    cubeRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+    cubeRenderer.receiveShadows = false;
     ghostBounds = new Bounds(Vector3.zero, Vector3.one);
   }
 
