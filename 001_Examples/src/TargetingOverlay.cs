@@ -128,11 +128,11 @@ public class TargetingOverlay : MonoBehaviour {
 
   // Build ghost is driven from the same camera ray as targeting (see UpdateGhost).
   void LateUpdate() {
-    long sys = FrameTrace.Begin();
+    long traceStart = FrameTrace.Begin();
     try {
       UpdateTarget();
     } finally {
-      FrameTrace.End(FrameTrace.Targeting, sys);
+      FrameTrace.End(FrameTrace.Targeting, traceStart);
     }
   }
 
@@ -646,11 +646,11 @@ Vector3 surfaceUp = t.up;
 
   void OnGUI() {
     if (!drawBudget.TryRepaint(Time.frameCount, Event.current.type == EventType.Repaint)) return;
-    long sys = FrameTrace.Begin();
+    long traceStart = FrameTrace.Begin();
     try {
       DrawTarget();
     } finally {
-      FrameTrace.End(FrameTrace.TargetGui, sys);
+      FrameTrace.End(FrameTrace.TargetGui, traceStart);
     }
   }
 
