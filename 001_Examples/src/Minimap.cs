@@ -118,12 +118,12 @@ public class Minimap : MonoBehaviour {
             // This takes pixel centres across -TextureRadius..TextureRadius. Row 0 gives
             // (0.5/160*2-1)*600 = -596.25, which is the south edge and also the texture's bottom
             // row.
-            float north01 = ((row + 0.5f) / TextureSize * 2f - 1f) * TextureRadius;
+            float northOffset = ((row + 0.5f) / TextureSize * 2f - 1f) * TextureRadius;
             for (int column = 0; column < TextureSize; column++) {
-                float east01 = ((column + 0.5f) / TextureSize * 2f - 1f) * TextureRadius;
+                float eastOffset = ((column + 0.5f) / TextureSize * 2f - 1f) * TextureRadius;
                 // Each sample lies on the flat tangent plane at the centre's radius, not on the
                 // sphere.
-                Vector3 world = up * (float)centerRadius + east * east01 + north * north01;
+                Vector3 world = up * (float)centerRadius + east * eastOffset + north * northOffset;
                 Vec3d sample = new Vec3d(world.x, world.y, world.z);
                 if (fog != null && !fog.IsExplored(sample)) { pixels[row * TextureSize + column] = FogColor; continue; }
                 var raw = TerrainMapColor.Sample(terrain, sample);
