@@ -115,9 +115,9 @@ namespace forever.Terrain
             int count = 0;
             for (int i = -span; i <= span; i++) for (int j = -span; j <= span; j++)
             {
-                double east2 = i * step, north2 = j * step;
-                if (east2 * east2 + north2 * north2 > revealRadius * revealRadius) continue;
-                int cell = CellIndex(center * sphereRadius + east * east2 + north * north2);
+                double eastOffset = i * step, northOffset = j * step;
+                if (eastOffset * eastOffset + northOffset * northOffset > revealRadius * revealRadius) continue;
+                int cell = CellIndex(center * sphereRadius + east * eastOffset + north * northOffset);
                 // A sample landing in an already revealed cell returns false, so each cell is
                 // counted and added once.
                 if (Reveal(cell))
