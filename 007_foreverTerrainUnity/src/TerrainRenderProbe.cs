@@ -50,14 +50,14 @@ public sealed class TerrainRenderProbe : MonoBehaviour
 
             // First prove the catalogue still has its prefabs and meshes.
             foreach (var species in Catalog())
-                foreach (var mesh29 in species.Meshes)
+                foreach (var meshKey in species.Meshes)
                 {
                     // Mesh names starting with "@" are not loaded as prefabs and are not counted
                     // in Prefabs.
-                    if (mesh29.StartsWith("@", StringComparison.Ordinal)) continue;
-                    var prefab = Resources.Load<GameObject>(VegetationRenderer.ResourcePathFor(mesh29));
+                    if (meshKey.StartsWith("@", StringComparison.Ordinal)) continue;
+                    var prefab = Resources.Load<GameObject>(VegetationRenderer.ResourcePathFor(meshKey));
                     if (prefab == null || prefab.GetComponentInChildren<MeshFilter>()?.sharedMesh == null)
-                        throw new InvalidOperationException($"Vegetation prefab/mesh missing: {mesh29}");
+                        throw new InvalidOperationException($"Vegetation prefab/mesh missing: {meshKey}");
                     report.Prefabs++;
                 }
 
