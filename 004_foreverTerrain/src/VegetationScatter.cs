@@ -599,16 +599,16 @@ namespace forever.Terrain
                                 break;
                             }
                         }
-                        VegetationSpecies species2 = Catalog[candidates[selected]];
+                        VegetationSpecies selectedSpecies = Catalog[candidates[selected]];
                         // A species rejected for slope is not replaced by another; the triangle
                         // stays empty.
-                        if (species2.MaxSlope > 0 && SlopeDegrees(dir, sample.Height) > species2.MaxSlope)
+                        if (selectedSpecies.MaxSlope > 0 && SlopeDegrees(dir, sample.Height) > selectedSpecies.MaxSlope)
                             continue;
 
-                        float scale = (float)(species2.MinScale
-                            + (species2.MaxScale - species2.MinScale) * rng.NextDouble());
+                        float scale = (float)(selectedSpecies.MinScale
+                            + (selectedSpecies.MaxScale - selectedSpecies.MinScale) * rng.NextDouble());
                         float shade = (float)(0.88 + 0.24 * rng.NextDouble());
-                        Tint(in sample, species2.TintStrength, shade,
+                        Tint(in sample, selectedSpecies.TintStrength, shade,
                             out float r, out float g, out float blue);
                         result.Add(new VegetationInstance
                         {
@@ -616,7 +616,7 @@ namespace forever.Terrain
                             Yaw = (float)(rng.NextDouble() * 360.0),
                             Scale = scale,
                             Species = (short)candidates[selected],
-                            Variant = (byte)rng.NextInt(species2.Meshes.Length),
+                            Variant = (byte)rng.NextInt(selectedSpecies.Meshes.Length),
                             TintR = r,
                             TintG = g,
                             TintB = blue,
