@@ -900,7 +900,7 @@ namespace forever.Terrain.Unity {
 
         Prototype[] Resolve(int key) {
             if (prototypes.TryGetValue(key, out var existing)) return existing;
-            var spieces = scatter.Catalog[key / 256]; string meshKey = spieces.Meshes[key % 256];
+            var species = scatter.Catalog[key / 256]; string meshKey = species.Meshes[key % 256];
             Prototype prototype;
             if (TerrainDetailsDocument.IsImportedNatureKey(meshKey)) {
                 var path = TerrainDetailsDocument.PrefabPath(meshKey);
@@ -912,7 +912,7 @@ namespace forever.Terrain.Unity {
                 // Climate colour applies only when the terrain has a temperature palette and the
                 // species has a positive TintStrength.
                 if (scatter.Terrain.Parameters.TerrainDetails?.HasTemperaturePalette == true &&
-                    spieces.TintStrength > 0) {
+                    species.TintStrength > 0) {
                     // Runtime reapplication multiplies the original source colour by the uploaded tint.
                     foreach (var resolvedPrototype in resolved) {
                         // ApplyBundleClimateColor reads _Color from the material, so climate
@@ -927,7 +927,7 @@ namespace forever.Terrain.Unity {
                 return resolved;
             }
             if (meshKey == "@grass") prototype = new Prototype { Mesh = GrassMesh(), Material = GrassMaterial(), Shadows = ShadowCastingMode.Off };
-            else if (meshKey == "@fruit") { var fruitMesh = FruitMesh(spieces); fruitMeshes.Add(fruitMesh); prototype = new Prototype { Mesh = fruitMesh, Material = FruitMaterial(), Shadows = ShadowCastingMode.Off }; }
+            else if (meshKey == "@fruit") { var fruitMesh = FruitMesh(species); fruitMeshes.Add(fruitMesh); prototype = new Prototype { Mesh = fruitMesh, Material = FruitMaterial(), Shadows = ShadowCastingMode.Off }; }
             else {
                 var resource = ResourcePathFor(meshKey);
                 var prefab = Resources.Load<GameObject>(resource);
@@ -944,10 +944,10 @@ namespace forever.Terrain.Unity {
                 if (texture == null) texture = Resources.Load<Texture2D>(resource + "_Albedo");
                 // The grass layer uses the cutout material and casts no shadows. The detail layer
                 // also casts none.
-                var cutout = spieces.Layer == VegetationLayer.Grass;
+                var cutout = species.Layer == VegetationLayer.Grass;
                 prototype = new Prototype { Mesh = filter.sharedMesh,
                     Material = cutout ? CutoutGrassMaterialFor(texture) : MaterialFor(texture),
-                    Shadows = (cutout || spieces.Layer == VegetationLayer.Details) ? ShadowCastingMode.Off : ShadowCastingMode.On };
+                    Shadows = (cutout || species.Layer == VegetationLayer.Details) ? ShadowCastingMode.Off : ShadowCastingMode.On };
             }
             var result = new[] { prototype }; prototypes[key] = result; return result;
         }
