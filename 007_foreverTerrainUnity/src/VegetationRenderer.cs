@@ -302,7 +302,7 @@ namespace forever.Terrain.Unity {
             var stopwatch = Stopwatch.StartNew();
             // The camera's height is measured above the terrain surface beneath it and clamped at
             // 0 below ground.
-            var c = FloatingOrigin.ToWorld(camera); var gidHeight = scatter.Terrain.Height(c); double r = scatter.Terrain.Radius + gidHeight;
+            var c = FloatingOrigin.ToWorld(camera); var groundHeight = scatter.Terrain.Height(c); double r = scatter.Terrain.Radius + groundHeight;
             double height = Math.Max(0, c.Length - r);
             HashSet<(ChunkKey, VegetationLayer)> needed = new();
             Dictionary<(ChunkKey, VegetationLayer), double> priority = new();
