@@ -43,8 +43,8 @@ namespace forever.Terrain.Unity
             double vertical = 1 - Smooth(0.15, MaxVerticalDepth(agitation), verticalDepth);
             // A band narrower than a pixel is dimmed: a 1.2 m band at 2.4 m per pixel gives 0.5.
             // The 0.001 floor avoids dividing by zero.
-            double efficientBand = Clamp01(band / Math.Max(pixelFootprint, 0.001));
-            return horizontal * vertical * efficientBand;
+            double bandCoverage = Clamp01(band / Math.Max(pixelFootprint, 0.001));
+            return horizontal * vertical * bandCoverage;
         }
 
         /// <summary>
