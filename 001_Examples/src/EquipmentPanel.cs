@@ -835,8 +835,8 @@ public sealed class EquipmentPanel : MonoBehaviour
         Rect target = GUILayoutUtility.GetLastRect();
         // A drop on the other container column becomes a transfer. Dropping onto the source column
         // or with no chest open does nothing, and shift moves the whole stack.
-        if (ready && DropOn(target, out var item2, out var source2) && source2 != role && chest != Guid.Empty)
-            Transfer(item2, source2, role, Event.current.shift ? item2.Quantity : 1);
+        if (ready && DropOn(target, out var droppedItem, out var droppedFrom) && droppedFrom != role && chest != Guid.Empty)
+            Transfer(droppedItem, droppedFrom, role, Event.current.shift ? droppedItem.Quantity : 1);
     }
 
     void Transfer(EquipmentEntry item, string source, string target, int quantity)
