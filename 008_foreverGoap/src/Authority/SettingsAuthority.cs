@@ -164,11 +164,11 @@ public sealed class SettingsAuthority : IDisposable
                     continue;
                 }
                 var baseHash = SettingsSync.Hash(canonical);
-                var existing2 = records.FirstOrDefault(r => r.Name == upload.Name);
+                var storedRecord = records.FirstOrDefault(r => r.Name == upload.Name);
                 // The store write is skipped when the stored content already has the same hash.
-                var unchanged = existing2 != null && SettingsSync.Hash(existing2.Content) == baseHash;
+                var unchanged = storedRecord != null && SettingsSync.Hash(storedRecord.Content) == baseHash;
                 if (!unchanged)
-                    await store.SaveExactAsync(existing2, "USER", account, upload.Name, canonical, baseHash, account, ct).ConfigureAwait(false);
+                    await store.SaveExactAsync(storedRecord, "USER", account, upload.Name, canonical, baseHash, account, ct).ConfigureAwait(false);
                 lock (current) current[upload.Name] = new SettingsDocumentData { Name = upload.Name, Content = canonical, Hash = baseHash };
                 acknowledged.Add(new SettingsDocumentData { Name = upload.Name, Hash = baseHash });
                 // Assumes hashes are at least 12 characters long.
