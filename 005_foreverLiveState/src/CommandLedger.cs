@@ -544,11 +544,11 @@ namespace forever.LiveState
                 if (!snapshot.Fingerprints.TryGetValue(receipt.CommandId, out byte[] fp) || fp == null || fp.Length != 32)
                     throw new InvalidOperationException("ledger_snapshot_fingerprint_missing");
                 ledger.receipts[receipt.CommandId] = receipt.Clone();
-                if (!snapshot.IssuedUtcTicks.TryGetValue(receipt.CommandId, out long issued1) || issued1 < 0L ||
-                    issued1 > CommandEnvelope.MaxIssuedUtcTicks)
+                if (!snapshot.IssuedUtcTicks.TryGetValue(receipt.CommandId, out long issuedTicks) || issuedTicks < 0L ||
+                    issuedTicks > CommandEnvelope.MaxIssuedUtcTicks)
                     throw new InvalidOperationException("ledger_snapshot_issued_invalid");
                 ledger.fingerprints[receipt.CommandId] = (byte[])fp.Clone();
-                ledger.issued[receipt.CommandId] = issued1;
+                ledger.issued[receipt.CommandId] = issuedTicks;
                 ledger.order.AddLast(receipt.CommandId);
             }
             // -1 is allowed and means nothing has been pruned.
