@@ -387,29 +387,29 @@ namespace forever.LiveState
             int skippedCovered = 0;
             foreach (Receipt receipt in incoming.Receipts)
             {
-                if (!incoming.Fingerprints.TryGetValue(receipt.CommandId, out byte[] pf) || pf == null || pf.Length != 32)
+                if (!incoming.Fingerprints.TryGetValue(receipt.CommandId, out byte[] incomingFingerprint) || incomingFingerprint == null || incomingFingerprint.Length != 32)
                     throw new InvalidOperationException("ledger_snapshot_fingerprint_missing");
                 // Checks both the local ledger and earlier entries of this same snapshot, so a
                 // duplicate inside the snapshot also collapses or throws.
                 if (fingerprints.TryGetValue(receipt.CommandId, out byte[] existing) ||
                     (insertedFingerprints != null && insertedFingerprints.TryGetValue(receipt.CommandId, out existing)))
                 {
-                    if (!CommandBinding.SameFingerprint(existing, pf))
+                    if (!CommandBinding.SameFingerprint(existing, incomingFingerprint))
                         throw new InvalidOperationException("migration_command_collision");
                     // On a matching id the local receipt wins, even if the incoming outcome or
                     // durability differs.
                     continue;
                 }
-                if (!incoming.IssuedUtcTicks.TryGetValue(receipt.CommandId, out long pi) || pi < 0L ||
-                    pi > CommandEnvelope.MaxIssuedUtcTicks)
+                if (!incoming.IssuedUtcTicks.TryGetValue(receipt.CommandId, out long incomingIssuedTicks) || incomingIssuedTicks < 0L ||
+                    incomingIssuedTicks > CommandEnvelope.MaxIssuedUtcTicks)
                     throw new InvalidOperationException("ledger_snapshot_issued_invalid");
                 // A failover target may already have pruned this command. Its merged horizon remains conservative:
                 // the covered command cannot execute again, while the detached sender can safely drop its expired state.
-                if (skipCovered && pi <= ExpiredUpToUtcTicks && receipt.IsFinal &&
+                if (skipCovered && incomingIssuedTicks <= ExpiredUpToUtcTicks && receipt.IsFinal &&
                     (receipt.Durability == Durability.Checkpoint || receipt.LastEvent.Value == 0L) &&
                     !(isPinned != null && isPinned(receipt.CommandId))) { skippedCovered++; continue; }
                 if (insertedFingerprints == null) insertedFingerprints = new Dictionary<CommandId, byte[]>();
-                insertedFingerprints.Add(receipt.CommandId, pf);
+                insertedFingerprints.Add(receipt.CommandId, incomingFingerprint);
                 additions.Add(receipt);
             }
             var sequenceChanges = new List<KeyValuePair<EntityId, long>>();
