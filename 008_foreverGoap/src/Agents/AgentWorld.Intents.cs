@@ -390,10 +390,10 @@ namespace forever.Goap.Agents
             building.Radius = FootprintRadius(target);
             // Modifiers the new worksite does not accept, or that the catalog no longer defines,
             // are dropped.
-            foreach (var key2 in building.Record.Modifiers.Keys.ToList())
+            foreach (var modifierId in building.Record.Modifiers.Keys.ToList())
             {
-                if (!catalog.Modifiers.TryGetValue(key2, out var def) || !def.AppliesTo(target))
-                    building.Record.Modifiers.Remove(key2);
+                if (!catalog.Modifiers.TryGetValue(modifierId, out var def) || !def.AppliesTo(target))
+                    building.Record.Modifiers.Remove(modifierId);
             }
             homesDirty = true;
             adapter.ClearFootprint(building.Record.Position, building.Radius + 1);
