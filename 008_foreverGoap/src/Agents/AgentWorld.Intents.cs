@@ -485,8 +485,8 @@ namespace forever.Goap.Agents
                 return "no_emigrant";
             // A coupled resident takes their partner along when the partner
             // lives in the same settlement.
-            var spouse = mover.Record.PartnerId != Guid.Empty && residentById.TryGetValue(mover.Record.PartnerId, out var hers)
-                         && hers.Settlement == from ? hers : null;
+            var spouse = mover.Record.PartnerId != Guid.Empty && residentById.TryGetValue(mover.Record.PartnerId, out var partner)
+                         && partner.Settlement == from ? partner : null;
             // The host may refuse the arrivals by their culture, origin and number.
             var refusal = ImmigrationRefusal(to, from.Record.Culture, from.Record.Id, spouse != null ? 2 : 1);
             if (refusal.Length > 0)
@@ -522,8 +522,8 @@ namespace forever.Goap.Agents
             var founder = Emigrant(center, true);
             if (founder == null)
                 return "no_emigrant";
-            var spouse = founder.Record.PartnerId != Guid.Empty && residentById.TryGetValue(founder.Record.PartnerId, out var hers)
-                         && hers.Settlement == center ? hers : null;
+            var spouse = founder.Record.PartnerId != Guid.Empty && residentById.TryGetValue(founder.Record.PartnerId, out var partner)
+                         && partner.Settlement == center ? partner : null;
             StartJourney(founder, spouse, center, null);
             return "completed";
         }
