@@ -139,8 +139,8 @@ public sealed partial class AgentWorld
             if (!ActionRegistry.TryGet(task.Kind, out var restorePhase)
                 || restorePhase.RestorePhases.Count == 0) throw new InvalidOperationException(
                 "Persisted action has no registered initial phase.");
-            var edn = restorePhase.RestorePhases[0];
-            SetCurrentTaskState(resident, task, edn, intent.Goal);
+            var initialPhase = restorePhase.RestorePhases[0];
+            SetCurrentTaskState(resident, task, initialPhase, intent.Goal);
             resident.Record.SimulationState.MovementTarget = task.MovementTarget;
             if (task.Kind == "gather") resident.Record.SimulationState.Gather = new GatherActionState();
             if (task.Kind == "produce") resident.Record.SimulationState.Produce = new ProduceActionState
