@@ -239,7 +239,7 @@ namespace forever.Goap.Agents
             if ((kind is PlayerTradeKind.Buy or PlayerTradeKind.Sell) && own) { error = "own_market"; return false; }
             if (!VenueOpen(venue)) { error = "market_closed"; return false; }
             var r = new PlayerTradeReservation { Id = Guid.NewGuid(), MarketId = venue.Id, Player = player, Kind = kind, Key = currency ? Economy.CurrencyKey : key };
-            var eid = PlayerTraderId(player);
+            var traderId = PlayerTraderId(player);
             switch (kind)
             {
                 case PlayerTradeKind.Buy:
@@ -251,7 +251,7 @@ namespace forever.Goap.Agents
                     while (r.Amount < amount && StockLedger.Amount(venue.Stock, key) > Reserve(venue))
                     {
                         var quality = StockLedger.AverageQuality(venue.Stock, venue.Quality, key);
-                        var q = Quote(venue, TradeSide.Buy, key, quality, eid);
+                        var q = Quote(venue, TradeSide.Buy, key, quality, traderId);
                         // The limit stops at the first unit that is too dear. An error is set only
                         // if nothing was bought.
                         if (priceLimit > 0 && q > priceLimit) { if (r.Amount == 0) error = "price_limit"; break; }
@@ -270,7 +270,7 @@ namespace forever.Goap.Agents
                     if (!venue.Stock.ContainsKey(key) && venue.Settlement == null && venue.Stock.Count >= MaxLedgerKeys) { error = "ledger_full"; return false; }
                     while (r.Amount < amount)
                     {
-                        var p = Quote(venue, TradeSide.Sell, key, 0, eid, r.Amount, -r.Amount);
+                        var p = Quote(venue, TradeSide.Sell, key, 0, traderId, r.Amount, -r.Amount);
                         if (priceLimit > 0 && p < priceLimit) { if (r.Amount == 0) error = "price_limit"; break; }
                         if (venue.Till < p) { if (r.Amount == 0) error = "no_funds"; break; }
                         // The till is debited at reservation. Release refunds it, and commit only
