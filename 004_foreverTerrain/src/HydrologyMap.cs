@@ -762,8 +762,8 @@ namespace forever.Terrain
                 var tangent = Vec3d.Cross(center, Math.Abs(center.Y) < 0.9
                     ? new Vec3d(0, 1, 0) : new Vec3d(1, 0, 0)).Normalized();
                 var bitangent = Vec3d.Cross(center, tangent);
-                // open0 counts rays that reach a non-open cell within the angle.
-                int open0 = 0;
+                // blockedRays counts rays that reach a non-open cell within the angle.
+                int blockedRays = 0;
                 for (int k = 0; k < rays; k++)
                 {
                     double a = 2d * Math.PI * k / rays;
@@ -775,12 +775,12 @@ namespace forever.Terrain
                         // direction. The 16 samples are angle/16 apart, the farthest at the full
                         // angle.
                         var source = center * Math.Cos(u) + direction * Math.Sin(u);
-                        if (!open[coarse.CellAt(source)]) { open0++; break; }
+                        if (!open[coarse.CellAt(source)]) { blockedRays++; break; }
                     }
                 }
                 // For example, 12 rays with 9 hits give 0.75. Coarse cells that are not open stay
                 // 0.
-                coarseEnclosure[c] = (float)open0 / rays;
+                coarseEnclosure[c] = (float)blockedRays / rays;
             });
             var enclosure = new float[CellCount];
             // Every block owns a disjoint range of cells.
