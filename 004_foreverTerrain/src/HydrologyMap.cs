@@ -531,9 +531,9 @@ namespace forever.Terrain
             OceanBody = 0;
             bodies.Add(new WaterBody { Id = 0, Class = WaterBodyClass.Ocean });
             remap[ocean] = 0;
-            foreach (int raw0 in others)
+            foreach (int rawComponent in others)
             {
-                remap[raw0] = bodies.Count;
+                remap[rawComponent] = bodies.Count;
                 bodies.Add(new WaterBody { Id = bodies.Count, Class = WaterBodyClass.Pond });
             }
             for (int c = 0; c < count; c++) if (raw[c] >= 0) body[c] = remap[raw[c]];
