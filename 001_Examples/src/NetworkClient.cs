@@ -315,23 +315,23 @@ public class NetworkClient
     private NetworkPacket[] SplitNetworkPacket(NetworkPacket packet, int packetByteSize, int maxDatagramLength)
     {
         // Example: 150000 bytes at 60000 gives 3 pieces of 60000, 60000 and 30000.
-        int num = (int)Math.Ceiling((double)packetByteSize / (double)maxDatagramLength);
-        NetworkPacket[] array = new NetworkPacket[num];
+        int pieceCount = (int)Math.Ceiling((double)packetByteSize / (double)maxDatagramLength);
+        NetworkPacket[] pieces = new NetworkPacket[pieceCount];
         byte[] bytes = NetworkPacketSerializer.ToBytes(packet);
-        int num2 = 0;
-        for (int i = 0; i < num; i++)
+        int offset = 0;
+        for (int i = 0; i < pieceCount; i++)
         {
-            int num3 = Math.Min(maxDatagramLength, packetByteSize - num2);
-            array[i] = new NetworkPacket
+            int pieceLength = Math.Min(maxDatagramLength, packetByteSize - offset);
+            pieces[i] = new NetworkPacket
             {
                 PacketType = packet.PacketType,
-                PacketData = new byte[num3],
+                PacketData = new byte[pieceLength],
                 Flags = packet.Flags
             };
-            Buffer.BlockCopy(bytes, num2, array[i].PacketData, 0, num3);
-            num2 += num3;
+            Buffer.BlockCopy(bytes, offset, pieces[i].PacketData, 0, pieceLength);
+            offset += pieceLength;
         }
 
-        return array;
+        return pieces;
     }
 }
