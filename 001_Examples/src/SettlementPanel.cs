@@ -40,9 +40,9 @@ public sealed class SettlementPanel : MonoBehaviour
     public static void AddActions(TargetingOverlay.Focus focus, List<string> result)
     {
         // recruit is offered only for a non-player NPC whose id parses as a Guid.
-        Guid gerentId;
+        Guid npcId;
         if (focus.Kind == TargetingOverlay.FocusKind.Npc && focus.Npc != null &&
-            !focus.Npc.IsPlayer && Guid.TryParse(focus.Npc.Id, out gerentId))
+            !focus.Npc.IsPlayer && Guid.TryParse(focus.Npc.Id, out npcId))
             result.Add("recruit");
         if (focus.Kind == TargetingOverlay.FocusKind.Entity && focus.Entity != null &&
             focus.Entity.AssetKey == CampfireAsset)
