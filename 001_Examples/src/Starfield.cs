@@ -107,9 +107,9 @@ public class Starfield : MonoBehaviour
     /// A point on the sphere is pushed outward 100, then a random 0..150 further. With radius 10000
     /// and a zero center, stars lie 10100..10250 out.
     /// </summary>
-    Vector3 RandomStarPosition(Vector3 center, float sizescaleorradius)
+    Vector3 RandomStarPosition(Vector3 center, float radius)
     {
-        Vector3 pos = SphereMath.RandomSphereSurfacePosition(center, sizescaleorradius);
+        Vector3 pos = SphereMath.RandomSphereSurfacePosition(center, radius);
 
         Vector3 min = pos + pos.normalized * 100.0f;
         Vector3 max = min + pos.normalized * 150.0f;
