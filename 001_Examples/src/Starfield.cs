@@ -115,9 +115,9 @@ public class Starfield : MonoBehaviour
         Vector3 max = min + pos.normalized * 150.0f;
 
         float c = UnityEngine.Random.Range(0.0f, 1.0f);
-        Vector3 rndnormal = ((1.0f - c) * min) + c * max;
+        Vector3 starPosition = ((1.0f - c) * min) + c * max;
 
-        return rndnormal;
+        return starPosition;
 
     }
 }
