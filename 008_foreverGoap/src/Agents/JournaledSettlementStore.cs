@@ -590,15 +590,15 @@ public sealed class JournaledSettlementStore :
                         return false;
                     LastJournalWriteMs = 0;
                     LastJournalBytes = 0;
-                    var jwrite = Stopwatch.StartNew();
+                    var journalWriteWatch = Stopwatch.StartNew();
                     // Save always rewrites the journal as a single base, never a delta, even at
                     // the boundary's revision.
                     Stage(snapshot, true);
                     // Captured under gate, after staging, so the post-save check compares against
                     // exactly this journal.
                     generation = boundaryGeneration;
-                    jwrite.Stop();
-                    LastJournalWriteMs = jwrite.Elapsed.TotalMilliseconds;
+                    journalWriteWatch.Stop();
+                    LastJournalWriteMs = journalWriteWatch.Elapsed.TotalMilliseconds;
                     // The file exists at this point because Stage just wrote it.
                     LastJournalBytes = new FileInfo(path).Length;
                 }
