@@ -1519,7 +1519,7 @@ public class ClickToBuild : MonoBehaviour {
         }
         finally { GUI.color = warningColor; GUI.contentColor = warningContentColor; }
         var style = new GUIStyle(GUI.skin.label) { wordWrap = true };
-        var inv = CultureInfo.CurrentCulture;
+        var culture = CultureInfo.CurrentCulture;
         GUILayout.BeginArea(ComponentScrollBounds(panel, warning));
         componentScroll = GUILayout.BeginScrollView(componentScroll);
         GUILayout.Label(AssignmentText(component), style);
@@ -1561,7 +1561,7 @@ public class ClickToBuild : MonoBehaviour {
             GUILayout.EndHorizontal();
             // The climb setting and yaw/pitch/roll as one glanceable summary.
             GUILayout.BeginHorizontal();
-            GUILayout.Label(string.Format(inv, Localization.Ui("building_bar_pose"),
+            GUILayout.Label(string.Format(culture, Localization.Ui("building_bar_pose"),
                 componentDraft.OffsetY, componentDraft.Angle(componentDraft.Yaw),
                 componentDraft.Angle(componentDraft.Pitch), componentDraft.Angle(componentDraft.Roll))
                 + (componentFlipped ? " " + Localization.Ui("building_bar_flipped") : ""), style);
