@@ -708,9 +708,9 @@ public class ClickToBuild : MonoBehaviour {
     }
     private static readonly List<forever.Goap.Protocol.BlueprintOption> selectableBlueprints = new List<forever.Goap.Protocol.BlueprintOption>();
     // Schema coexistence: module parts are selectable only when they carry a
-    // recognised reserved socket id (forward-compatible with the #455 channel),
-    // are bound to the verified catalogue (#879 companion), and an unknown
-    // unavailable structure may appear later without changing Blueprint mode.
+    // recognised reserved socket id, are bound to the verified catalogue, and
+    // an unknown unavailable structure may appear later without changing
+    // Blueprint mode.
     // The full catalogue remains in GoapClientView for automation discovery.
     private static IReadOnlyList<forever.Goap.Protocol.BlueprintOption> SelectableBlueprints()
     {
@@ -1663,8 +1663,8 @@ public class ClickToBuild : MonoBehaviour {
 
     private static string BlueprintListTitle(IReadOnlyList<forever.Goap.Protocol.BlueprintOption> options)
     {
-        // The reserved module category is deliberately visible here; #455's
-        // later canonical/version metadata can replace these local socket
+        // The reserved module category is deliberately visible here; later
+        // canonical/version metadata can replace these local socket
         // identifiers without changing the player's facility-or-module choice.
         var title = Localization.Ui("blueprint_list") + "\n" + Localization.Ui("blueprint_usage") + "\n" + Localization.Ui("building_blueprint_qa1_no_protection");
         var selected = SelectedBlueprint;
