@@ -103,14 +103,14 @@ public static class IcoSphere
 	{
 		// Midpoints depend only on the two endpoints, so cells sharing an edge get bit-identical
 		// vertices.
-		var ab = (a + b).Normalized(); var bc = (b + c).Normalized(); var ca2 = (c + a).Normalized();
+		var midAb = (a + b).Normalized(); var midBc = (b + c).Normalized(); var midCa = (c + a).Normalized();
 		switch (child)
 		{
-			case 0: ca = a; cb = ab; cc = ca2; break;
-			case 1: ca = b; cb = bc; cc = ab; break;
-			case 2: ca = c; cb = ca2; cc = bc; break;
+			case 0: ca = a; cb = midAb; cc = midCa; break;
+			case 1: ca = b; cb = midBc; cc = midAb; break;
+			case 2: ca = c; cb = midCa; cc = midBc; break;
 			// Child 3 is the inner triangle made of the three midpoints.
-			default: ca = ab; cb = bc; cc = ca2; break;
+			default: ca = midAb; cb = midBc; cc = midCa; break;
 		}
 	}
 	public static void Corners(ChunkKey key, out Vec3d a, out Vec3d b, out Vec3d c)
