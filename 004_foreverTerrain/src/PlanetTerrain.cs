@@ -365,11 +365,11 @@ internal sealed class LakeBasin
 		// its spill level.
 		while (queue.Count > 0)
 		{
-			queue.Pop(out float height0, out int cell); int x = cell % width, y = cell / width;
+			queue.Pop(out float spillLevel, out int cell); int x = cell % width, y = cell / width;
 			// Spill is the lowest level water at this cell must reach before it can drain to the
 			// grid border. Because the heap always pops the lowest level first, the level assigned
 			// on first visit is already final.
-			void Pass(int nx, int ny) { if (nx < 0 || ny < 0 || nx >= width || ny >= height) return; int i = ny * width + nx; if (visited[i]) return; visited[i] = true; spill[i] = Math.Max(height0, ground[i]); queue.Push(spill[i], i); }
+			void Pass(int nx, int ny) { if (nx < 0 || ny < 0 || nx >= width || ny >= height) return; int i = ny * width + nx; if (visited[i]) return; visited[i] = true; spill[i] = Math.Max(spillLevel, ground[i]); queue.Push(spill[i], i); }
 			Pass(x - 1, y); Pass(x + 1, y); Pass(x, y - 1); Pass(x, y + 1);
 		}
 		if (low < 0) return;
