@@ -644,7 +644,7 @@ public static class GameClient
         return true;
     }
 
-    #region Recivers
+    #region Receivers
     private static void NetworkClientPacketHandler_OnSpawnObjectPositionReceived(SpawnObjectData spawnObjectData)
     {
         // just broadcast
@@ -675,7 +675,7 @@ public static class GameClient
     }
     #endregion
 
-    public static void RequestGmAddItemToInventoryMy(string containerId, string itemIdentitfier, int quantity)
+    public static void RequestGmAddItemToInventoryMy(string containerId, string itemIdentifier, int quantity)
     {
         NetworkPacket packet = new NetworkPacket
         {
@@ -684,7 +684,7 @@ public static class GameClient
                 new forever.Networking.CrazyTypes.StringStringInt
                 {
                     S1 = containerId,
-                    S2 = itemIdentitfier,
+                    S2 = itemIdentifier,
                     I2 = quantity
                 })
         };
@@ -760,7 +760,7 @@ public static class GameClient
         RadialMenu.Close();
         ClickToBuild.ToggleBuildMenu();
     }
-    private static void OpenCrafingMenu()
+    private static void OpenCraftingMenu()
     {
     }
 

@@ -115,7 +115,7 @@ public static class UnityQueuedObjectSpawner
     /// Snapshots the keys, so only objects tracked now get a despawn; players and NPCs are not in
     /// Objects and are not reached.
     /// </summary>
-    public static void DeswawnAll()
+    public static void DespawnAll()
     {
         foreach (var id in Objects.Keys.ToList())
             operations.Enqueue((id, null, false));
