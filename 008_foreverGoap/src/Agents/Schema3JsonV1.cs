@@ -123,7 +123,7 @@ internal static partial class Schema3JsonV1
             // JSON grammar requires at least one integer digit and no leading zero. So "01" and
             // "-" fail, "0" passes, and a leading '+' never parses.
             if (index == start || index - start > 1 && text[start] == '0') throw new ArgumentException("definition_number_invalid");
-            int fraction = 0; if (index < text.Length && text[index] == '.') { int digits0 = index = index + 1; while (index < text.Length && text[index] >= '0' && text[index] <= '9') Append(text[index++]); if (index == digits0) throw new ArgumentException("definition_number_invalid"); fraction = index - digits0; }
+            int fraction = 0; if (index < text.Length && text[index] == '.') { int fractionStart = index = index + 1; while (index < text.Length && text[index] >= '0' && text[index] <= '9') Append(text[index++]); if (index == fractionStart) throw new ArgumentException("definition_number_invalid"); fraction = index - fractionStart; }
             long exponent = 0, maximum = text.Length + 4000L;
             if (index < text.Length && (text[index] == 'e' || text[index] == 'E'))
             {
@@ -131,8 +131,8 @@ internal static partial class Schema3JsonV1
                 // Clamped so a long exponent cannot overflow. text.Length + 4000 still outruns any
                 // fraction length in the same text by enough to reach the infinity or zero
                 // cutoffs.
-                int start2 = index; while (index < text.Length && text[index] >= '0' && text[index] <= '9') { exponent = Math.Min(maximum, exponent * 10 + text[index] - '0'); index++; }
-                if (index == start2) throw new ArgumentException("definition_number_invalid");
+                int exponentStart = index; while (index < text.Length && text[index] >= '0' && text[index] <= '9') { exponent = Math.Min(maximum, exponent * 10 + text[index] - '0'); index++; }
+                if (index == exponentStart) throw new ArgumentException("definition_number_invalid");
                 if (negativeExponent) exponent = -exponent;
             }
             if (index != text.Length) throw new ArgumentException("definition_number_invalid");
