@@ -132,9 +132,9 @@ namespace forever.Goap.Protocol {
         // section only if it maps something.
         var byId=count>0?IndexBuildings(p.Buildings):new Dictionary<Guid,BuildingView>();var seen=new HashSet<Guid>();
         for(int i=0;i<count;i++){
-          var bid=AgentProtocol.ReadGuid(r);string sid=r.ReadString();string sh=r.ReadString();
-          if(!byId.TryGetValue(bid,out var b)||!seen.Add(bid)||!ValidCatalog(sid,sh)) throw new InvalidDataException("Invalid site module catalog.");
-          b.CatalogId=sid;b.CatalogHash=sh;
+          var bid=AgentProtocol.ReadGuid(r);string catalogId=r.ReadString();string catalogHash=r.ReadString();
+          if(!byId.TryGetValue(bid,out var b)||!seen.Add(bid)||!ValidCatalog(catalogId,catalogHash)) throw new InvalidDataException("Invalid site module catalog.");
+          b.CatalogId=catalogId;b.CatalogHash=catalogHash;
         }
         k=ms.Position<ms.Length?r.ReadByte():-1;
       }
