@@ -399,8 +399,8 @@ namespace forever.Terrain
         // A third of a lattice triangle's flat area goes to each corner.
         private void AddTriangle(int a, int b, int c, double[] areaSum)
         {
-            double excess = 0.5 * Vec3d.Cross(position[b] - position[a], position[c] - position[a]).Length / 3d;
-            areaSum[a] += excess; areaSum[b] += excess; areaSum[c] += excess;
+            double cornerShare = 0.5 * Vec3d.Cross(position[b] - position[a], position[c] - position[a]).Length / 3d;
+            areaSum[a] += cornerShare; areaSum[b] += cornerShare; areaSum[c] += cornerShare;
             Link(a, b); Link(b, c); Link(c, a);
         }
 
