@@ -496,8 +496,8 @@ public sealed class EquipmentPanel : MonoBehaviour
     // for server confirmation.
     static void PlayOpenGesture()
     {
-        Transform possession = ClickToBuild.Active != null ? ClickToBuild.Active.Character : null;
-        CharacterAnimationDriver rig = possession != null ? possession.GetComponentInChildren<CharacterAnimationDriver>() : null;
+        Transform character = ClickToBuild.Active != null ? ClickToBuild.Active.Character : null;
+        CharacterAnimationDriver rig = character != null ? character.GetComponentInChildren<CharacterAnimationDriver>() : null;
         if (rig != null) rig.PlayInventory();
     }
 
