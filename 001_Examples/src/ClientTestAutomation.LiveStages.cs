@@ -151,7 +151,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour {
             liveEndpoint=GameClient.NetworkClient.ServerEndpoint; liveReconnectRequested=true; loginSubmitted=false;
             // A snapshot only counts after reconnect if its generation is newer than the one
             // recorded in stage 26.
-            liveReceive=(packet,current)=>{ if(packet.PacketType!=(uint)PacketType.StateSync)return; var afk=StateSyncBatch.Decode(packet.PacketData); if(afk.Snapshot && afk.Generation>liveGeneration && !ClientStateSync.IsStale){LiveAdvance();} };
+            liveReceive=(packet,current)=>{ if(packet.PacketType!=(uint)PacketType.StateSync)return; var syncBatch=StateSyncBatch.Decode(packet.PacketData); if(syncBatch.Snapshot && syncBatch.Generation>liveGeneration && !ClientStateSync.IsStale){LiveAdvance();} };
             GameClient.LeaveSession(); break;
         // This uses at least rather than equal, so extra axes gained since the baseline still
         // pass.
