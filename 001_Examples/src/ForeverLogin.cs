@@ -375,7 +375,7 @@ public class ForeverLogin : MonoBehaviour
 		GUILayout.Label("Charakterauswahl – Konto: " + roster.Name);
 		GUILayout.Label(roster.Characters.Length + " / " + roster.CharacterLimit + " Charaktere (bestehende bleiben bei niedrigerem Limit erhalten)");
 		// The caller's GUI.enabled is saved here and restored before the status label.
-		bool enableDawn = GUI.enabled; GUI.enabled = !waiting;
+		bool savedEnabled = GUI.enabled; GUI.enabled = !waiting;
 		GUILayout.BeginHorizontal();
 		// The left column takes 62% of the panel width, but never less than 260px.
 		GUILayout.BeginVertical(GUILayout.Width(Mathf.Max(260f, width * .62f)));
@@ -455,7 +455,7 @@ public class ForeverLogin : MonoBehaviour
 		GUILayout.EndHorizontal();
 		GUI.enabled = !waiting;
 		if (GUILayout.Button("Zurück zur Kontoanmeldung")) LeaveCharacterSelection();
-		GUI.enabled = enableDawn; GUILayout.Label(characterStatus); GUILayout.EndArea();
+		GUI.enabled = savedEnabled; GUILayout.Label(characterStatus); GUILayout.EndArea();
 		GUI.contentColor = content; GUI.backgroundColor = background;
 	}
 
