@@ -253,10 +253,10 @@ public class TargetingOverlay : MonoBehaviour {
         LocalBox = new Bounds(Vector3.zero, Vector3.one) };
       return;
     }
-    var formation = hit.transform.GetComponentInParent<WorldEntityComponent>();
-    if (formation != null) {
-      focus = new Focus { Kind = FocusKind.Entity, Entity = formation, ResourceId = formation.Id.ToString(), InReach = inReach };
-      EntityBox(formation.transform, out focus.BoxToWorld, out focus.LocalBox);
+    var entity = hit.transform.GetComponentInParent<WorldEntityComponent>();
+    if (entity != null) {
+      focus = new Focus { Kind = FocusKind.Entity, Entity = entity, ResourceId = entity.Id.ToString(), InReach = inReach };
+      EntityBox(entity.transform, out focus.BoxToWorld, out focus.LocalBox);
     }
   }
 
