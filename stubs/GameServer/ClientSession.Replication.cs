@@ -120,8 +120,8 @@ namespace GameServer
         /// <summary>
         /// Where players spawn: a character that played before where it left; else dry ground next to the world's first settlement,
         /// so players meet each other and the residents; each session starts its search on its own bearing. A random surface point
-        /// while the world has no settlement yet. Nor does a tree or rock stand where the player may place from the spawn, so a new
-        /// character walks off without running into one.
+        /// while the world has no settlement yet. Nor does a tree or rock stand within half the craft reach, so a new character
+        /// walks off without running into one.
         /// </summary>
         Vec3d SpawnPoint()
         {
@@ -145,7 +145,7 @@ namespace GameServer
                     if (server.Terrain.Height(direction) >= StandingWater.WaterLevelAt(server.Terrain, direction) + 1
                         && view.Buildings.All(b => (new Vec3d(b.Position.X, b.Position.Y, b.Position.Z) - point).Length >= Footprint(b.Size) + room))
                         lock (server.Vegetation)
-                            if (server.Vegetation.IsClear(point, CraftReach * 2)) return point;
+                            if (server.Vegetation.IsClear(point, CraftReach / 2)) return point;
                 }
             return server.SurfacePoint(random);
         }
