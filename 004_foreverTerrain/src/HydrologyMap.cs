@@ -886,16 +886,21 @@ namespace forever.Terrain
         // FNV-1a over the world parameters, tagged with the format version.
         public static string CacheKey(WorldParameters parameters)
         {
-            // 64-bit FNV-1a offset basis and prime.
+            // Only the world parameters and the format version enter the key; HydrologySettings do
+            // not.
+            return $"hydrology-v{FormatVersion}-g2-{Fnv1a(parameters.ToBytes()):x16}";
+        }
+
+        // 64-bit FNV-1a offset basis and prime.
+        private static ulong Fnv1a(byte[] bytes)
+        {
             ulong hash = 14695981039346656037UL;
-            foreach (byte value in parameters.ToBytes())
+            foreach (byte value in bytes)
             {
                 hash ^= value;
                 hash *= 1099511628211UL;
             }
-            // Only the world parameters and the format version enter the key; HydrologySettings do
-            // not.
-            return $"hydrology-v{FormatVersion}-g2-{hash:x16}";
+            return hash;
         }
 
         // FNV-1a over the classification settings that shape bodies, seas and straits.
@@ -903,13 +908,7 @@ namespace forever.Terrain
         {
             string text = FormattableString.Invariant(
                 $"{s.StraitCells}|{s.StraitRadiusFactor}|{s.MarginalSeaArea}|{s.MarginalSeaOceanShare}|{s.EnclosureRays}|{s.EnclosureRadiusFactor}|{s.EnclosureThreshold}|{s.EnclosureGrowThreshold}|{s.InlandSeaArea}|{s.OceanicInlandSeaArea}|{s.OceanicInlandSeaMinDepth}|{s.LargeLakeArea}|{s.MediumLakeArea}|{s.PondArea}");
-            ulong hash = 14695981039346656037UL;
-            foreach (byte value in Encoding.UTF8.GetBytes(text))
-            {
-                hash ^= value;
-                hash *= 1099511628211UL;
-            }
-            return hash.ToString("x16");
+            return Fnv1a(Encoding.UTF8.GetBytes(text)).ToString("x16");
         }
 
         public static HydrologyMap LoadOrBuild(PlanetTerrain terrain, string cacheDirectory, HydrologySettings settings = null, CancellationToken cancellation = default, Action<string> log = null)
