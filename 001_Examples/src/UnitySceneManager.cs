@@ -112,10 +112,10 @@ public static class UnitySceneManager
 				// Login remains through Loading as the overlay's authentication
 				// backdrop; it must end exactly once before gameplay begins, or a
 				// repeated unload would initialize the overlay a second time.
-				UnloadScene("Login");
 				SceneManager.LoadScene("Loading", LoadSceneMode.Additive);
 				break;
 			case ForeverGameState.Play:
+				UnloadScene("Login");
 				UnloadScene("Loading");
 				UnloadScene("Pause");
 				SceneManager.LoadScene("Play", LoadSceneMode.Additive);

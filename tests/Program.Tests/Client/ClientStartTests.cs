@@ -49,6 +49,8 @@ namespace Program.Tests.Client
                 }
 
                 Assert.Equal(ForeverGameState.Loading, UnitySceneManager.GameState);
+                // The login scene stays as the loading screen's backdrop until play begins.
+                int logins = Logins();
                 Assert.False(string.IsNullOrWhiteSpace(GameClient.LocalCharacterName));
                 Assert.Equal(3, MapManager.WorldParameters.Seed);
 
@@ -61,6 +63,7 @@ namespace Program.Tests.Client
                     Thread.Sleep(1);
                 }
                 Assert.Equal(ForeverGameState.Play, UnitySceneManager.GameState);
+                Assert.Equal(logins - 1, Logins());
                 Assert.Equal(0, input.Snaps);
 
                 // The terrain view hands the clock's weather to the particles and the sky, with the horizon fog on.
@@ -128,5 +131,8 @@ namespace Program.Tests.Client
                 Environment.SetEnvironmentVariable("FOREVER_ASSET_BUNDLE_URL", null);
             }
         }
+
+        static int Logins() => Enumerable.Range(0, UnityEngine.SceneManagement.SceneManager.sceneCount)
+            .Count(i => UnityEngine.SceneManagement.SceneManager.GetSceneAt(i) is { name: "Login", isLoaded: true });
     }
 }
