@@ -185,15 +185,15 @@ public static class MapManager
                     false, clk.EffectiveHoursPerSecond * 3600.0 );
                 return;
             }
+            var offset = clk.SimulationOffsetMs;
+            // The wall-domain scatter clock is only re-synchronised when the simulation offset has
+            // changed since it was last applied. Repeated calls with an unchanged offset do nothing.
+            if ( offset == Interlocked.Read( ref appliedSimulationOffsetMs ) ) return;
+            Interlocked.Exchange( ref appliedSimulationOffsetMs, offset );
+            scatter.Deltas.SynchronizeClock(
+                DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() +
+                Interlocked.Read( ref wallSkewMs ) + offset );
         }
-        var offset = clk.SimulationOffsetMs;
-        // The wall-domain scatter clock is only re-synchronised when the simulation offset has
-        // changed since it was last applied. Repeated calls with an unchanged offset do nothing.
-        if ( offset == Interlocked.Read( ref appliedSimulationOffsetMs ) ) return;
-        Interlocked.Exchange( ref appliedSimulationOffsetMs, offset );
-        scatter.Deltas.SynchronizeClock(
-            DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() +
-            Interlocked.Read( ref wallSkewMs ) + offset );
     }
 
     /// <summary>
