@@ -735,7 +735,7 @@ namespace forever.Goap.Agents
             return CreateV5(ReservationNamespace, string.Join("|",
                 "resource-harvest:v2",
                 worldSeed.ToString(CultureInfo.InvariantCulture),
-                actorId.ToString("N"), commandId.ToString("N")));
+                actorId.ToString("N"), commandId.ToString("N"), sourceId));
         }
         /// <summary>
         /// Scopes retries of one accepted harvest command independently;

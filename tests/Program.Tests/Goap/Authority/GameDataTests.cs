@@ -79,6 +79,10 @@ namespace Program.Tests.Goap.Authority
                 var request = Harvest(3); broken(request);
                 Assert.Throws<ArgumentException>(() => request.ValidateContract());
             }
+            // One command harvesting two sources books two operations.
+            var command = Guid.NewGuid();
+            Assert.NotEqual(forever.Goap.Agents.StableOperationId.ResourceHarvest(7, v3.ActorId, command, "node:1"),
+                forever.Goap.Agents.StableOperationId.ResourceHarvest(7, v3.ActorId, command, "node:2"));
         }
 
         sealed class Echo : HttpMessageHandler
